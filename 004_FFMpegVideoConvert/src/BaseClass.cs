@@ -1,0 +1,17 @@
+using System;
+using Zenvitor.Infrastructure;
+
+namespace FFMpegVideoConvert
+{
+    /// <summary>
+    /// Holds native option-set handles; each starts as a null pointer until assigned.
+    /// </summary>
+    public class BaseClass
+    {
+        public IntPtr sws_opts = new IntPtr(0);
+        public IntPtr swr_opts = new IntPtr(0);
+        public IntPtr format_opts = new IntPtr(0);
+        public IntPtr codec_opts = new IntPtr(0);
+        public IntPtr resample_opts = new IntPtr(0);
+    }
+}

@@ -1,0 +1,9 @@
+namespace FFMpegVideoConvert
+{
+    /// <summary>
+    /// This class declares no members.
+    /// </summary>
+    class SysEnvironment
+    {
+    }
+}
