@@ -1,0 +1,33 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Zenvitor
+{
+    /// <summary>
+    /// The main window: one tab for each job of the program.
+    /// </summary>
+    public partial class MainForm : Form
+    {
+        private readonly TabControl tabs = new TabControl();
+
+        public MainForm()
+        {
+            Text = Application.ProductName;
+            ClientSize = new Size(900, 640);
+            StartPosition = FormStartPosition.CenterScreen;
+            tabs.Dock = DockStyle.Fill;
+            Controls.Add(tabs);
+        }
+
+        /// <summary>
+        /// Adds a tab page with the given name and returns it.
+        /// </summary>
+        private TabPage AddTab(string name)
+        {
+            TabPage page = new TabPage(name);
+            tabs.TabPages.Add(page);
+            return page;
+        }
+    }
+}
