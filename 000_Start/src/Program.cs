@@ -26,6 +26,8 @@ namespace Zenvitor
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Setup();
+            if (FFMpegVideoConvert.FFmpegLibraries.Check() is string ffmpegError)
+                MessageBox.Show(ffmpegError, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             Application.Run(new MainForm());
         }
     }
