@@ -216,8 +216,8 @@ namespace Zenvitor.ScreenRecorder
 
             sb.Append("</record>");
 
-            // Overwrites the whole file; the folder under application data must already exist or
-            // this throws.
+            // Overwrites the whole file, creating its folder under application data when missing.
+            Directory.CreateDirectory(Path.GetDirectoryName(GetRecordListFile()));
             File.WriteAllText(GetRecordListFile(), sb.ToString(), Encoding.UTF8);
         }
 
@@ -251,15 +251,15 @@ namespace Zenvitor.ScreenRecorder
                 if (n.Name == "file")
                 {
                     // If several file elements are present, the last one wins.
-                    file.FullPath = HttpUtility.HtmlDecode(n.InnerText);
+                    file.FullPath = n.InnerText;
                 }
                 else if (n.Name == "youtube")
                 {
-                    file.YoutubeUrl = HttpUtility.HtmlDecode(n.InnerText);
+                    file.YoutubeUrl = n.InnerText;
                 }
                 else if (n.Name == "ftp")
                 {
-                    file.FtpUrl = HttpUtility.HtmlDecode(n.InnerText);
+                    file.FtpUrl = n.InnerText;
                 }
             }
         }
