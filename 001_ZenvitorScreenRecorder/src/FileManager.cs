@@ -18,7 +18,16 @@ namespace Zenvitor.ScreenRecorder
 
             try
             {
-                Process.Start(url);
+                // Mono's shell execute never reaches its xdg-open handler for a file that is not a program
+                // (it gives "Access denied"), so elsewhere than Windows the file goes to xdg-open itself.
+                if (System.Environment.OSVersion.Platform == System.PlatformID.Unix)
+                {
+                    Process.Start("xdg-open", "\"" + url.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
+                }
+                else
+                {
+                    Process.Start(url);
+                }
             }
             catch { /* 忽略异常 */ }
         }
