@@ -21,14 +21,11 @@ namespace Zenvitor.ScreenRecorder
         /// </summary>
         public SelectRegionSettingForm()
         {
-            FormBorderStyle = FormBorderStyle.FixedToolWindow;
-            ControlBox = false;
+            FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;
             TopMost = true;
             Font = Fonts.Font12;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
 
             WidthBox = NewSizeBox();
             HeightBox = NewSizeBox();
@@ -37,12 +34,16 @@ namespace Zenvitor.ScreenRecorder
             OkButton.Click += delegate { Raise(OkButtonClicked); };
             CloseButton.Click += delegate { Raise(CloseButtonClicked); };
 
-            FlowLayoutPanel row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Padding = new Padding(4) };
+            FlowLayoutPanel row = new FlowLayoutPanel
+            {
+                AutoSize = true, WrapContents = false, Padding = new Padding(4), BorderStyle = BorderStyle.FixedSingle
+            };
             row.Controls.AddRange(new Control[]
             {
                 NewLabel("W"), WidthBox, NewLabel("H"), HeightBox, OkButton, CloseButton
             });
             Controls.Add(row);
+            ClientSize = row.PreferredSize;
         }
 
         /// <inheritdoc/>
