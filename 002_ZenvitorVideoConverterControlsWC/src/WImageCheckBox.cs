@@ -762,6 +762,10 @@ namespace Zenvitor.VideoConverter.Controls.WControl
         /// </summary>
         protected override void WndProc(ref Message m)
         {
+            // Mono's ButtonBase clicks on the Space key-up alone, so with AcceptSpace off that is
+            // kept from the base too.
+            if (!AcceptSpace && m.Msg == 0x101 && (Keys)(int)m.WParam == Keys.Space)
+                return;
             base.WndProc(ref m);
             if (this.Disabled)
             {

@@ -775,7 +775,8 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                         - (ArrowImage == null ? 0 : ArrowImage.Width + 4 * _left)
                         - 4 * _left);
                 };
-            btBackground.SizeChanged += (sender, args) => { Text = Text; };
+            // Reads the text through Format again, so the ellipsis follows the new width.
+            btBackground.SizeChanged += (sender, args) => { btBackgroundBindingText.ReadValue(); };
 
             btBackground.Paint += (sender, args) =>
             {

@@ -1,0 +1,175 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Windows.Forms;
+using Zenvitor.Infrastructure;
+using Zenvitor.Infrastructure.Extension;
+
+namespace Zenvitor.VideoConverter.Controls.WControl
+{
+    /// <summary>
+    /// A flat button with a rounded face whose fill, border, text colour and image follow the mouse
+    /// state (normal, hover, pressed) and Enabled. Empty colours and null images fall back to the
+    /// normal ones; an empty normal colour draws nothing.
+    /// </summary>
+    public class WImageButtonRoundCorner : Button
+    {
+        private ControlState _state;
+
+        public Color NormalForeColor { get; set; }
+
+        public Color DownForeColor { get; set; }
+
+        public Color HoverForeColor { get; set; }
+
+        public Color NormalBackColor { get; set; }
+
+        public Color DownBackColor { get; set; }
+
+        public Color HoverBackColor { get; set; }
+
+        public Color DisableBackColor { get; set; }
+
+        public Color NormalBorderColor { get; set; }
+
+        public Color DownBorderColor { get; set; }
+
+        public Color HoverBorderColor { get; set; }
+
+        public Color DisableBorderColor { get; set; }
+
+        public ArcRadiusF CornerRadius { get; set; }
+
+        /// <summary>
+        /// The sides on which a straight one-pixel line in BorderColor is drawn over the face.
+        /// </summary>
+        public AnchorStyles BorderSides { get; set; }
+
+        public Color BorderColor { get; set; }
+
+        public Image NormalImage { get; set; }
+
+        public Image DownImage { get; set; }
+
+        public Image HoverImage { get; set; }
+
+        public Image DisableImage { get; set; }
+
+        /// <summary>
+        /// Flat with no border and transparent flat colours, so only the face drawn in
+        /// OnPaint shows beneath the text and image.
+        /// </summary>
+        public WImageButtonRoundCorner()
+        {
+            SetStyle(ControlStyles.SupportsTransparentBackColor | ControlStyles.ResizeRedraw | ControlStyles.OptimizedDoubleBuffer, true);
+            FlatStyle = FlatStyle.Flat;
+            FlatAppearance.BorderSize = 0;
+            FlatAppearance.MouseOverBackColor = FlatAppearance.MouseDownBackColor = FlatAppearance.CheckedBackColor = Color.Transparent;
+            BackColor = Color.Transparent;
+            Margin = Padding.Empty;
+        }
+
+        private void SetState(ControlState state)
+        {
+            _state = state;
+            Invalidate();
+        }
+
+        protected override void OnMouseEnter(EventArgs e)
+        {
+            SetState(ControlState.Hover);
+            base.OnMouseEnter(e);
+        }
+
+        protected override void OnMouseLeave(EventArgs e)
+        {
+            SetState(ControlState.Normal);
+            base.OnMouseLeave(e);
+        }
+
+        protected override void OnMouseDown(MouseEventArgs mevent)
+        {
+            if (mevent.Button == MouseButtons.Left)
+            {
+                SetState(ControlState.Pressed);
+            }
+            base.OnMouseDown(mevent);
+        }
+
+        protected override void OnMouseUp(MouseEventArgs mevent)
+        {
+            SetState(ClientRectangle.Contains(mevent.Location) ? ControlState.Hover : ControlState.Normal);
+            base.OnMouseUp(mevent);
+        }
+
+        private Color Pick(Color normal, Color hover, Color down, Color disable)
+        {
+            Color color = !Enabled ? disable : _state == ControlState.Pressed ? down : _state == ControlState.Hover ? hover : normal;
+            return color.IsEmpty ? normal : color;
+        }
+
+        /// <summary>
+        /// Draws the face, then puts the state's text colour and image in place for the base to
+        /// draw over it (Mono's Button never calls OnPaintBackground).
+        /// </summary>
+        protected override void OnPaint(PaintEventArgs pevent)
+        {
+            Color fore = Pick(NormalForeColor, HoverForeColor, DownForeColor, Color.Empty);
+            if (!fore.IsEmpty && ForeColor != fore)
+            {
+                ForeColor = fore;
+            }
+            Image image = !Enabled ? DisableImage : _state == ControlState.Pressed ? DownImage : _state == ControlState.Hover ? HoverImage : null;
+            image = image ?? NormalImage;
+            if (Image != image)
+            {
+                Image = image;
+            }
+            DrawFace(pevent.Graphics);
+            base.OnPaint(pevent);
+        }
+
+        /// <summary>
+        /// The rounded face and its border scaled to the display's DPI, then the BorderSides lines.
+        /// </summary>
+        private void DrawFace(Graphics graphics)
+        {
+            float scaleX, scaleY;
+            this.RefreshDpi(out scaleX, out scaleY);
+            graphics.SmoothingMode = SmoothingMode.AntiAlias;
+            Rectangle client = ClientRectangle;
+            RectangleF rect = new RectangleF(client.X, client.Y, client.Width - 1, client.Height - 1);
+            using (GraphicsPath path = GraphicsExtension.RoundRectanglePath(rect, CornerRadius.Radius * scaleX, CornerRadius.Radius * scaleY))
+            {
+                Color back = Pick(NormalBackColor, HoverBackColor, DownBackColor, DisableBackColor);
+                if (!back.IsEmpty)
+                {
+                    using (Brush brush = new SolidBrush(back))
+                    {
+                        graphics.FillPath(brush, path);
+                    }
+                }
+                Color border = Pick(NormalBorderColor, HoverBorderColor, DownBorderColor, DisableBorderColor);
+                if (!border.IsEmpty)
+                {
+                    using (Pen pen = new Pen(border))
+                    {
+                        graphics.DrawPath(pen, path);
+                    }
+                }
+            }
+            graphics.SmoothingMode = SmoothingMode.None;
+            if (!BorderColor.IsEmpty && BorderSides != AnchorStyles.None)
+            {
+                using (Pen pen = new Pen(BorderColor))
+                {
+                    int right = client.Right - 1, bottom = client.Bottom - 1;
+                    if ((BorderSides & AnchorStyles.Left) != 0) graphics.DrawLine(pen, 0, 0, 0, bottom);
+                    if ((BorderSides & AnchorStyles.Top) != 0) graphics.DrawLine(pen, 0, 0, right, 0);
+                    if ((BorderSides & AnchorStyles.Right) != 0) graphics.DrawLine(pen, right, 0, right, bottom);
+                    if ((BorderSides & AnchorStyles.Bottom) != 0) graphics.DrawLine(pen, 0, bottom, right, bottom);
+                }
+            }
+        }
+    }
+}
