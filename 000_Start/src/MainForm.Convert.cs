@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Zenvitor.Infrastructure.Extension;
 using Zenvitor.VideoConverter.Controls.WControl;
+using Zenvitor.VideoConverter.Resources;
 
 namespace Zenvitor
 {
@@ -21,25 +22,34 @@ namespace Zenvitor
         {
             TabPage page = AddTab("Convert");
             formatBox.SetBounds(20, 20, 160, 26);
-            formatBox.ArrowImage = new Bitmap(10, 6);
-            formatBox.CornerRadius = formatBox.CornerRadiusDropDown = new ArcRadiusF(3);
-            formatBox.NormalForeColor = formatBox.HoverForeColor = formatBox.DownForeColor = SystemColors.ControlText;
-            formatBox.NormalForeColorDropDown = formatBox.HoverForeColorDropDown = formatBox.DownForeColorDropDown = SystemColors.ControlText;
-            formatBox.NormalBackColor = formatBox.NormalBackColorDropDown = Color.White;
-            formatBox.HoverBackColor = formatBox.HoverBackColorDropDown = Color.FromArgb(229, 243, 251);
-            formatBox.DownBackColor = formatBox.DownBackColorDropDown = Color.FromArgb(204, 232, 248);
-            formatBox.NormalBorderColor = Color.FromArgb(171, 173, 179);
-            formatBox.HoverBorderColor = formatBox.DownBorderColor = Color.FromArgb(28, 163, 233);
+            StyleComboBox(formatBox);
             foreach (string format in new[] { "mp4", "avi", "mkv", "mov", "flv", "wmv", "mp3" })
             {
                 formatBox.Items.Add(format);
             }
             convertButton.NormalForeColor = Color.White;
-            convertButton.Image = new Bitmap(32, 32);
-            convertButton.Text = "Convert";
+            convertButton.NormalImage = new Bitmap(32, 32);
+            convertButton.BindLanguage(b => b.Text, "Convert");
             convertButton.SetBounds(20, 70, 180, 56);
             page.Controls.Add(formatBox);
             page.Controls.Add(convertButton);
+        }
+
+        /// <summary>
+        /// The look of the main window's drop-downs: a white rounded face with a blue border under
+        /// the mouse, and a blank placeholder arrow.
+        /// </summary>
+        private static void StyleComboBox(WUCComboBox<string> box)
+        {
+            box.ArrowImage = new Bitmap(10, 6);
+            box.CornerRadius = box.CornerRadiusDropDown = new ArcRadiusF(3);
+            box.NormalForeColor = box.HoverForeColor = box.DownForeColor = SystemColors.ControlText;
+            box.NormalForeColorDropDown = box.HoverForeColorDropDown = box.DownForeColorDropDown = SystemColors.ControlText;
+            box.NormalBackColor = box.NormalBackColorDropDown = Color.White;
+            box.HoverBackColor = box.HoverBackColorDropDown = Color.FromArgb(229, 243, 251);
+            box.DownBackColor = box.DownBackColorDropDown = Color.FromArgb(204, 232, 248);
+            box.NormalBorderColor = Color.FromArgb(171, 173, 179);
+            box.HoverBorderColor = box.DownBorderColor = Color.FromArgb(28, 163, 233);
         }
     }
 }

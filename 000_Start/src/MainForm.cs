@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using Zenvitor.VideoConverter.Resources;
 
 namespace Zenvitor
 {
@@ -19,14 +20,17 @@ namespace Zenvitor
             tabs.Dock = DockStyle.Fill;
             Controls.Add(tabs);
             AddConvertTab();
+            AddLanguageTab();
         }
 
         /// <summary>
-        /// Adds a tab page with the given name and returns it.
+        /// Adds a tab page with the given name and returns it; the name is also the language key
+        /// of its title.
         /// </summary>
         private TabPage AddTab(string name)
         {
             TabPage page = new TabPage(name);
+            page.BindLanguage(p => p.Text, name);
             tabs.TabPages.Add(page);
             return page;
         }
