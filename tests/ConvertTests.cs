@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using FFMpegVideoConvert;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// VideoConvert run on a ConvertTask: clips made with ffmpeg's lavfi sources are converted to
+    /// other containers and codecs and read back with ffprobe; progress, errors and cancel.
+    /// </summary>
+    public class ConvertTests
+    {
+        private static readonly string Dir = Path.Combine(Path.GetTempPath(), "convert-tests");
+
+        private static string Run(string exe, string args)
+        {
+            ProcessStartInfo si = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process p = Process.Start(si))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                Assert.Equal(0, p.ExitCode);
+                return output;
+            }
+        }
+
+        private static string MakeClip(string name, string args)
+        {
+            Directory.CreateDirectory(Dir);
+            string path = Path.Combine(Dir, name);
+            if (!File.Exists(path))
+                Run("ffmpeg", "-v error -y " + args + " \"" + path + "\"");
+            return path;
+        }
+
+        /// <summary>ffprobe's "key=value" lines for the file's streams and format.</summary>
+        private static List<string> Probe(string path)
+        {
+            string o = Run("ffprobe", "-v error -show_entries stream=codec_type,codec_name,width,height,sample_rate,channels:format=format_name,duration -of default=nw=1 \"" + path + "\"");
+            return new List<string>(o.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        private static int Convert(ConvertTask task, List<EventData> events, List<string> errors, VideoConvert vc = null)
+        {
+            vc = vc ?? new VideoConvert();
+            vc.VideoConvertProgressEvent += (e, s) => { lock (events) events.Add(e); };
+            vc.VideoConvertErrorEvent += (e, s) => errors.Add(e.error);
+            vc.InitOptions();
+            vc.ResourceCleanupRegister(task);
+            return vc.VideoConvertInit(task);
+        }
+
+        [Fact]
+        public void ClipConvertsToAviWithMpeg4AndMp3AndToMkvAt320x240()
+        {
+            string src = MakeClip("clip.mp4", "-f lavfi -i testsrc=size=640x480:rate=25 -f lavfi -i sine=frequency=440:sample_rate=48000 -t 2 -c:v libx264 -pix_fmt yuv420p -c:a aac");
+            string avi = Path.Combine(Dir, "out.avi");
+            List<EventData> events = new List<EventData>();
+            List<string> errors = new List<string>();
+            ConvertTask task = new ConvertTask { in_file = src, out_file = avi, out_vcname = "mpeg4", out_acname = "mp3" };
+            Assert.Equal(0, Convert(task, events, errors));
+            Assert.Empty(errors);
+            List<string> p = Probe(avi);
+            Assert.Contains("codec_name=mpeg4", p);
+            Assert.Contains("codec_name=mp3", p);
+            Assert.Contains("width=640", p);
+            Assert.Contains("sample_rate=44100", p);
+            Assert.Contains("channels=2", p);
+            Assert.Contains("format_name=avi", p);
+            double duration = double.Parse(p.Find(l => l.StartsWith("duration=")).Substring(9), CultureInfo.InvariantCulture);
+            Assert.InRange(duration, 2 - 0.04, 2 + 0.04);
+            Assert.Equal(Taskstate.FINISH, events[events.Count - 1].taskstate);
+            Assert.InRange(events[events.Count - 1].duration, 1.9, 2.1);
+
+            string mkv = Path.Combine(Dir, "out.mkv");
+            task = new ConvertTask { in_file = src, out_file = mkv, out_vcname = "libx264", out_acname = "aac", out_reso_w = 320, out_reso_h = 240, out_samplerate = 22050, out_channel_layout = "mono" };
+            Assert.Equal(0, Convert(task, events, errors));
+            p = Probe(mkv);
+            Assert.Contains("codec_name=h264", p);
+            Assert.Contains("codec_name=aac", p);
+            Assert.Contains("width=320", p);
+            Assert.Contains("height=240", p);
+            Assert.Contains("sample_rate=22050", p);
+            Assert.Contains("channels=1", p);
+            string frames = Run("ffprobe", "-v error -select_streams v -count_frames -show_entries stream=nb_read_frames -of csv=p=0 \"" + mkv + "\"").Trim();
+            Assert.Equal("50", frames);
+            // The AAC encoder's delay (1024 samples) comes on top, as with the ffmpeg program.
+            duration = double.Parse(p.Find(l => l.StartsWith("duration=")).Substring(9), CultureInfo.InvariantCulture);
+            Assert.InRange(duration, 2 - 0.04, 2 + 0.04 + 1024.0 / 22050);
+        }
+
+        [Fact]
+        public void MissingInputEndsInErrorWithText()
+        {
+            List<EventData> events = new List<EventData>();
+            List<string> errors = new List<string>();
+            ConvertTask task = new ConvertTask { in_file = Path.Combine(Dir, "no-such-file.mp4"), out_file = Path.Combine(Dir, "never.avi") };
+            Assert.True(Convert(task, events, errors) < 0);
+            Assert.Single(errors);
+            Assert.Contains("no-such-file.mp4", errors[0]);
+            Assert.Equal(Taskstate.ERROR, events[events.Count - 1].taskstate);
+        }
+
+        [Fact]
+        public void ProgressArrivesAndCancelStopsALongConversion()
+        {
+            string src = MakeClip("long.mkv", "-f lavfi -i testsrc=size=160x120:rate=25 -t 300 -c:v mpeg4 -q:v 10");
+            List<EventData> events = new List<EventData>();
+            List<string> errors = new List<string>();
+            VideoConvert vc = new VideoConvert();
+            ConvertTask task = new ConvertTask { in_file = src, out_file = Path.Combine(Dir, "long.mp4"), out_vcname = "libx264", out_reso_w = 1280, out_reso_h = 720 };
+            int ret = 1;
+            Thread worker = new Thread(() => ret = Convert(task, events, errors, vc));
+            worker.Start();
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 30000)
+            {
+                lock (events)
+                    if (events.Exists(e => e.taskstate == Taskstate.TASK_PROCESS && e.currentTime > 0))
+                        break;
+                Thread.Sleep(50);
+            }
+            vc.Cancel();
+            Assert.True(worker.Join(10000));
+            Assert.True(ret < 0);
+            Assert.True(events.Exists(e => e.taskstate == Taskstate.TASK_PROCESS && e.currentTime > 0 && e.duration == 300));
+            Assert.Equal(Taskstate.ERROR, events[events.Count - 1].taskstate);
+            Assert.True(events[events.Count - 2].currentTime < 300);
+            Assert.Contains("cancel", errors[0]);
+        }
+    }
+}
