@@ -92,6 +92,16 @@ namespace Tests
             // The AAC encoder's delay (1024 samples) comes on top, as with the ffmpeg program.
             duration = double.Parse(p.Find(l => l.StartsWith("duration=")).Substring(9), CultureInfo.InvariantCulture);
             Assert.InRange(duration, 2 - 0.04, 2 + 0.04 + 1024.0 / 22050);
+
+            string copy = Path.Combine(Dir, "copy.mkv");
+            task = new ConvertTask { in_file = src, out_file = copy, out_vcname = "copy", out_acname = "copy" };
+            Assert.Equal(0, Convert(task, events, errors));
+            p = Probe(copy);
+            Assert.Contains("codec_name=h264", p);
+            Assert.Contains("codec_name=aac", p);
+            Assert.Contains("width=640", p);
+            Assert.Contains("sample_rate=48000", p);
+            Assert.Equal("50", Run("ffprobe", "-v error -select_streams v -count_frames -show_entries stream=nb_read_frames -of csv=p=0 \"" + copy + "\"").Trim());
         }
 
         [Fact]

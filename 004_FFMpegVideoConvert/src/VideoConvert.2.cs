@@ -252,9 +252,9 @@ namespace FFMpegVideoConvert
                             }
                         case AVMediaType.AVMEDIA_TYPE_AUDIO:
                             {
-                                // 256 is the neutral volume. Any other volume needs decoded
-                                // samples, which stream copy never produces.
-                                if (audio_volume != 256)
+                                // 100 (percent) is the neutral volume. Any other volume needs
+                                // decoded samples, which stream copy never produces.
+                                if (audio_volume != 100)
                                 {
                                     Log.E(new object[1] { "-acodec copy and -vol are incompatible (frames are not decoded)" });
                                     return -1;
