@@ -277,8 +277,6 @@ namespace FFMpegVideoConvert
                         script = string.Format("a = FFLoopAudio(a,{0})", n);
                         if (CommonClass.CompareDouble(viddurtion - n * DurationAudio,0.5)>0)
                             script += String.Format(CultureInfo.InvariantCulture, " ++ a.AudioTrim({0},{1})", 0, viddurtion-n*DurationAudio);
-                        else
-                            script = script.Substring(0, script.Length - 3);
                         Console.WriteLine(String.Format(CultureInfo.InvariantCulture, "video:{0} audio:{1} trim:{2}", viddurtion, DurationAudio, viddurtion - n * DurationAudio));
                     }
                     else
@@ -485,8 +483,6 @@ namespace FFMpegVideoConvert
                         script = string.Format("a = FFLoopAudio(a,{0})", n);
                         if (CommonClass.CompareDouble(viddurtion - n * DurationAudio, 0.5) > 0)
                             script += String.Format(CultureInfo.InvariantCulture, " ++ a.AudioTrim({0},{1})", 0, viddurtion - n * DurationAudio);
-                        else
-                            script = script.Substring(0, script.Length - 3);
                         Console.WriteLine(String.Format(CultureInfo.InvariantCulture, "video:{0} audio:{1} trim:{2}", viddurtion, DurationAudio, viddurtion - n * DurationAudio));
                     }
                     else
@@ -663,7 +659,7 @@ namespace FFMpegVideoConvert
             Image bgImage = Image.FromFile(source);
             if (bgImage == null || bgImage.Width <= 0 || bgImage.Height <= 0)
             {
-                Log.E("source img error: img=null or width={1} height={2}", bgImage.Width, bgImage.Height);
+                Log.E("source img error: img=null or width={0} height={1}", bgImage.Width, bgImage.Height);
                 return null;
             }
             vertical = String.Format("backgroud=FFImage_Source(\"{0}\")", source);
@@ -1382,10 +1378,10 @@ namespace FFMpegVideoConvert
                 return null;
             if (seconds > 1)
             {
-                // Appends frames 25 through D*25 of the incoming clip, after its first second has
-                // been used in the transition. For example, 5 s gives Trim(25,125). That is 101
+                // Appends frames 25 through D*25-1 of the incoming clip, after its first second has
+                // been used in the transition. For example, 5 s gives Trim(25,124). That is 100
                 // frames, plus 25 in the transition.
-                trans += String.Format(" ++ {0}.Trim(25,{1})", right,DurationPerImage*25);
+                trans += String.Format(" ++ {0}.Trim(25,{1})", right,DurationPerImage*25-1);
             }
             return trans;
         }
