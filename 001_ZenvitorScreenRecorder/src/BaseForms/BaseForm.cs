@@ -1,0 +1,31 @@
+using System.Windows.Forms;
+
+namespace Zenvitor.ScreenRecorder.BaseForms
+{
+    /// <summary>
+    /// The base of the recorder's own forms: it can refuse the user's close command.
+    /// </summary>
+    public class BaseForm : Form
+    {
+        private const int WM_SYSCOMMAND = 0x0112;
+        private const int SC_CLOSE = 0xF060;
+
+        /// <summary>
+        /// When true, the user's close command (close button, Alt+F4, the window manager's close)
+        /// is ignored; the code's own Close() still closes the form.
+        /// </summary>
+        public bool DisableUserClose { get; set; }
+
+        /// <summary>
+        /// Drops SC_CLOSE while <see cref="DisableUserClose"/> is set.
+        /// </summary>
+        protected override void WndProc(ref Message m)
+        {
+            if (DisableUserClose && m.Msg == WM_SYSCOMMAND && ((int)m.WParam & 0xFFF0) == SC_CLOSE)
+            {
+                return;
+            }
+            base.WndProc(ref m);
+        }
+    }
+}
