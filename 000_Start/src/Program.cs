@@ -12,12 +12,14 @@ namespace Zenvitor
     static class Program
     {
         /// <summary>
-        /// Creates the log folder and points the settings at Settings.ini in the user's data folder.
+        /// Creates the log folder, points the settings at Settings.ini in the user's data folder and
+        /// starts the recorder.
         /// </summary>
         public static void Setup()
         {
             Directory.CreateDirectory(Zenvitor.CommUtilities.Config.UserAppLogDir);
             Ini.IniFilePath = Path.Combine(Zenvitor.CommUtilities.Config.UserAppDataPath, "Settings.ini");
+            RecordEnv.InitRecorder();
         }
 
         [STAThread]
@@ -27,6 +29,8 @@ namespace Zenvitor
             Application.SetCompatibleTextRenderingDefault(false);
             Setup();
             Application.Run(new MainForm());
+            WebcamProcessor.Clear();
+            RecordEnv.UninitRecorder();
         }
     }
 }
