@@ -46,6 +46,7 @@ namespace Zenvitor.Utils.Record
         }
 
         private static Process recorder;
+        private static float volume = 1f;
         private static readonly StringBuilder recorderLog = new StringBuilder();
 
         /// <summary>
@@ -54,6 +55,29 @@ namespace Zenvitor.Utils.Record
         public static bool IsRecording
         {
             get { return recorder != null && !recorder.HasExited; }
+        }
+
+        /// <summary>
+        /// The loudness of the recorded sound, 0 (mute) to 1 (as is); a running recording follows
+        /// a change at once.
+        /// </summary>
+        public static float Volume
+        {
+            get
+            {
+                return volume;
+            }
+            set
+            {
+                volume = Math.Max(0f, Math.Min(1f, value));
+                Process p = recorder;
+                if (p != null && !p.HasExited)
+                {
+                    // ffmpeg's 'c' key sends a command to a filter of the running graph.
+                    p.StandardInput.Write(string.Format(CultureInfo.InvariantCulture, "cvolume -1 volume {0:0.###}\n", volume));
+                    p.StandardInput.Flush();
+                }
+            }
         }
 
         /// <summary>
@@ -112,7 +136,7 @@ namespace Zenvitor.Utils.Record
             args.AppendFormat(ci, " -b:v {0}k", option.Bitrate > 0 ? option.Bitrate : 2000);
             if (withAudio)
             {
-                args.AppendFormat(ci, " -c:a libmp3lame -b:a {0}k", RecAudio.QualityBitrate(option.AudioQuality));
+                args.AppendFormat(ci, " -af volume={0:0.###} -c:a libmp3lame -b:a {1}k", volume, RecAudio.QualityBitrate(option.AudioQuality));
             }
             args.AppendFormat(" -y \"{0}\"", option.OutputFile);
 
