@@ -55,6 +55,15 @@ namespace Zenvitor.ScreenRecorder
         }
 
         /// <summary>
+        /// Chosen video file format (one of RecordEnv.VideoFileFormats).
+        /// </summary>
+        public static string RecVideoFormat
+        {
+            get { return Ini.Get(RecordSection, "VideoFormat", ""); }
+            set { Ini.Write(RecordSection, "VideoFormat", value); }
+        }
+
+        /// <summary>
         /// Folder where new recordings are saved.
         /// </summary>
         public static string OutputAutoSaveDir

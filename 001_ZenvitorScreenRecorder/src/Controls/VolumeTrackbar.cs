@@ -97,6 +97,17 @@ namespace Zenvitor.ScreenRecorder.Controls
             Rectangle thumbRect = new Rectangle(
                             rt.Left, rt.Top, rt.Width, rt.Height);
 
+            // Mono's trackbar answers no TBM_GETTHUMBRECT: it lays out its thumb (also for the mouse)
+            // when it paints itself, here off-screen, and keeps it in ThumbPos.
+            if (thumbRect.IsEmpty && Width > 0 && Height > 0)
+            {
+                using (Bitmap layout = new Bitmap(Width, Height))
+                {
+                    DrawToBitmap(layout, ClientRectangle);
+                }
+                thumbRect = (Rectangle)typeof(TrackBar).GetProperty("ThumbPos", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(this);
+            }
+
             // now let's draw
             using (Graphics gfx = Graphics.FromHwnd(hWnd))
             {
