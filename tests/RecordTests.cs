@@ -2,8 +2,14 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
+using Zenvitor;
 using Zenvitor.ScreenRecorder;
+using Zenvitor.ScreenRecorder.Controls;
 using Zenvitor.Utils.Record;
 
 namespace Tests
@@ -87,6 +93,105 @@ namespace Tests
                     Assert.NotEqual(Size.Empty, RecordEnv.GetPresetRegionSize(preset));
                 }
             });
+        }
+    
+        [Fact]
+        public void RecordingARegionGivesAPlayableFileOfItsSizeInTheRecordingsList()
+        {
+            Program.Setup();
+            string oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            string config = Path.Combine(Path.GetTempPath(), "rec" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            RecordAVFile file = null;
+            try
+            {
+                using (MainForm form = new MainForm())
+                {
+                    form.Show();
+                    Assert.True(form.BeginRecording(new Rectangle(10, 20, 160, 120)));
+                    Thread.Sleep(1500);
+                    file = form.EndRecording();
+                }
+                Assert.NotNull(file);
+                Assert.Contains(VidoeFileMgr.LoadFileInfo(), f => f.FullPath == file.FullPath);
+                Process probe = Process.Start(new ProcessStartInfo("ffprobe",
+                    "-v error -select_streams v:0 -show_entries stream=width,height -of csv=p=0 \"" + file.FullPath + "\"")
+                    { UseShellExecute = false, RedirectStandardOutput = true });
+                string size = probe.StandardOutput.ReadToEnd().Trim();
+                probe.WaitForExit();
+                Assert.Equal("160,120", size);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfig);
+                Directory.Delete(config, true);
+                if (file != null)
+                {
+                    File.Delete(file.FullPath);
+                }
+            }
+        }
+
+        [Fact]
+        public void CountdownShowsThreeTwoOneGo()
+        {
+            Program.Setup();
+            using (RecCountdownForm countdown = new RecCountdownForm { Bounds = new Rectangle(0, 0, 320, 240) })
+            {
+                countdown.Show();
+                Bitmap[] shown = new Bitmap[4];
+                for (int n = 3; n >= 0; n--)
+                {
+                    countdown.UpdateCountdown(n);
+                    Application.DoEvents();
+                    shown[n] = new Bitmap(320, 240);
+                    countdown.DrawToBitmap(shown[n], new Rectangle(0, 0, 320, 240));
+                }
+                // Each number is drawn in white, and each differs from the others.
+                Func<Bitmap, string> pixels = b => string.Concat(Enumerable.Range(0, 240).SelectMany(y => Enumerable.Range(0, 320).Select(x => b.GetPixel(x, y).ToArgb() == Color.White.ToArgb() ? '1' : '0')));
+                string[] texts = shown.Select(pixels).ToArray();
+                Assert.All(texts, t => Assert.Contains("1", t));
+                Assert.Equal(4, texts.Distinct().Count());
+            }
+        }
+
+        private class CountingTrackbar : VolumeTrackbar
+        {
+            public int Paints;
+
+            protected override void WndProc(ref Message m)
+            {
+                // A paint repeated without end would never let the test go on: the handle goes.
+                if (m.Msg == 0x000F && ++Paints > 50)
+                {
+                    DestroyHandle();
+                    return;
+                }
+                base.WndProc(ref m);
+            }
+        }
+
+        [Fact]
+        public void VolumeTrackbarPaintsItsSkinOnceAndLaysOutItsThumb()
+        {
+            Program.Setup();
+            using (Form form = new Form())
+            {
+                CountingTrackbar bar = new CountingTrackbar { Minimum = 0, Maximum = 100, Value = 0, Width = 150 };
+                form.Controls.Add(bar);
+                form.Show();
+                Stopwatch sw = Stopwatch.StartNew();
+                while (sw.ElapsedMilliseconds < 500)
+                {
+                    Application.DoEvents();
+                }
+                Assert.InRange(bar.Paints, 1, 3);
+                PropertyInfo thumb = typeof(TrackBar).GetProperty("ThumbPos", BindingFlags.Instance | BindingFlags.NonPublic);
+                int left = ((Rectangle)thumb.GetValue(bar)).Left;
+                bar.Value = 100;
+                bar.Refresh();
+                Assert.True(((Rectangle)thumb.GetValue(bar)).Left > left);
+            }
         }
     }
 }
