@@ -12,7 +12,6 @@ namespace Zenvitor
 {
     public partial class MainForm
     {
-        private Rectangle recordRegion;
         private Label recordRegionLabel;
         private ComboBox afterRecording;
         private string recordingFile;
@@ -21,21 +20,29 @@ namespace Zenvitor
         private Form webcamForm;
         private EventHandler<Bitmap> webcamFrameHandler;
 
+        /// <summary>The region to record: the last one selected, Empty until one is.</summary>
+        internal Rectangle RecordRegion { get; private set; }
+
         /// <summary>
-        /// The Record tab: the recording settings (saved through RecorderConfig), the region, and
-        /// Record, which counts down over the region and records it until Stop.
+        /// The Record tab: "Select region" (pick it on the frozen screen) or "Full screen", the
+        /// region chosen, the recording settings (saved through RecorderConfig), and Record, which
+        /// counts down over the region and records it until Stop.
         /// </summary>
         private void AddRecordTab()
         {
             TabPage page = AddTab("Record");
-            FlowLayoutPanel panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
-            recordRegionLabel = new Label { AutoSize = true };
-            panel.Controls.Add(recordRegionLabel);
+            FlowLayoutPanel panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(8) };
+            Button select = new Button { Text = "Select region", AutoSize = true };
+            Button full = new Button { Text = "Full screen", AutoSize = true };
+            recordRegionLabel = new Label { Text = "Region: none", AutoSize = true };
+            select.Click += delegate { SetRecordRegion(CaptureRegionProcessor.SelectScreenRegion(new SelectRegionSettingForm(), true)); };
+            full.Click += delegate { SetRecordRegion(CaptureRegionProcessor.GetFullscreenRegion()); };
+            panel.Controls.AddRange(new Control[] { select, full, recordRegionLabel });
             ComboBox preset = AddRecordChoice(panel, "Preset region", RecordEnv.PresetRegions, null, null);
             preset.SelectedIndexChanged += (s, e) =>
             {
                 Size size = RecordEnv.GetPresetRegionSize((string)preset.SelectedItem);
-                SetRecordRegion(Rectangle.Intersect(new Rectangle(recordRegion.Location, size), Screen.PrimaryScreen.Bounds));
+                SetRecordRegion(Rectangle.Intersect(new Rectangle(RecordRegion.Location, size), Screen.PrimaryScreen.Bounds));
             };
             AddRecordChoice(panel, "Video codec", RecordEnv.VideoCodecs, RecorderConfig.RecVideoCodec, v => RecorderConfig.RecVideoCodec = v);
             AddRecordChoice(panel, "Bitrate (kbit/s)", RecordEnv.Bitrates, RecorderConfig.RecVideoBitrate.ToString(), v => RecorderConfig.RecVideoBitrate = int.Parse(v));
@@ -49,7 +56,6 @@ namespace Zenvitor
             record.Click += (s, e) => RecordWithCountdown();
             panel.Controls.Add(record);
             page.Controls.Add(panel);
-            SetRecordRegion(Rectangle.Empty);
         }
 
         /// <summary>
@@ -78,10 +84,17 @@ namespace Zenvitor
             return box;
         }
 
+        /// <summary>
+        /// Takes a chosen region; an empty one (a cancelled selection) keeps the previous region.
+        /// </summary>
         private void SetRecordRegion(Rectangle region)
         {
-            recordRegion = region;
-            recordRegionLabel.Text = region.IsEmpty ? "Region: none selected" : "Region: " + region;
+            if (region.IsEmpty)
+            {
+                return;
+            }
+            RecordRegion = region;
+            recordRegionLabel.Text = string.Format("Region: {0}, {1}, {2} x {3}", region.X, region.Y, region.Width, region.Height);
         }
 
         /// <summary>
@@ -89,11 +102,11 @@ namespace Zenvitor
         /// </summary>
         private void RecordWithCountdown()
         {
-            if (recordRegion.IsEmpty || Rec.IsRecording)
+            if (RecordRegion.IsEmpty || Rec.IsRecording)
             {
                 return;
             }
-            Rectangle region = recordRegion;
+            Rectangle region = RecordRegion;
             RecCountdownForm countdown = new RecCountdownForm { Bounds = region };
             countdown.Show();
             int number = 3;
