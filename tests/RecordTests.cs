@@ -4,11 +4,13 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using Zenvitor;
 using Zenvitor.ScreenRecorder;
+using Zenvitor.ScreenRecorder.BaseForms;
 using Zenvitor.ScreenRecorder.Controls;
 using Zenvitor.Utils.Record;
 
@@ -191,6 +193,55 @@ namespace Tests
                 bar.Value = 100;
                 bar.Refresh();
                 Assert.True(((Rectangle)thumb.GetValue(bar)).Left > left);
+            }
+        }
+    
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(string name);
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+        [DllImport("libX11.so.6")]
+        private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] ev);
+        [DllImport("libX11.so.6")]
+        private static extern int XCloseDisplay(IntPtr display);
+
+        /// <summary>
+        /// Sends what a window manager sends on its close button: WM_PROTOCOLS / WM_DELETE_WINDOW.
+        /// </summary>
+        private static void CloseFromWindowManager(IntPtr window)
+        {
+            IntPtr display = XOpenDisplay(null);
+            long[] ev = new long[24];
+            ev[0] = 33; // ClientMessage
+            ev[2] = 1;
+            ev[3] = (long)display;
+            ev[4] = (long)window;
+            ev[5] = (long)XInternAtom(display, "WM_PROTOCOLS", false);
+            ev[6] = 32;
+            ev[7] = (long)XInternAtom(display, "WM_DELETE_WINDOW", false);
+            XSendEvent(display, window, false, IntPtr.Zero, ev);
+            XCloseDisplay(display);
+        }
+
+        [Fact]
+        public void DisableUserCloseRefusesTheWindowManagersCloseButNotTheCodes()
+        {
+            using (BaseForm locked = new BaseForm { DisableUserClose = true })
+            using (BaseForm free = new BaseForm())
+            {
+                locked.Show();
+                free.Show();
+                CloseFromWindowManager(locked.Handle);
+                CloseFromWindowManager(free.Handle);
+                Stopwatch sw = Stopwatch.StartNew();
+                while (sw.ElapsedMilliseconds < 500)
+                {
+                    Application.DoEvents();
+                }
+                Assert.True(free.IsDisposed);
+                Assert.False(locked.IsDisposed);
+                locked.Close();
+                Assert.True(locked.IsDisposed);
             }
         }
     }

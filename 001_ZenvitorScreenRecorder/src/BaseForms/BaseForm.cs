@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 
 namespace Zenvitor.ScreenRecorder.BaseForms
@@ -7,8 +8,10 @@ namespace Zenvitor.ScreenRecorder.BaseForms
     /// </summary>
     public class BaseForm : Form
     {
+        private const int WM_CLOSE = 0x0010;
         private const int WM_SYSCOMMAND = 0x0112;
         private const int SC_CLOSE = 0xF060;
+        private bool refuseClose;
 
         /// <summary>
         /// When true, the user's close command (close button, Alt+F4, the window manager's close)
@@ -23,6 +26,13 @@ namespace Zenvitor.ScreenRecorder.BaseForms
         {
             if (DisableUserClose && m.Msg == WM_SYSCOMMAND && ((int)m.WParam & 0xFFF0) == SC_CLOSE)
             {
+                // Mono turns the window manager's close into SC_CLOSE and then WM_CLOSE: that one goes too.
+                refuseClose = Environment.OSVersion.Platform != PlatformID.Win32NT;
+                return;
+            }
+            if (m.Msg == WM_CLOSE && refuseClose)
+            {
+                refuseClose = false;
                 return;
             }
             base.WndProc(ref m);
