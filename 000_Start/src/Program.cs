@@ -28,8 +28,11 @@ namespace Zenvitor
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Setup();
-            if (FFMpegVideoConvert.FFmpegLibraries.Check() is string ffmpegError)
+            string ffmpegError = FFMpegVideoConvert.FFmpegLibraries.Check();
+            if (ffmpegError != null)
+            {
                 MessageBox.Show(ffmpegError, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
             Application.Run(new MainForm());
             WebcamProcessor.Clear();
             RecordEnv.UninitRecorder();
