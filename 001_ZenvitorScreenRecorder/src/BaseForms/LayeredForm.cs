@@ -83,6 +83,7 @@ namespace Zenvitor.ScreenRecorder.BaseForms
                     old.Dispose();
                 }
                 Invalidate();
+                X11Shape.ShapeToAlpha(this, shownBitmap);
                 return;
             }
 
