@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using Zenvitor.WinAPI;
 
 namespace Zenvitor.ScreenRecorder.BaseForms
 {
@@ -27,24 +28,9 @@ namespace Zenvitor.ScreenRecorder.BaseForms
             public ushort Height;
         }
 
-        [DllImport("libX11.so.6")]
-        private static extern IntPtr XOpenDisplay(IntPtr name);
-
-        [DllImport("libX11.so.6")]
-        private static extern int XFlush(IntPtr display);
-
-        [DllImport("libX11.so.6")]
-        private static extern int XFree(IntPtr data);
-
-        [DllImport("libX11.so.6")]
-        private static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
-
         [DllImport("libXext.so.6")]
         private static extern void XShapeCombineRectangles(IntPtr display, IntPtr window, int destKind, int xOff, int yOff,
             XRectangle[] rectangles, int count, int op, int ordering);
-
-        private static IntPtr display;
-        private static bool unavailable;
 
         /// <summary>
         /// Shapes the form (its X window and the toplevel window that holds it) to the pixels of the
@@ -53,41 +39,26 @@ namespace Zenvitor.ScreenRecorder.BaseForms
         /// </summary>
         public static void ShapeToAlpha(Form form, Bitmap bitmap)
         {
-            if (unavailable || !form.IsHandleCreated)
+            IntPtr display = X11.Display;
+            if (display == IntPtr.Zero || !form.IsHandleCreated)
             {
-                return;
-            }
-            try
-            {
-                if (display == IntPtr.Zero)
-                {
-                    display = XOpenDisplay(IntPtr.Zero);
-                }
-            }
-            catch (DllNotFoundException)
-            {
-                display = IntPtr.Zero;
-            }
-            if (display == IntPtr.Zero)
-            {
-                unavailable = true;
                 return;
             }
             XRectangle[] rects = OpaqueRuns(bitmap);
             IntPtr window = form.Handle;
             IntPtr root, parent, children;
             int count;
-            XQueryTree(display, window, out root, out parent, out children, out count);
+            X11.XQueryTree(display, window, out root, out parent, out children, out count);
             if (children != IntPtr.Zero)
             {
-                XFree(children);
+                X11.XFree(children);
             }
             XShapeCombineRectangles(display, window, ShapeBounding, 0, 0, rects, rects.Length, ShapeSet, YXBanded);
             if (parent != IntPtr.Zero && parent != root)
             {
                 XShapeCombineRectangles(display, parent, ShapeBounding, 0, 0, rects, rects.Length, ShapeSet, YXBanded);
             }
-            XFlush(display);
+            X11.XFlush(display);
         }
 
         /// <summary>

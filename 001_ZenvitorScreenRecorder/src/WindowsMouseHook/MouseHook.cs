@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Runtime.InteropServices;
+using Zenvitor.WinAPI;
 
 namespace Zenvitor.ScreenRecorder.WindowsMouseHook
 {
@@ -159,7 +160,7 @@ namespace Zenvitor.ScreenRecorder.WindowsMouseHook
 				}
 				return;
 			}
-			display = XOpenDisplay(IntPtr.Zero);
+			display = X11.Display;
 			if (display == IntPtr.Zero)
 			{
 				throw new InvalidOperationException("Cannot open the X display.");
@@ -183,8 +184,6 @@ namespace Zenvitor.ScreenRecorder.WindowsMouseHook
 			}
 			pollTimer.Dispose();
 			pollTimer = null;
-			XCloseDisplay(display);
-			display = IntPtr.Zero;
 		}
 
 		#region Windows: low-level mouse hook
@@ -246,19 +245,6 @@ namespace Zenvitor.ScreenRecorder.WindowsMouseHook
 		private static uint lastMask;
 		private static System.Windows.Forms.Timer pollTimer;
 
-		[DllImport("libX11.so.6")]
-		private static extern IntPtr XOpenDisplay(IntPtr name);
-
-		[DllImport("libX11.so.6")]
-		private static extern int XCloseDisplay(IntPtr display);
-
-		[DllImport("libX11.so.6")]
-		private static extern IntPtr XDefaultRootWindow(IntPtr display);
-
-		[DllImport("libX11.so.6")]
-		private static extern bool XQueryPointer(IntPtr display, IntPtr window, out IntPtr root, out IntPtr child,
-			out int rootX, out int rootY, out int winX, out int winY, out uint mask);
-
 		/// <summary>
 		/// Compares the pointer with the last poll and raises a move, then the presses and releases.
 		/// </summary>
@@ -267,7 +253,7 @@ namespace Zenvitor.ScreenRecorder.WindowsMouseHook
 			IntPtr root, child;
 			int x, y, winX, winY;
 			uint mask;
-			if (display == IntPtr.Zero || !XQueryPointer(display, XDefaultRootWindow(display), out root, out child, out x, out y, out winX, out winY, out mask))
+			if (display == IntPtr.Zero || !X11.XQueryPointer(display, X11.XDefaultRootWindow(display), out root, out child, out x, out y, out winX, out winY, out mask))
 			{
 				return;
 			}

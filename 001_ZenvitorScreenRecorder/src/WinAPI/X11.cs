@@ -1,0 +1,57 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Zenvitor.WinAPI
+{
+    /// <summary>
+    /// Off Windows: the libX11 calls the recorder's own X11 work uses (global pointer state, window
+    /// shapes), on one connection to the display of this process.
+    /// </summary>
+    internal static class X11
+    {
+        private static IntPtr display;
+        private static bool opened;
+
+        /// <summary>
+        /// The connection to $DISPLAY, opened on first use; IntPtr.Zero where X11 is not there.
+        /// </summary>
+        public static IntPtr Display
+        {
+            get
+            {
+                if (!opened)
+                {
+                    opened = true;
+                    try
+                    {
+                        display = XOpenDisplay(IntPtr.Zero);
+                    }
+                    catch (DllNotFoundException)
+                    {
+                        display = IntPtr.Zero;
+                    }
+                }
+                return display;
+            }
+        }
+
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(IntPtr name);
+
+        [DllImport("libX11.so.6")]
+        public static extern int XFlush(IntPtr display);
+
+        [DllImport("libX11.so.6")]
+        public static extern int XFree(IntPtr data);
+
+        [DllImport("libX11.so.6")]
+        public static extern IntPtr XDefaultRootWindow(IntPtr display);
+
+        [DllImport("libX11.so.6")]
+        public static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+
+        [DllImport("libX11.so.6")]
+        public static extern bool XQueryPointer(IntPtr display, IntPtr window, out IntPtr root, out IntPtr child,
+            out int rootX, out int rootY, out int winX, out int winY, out uint mask);
+    }
+}
