@@ -168,6 +168,7 @@ namespace Zenvitor
             CheckBox webcam = new CheckBox { Text = "Webcam", AutoSize = true, Enabled = RecordEnv.WebCamDevices.Length > 0 };
             webcam.CheckedChanged += (s, e) => ShowWebcam(webcam.Checked ? region : Rectangle.Empty);
             bar.Controls.AddRange(new Control[] { stop, volume, webcam });
+            AddEditTools(bar, region);
             recordToolbar.Controls.Add(bar);
             recordToolbar.ClientSize = bar.PreferredSize;
             recordToolbar.Show(this);
@@ -232,6 +233,7 @@ namespace Zenvitor
             {
                 ShowWebcam(Rectangle.Empty);
             }
+            CloseEditForm();
             recordToolbar.Close();
             recordToolbar = null;
             Rec.Stop();

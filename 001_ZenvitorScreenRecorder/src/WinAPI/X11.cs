@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace Zenvitor.WinAPI
 {
     /// <summary>
-    /// Off Windows: the libX11 calls the recorder's own X11 work uses (global pointer state, window
+    /// Off Windows: the libX11 calls the recorder's own X11 work uses (global pointer events, window
     /// shapes), on one connection to the display of this process.
     /// </summary>
     internal static class X11
@@ -36,7 +36,10 @@ namespace Zenvitor.WinAPI
         }
 
         [DllImport("libX11.so.6")]
-        private static extern IntPtr XOpenDisplay(IntPtr name);
+        public static extern IntPtr XOpenDisplay(IntPtr name);
+
+        [DllImport("libX11.so.6")]
+        public static extern int XCloseDisplay(IntPtr display);
 
         [DllImport("libX11.so.6")]
         public static extern int XFlush(IntPtr display);
@@ -45,13 +48,7 @@ namespace Zenvitor.WinAPI
         public static extern int XFree(IntPtr data);
 
         [DllImport("libX11.so.6")]
-        public static extern IntPtr XDefaultRootWindow(IntPtr display);
-
-        [DllImport("libX11.so.6")]
         public static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
 
-        [DllImport("libX11.so.6")]
-        public static extern bool XQueryPointer(IntPtr display, IntPtr window, out IntPtr root, out IntPtr child,
-            out int rootX, out int rootY, out int winX, out int winY, out uint mask);
     }
 }

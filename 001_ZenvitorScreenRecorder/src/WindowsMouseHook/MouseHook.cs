@@ -10,8 +10,8 @@ namespace Zenvitor.ScreenRecorder.WindowsMouseHook
 	/// Global mouse events: every press, move and release anywhere on the screen, in screen
 	/// coordinates, raised on the thread that enabled the hook. On Windows a low-level mouse hook
 	/// (WH_MOUSE_LL), where a handled event is kept from the window under the pointer; on X11 the
-	/// pointer and button state of the root window polled by a UI timer (X has no hook that can
-	/// swallow another client's events, so Handled has no effect there).
+	/// pointer events of all clients taken by the RECORD extension (it only observes, so Handled
+	/// has no effect there).
 	/// </summary>
 	public static class MouseHook
 	{
@@ -106,7 +106,6 @@ namespace Zenvitor.ScreenRecorder.WindowsMouseHook
 		}
 
 		private static readonly Point[] downPoints = new Point[4];
-		private static Point lastPoint = new Point(int.MinValue, int.MinValue);
 
 		private enum EventKind
 		{
@@ -143,14 +142,9 @@ namespace Zenvitor.ScreenRecorder.WindowsMouseHook
 			return e.Handled || Monopolize;
 		}
 
-		private static bool IsWindows
-		{
-			get { return Environment.OSVersion.Platform == PlatformID.Win32NT; }
-		}
-
 		private static void Install()
 		{
-			if (IsWindows)
+			if (Win32.IsWindows)
 			{
 				hookProc = LowLevelMouseProc;
 				hookHandle = SetWindowsHookEx(WH_MOUSE_LL, hookProc, GetModuleHandle(Process.GetCurrentProcess().MainModule.ModuleName), 0);
@@ -160,30 +154,19 @@ namespace Zenvitor.ScreenRecorder.WindowsMouseHook
 				}
 				return;
 			}
-			display = X11.Display;
-			if (display == IntPtr.Zero)
-			{
-				throw new InvalidOperationException("Cannot open the X display.");
-			}
-			lastMask = 0;
-			lastPoint = new Point(int.MinValue, int.MinValue);
-			pollTimer = new System.Windows.Forms.Timer();
-			pollTimer.Interval = PollMillis;
-			pollTimer.Tick += delegate { Poll(); };
-			pollTimer.Start();
+			InstallX11();
 		}
 
 		private static void Uninstall()
 		{
-			if (IsWindows)
+			if (Win32.IsWindows)
 			{
 				UnhookWindowsHookEx(hookHandle);
 				hookHandle = IntPtr.Zero;
 				hookProc = null;
 				return;
 			}
-			pollTimer.Dispose();
-			pollTimer = null;
+			UninstallX11();
 		}
 
 		#region Windows: low-level mouse hook
@@ -237,59 +220,108 @@ namespace Zenvitor.ScreenRecorder.WindowsMouseHook
 		}
 		#endregion
 
-		#region X11: polled pointer state
+		#region X11: RECORD extension
 		private const int PollMillis = 10;
-		private const uint Button1Mask = 1 << 8, Button2Mask = 1 << 9, Button3Mask = 1 << 10;
+		private const int XRecordAllClients = 3, XRecordFromServer = 0;
+		private const byte ButtonPress = 4, ButtonRelease = 5, MotionNotify = 6;
 
-		private static IntPtr display;
-		private static uint lastMask;
-		private static System.Windows.Forms.Timer pollTimer;
+		private delegate void XRecordInterceptProc(IntPtr closure, IntPtr interceptData);
 
 		/// <summary>
-		/// Compares the pointer with the last poll and raises a move, then the presses and releases.
+		/// The connection the recorded events arrive on (the control requests go on X11.Display).
 		/// </summary>
-		private static void Poll()
+		private static IntPtr dataDisplay;
+		private static IntPtr recordContext;
+		private static XRecordInterceptProc interceptProc;
+		private static System.Windows.Forms.Timer pollTimer;
+
+		[DllImport("libXtst.so.6")]
+		private static extern IntPtr XRecordAllocRange();
+
+		[DllImport("libXtst.so.6")]
+		private static extern IntPtr XRecordCreateContext(IntPtr display, int datum_flags, ref IntPtr clients, int nclients, ref IntPtr ranges, int nranges);
+
+		[DllImport("libXtst.so.6")]
+		private static extern int XRecordEnableContextAsync(IntPtr display, IntPtr context, XRecordInterceptProc callback, IntPtr closure);
+
+		[DllImport("libXtst.so.6")]
+		private static extern void XRecordProcessReplies(IntPtr display);
+
+		[DllImport("libXtst.so.6")]
+		private static extern int XRecordDisableContext(IntPtr display, IntPtr context);
+
+		[DllImport("libXtst.so.6")]
+		private static extern int XRecordFreeContext(IntPtr display, IntPtr context);
+
+		[DllImport("libXtst.so.6")]
+		private static extern void XRecordFreeData(IntPtr data);
+
+		/// <summary>
+		/// Records the pointer events of every client (RECORD extension) and processes the recorded
+		/// events from a UI timer, so each press, move and release arrives in order with its point.
+		/// </summary>
+		private static void InstallX11()
 		{
-			IntPtr root, child;
-			int x, y, winX, winY;
-			uint mask;
-			if (display == IntPtr.Zero || !X11.XQueryPointer(display, X11.XDefaultRootWindow(display), out root, out child, out x, out y, out winX, out winY, out mask))
+			IntPtr display = X11.Display;
+			dataDisplay = display == IntPtr.Zero ? IntPtr.Zero : X11.XOpenDisplay(IntPtr.Zero);
+			if (dataDisplay == IntPtr.Zero)
 			{
-				return;
+				throw new InvalidOperationException("Cannot open the X display.");
 			}
-			Point pt = new Point(x, y);
-			bool first = lastPoint.X == int.MinValue;
-			if (pt != lastPoint)
+			IntPtr range = XRecordAllocRange();
+			// XRecordRange.device_events (first, last) lie at bytes 18 and 19.
+			Marshal.WriteByte(range, 18, ButtonPress);
+			Marshal.WriteByte(range, 19, MotionNotify);
+			IntPtr clients = (IntPtr)XRecordAllClients;
+			recordContext = XRecordCreateContext(display, 0, ref clients, 1, ref range, 1);
+			X11.XFree(range);
+			X11.XFlush(display);
+			interceptProc = OnRecordedEvent;
+			if (recordContext == IntPtr.Zero || XRecordEnableContextAsync(dataDisplay, recordContext, interceptProc, IntPtr.Zero) == 0)
 			{
-				lastPoint = pt;
-				if (!first)
+				throw new InvalidOperationException("The X server does not record pointer events.");
+			}
+			pollTimer = new System.Windows.Forms.Timer();
+			pollTimer.Interval = PollMillis;
+			pollTimer.Tick += delegate { XRecordProcessReplies(dataDisplay); };
+			pollTimer.Start();
+		}
+
+		private static void UninstallX11()
+		{
+			pollTimer.Dispose();
+			pollTimer = null;
+			XRecordDisableContext(X11.Display, recordContext);
+			XRecordFreeContext(X11.Display, recordContext);
+			X11.XFlush(X11.Display);
+			X11.XCloseDisplay(dataDisplay);
+			dataDisplay = IntPtr.Zero;
+			recordContext = IntPtr.Zero;
+		}
+
+		/// <summary>
+		/// One recorded protocol event: type (byte 0), button (byte 1), root x and y (INT16 at 20, 22).
+		/// </summary>
+		private static void OnRecordedEvent(IntPtr closure, IntPtr interceptData)
+		{
+			// XRecordInterceptData: category at byte 24, data pointer at 32.
+			if (Marshal.ReadInt32(interceptData, 24) == XRecordFromServer)
+			{
+				IntPtr ev = Marshal.ReadIntPtr(interceptData, 32);
+				int type = Marshal.ReadByte(ev) & 0x7F;
+				int detail = Marshal.ReadByte(ev, 1);
+				Point pt = new Point(Marshal.ReadInt16(ev, 20), Marshal.ReadInt16(ev, 22));
+				Buttons button = detail == 1 ? Buttons.Left : detail == 2 ? Buttons.Middle : detail == 3 ? Buttons.Right : Buttons.None;
+				if (type == MotionNotify)
 				{
 					Raise(EventKind.Move, Buttons.None, pt);
 				}
+				else if (button != Buttons.None)
+				{
+					Raise(type == ButtonPress ? EventKind.Down : EventKind.Up, button, pt);
+				}
 			}
-			if (first)
-			{
-				// Buttons already down when the hook starts are not reported as new presses.
-				lastMask = mask;
-				return;
-			}
-			uint before = lastMask;
-			lastMask = mask;
-			RaiseButton(before, mask, Button1Mask, Buttons.Left, pt);
-			RaiseButton(before, mask, Button3Mask, Buttons.Right, pt);
-			RaiseButton(before, mask, Button2Mask, Buttons.Middle, pt);
-		}
-
-		private static void RaiseButton(uint before, uint now, uint buttonMask, Buttons button, Point pt)
-		{
-			if ((before & buttonMask) == 0 && (now & buttonMask) != 0)
-			{
-				Raise(EventKind.Down, button, pt);
-			}
-			else if ((before & buttonMask) != 0 && (now & buttonMask) == 0)
-			{
-				Raise(EventKind.Up, button, pt);
-			}
+			XRecordFreeData(interceptData);
 		}
 		#endregion
 	}
