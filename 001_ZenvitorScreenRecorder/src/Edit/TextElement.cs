@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using Zenvitor.WinAPI;
 
 namespace Zenvitor.ScreenRecorder.Edit
 {
@@ -77,6 +78,10 @@ namespace Zenvitor.ScreenRecorder.Edit
 			inputForm.EditTextFont = font;
 			inputForm.Show();
 			inputForm.Activate();
+			if (!Win32.IsWindows)
+			{
+				X11.TakeKeyboardFocus(inputForm.Handle);
+			}
 			Parent.SetElementLock(this);
 			Parent.UpdateShow();
 		}

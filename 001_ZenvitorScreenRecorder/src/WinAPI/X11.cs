@@ -45,6 +45,23 @@ namespace Zenvitor.WinAPI
         public static extern int XFlush(IntPtr display);
 
         [DllImport("libX11.so.6")]
+        private static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
+
+        /// <summary>
+        /// Gives the keyboard to the window. Mono's Form.Activate leaves that to a window manager,
+        /// so without one the keys would go on to the window that had them.
+        /// </summary>
+        public static void TakeKeyboardFocus(IntPtr window)
+        {
+            const int RevertToParent = 2;
+            if (Display != IntPtr.Zero)
+            {
+                XSetInputFocus(Display, window, RevertToParent, IntPtr.Zero);
+                XFlush(Display);
+            }
+        }
+
+        [DllImport("libX11.so.6")]
         public static extern int XFree(IntPtr data);
 
         [DllImport("libX11.so.6")]
