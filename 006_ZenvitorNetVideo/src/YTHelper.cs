@@ -169,7 +169,7 @@ namespace Zenvitor.Net.Video
                     {
                         XmlDocument xmlDoc = new XmlDocument();
                         xmlDoc.XmlResolver = null;
-                        xmlDoc.Load(Zenvitor.CommUtilities.Utils.GetStreamFromString(result));
+                        xmlDoc.Load(Utils.GetStreamFromString(result));
                         XmlNode updateNode = xmlDoc.SelectSingleNode("/zenvitor");
                         m_updateID = updateNode["id"].InnerText;
                         m_updateUrl = updateNode["url"].InnerText;
