@@ -18,6 +18,7 @@ namespace Zenvitor
             StartPosition = FormStartPosition.CenterScreen;
             tabs.Dock = DockStyle.Fill;
             Controls.Add(tabs);
+            AddOnlineTab();
         }
 
         /// <summary>

@@ -26,6 +26,7 @@ namespace Zenvitor
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Setup();
+            Zenvitor.Net.Video.YTHelper.CheckUpdates();
             Application.Run(new MainForm());
         }
     }
