@@ -3,12 +3,12 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace Zenvitor.Net.Video
+namespace Zenvitor.Net
 {
     /// <summary>
-    /// Text helpers of the online video part.
+    /// Helpers of the Zenvitor.Net parts: the text helpers of the online video part (Zenvitor.Net.Video).
     /// </summary>
-    static class Utils
+    internal static partial class Utils
     {
         /// <summary>
         /// The first match of pattern in input, or "" when nothing matches.
