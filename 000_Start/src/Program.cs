@@ -33,6 +33,7 @@ namespace Zenvitor
             {
                 MessageBox.Show(ffmpegError, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
+            Zenvitor.Net.Video.YTHelper.CheckUpdates();
             Application.Run(new MainForm());
             WebcamProcessor.Clear();
             RecordEnv.UninitRecorder();
