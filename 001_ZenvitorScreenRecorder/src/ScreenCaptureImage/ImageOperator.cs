@@ -62,7 +62,11 @@ namespace Zenvitor.ScreenCaptureImage
         public static Bitmap CreateEmptyBitmap(int width, int height, PixelFormat format, Color background, float dpiX, float dpiY)
         {
             Bitmap bitmap = new Bitmap(width, height, format);
-            bitmap.SetResolution(dpiX, dpiY);
+            // Mono reads a PNG without a resolution as 0 dpi, which SetResolution refuses.
+            if (dpiX > 0 && dpiY > 0)
+            {
+                bitmap.SetResolution(dpiX, dpiY);
+            }
             if ((format & PixelFormat.Indexed) == 0)
             {
                 using (Graphics g = Graphics.FromImage(bitmap))
