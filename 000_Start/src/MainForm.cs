@@ -22,6 +22,7 @@ namespace Zenvitor
             AddConvertTab();
             AddRecordTab();
             AddRecordingsTab();
+            AddOnlineTab();
             AddLanguageTab();
         }
 

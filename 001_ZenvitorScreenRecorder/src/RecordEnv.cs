@@ -273,7 +273,7 @@ namespace Zenvitor.ScreenRecorder
         /// </summary>
         public static bool DoRecord(Rec.Option recOptions)
         {
-            return false;
+            return Rec.Start(recOptions);
         }
 
         /// <summary>
