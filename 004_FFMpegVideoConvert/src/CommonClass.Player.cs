@@ -36,7 +36,7 @@ namespace FFMpegVideoConvert
                 return -1;
             IntPtr ic = IntPtr.Zero;
             IntPtr opts = IntPtr.Zero;
-            byte[] name = Encoding.UTF8.GetBytes(task.in_file + "\0");
+            byte[] name = Encoding.UTF8.GetBytes(task.in_file);
             int ret = AVFormatDll.avformat_open_input(ref ic, name, IntPtr.Zero, ref opts);
             AVUtil.av_dict_free(ref opts);
             if (ret < 0)
@@ -65,7 +65,7 @@ namespace FFMpegVideoConvert
                     AVStream st = (AVStream)Marshal.PtrToStructure(streams[video], typeof(AVStream));
                     AVCodecContext c = (AVCodecContext)Marshal.PtrToStructure(st.codec, typeof(AVCodecContext));
                     task.video_stream = video;
-                    task.in_vcname = AVCodecDll.avcodec_get_name(c.codec_id);
+                    task.in_vcname = Marshal.PtrToStringAnsi(AVCodecDll.avcodec_get_name(c.codec_id));
                     task.reso_w = c.width;
                     task.reso_h = c.height;
                     task.in_vbitrate = (int)c.bit_rate;
@@ -81,7 +81,7 @@ namespace FFMpegVideoConvert
                     AVStream st = (AVStream)Marshal.PtrToStructure(streams[audio], typeof(AVStream));
                     AVCodecContext c = (AVCodecContext)Marshal.PtrToStructure(st.codec, typeof(AVCodecContext));
                     task.audio_stream = audio;
-                    task.in_acname = AVCodecDll.avcodec_get_name(c.codec_id);
+                    task.in_acname = Marshal.PtrToStringAnsi(AVCodecDll.avcodec_get_name(c.codec_id));
                     task.in_samplerate = c.sample_rate;
                     task.in_abitrate = (int)c.bit_rate;
                 }

@@ -236,7 +236,7 @@ namespace FFMpegVideoConvert
                             is1.audio_frame_next_pts = frame.pts + frame.nb_samples;
                         Marshal.StructureToPtr(frame, is1.frame, false);
 
-                        int channels = AVUtil.av_frame_get_channels(is1.frame);
+                        int channels = frame.channels;
                         long dec_layout = get_valid_channel_layout(frame.channel_layout, channels);
                         bool reconfigure = cmp_audio_fmts(is1.audio_filter_src.fmt, is1.audio_filter_src.channels, (AVSampleFormat)frame.format, channels)
                             || is1.audio_filter_src.channel_layout != dec_layout
@@ -257,7 +257,7 @@ namespace FFMpegVideoConvert
                     }
                     if ((ret = AVFilterDll.av_buffersink_get_frame_flags(is1.out_audio_filter, is1.frame, 0)) < 0)
                     {
-                        if (ret == -Defines.EAGAIN)
+                        if (ret == (int)AVERROR.EAGAIN)
                         {
                             is1.audio_buf_frames_pending = 0;
                             continue;
@@ -269,7 +269,7 @@ namespace FFMpegVideoConvert
                     is1.audio_buf_frames_pending = 1;
                     tb = AVFilterDll.av_buffersink_get_time_base(is1.out_audio_filter);
                     frame = (AVFrame)Marshal.PtrToStructure(is1.frame, typeof(AVFrame));
-                    int frame_channels = AVUtil.av_frame_get_channels(is1.frame);
+                    int frame_channels = frame.channels;
                     int data_size = AVUtil.av_samples_get_buffer_size(IntPtr.Zero, frame_channels, frame.nb_samples, (AVSampleFormat)frame.format, 1);
                     long layout = frame.channel_layout != 0 && frame_channels == AVUtil.av_get_channel_layout_nb_channels(frame.channel_layout)
                         ? (long)frame.channel_layout : AVUtil.av_get_default_channel_layout(frame_channels);
@@ -317,8 +317,10 @@ namespace FFMpegVideoConvert
                             is1.audio_buf1 = Marshal.AllocHGlobal(out_size);
                             is1.audio_buf1_size = (uint)out_size;
                         }
+                        // The audio filter graph gives packed S16: one plane.
                         IntPtr[] outp = new IntPtr[] { is1.audio_buf1 };
-                        int len2 = SWResample.swr_convert(is1.swr_ctx, outp, out_count, frame.extended_data, frame.nb_samples);
+                        IntPtr[] inp = new IntPtr[] { Marshal.ReadIntPtr(frame.extended_data) };
+                        int len2 = SWResample.swr_convert(is1.swr_ctx, outp, out_count, inp, frame.nb_samples);
                         if (len2 < 0)
                         {
                             Log.E("swr_convert() failed");
@@ -596,7 +598,7 @@ namespace FFMpegVideoConvert
             if (is1.paused != 0 && flag == 0)
             {
                 is1.frame_timer += AVUtil.av_gettime_relative() / 1000000.0 - is1.vidclk.last_updated;
-                if (is1.read_pause_return != -Defines.ENOSYS)
+                if (is1.read_pause_return != Defines.AVERROR(38)) // ENOSYS: the demuxer cannot pause
                     is1.vidclk.paused = 0;
                 set_clock(ref is1.vidclk, get_clock(ref is1.vidclk), is1.vidclk.serial.Serial);
             }
@@ -804,7 +806,8 @@ namespace FFMpegVideoConvert
                 return;
             AVFormatContext ic = (AVFormatContext)Marshal.PtrToStructure(is1.ic, typeof(AVFormatContext));
             double duration = ic.duration > 0 ? ic.duration / (double)AVFormatDll.AV_TIME_BASE : 0;
-            bool ended = (!is1.audio_alloc || is1.audio_finished == is1.audioq.serial.Serial)
+            bool ended = (is1.audio_alloc || is1.video_alloc)
+                && (!is1.audio_alloc || is1.audio_finished == is1.audioq.serial.Serial)
                 && (!is1.video_alloc || (is1.video_finished == is1.videoq.serial.Serial && pictq_nb_remaining(is1) == 0));
             if (ended)
             {

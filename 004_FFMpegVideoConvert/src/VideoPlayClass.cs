@@ -740,6 +740,15 @@ namespace FFMpegVideoConvert
                 }
                 // Auto-exit is always on here, whatever the options said.
                 autoexit = 1;
+                // SDL's events, threads and video are started before anything uses them; the
+                // audio device is opened (and SDL audio started) only when a stream has sound.
+                if (SDL.SDL_Init(SDL.SDL_INIT_VIDEO | SDL.SDL_INIT_TIMER) != 0)
+                {
+                    error = "SDL init error!";
+                    Log.E("SDL_Init: " + SDL.SDL_GetError());
+                    do_exit(is1, -1);
+                    return -1;
+                }
 
                 if (0 > AVCodecDll.av_lockmgr_register(lockcallback))
                 {

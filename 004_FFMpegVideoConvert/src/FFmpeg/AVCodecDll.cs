@@ -88,9 +88,11 @@ namespace FFMpegVideoConvert
             av_packet_unref(ref pkt);
         }
 
-        /// <summary>Makes the packet own its data (5.1: av_packet_make_refcounted).</summary>
+        /// <summary>Makes the packet own its data (5.1: av_packet_make_refcounted); an empty packet stays empty.</summary>
         public static int av_dup_packet(ref AVPacket pkt)
         {
+            if (pkt.data == IntPtr.Zero)
+                return 0;
             return av_packet_make_refcounted(ref pkt);
         }
 
