@@ -38,11 +38,23 @@ namespace Tests
             return path;
         }
 
-        /// <summary>ffprobe's "key=value" lines for the file's streams and format.</summary>
-        private static List<string> Probe(string path)
+        /// <summary>
+        /// Checks that ffprobe's "key=value" lines for the file's streams and format hold the
+        /// expected ones; returns the format duration.
+        /// </summary>
+        private static double Probe(string path, params string[] expected)
         {
             string o = Run("ffprobe", "-v error -show_entries stream=codec_type,codec_name,width,height,sample_rate,channels:format=format_name,duration -of default=nw=1 \"" + path + "\"");
-            return new List<string>(o.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+            List<string> lines = new List<string>(o.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+            foreach (string e in expected)
+                Assert.Contains(e, lines);
+            return double.Parse(lines.FindLast(l => l.StartsWith("duration=")).Substring(9), CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The number of video frames ffprobe decodes from the file.</summary>
+        private static string Frames(string path)
+        {
+            return Run("ffprobe", "-v error -select_streams v -count_frames -show_entries stream=nb_read_frames -of csv=p=0 \"" + path + "\"").Trim();
         }
 
         private static int Convert(ConvertTask task, List<EventData> events, List<string> errors, VideoConvert vc = null)
@@ -65,14 +77,7 @@ namespace Tests
             ConvertTask task = new ConvertTask { in_file = src, out_file = avi, out_vcname = "mpeg4", out_acname = "mp3" };
             Assert.Equal(0, Convert(task, events, errors));
             Assert.Empty(errors);
-            List<string> p = Probe(avi);
-            Assert.Contains("codec_name=mpeg4", p);
-            Assert.Contains("codec_name=mp3", p);
-            Assert.Contains("width=640", p);
-            Assert.Contains("sample_rate=44100", p);
-            Assert.Contains("channels=2", p);
-            Assert.Contains("format_name=avi", p);
-            double duration = double.Parse(p.Find(l => l.StartsWith("duration=")).Substring(9), CultureInfo.InvariantCulture);
+            double duration = Probe(avi, "codec_name=mpeg4", "codec_name=mp3", "width=640", "sample_rate=44100", "channels=2", "format_name=avi");
             Assert.InRange(duration, 2 - 0.04, 2 + 0.04);
             Assert.Equal(Taskstate.FINISH, events[events.Count - 1].taskstate);
             Assert.InRange(events[events.Count - 1].duration, 1.9, 2.1);
@@ -80,28 +85,16 @@ namespace Tests
             string mkv = Path.Combine(Dir, "out.mkv");
             task = new ConvertTask { in_file = src, out_file = mkv, out_vcname = "libx264", out_acname = "aac", out_reso_w = 320, out_reso_h = 240, out_samplerate = 22050, out_channel_layout = "mono" };
             Assert.Equal(0, Convert(task, events, errors));
-            p = Probe(mkv);
-            Assert.Contains("codec_name=h264", p);
-            Assert.Contains("codec_name=aac", p);
-            Assert.Contains("width=320", p);
-            Assert.Contains("height=240", p);
-            Assert.Contains("sample_rate=22050", p);
-            Assert.Contains("channels=1", p);
-            string frames = Run("ffprobe", "-v error -select_streams v -count_frames -show_entries stream=nb_read_frames -of csv=p=0 \"" + mkv + "\"").Trim();
-            Assert.Equal("50", frames);
+            duration = Probe(mkv, "codec_name=h264", "codec_name=aac", "width=320", "height=240", "sample_rate=22050", "channels=1");
+            Assert.Equal("50", Frames(mkv));
             // The AAC encoder's delay (1024 samples) comes on top, as with the ffmpeg program.
-            duration = double.Parse(p.Find(l => l.StartsWith("duration=")).Substring(9), CultureInfo.InvariantCulture);
             Assert.InRange(duration, 2 - 0.04, 2 + 0.04 + 1024.0 / 22050);
 
             string copy = Path.Combine(Dir, "copy.mkv");
             task = new ConvertTask { in_file = src, out_file = copy, out_vcname = "copy", out_acname = "copy" };
             Assert.Equal(0, Convert(task, events, errors));
-            p = Probe(copy);
-            Assert.Contains("codec_name=h264", p);
-            Assert.Contains("codec_name=aac", p);
-            Assert.Contains("width=640", p);
-            Assert.Contains("sample_rate=48000", p);
-            Assert.Equal("50", Run("ffprobe", "-v error -select_streams v -count_frames -show_entries stream=nb_read_frames -of csv=p=0 \"" + copy + "\"").Trim());
+            Probe(copy, "codec_name=h264", "codec_name=aac", "width=640", "sample_rate=48000");
+            Assert.Equal("50", Frames(copy));
         }
 
         [Fact]
