@@ -20,6 +20,9 @@ namespace FFMpegVideoConvert
         {
             if (task == null || string.IsNullOrEmpty(task.in_file) || string.IsNullOrEmpty(task.out_file))
                 return null;
+            if (task.bGetSubtitle)
+                return GetSubtitleCmdargv(task);
+            PrepareSubtitle(task);
             List<string> argv = new List<string> { "ffmpeg", "-i", task.in_file };
             if (!string.IsNullOrEmpty(task.out_fname))
             {

@@ -231,26 +231,25 @@ namespace FFMpegVideoConvert
                                 //解析ass字符串，获得Dialogue行
                                 byte[] bytes = new byte[len];
                                 Marshal.Copy(sub_ass_ptr, bytes, 0, len);
-                                // An ASS Dialogue event has nine fields before Text, so index 9
-                                // onward is the text; commas inside the text split it further and
-                                // are joined back below.
+                                // FFmpeg 5.1's ass string of a rect has eight fields before Text
+                                // (ReadOrder, Layer, Style, Name, MarginL, MarginR, MarginV,
+                                // Effect), so index 8 onward is the text; commas inside the text
+                                // split it further and are joined back below.
                                 String[] line_splits = Encoding.UTF8.GetString(bytes).Split(new char[]{','});
-                                if(line_splits == null ||line_splits.Length<10){
+                                if(line_splits == null ||line_splits.Length<9){
                                     continue;
                                 }
                                 strline = null;
                                 // The rejoin adds a comma after every piece, and Substring then
-                                // removes two characters, the trailing comma plus the last
-                                // character of the text. For pieces "a" and "bc" the built string
-                                // is "a,bc," and the result is "a,b".
-                                if(line_splits.Length>10){
-                                    for (int i = 9; i < line_splits.Length; i++)
+                                // removes the trailing one: pieces "a" and "bc" give "a,bc".
+                                if(line_splits.Length>9){
+                                    for (int i = 8; i < line_splits.Length; i++)
 			                        {
 			                         strline += line_splits[i] + ",";
 			                        }
-                                    strline = strline.Substring(0, strline.Length - 2);
+                                    strline = strline.Substring(0, strline.Length - 1);
                                 }else{
-                                    strline = line_splits[9];
+                                    strline = line_splits[8];
                                 }
                                 //去掉{}中的标签
                                 strline = reg1.Replace(strline, "");

@@ -52,9 +52,39 @@ namespace FFMpegVideoConvert
                 AVCodecContext c = (AVCodecContext)Marshal.PtrToStructure(ctx, typeof(AVCodecContext));
                 c.pkt_timebase = time_base;
                 Marshal.StructureToPtr(c, ctx, false);
+                if (c.codec_type == AVMediaType.AVMEDIA_TYPE_SUBTITLE)
+                    set_subtitle_header(ctx, codecpar, c.codec_id);
                 stream_codecs[codecpar] = ctx;
                 return ctx;
             }
+        }
+
+        /// <summary>
+        /// The subtitle_header (ASS header) of a subtitle stream's codec context, which FFmpeg 2.x's
+        /// avformat_find_stream_info set by opening the decoder on AVStream.codec (subtitle
+        /// encoders need it): made by opening the decoder on a scratch context.
+        /// </summary>
+        private static void set_subtitle_header(IntPtr ctx, IntPtr codecpar, AVCodecID codec_id)
+        {
+            IntPtr dec = AVCodecDll.avcodec_find_decoder(codec_id), opts = IntPtr.Zero;
+            if (dec == IntPtr.Zero)
+                return;
+            IntPtr tmp = AVCodecDll.avcodec_alloc_context3(dec);
+            AVCodecDll.avcodec_parameters_to_context(tmp, codecpar);
+            if (AVCodecDll.avcodec_open2(tmp, dec, ref opts) >= 0)
+            {
+                AVCodecContext t = (AVCodecContext)Marshal.PtrToStructure(tmp, typeof(AVCodecContext));
+                AVCodecContext c = (AVCodecContext)Marshal.PtrToStructure(ctx, typeof(AVCodecContext));
+                if (t.subtitle_header != IntPtr.Zero && t.subtitle_header_size > 0)
+                {
+                    c.subtitle_header = AVUtil.av_mallocz(t.subtitle_header_size + 1);
+                    CommonClass.CopyMemory(c.subtitle_header, t.subtitle_header, t.subtitle_header_size);
+                    c.subtitle_header_size = t.subtitle_header_size;
+                    Marshal.StructureToPtr(c, ctx, false);
+                }
+            }
+            AVUtil.av_dict_free(ref opts);
+            AVCodecDll.avcodec_free_context(ref tmp);
         }
 
         /// <summary>The native streams of a format context.</summary>
@@ -156,19 +186,19 @@ namespace FFMpegVideoConvert
         /// <summary>Opens an input named by UTF-8 bytes.</summary>
         public static int avformat_open_input(ref IntPtr ps, byte[] url, IntPtr fmt, IntPtr options)
         {
-            return avformat_open_input_native(ref ps, AVUtil.cstr(url), fmt, options);
+            return avformat_open_input_native(ref ps, AVUtil.cpath(url), fmt, options);
         }
 
         /// <summary>Opens an input named by UTF-8 bytes, with options.</summary>
         public static int avformat_open_input(ref IntPtr ps, byte[] url, IntPtr fmt, ref IntPtr options)
         {
-            return avformat_open_input_ref(ref ps, AVUtil.cstr(url), fmt, ref options);
+            return avformat_open_input_ref(ref ps, AVUtil.cpath(url), fmt, ref options);
         }
 
         /// <summary>Opens an input by name.</summary>
         public static int avformat_open_input(ref IntPtr ps, string url, IntPtr fmt, ref IntPtr options)
         {
-            return avformat_open_input_ref(ref ps, AVUtil.cstr(System.Text.Encoding.UTF8.GetBytes(url)), fmt, ref options);
+            return avformat_open_input_ref(ref ps, AVUtil.cpath(System.Text.Encoding.UTF8.GetBytes(url)), fmt, ref options);
         }
 
         /// <summary>Whether the native stream st matches spec (1, 0 or an error).</summary>
