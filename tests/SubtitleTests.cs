@@ -100,8 +100,10 @@ namespace Tests
         {
             string text = TwoCues.Replace("Hello, world", "你好，世界").Replace("Second cue", "第二句字幕");
             string srt = Write("gbk.srt", text, Encoding.GetEncoding(936));
-            string utf8 = Prepared(new SubtitleInfo { subtitles_path = srt, codec_page = 936 });
-            Assert.Equal(Cues(Write("gbk-utf8.srt", text, new UTF8Encoding(false))), Cues(utf8));
+            string expected = Cues(Write("gbk-utf8.srt", text, new UTF8Encoding(false)));
+            Assert.Equal(expected, Cues(Prepared(new SubtitleInfo { subtitles_path = srt, codec_page = 936 })));
+            // Without a code page, the detector finds it.
+            Assert.Equal(expected, Cues(Prepared(new SubtitleInfo { subtitles_path = srt })));
         }
 
         [Fact]

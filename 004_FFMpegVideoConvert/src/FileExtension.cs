@@ -24,8 +24,8 @@ namespace Zenvitor.Infrastructure.Extension
 
         /// <summary>
         /// The encoding of a text file: from its byte order mark (UTF-8, UTF-16, UTF-32), else
-        /// UTF-8 when all its bytes are valid UTF-8, else fallback (the system's code page when none
-        /// is given).
+        /// UTF-8 when all its bytes are valid UTF-8, else fallback; with no fallback, the code page
+        /// a charset detector (UTF.Unknown) finds in the bytes, else the system's.
         /// </summary>
         public static Encoding GuessTextEncoding(this FileInfo file, Encoding fallback = null)
         {
@@ -47,7 +47,10 @@ namespace Zenvitor.Infrastructure.Extension
             }
             catch (DecoderFallbackException)
             {
-                return fallback ?? Encoding.Default;
+                if (fallback != null)
+                    return fallback;
+                UtfUnknown.DetectionDetail found = UtfUnknown.CharsetDetector.DetectFromBytes(b).Detected;
+                return found != null && found.Encoding != null ? found.Encoding : Encoding.Default;
             }
         }
     }
