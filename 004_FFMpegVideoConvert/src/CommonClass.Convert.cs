@@ -14,7 +14,8 @@ namespace FFMpegVideoConvert
         /// program name, the input file, then the output's container, video codec (with the h264
         /// profile and level), bitrate, frame rate, size and aspect, audio codec, bitrate, sample
         /// rate and channel layout, the thread count, and the output file. Settings of a copied
-        /// stream ("copy") are left out. Null when the task names no input or output file.
+        /// stream ("copy") are left out. Null when the task names no input or output file. Subtitle
+        /// extraction (bGetSubtitle) has its own list; else the task's subtitle is made ready first.
         /// </summary>
         public static List<string> GetConvertCmdargv(ConvertTask task)
         {
