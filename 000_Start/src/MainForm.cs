@@ -20,6 +20,7 @@ namespace Zenvitor
             Controls.Add(tabs);
             AddRecordTab();
             AddRecordingsTab();
+            AddImagesTab();
         }
 
         /// <summary>
