@@ -8,7 +8,6 @@ namespace Tests
 {
     /// <summary>
     /// ConvertTask's size and frame-rate rules, and Info3D's filter strings parsed by libavfilter.
-    /// (Built once ConvertTask.cs is in the build: it needs SubtitleInfo and InfoImagesToVideo.)
     /// </summary>
     public class ConvertTaskTests
     {
@@ -39,23 +38,6 @@ namespace Tests
             Assert.Equal("stereo", t.out_channel_layout);
         }
 
-        private static int ConfigureChain(string chain)
-        {
-            IntPtr graph = AVFilterDll.avfilter_graph_alloc();
-            try
-            {
-                IntPtr inputs, outputs;
-                int ret = AVFilterDll.avfilter_graph_parse2(graph, Encoding.UTF8.GetBytes("testsrc=size=320x240:rate=25:duration=1," + chain + ",buffersink"), out inputs, out outputs);
-                AVFilterDll.avfilter_inout_free(ref inputs);
-                AVFilterDll.avfilter_inout_free(ref outputs);
-                return ret < 0 ? ret : AVFilterDll.avfilter_graph_config(graph, IntPtr.Zero);
-            }
-            finally
-            {
-                AVFilterDll.avfilter_graph_free(ref graph);
-            }
-        }
-
         [Fact]
         public void ThreeDFiltersForStereoAnd2DSourcesParseInLibavfilter()
         {
@@ -64,17 +46,17 @@ namespace Tests
             string stereo = t.info_3D.VideoTo3DParam(t);
             Assert.Equal("stereo3d=sbsl:arcc", stereo);
             Assert.Equal(160, t.out_reso_w);
-            Assert.Equal(0, ConfigureChain(stereo));
+            Assert.Equal(0, FFmpegLayerTests.ConfigureChain(stereo));
 
             t.info_3D = new Info3D { src_type = Type3D.d2, dst_type = Type3D.arcc, depth = 5 };
             string flat = t.info_3D.VideoTo3DParam(t);
             Assert.Contains("trim=start_frame=0:end_frame=49", flat);
             Assert.Contains("trim=start_frame=1:end_frame=50", flat);
             Assert.Equal(320, t.out_reso_w);
-            Assert.Equal(0, ConfigureChain(flat));
+            Assert.Equal(0, FFmpegLayerTests.ConfigureChain(flat));
 
             t.info_3D = new Info3D { src_type = Type3D.d2, dst_type = Type3D.abl };
-            Assert.Equal(0, ConfigureChain(t.info_3D.VideoTo3DParam(t)));
+            Assert.Equal(0, FFmpegLayerTests.ConfigureChain(t.info_3D.VideoTo3DParam(t)));
             Assert.Equal(480, t.out_reso_h);
         }
     }

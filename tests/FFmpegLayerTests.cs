@@ -168,7 +168,7 @@ namespace Tests
         }
 
         /// <summary>Configures "testsrc -> chain -> buffersink"; 0 when libavfilter takes every option.</summary>
-        private static int ConfigureChain(string chain)
+        internal static int ConfigureChain(string chain)
         {
             IntPtr graph = AVFilterDll.avfilter_graph_alloc();
             try
