@@ -70,6 +70,7 @@ namespace Zenvitor
             bar.Controls.Add(position);
             volume.Scroll += (s, e) => player.audio_volume(volume.Value);
             seek.Scroll += (s, e) => player.Seek_Bar(seek.Value / (double)seek.Maximum);
+            picture.Resize += (s, e) => player.play_resize(picture.Width, picture.Height);
             picture.DoubleClick += (s, e) =>
             {
                 if (full)

@@ -198,8 +198,14 @@ namespace FFMpegVideoConvert
         /// <summary>Thread bodies handed to native code, kept alive until the thread is joined.</summary>
         private static readonly Dictionary<IntPtr, SDL_ThreadFunction> threads = new Dictionary<IntPtr, SDL_ThreadFunction>();
 
+        /// <summary>Hint: "0" makes the window surface X11's own image, not an OpenGL texture.</summary>
+        public const string SDL_HINT_FRAMEBUFFER_ACCELERATION = "SDL_FRAMEBUFFER_ACCELERATION";
+
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
         public static extern int SDL_Init(uint flags);
+
+        [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
+        public static extern int SDL_SetHint([MarshalAs(UnmanagedType.LPStr)] string name, [MarshalAs(UnmanagedType.LPStr)] string value);
 
         [DllImport(lib, EntryPoint = "SDL_GetError", CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr GetError();
@@ -314,6 +320,9 @@ namespace FFMpegVideoConvert
         public static extern void SDL_GetWindowSize(IntPtr window, out int w, out int h);
 
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void SDL_SetWindowSize(IntPtr window, int w, int h);
+
+        [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
         public static extern int SDL_SetWindowFullscreen(IntPtr window, uint flags);
 
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
@@ -339,9 +348,6 @@ namespace FFMpegVideoConvert
 
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
         public static extern void SDL_RenderPresent(IntPtr renderer);
-
-        [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int SDL_RenderReadPixels(IntPtr renderer, IntPtr rect, uint format, IntPtr pixels, int pitch);
 
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr SDL_CreateTexture(IntPtr renderer, uint format, int access, int w, int h);

@@ -530,8 +530,12 @@ namespace FFMpegVideoConvert
                     IntPtr handle = IntPtr.Zero;
                     picBox.Invoke(new Action(() => { handle = picBox.Handle; }));
                     sdlscreen = SDL.SDL_CreateWindowFrom(handle);
+                    // The software renderer draws into the window's own X11 image: OpenGL (also
+                    // behind a software renderer's surface) on a window made elsewhere crashed
+                    // inside Mesa when playbacks followed one another.
+                    SDL.SDL_SetHint(SDL.SDL_HINT_FRAMEBUFFER_ACCELERATION, "0");
                     if (sdlscreen != IntPtr.Zero)
-                        sdlRender = SDL.SDL_CreateRenderer(sdlscreen, -1, 0);
+                        sdlRender = SDL.SDL_CreateRenderer(sdlscreen, -1, SDL.SDL_RENDERER_SOFTWARE);
                     if (sdlscreen == IntPtr.Zero || sdlRender == IntPtr.Zero)
                     {
                         error = "open video window error!";
@@ -694,6 +698,16 @@ namespace FFMpegVideoConvert
                 remaining_time = Math.Min(remaining_time, is1.last_vis_time + rdftspeed - time);
             }
 
+            // SDL is not told when the picture box it draws on changes size: a resize or full
+            // size gives the new size to the SDL window, so the renderer draws over all of it.
+            if (is1.force_refresh != 0 && sdlscreen != IntPtr.Zero && screen_width > 0 && screen_height > 0)
+            {
+                int w, h;
+                SDL.SDL_GetWindowSize(sdlscreen, out w, out h);
+                if (w != screen_width || h != screen_height)
+                    SDL.SDL_SetWindowSize(sdlscreen, screen_width, screen_height);
+            }
+
             while (is1.video_alloc)
             {
                 if (pictq_nb_remaining(is1) == 0)
@@ -802,13 +816,15 @@ namespace FFMpegVideoConvert
         /// </summary>
         void report_progress(VideoState is1)
         {
-            if (is1.paused != 0 || finish || is1.ic == IntPtr.Zero)
+            if (is1.paused != 0 || is1.ic == IntPtr.Zero)
                 return;
             AVFormatContext ic = (AVFormatContext)Marshal.PtrToStructure(is1.ic, typeof(AVFormatContext));
             double duration = ic.duration > 0 ? ic.duration / (double)AVFormatDll.AV_TIME_BASE : 0;
             bool ended = (is1.audio_alloc || is1.video_alloc)
                 && (!is1.audio_alloc || is1.audio_finished == is1.audioq.serial.Serial)
                 && (!is1.video_alloc || (is1.video_finished == is1.videoq.serial.Serial && pictq_nb_remaining(is1) == 0));
+            if (ended && finish)
+                return;
             if (ended)
             {
                 finish = true;
@@ -825,6 +841,8 @@ namespace FFMpegVideoConvert
                 }
                 return;
             }
+            // After a seek from the end the streams play again and the end is reported anew.
+            finish = false;
             double now = AVUtil.av_gettime_relative() / 1000000.0;
             if (now - last_time < PROGRESS_INTERVAL)
                 return;
