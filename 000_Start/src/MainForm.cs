@@ -20,6 +20,7 @@ namespace Zenvitor
             tabs.Dock = DockStyle.Fill;
             Controls.Add(tabs);
             AddConvertTab();
+            AddPlayTab();
             AddRecordTab();
             AddRecordingsTab();
             AddOnlineTab();
