@@ -20,9 +20,11 @@ namespace Zenvitor
             tabs.Dock = DockStyle.Fill;
             Controls.Add(tabs);
             AddConvertTab();
+            AddPlayTab();
             AddRecordTab();
             AddRecordingsTab();
             AddImagesTab();
+            AddOnlineTab();
             AddLanguageTab();
         }
 
