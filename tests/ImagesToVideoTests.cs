@@ -12,7 +12,7 @@ namespace Tests
 {
     /// <summary>
     /// The slideshow scripts InfoImagesToVideo writes, for pictures and audio made with ffmpeg in a
-    /// temporary folder.
+    /// temporary folder, and what the converter answers to one.
     /// </summary>
     public class ImagesToVideoTests : IDisposable
     {
@@ -73,7 +73,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PanZoomSlideshowOverBlurredPicturesNamesEachPictureEffectAndAudioOffset()
+        public void PanZoomSlideshowNamesEachPictureEffectAndAudioOffsetAndTheConverterRefusesIt()
         {
             InfoImagesToVideo info = Info(3);
             info.ListTypes1 = new List<ImageEffect1> { ImageEffect1.TransPushLeft, ImageEffect1.TransSwirlClock, ImageEffect1.TransWeaveJigsawPuzzle };
@@ -81,7 +81,8 @@ namespace Tests
             info.Audio_Path = Make("long.wav", "-f lavfi -i sine=d=12");
             info.StartAudio = 2;
 
-            string script = File.ReadAllText(info.ImagesToVideoAVS1(true)).Replace("\r", "");
+            string path = info.ImagesToVideoAVS1(true);
+            string script = File.ReadAllText(path).Replace("\r", "");
 
             for (int i = 0; i < 3; i++)
             {
@@ -96,6 +97,15 @@ namespace Tests
             Assert.Equal(3 * 3 * 25, Frames(script));
             Assert.Equal(12, info.DurationAudio, 3);
             Assert.EndsWith("a=FFAudioSource(\"" + info.Audio_Path + "\")\na=a.AudioTrim(2,11)\nAudioDubEx(v,a)\n", script);
+
+            // Debian's FFmpeg reads no AviSynth script: the converter ends with its error event.
+            ConvertTask task = new ConvertTask { in_file = path.Replace('\\', '/'), out_file = Path.Combine(dir, "out.mp4"), info_ImagesToVideo = info };
+            VideoConvert converter = new VideoConvert();
+            string error = null;
+            converter.VideoConvertErrorEvent += (e, o) => error = e.error;
+            Assert.True(converter.VideoConvertInit(task) < 0);
+            Assert.Contains("Invalid data found", error);
+            Assert.False(File.Exists(task.out_file));
         }
 
         [Fact]

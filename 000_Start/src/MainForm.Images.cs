@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using FFMpegVideoConvert;
 
@@ -15,7 +16,7 @@ namespace Zenvitor
         /// <summary>
         /// The Images to video tab: the pictures with their transition and pan/zoom, a PropertyGrid
         /// on the slideshow's other settings (duration, background, audio), the output file and
-        /// Create, which writes the slideshow script.
+        /// Create, which writes the slideshow script and hands it to the converter.
         /// </summary>
         private void AddImagesTab()
         {
@@ -100,7 +101,29 @@ namespace Zenvitor
                 }
                 string script = info.ImagesToVideoAVS1(true);
                 grid.Refresh();
-                result.Text = script == null ? "The slideshow script could not be written (see the log)." : "Script: " + script;
+                if (script == null)
+                {
+                    result.Text = "The slideshow script could not be written (see the log).";
+                    return;
+                }
+                result.Text = "Script: " + script + Environment.NewLine + "Converting...";
+                // The converter's native side sees no MONO_IOMAP: it gets the script's real path.
+                ConvertTask task = new ConvertTask { in_file = script.Replace('\\', Path.DirectorySeparatorChar), out_file = output.Text, info_ImagesToVideo = info };
+                VideoConvert converter = new VideoConvert();
+                converter.VideoConvertErrorEvent += (ev, o) => BeginInvoke((Action)(() => result.AppendText(Environment.NewLine + "Converter error: " + ev.error)));
+                converter.VideoConvertProgressEvent += (ev, o) =>
+                {
+                    if (ev.taskstate == Taskstate.FINISH)
+                        BeginInvoke((Action)(() => result.AppendText(Environment.NewLine + "Done: " + task.out_file)));
+                };
+                converter.InitOptions();
+                converter.ResourceCleanupRegister(task);
+                create.Enabled = false;
+                new Thread(() =>
+                {
+                    converter.VideoConvertInit(task);
+                    BeginInvoke((Action)(() => create.Enabled = true));
+                }) { IsBackground = true }.Start();
             };
             FlowLayoutPanel outputBar = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
             outputBar.Controls.AddRange(new Control[] { new Label { Text = "Output file:", AutoSize = true, Margin = new Padding(3, 8, 3, 3) }, output, create });
