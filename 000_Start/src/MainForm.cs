@@ -23,6 +23,7 @@ namespace Zenvitor
             AddPlayTab();
             AddRecordTab();
             AddRecordingsTab();
+            AddImagesTab();
             AddOnlineTab();
             AddLanguageTab();
         }
