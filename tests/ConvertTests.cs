@@ -15,9 +15,9 @@ namespace Tests
     /// </summary>
     public class ConvertTests
     {
-        private static readonly string Dir = Path.Combine(Path.GetTempPath(), "convert-tests");
+        internal static readonly string Dir = Path.Combine(Path.GetTempPath(), "convert-tests");
 
-        private static string Run(string exe, string args)
+        internal static string Run(string exe, string args)
         {
             ProcessStartInfo si = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true };
             using (Process p = Process.Start(si))
@@ -29,7 +29,7 @@ namespace Tests
             }
         }
 
-        private static string MakeClip(string name, string args)
+        internal static string MakeClip(string name, string args)
         {
             Directory.CreateDirectory(Dir);
             string path = Path.Combine(Dir, name);
@@ -42,7 +42,7 @@ namespace Tests
         /// Checks that ffprobe's "key=value" lines for the file's streams and format hold the
         /// expected ones; returns the format duration.
         /// </summary>
-        private static double Probe(string path, params string[] expected)
+        internal static double Probe(string path, params string[] expected)
         {
             string o = Run("ffprobe", "-v error -show_entries stream=codec_type,codec_name,width,height,sample_rate,channels:format=format_name,duration -of default=nw=1 \"" + path + "\"");
             List<string> lines = new List<string>(o.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
@@ -52,12 +52,12 @@ namespace Tests
         }
 
         /// <summary>The number of video frames ffprobe decodes from the file.</summary>
-        private static string Frames(string path)
+        internal static string Frames(string path)
         {
             return Run("ffprobe", "-v error -select_streams v -count_frames -show_entries stream=nb_read_frames -of csv=p=0 \"" + path + "\"").Trim();
         }
 
-        private static int Convert(ConvertTask task, List<EventData> events, List<string> errors, VideoConvert vc = null)
+        internal static int Convert(ConvertTask task, List<EventData> events, List<string> errors, VideoConvert vc = null)
         {
             vc = vc ?? new VideoConvert();
             vc.VideoConvertProgressEvent += (e, s) => { lock (events) events.Add(e); };

@@ -11,7 +11,7 @@ namespace FFMpegVideoConvert
     {
         /// <summary>
         /// The converter's argument list for a task (the counterpart of GetPlayCmdargv): the
-        /// program name, the input file, then the output's container, video codec (with the h264
+        /// program name, the input file, the edit settings (AddEditCmdargv), then the output's container, video codec (with the h264
         /// profile and level), bitrate, frame rate, size and aspect, audio codec, bitrate, sample
         /// rate and channel layout, the thread count, and the output file. Settings of a copied
         /// stream ("copy") are left out. Null when the task names no input or output file.
@@ -21,6 +21,7 @@ namespace FFMpegVideoConvert
             if (task == null || string.IsNullOrEmpty(task.in_file) || string.IsNullOrEmpty(task.out_file))
                 return null;
             List<string> argv = new List<string> { "ffmpeg", "-i", task.in_file };
+            AddEditCmdargv(task, argv);
             if (!string.IsNullOrEmpty(task.out_fname))
             {
                 argv.Add("-f");
@@ -54,7 +55,8 @@ namespace FFMpegVideoConvert
                     argv.Add("-r");
                     argv.Add(task.out_framerate.ToString(CultureInfo.InvariantCulture));
                 }
-                if (task.out_reso_w > 0 && task.out_reso_h > 0)
+                // The input's own size (what an unset size reads as) leaves the filtered picture as it is.
+                if (task.out_reso_w > 0 && task.out_reso_h > 0 && (task.out_reso_w != task.reso_w || task.out_reso_h != task.reso_h))
                 {
                     argv.Add("-s");
                     argv.Add(string.Format(CultureInfo.InvariantCulture, "{0}x{1}", task.out_reso_w, task.out_reso_h));

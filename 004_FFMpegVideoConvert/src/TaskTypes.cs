@@ -65,11 +65,17 @@ namespace FFMpegVideoConvert
     }
 
     /// <summary>
-    /// A time range of the input to convert.
+    /// A time range of the input to convert, in seconds; an end at or before the start runs to
+    /// the end of the input.
     /// </summary>
     [Serializable]
     public class ClipTime
     {
+        /// <summary>Where the piece starts (seconds into the input).</summary>
+        public double StartTime { get; set; }
+
+        /// <summary>Where the piece ends (seconds into the input; at or before StartTime: the input's end).</summary>
+        public double EndTime { get; set; }
     }
 
     /// <summary>

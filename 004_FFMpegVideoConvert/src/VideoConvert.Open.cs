@@ -320,6 +320,17 @@ namespace FFMpegVideoConvert
             return 0;
         }
 
+        /// <summary>-vol: the audio volume in percent (audio_volume; 100 leaves it unchanged).</summary>
+        private int opt_vol(OptionsContext o, string opt, string arg)
+        {
+            if (!int.TryParse(arg, NumberStyles.Integer, CultureInfo.InvariantCulture, out audio_volume))
+            {
+                error = string.Format("Invalid volume: {0}", arg);
+                return AVError.EINVAL;
+            }
+            return 0;
+        }
+
         /// <summary>
         /// -channel_layout: the layout goes to the encoder options, and its channel count to -ac
         /// for the same streams.

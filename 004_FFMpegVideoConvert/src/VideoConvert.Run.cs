@@ -133,6 +133,7 @@ namespace FFMpegVideoConvert
                 new OptionDef { name = "sn", flags = OFF_BOOL | OptionDef.OPT_SUBTITLE | F, u = new UStruct1 { off = "subtitle_disable" }, help = "disable subtitle" },
                 new OptionDef { name = "shortest", flags = OFF_BOOL | OptionDef.OPT_EXPERT | O, u = new UStruct1 { off = "shortest" }, help = "finish encoding within shortest input" },
                 new OptionDef { name = "map", flags = OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_PERFILE | O, u = new UStruct1 { func_arg = opt_map }, help = "set input stream mapping", argname = "[-]input_file_id[:stream_specifier][,sync_file_id[:stream_specifier]]" },
+                new OptionDef { name = "vol", flags = OptionDef.HAS_ARG | OptionDef.OPT_AUDIO | O, u = new UStruct1 { func_arg = opt_vol }, help = "change audio volume (100=normal)", argname = "volume" },
                 new OptionDef { name = "filter_complex", flags = OptionDef.HAS_ARG | OptionDef.OPT_EXPERT, u = new UStruct1 { func_arg = opt_filter_complex }, help = "create a complex filtergraph", argname = "graph_description" },
                 null
             };
