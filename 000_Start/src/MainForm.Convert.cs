@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Threading;
@@ -33,6 +35,12 @@ namespace Zenvitor
         private void AddConvertTab()
         {
             TabPage page = AddTab("Convert");
+            // The nested settings are edited in the grid: the setting objects through a drop-down
+            // ("(none)" or a new one) that expands, the lists (empty: nothing to do) in the collection editor.
+            foreach (Type part in new[] { typeof(Info3D), typeof(ExternalAudioInfo), typeof(SubtitleInfo) })
+                TypeDescriptor.AddAttributes(part, new TypeConverterAttribute(typeof(TaskPartConverter)));
+            convertTask.clip_time_list = new List<ClipTime>();
+            convertTask.list_water_text = new List<VFDrawText>();
             TextBox input = new TextBox { Location = new Point(80, 12), Width = 600 };
             Button browse = new Button { Text = "Browse...", Location = new Point(690, 10), Width = 90 };
             TextBox output = new TextBox { Location = new Point(80, 80), Width = 600 };
@@ -86,7 +94,8 @@ namespace Zenvitor
                     return;
                 convertTask.in_file = input.Text;
                 convertTask.out_file = output.Text;
-                convertTask.duration = CommonClass.GetMediaDuration(input.Text);
+                // The input's size, frame rate, duration and streams (3D and the stream choice read them).
+                CommonClass.CheckInputMedia(convertTask);
                 grid.Refresh();
                 VideoConvert vc = converter = new VideoConvert();
                 vc.VideoConvertProgressEvent += (ev, o) => BeginInvoke((Action)(() =>
