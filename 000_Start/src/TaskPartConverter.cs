@@ -14,21 +14,25 @@ namespace Zenvitor
     {
         private const string None = "(none)";
 
+        /// <summary>A drop-down when the grid names the property (its type is the new object's).</summary>
         public override bool GetStandardValuesSupported(ITypeDescriptorContext context)
         {
             return context != null && context.PropertyDescriptor != null;
         }
 
+        /// <summary>Only the drop-down's two values.</summary>
         public override bool GetStandardValuesExclusive(ITypeDescriptorContext context)
         {
             return true;
         }
 
+        /// <summary>null ("(none)") and a new object of the property's type.</summary>
         public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
         {
             return new StandardValuesCollection(new object[] { null, Activator.CreateInstance(context.PropertyDescriptor.PropertyType) });
         }
 
+        /// <summary>From the text the drop-down shows.</summary>
         public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
         {
             return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
@@ -48,6 +52,7 @@ namespace Zenvitor
             return base.ConvertFrom(context, culture, value);
         }
 
+        /// <summary>"(none)" for null, else the type's name.</summary>
         public override object ConvertTo(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value, Type destinationType)
         {
             if (destinationType == typeof(string))
