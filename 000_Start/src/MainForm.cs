@@ -20,8 +20,10 @@ namespace Zenvitor
             tabs.Dock = DockStyle.Fill;
             Controls.Add(tabs);
             AddConvertTab();
+            AddPlayTab();
             AddRecordTab();
             AddRecordingsTab();
+            AddImagesTab();
             AddOnlineTab();
             AddLanguageTab();
         }
