@@ -66,7 +66,7 @@ namespace Zenvitor
                 new Label { Text = "Output", Location = new Point(10, 83), AutoSize = true }, output,
                 grid, convertButton, progress, cancel, result
             });
-            AddSubtitleControls(page, input, result);
+            AddSubtitleControls(page, input, grid, result);
 
             // The output is the input's name with the chosen format's extension ("-1" added when
             // that is the input itself).

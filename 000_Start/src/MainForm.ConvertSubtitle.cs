@@ -10,58 +10,42 @@ namespace Zenvitor
     public partial class MainForm
     {
         /// <summary>
-        /// The Convert tab's subtitle controls, in its right column: a subtitle file to burn in
-        /// (Browse), its code page (-1: detected) and offset in ms, which become the ConvertTask's
-        /// sub_info; and "Extract subtitle", which writes stream N of the input to
-        /// "input.N.srt" and takes that file as the subtitle (as the video's own, embedded text).
+        /// The Convert tab's subtitle controls, in its right column: "Subtitle..." picks the file
+        /// to burn in as the ConvertTask's sub_info (its code page and offset are edited in the
+        /// grid), and "Extract subtitle" writes stream N of the input to "input.N.srt", which then
+        /// is the subtitle (as the video's own, embedded text: its size follows the output width).
         /// </summary>
-        private void AddSubtitleControls(TabPage page, TextBox input, Label result)
+        private void AddSubtitleControls(TabPage page, TextBox input, PropertyGrid grid, Label result)
         {
-            TextBox file = new TextBox { Location = new Point(690, 200), Width = 180 };
-            Button browse = new Button { Text = "Browse...", Location = new Point(690, 226), Width = 90 };
-            NumericUpDown codePage = new NumericUpDown { Location = new Point(690, 278), Width = 90, Minimum = -1, Maximum = 65535, Value = -1 };
-            NumericUpDown offset = new NumericUpDown { Location = new Point(690, 330), Width = 90, Minimum = -3600000, Maximum = 3600000, Increment = 100 };
-            NumericUpDown stream = new NumericUpDown { Location = new Point(690, 398), Width = 90, Maximum = 99 };
-            Button extract = new Button { Text = "Extract subtitle", Location = new Point(690, 426), Width = 180 };
+            Button browse = new Button { Text = "Subtitle...", Location = new Point(690, 180), Width = 180 };
+            NumericUpDown stream = new NumericUpDown { Location = new Point(690, 240), Width = 90, Maximum = 99 };
+            Button extract = new Button { Text = "Extract subtitle", Location = new Point(690, 268), Width = 180 };
             page.Controls.AddRange(new Control[]
             {
-                new Label { Text = "Subtitle", Location = new Point(690, 180), AutoSize = true }, file, browse,
-                new Label { Text = "Code page (-1: auto)", Location = new Point(690, 258), AutoSize = true }, codePage,
-                new Label { Text = "Offset (ms)", Location = new Point(690, 310), AutoSize = true }, offset,
-                new Label { Text = "Subtitle stream", Location = new Point(690, 378), AutoSize = true }, stream, extract
+                browse, new Label { Text = "Subtitle stream", Location = new Point(690, 220), AutoSize = true }, stream, extract
             });
-            string extracted = null;
-            // Read from the text: Mono's NumericUpDown keeps a typed number out of Value.
-            Func<NumericUpDown, int> number = n =>
+            Action<string, bool> take = (path, embedded) =>
             {
-                decimal d;
-                return decimal.TryParse(n.Text, out d) ? (int)d : (int)n.Value;
-            };
-            // Before the conversion starts (its own Click handler comes later).
-            convertButton.Click += (s, e) =>
-            {
-                if (converter != null)
-                    return;
-                convertTask.sub_info = File.Exists(file.Text) ? new SubtitleInfo
-                {
-                    subtitles_path = file.Text,
-                    codec_page = number(codePage),
-                    forward_backward_time = number(offset),
-                    sub_embedded_text = file.Text == extracted
-                } : null;
+                SubtitleInfo sub = convertTask.sub_info ?? new SubtitleInfo();
+                sub.subtitles_path = path;
+                sub.sub_embedded_text = embedded;
+                convertTask.sub_info = sub;
+                grid.Refresh();
             };
             browse.Click += (s, e) =>
             {
                 using (OpenFileDialog dialog = new OpenFileDialog { Filter = "Subtitles (*.srt;*.ass;*.ssa)|*.srt;*.ass;*.ssa|All files|*.*" })
                 {
                     if (dialog.ShowDialog(this) == DialogResult.OK)
-                        file.Text = dialog.FileName;
+                        take(dialog.FileName, false);
                 }
             };
             extract.Click += (s, e) =>
             {
                 string video = input.Text;
-                int index = number(stream);
+                // From the text: Mono's NumericUpDown keeps a typed number out of Value.
+                decimal typed;
+                int index = decimal.TryParse(stream.Text, out typed) ? (int)typed : (int)stream.Value;
                 string path = Path.ChangeExtension(video, null) + "." + index + ".srt";
                 extract.Enabled = false;
                 result.Text = "Extracting subtitle stream " + index + "...";
@@ -76,8 +60,8 @@ namespace Zenvitor
                             result.Text = "Error: stream " + index + " of " + video + " could not be extracted as a subtitle.";
                             return;
                         }
-                        result.Text = "Subtitle extracted: " + path;
-                        file.Text = extracted = path;
+                        take(path, true);
+                        result.Text = "Subtitle extracted: " + path + " (the subtitle of the next conversion).";
                     }));
                 }) { IsBackground = true }.Start();
             };
