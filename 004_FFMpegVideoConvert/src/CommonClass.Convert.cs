@@ -14,12 +14,16 @@ namespace FFMpegVideoConvert
         /// program name, the input file, the edit settings (AddEditCmdargv), then the output's container, video codec (with the h264
         /// profile and level), bitrate, frame rate, size and aspect, audio codec, bitrate, sample
         /// rate and channel layout, the thread count, and the output file. Settings of a copied
-        /// stream ("copy") are left out. Null when the task names no input or output file.
+        /// stream ("copy") are left out. Null when the task names no input or output file. Subtitle
+        /// extraction (bGetSubtitle) has its own list; else the task's subtitle is made ready first.
         /// </summary>
         public static List<string> GetConvertCmdargv(ConvertTask task)
         {
             if (task == null || string.IsNullOrEmpty(task.in_file) || string.IsNullOrEmpty(task.out_file))
                 return null;
+            if (task.bGetSubtitle)
+                return GetSubtitleCmdargv(task);
+            PrepareSubtitle(task);
             List<string> argv = new List<string> { "ffmpeg", "-i", task.in_file };
             AddEditCmdargv(task, argv);
             if (!string.IsNullOrEmpty(task.out_fname))
