@@ -136,28 +136,10 @@ namespace Zenvitor.VideoConverter.Controls.WControl
         {
             float scaleX, scaleY;
             this.RefreshDpi(out scaleX, out scaleY);
-            graphics.SmoothingMode = SmoothingMode.AntiAlias;
             Rectangle client = ClientRectangle;
-            RectangleF rect = new RectangleF(client.X, client.Y, client.Width - 1, client.Height - 1);
-            using (GraphicsPath path = GraphicsExtension.RoundRectanglePath(rect, CornerRadius.Radius * scaleX, CornerRadius.Radius * scaleY))
-            {
-                Color back = Pick(NormalBackColor, HoverBackColor, DownBackColor, DisableBackColor);
-                if (!back.IsEmpty)
-                {
-                    using (Brush brush = new SolidBrush(back))
-                    {
-                        graphics.FillPath(brush, path);
-                    }
-                }
-                Color border = Pick(NormalBorderColor, HoverBorderColor, DownBorderColor, DisableBorderColor);
-                if (!border.IsEmpty)
-                {
-                    using (Pen pen = new Pen(border))
-                    {
-                        graphics.DrawPath(pen, path);
-                    }
-                }
-            }
+            graphics.DrawRoundFace(client, CornerRadius, scaleX, scaleY,
+                Pick(NormalBackColor, HoverBackColor, DownBackColor, DisableBackColor),
+                Pick(NormalBorderColor, HoverBorderColor, DownBorderColor, DisableBorderColor));
             graphics.SmoothingMode = SmoothingMode.None;
             if (!BorderColor.IsEmpty && BorderSides != AnchorStyles.None)
             {

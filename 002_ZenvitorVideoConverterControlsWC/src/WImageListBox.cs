@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Zenvitor.Infrastructure.Extension;
 
@@ -94,22 +93,7 @@ namespace Zenvitor.VideoConverter.Controls.WControl
             {
                 graphics.FillRectangle(brush, e.Bounds);
             }
-            graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            RectangleF rect = new RectangleF(e.Bounds.X, e.Bounds.Y, e.Bounds.Width - 1, e.Bounds.Height - 1);
-            using (GraphicsPath path = GraphicsExtension.RoundRectanglePath(rect, CornerRadius.Radius * scaleX, CornerRadius.Radius * scaleY))
-            {
-                using (Brush brush = new SolidBrush(back))
-                {
-                    graphics.FillPath(brush, path);
-                }
-                if (!border.IsEmpty)
-                {
-                    using (Pen pen = new Pen(border))
-                    {
-                        graphics.DrawPath(pen, path);
-                    }
-                }
-            }
+            graphics.DrawRoundFace(e.Bounds, CornerRadius, scaleX, scaleY, back, border);
             Rectangle textRect = Rectangle.Inflate(e.Bounds, -Convert.ToInt32(4 * scaleX), 0);
             TextRenderer.DrawText(graphics, GetItemText(Items[e.Index]), Font, textRect, fore, TextFlags(TextAlign) | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
         }

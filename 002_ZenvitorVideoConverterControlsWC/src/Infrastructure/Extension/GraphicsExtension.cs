@@ -51,6 +51,33 @@ namespace Zenvitor.Infrastructure.Extension
         }
 
         /// <summary>
+        /// Fills the rounded face inside bounds with back and outlines it with border, anti-aliased;
+        /// the corner radius is scaled by the DPI factors, and an empty colour draws nothing.
+        /// </summary>
+        public static void DrawRoundFace(this Graphics graphics, Rectangle bounds, ArcRadiusF cornerRadius, float scaleX, float scaleY, Color back, Color border)
+        {
+            graphics.SmoothingMode = SmoothingMode.AntiAlias;
+            RectangleF rect = new RectangleF(bounds.X, bounds.Y, bounds.Width - 1, bounds.Height - 1);
+            using (GraphicsPath path = RoundRectanglePath(rect, cornerRadius.Radius * scaleX, cornerRadius.Radius * scaleY))
+            {
+                if (!back.IsEmpty)
+                {
+                    using (Brush brush = new SolidBrush(back))
+                    {
+                        graphics.FillPath(brush, path);
+                    }
+                }
+                if (!border.IsEmpty)
+                {
+                    using (Pen pen = new Pen(border))
+                    {
+                        graphics.DrawPath(pen, path);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// The outline of a rectangle whose corners are quarter ellipses with the given radii; a
         /// radius of 0 gives square corners.
         /// </summary>
