@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Resources;
 
 namespace Zenvitor.VideoConverter.Resources.Properties
@@ -9,28 +8,17 @@ namespace Zenvitor.VideoConverter.Resources.Properties
     /// </summary>
     internal static class Resources
     {
-        private static ResourceManager resourceMan;
-
         /// <summary>The manager of the embedded Resources resources.</summary>
-        internal static ResourceManager ResourceManager
-        {
-            get
-            {
-                return resourceMan ?? (resourceMan = new ResourceManager("Zenvitor.VideoConverter.Resources.Properties.Resources", typeof(Resources).Assembly));
-            }
-        }
-
-        /// <summary>The culture the resources are read for (null: the current UI culture).</summary>
-        internal static CultureInfo Culture { get; set; }
+        private static readonly ResourceManager ResourceManager = new ResourceManager("Zenvitor.VideoConverter.Resources.Properties.Resources", typeof(Resources).Assembly);
 
         internal static string profile
         {
-            get { return ResourceManager.GetString("profile", Culture); }
+            get { return ResourceManager.GetString("profile"); }
         }
 
         internal static string charset
         {
-            get { return ResourceManager.GetString("charset", Culture); }
+            get { return ResourceManager.GetString("charset"); }
         }
     }
 }
