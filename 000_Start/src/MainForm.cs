@@ -12,6 +12,7 @@ namespace Zenvitor
     {
         private readonly TabControl tabs = new TabControl();
 
+        /// <summary>Builds the window and adds the tab of each job.</summary>
         public MainForm()
         {
             Text = Application.ProductName;

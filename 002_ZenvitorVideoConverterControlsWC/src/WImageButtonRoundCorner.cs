@@ -16,28 +16,40 @@ namespace Zenvitor.VideoConverter.Controls.WControl
     {
         private ControlState _state;
 
+        /// <summary>Text colour with the mouse away; empty: ForeColor stays.</summary>
         public Color NormalForeColor { get; set; }
 
+        /// <summary>Text colour while pressed; empty: the normal one.</summary>
         public Color DownForeColor { get; set; }
 
+        /// <summary>Text colour under the mouse; empty: the normal one.</summary>
         public Color HoverForeColor { get; set; }
 
+        /// <summary>Face colour with the mouse away; empty: none.</summary>
         public Color NormalBackColor { get; set; }
 
+        /// <summary>Face colour while pressed; empty: the normal one.</summary>
         public Color DownBackColor { get; set; }
 
+        /// <summary>Face colour under the mouse; empty: the normal one.</summary>
         public Color HoverBackColor { get; set; }
 
+        /// <summary>Face colour while disabled; empty: the normal one.</summary>
         public Color DisableBackColor { get; set; }
 
+        /// <summary>Outline colour of the face with the mouse away; empty: none.</summary>
         public Color NormalBorderColor { get; set; }
 
+        /// <summary>Outline colour of the face while pressed; empty: the normal one.</summary>
         public Color DownBorderColor { get; set; }
 
+        /// <summary>Outline colour of the face under the mouse; empty: the normal one.</summary>
         public Color HoverBorderColor { get; set; }
 
+        /// <summary>Outline colour of the face while disabled; empty: the normal one.</summary>
         public Color DisableBorderColor { get; set; }
 
+        /// <summary>Corner radius of the face, scaled by the DPI.</summary>
         public ArcRadiusF CornerRadius { get; set; }
 
         /// <summary>
@@ -45,14 +57,19 @@ namespace Zenvitor.VideoConverter.Controls.WControl
         /// </summary>
         public AnchorStyles BorderSides { get; set; }
 
+        /// <summary>Colour of the BorderSides lines; empty: none.</summary>
         public Color BorderColor { get; set; }
 
+        /// <summary>Image with the mouse away.</summary>
         public Image NormalImage { get; set; }
 
+        /// <summary>Image while pressed; null: the normal one.</summary>
         public Image DownImage { get; set; }
 
+        /// <summary>Image under the mouse; null: the normal one.</summary>
         public Image HoverImage { get; set; }
 
+        /// <summary>Image while disabled; null: the normal one.</summary>
         public Image DisableImage { get; set; }
 
         /// <summary>

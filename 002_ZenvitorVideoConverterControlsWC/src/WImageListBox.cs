@@ -14,26 +14,37 @@ namespace Zenvitor.VideoConverter.Controls.WControl
     {
         private int _hoverIndex = -1;
 
+        /// <summary>Where a row's text sits in the row.</summary>
         public ContentAlignment TextAlign { get; set; }
 
+        /// <summary>Text colour of the other rows.</summary>
         public Color NormalForeColor { get; set; }
 
+        /// <summary>Text colour of the selected row.</summary>
         public Color DownForeColor { get; set; }
 
+        /// <summary>Text colour of the row under the mouse.</summary>
         public Color HoverForeColor { get; set; }
 
+        /// <summary>Face colour of the other rows.</summary>
         public Color NormalBackColor { get; set; }
 
+        /// <summary>Face colour of the selected row.</summary>
         public Color DownBackColor { get; set; }
 
+        /// <summary>Face colour of the row under the mouse.</summary>
         public Color HoverBackColor { get; set; }
 
+        /// <summary>Outline colour of the other rows.</summary>
         public Color NormalBorderColor { get; set; }
 
+        /// <summary>Outline colour of the selected row.</summary>
         public Color DownBorderColor { get; set; }
 
+        /// <summary>Outline colour of the row under the mouse.</summary>
         public Color HoverBorderColor { get; set; }
 
+        /// <summary>Corner radius of a row's face, scaled by the DPI.</summary>
         public ArcRadiusF CornerRadius { get; set; }
 
         /// <summary>

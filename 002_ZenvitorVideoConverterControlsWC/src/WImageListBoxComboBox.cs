@@ -8,6 +8,7 @@ namespace Zenvitor.VideoConverter.Controls.WControl
     /// </summary>
     public class WImageListBoxComboBox : WImageListBox
     {
+        /// <summary>No border, no rounding of the height to whole rows.</summary>
         public WImageListBoxComboBox()
         {
             BorderStyle = BorderStyle.None;

@@ -27,10 +27,13 @@ namespace Zenvitor.VideoConverter.Controls.WControl
         /// </summary>
         public ToolStripControlHost Host { get; private set; }
 
+        /// <summary>How the window appears.</summary>
         public PopupAnimations ShowingAnimation { get; set; }
 
+        /// <summary>How the window disappears; None closes at once.</summary>
         public PopupAnimations HidingAnimation { get; set; }
 
+        /// <summary>A drop-down holding the content, animated by a timer.</summary>
         public WPopup(Control content)
         {
             _content = content;
