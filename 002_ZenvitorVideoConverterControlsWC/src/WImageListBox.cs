@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Zenvitor.Infrastructure.Extension;
 
@@ -15,26 +14,37 @@ namespace Zenvitor.VideoConverter.Controls.WControl
     {
         private int _hoverIndex = -1;
 
+        /// <summary>Where a row's text sits in the row.</summary>
         public ContentAlignment TextAlign { get; set; }
 
+        /// <summary>Text colour of the other rows.</summary>
         public Color NormalForeColor { get; set; }
 
+        /// <summary>Text colour of the selected row.</summary>
         public Color DownForeColor { get; set; }
 
+        /// <summary>Text colour of the row under the mouse.</summary>
         public Color HoverForeColor { get; set; }
 
+        /// <summary>Face colour of the other rows.</summary>
         public Color NormalBackColor { get; set; }
 
+        /// <summary>Face colour of the selected row.</summary>
         public Color DownBackColor { get; set; }
 
+        /// <summary>Face colour of the row under the mouse.</summary>
         public Color HoverBackColor { get; set; }
 
+        /// <summary>Outline colour of the other rows.</summary>
         public Color NormalBorderColor { get; set; }
 
+        /// <summary>Outline colour of the selected row.</summary>
         public Color DownBorderColor { get; set; }
 
+        /// <summary>Outline colour of the row under the mouse.</summary>
         public Color HoverBorderColor { get; set; }
 
+        /// <summary>Corner radius of a row's face, scaled by the DPI.</summary>
         public ArcRadiusF CornerRadius { get; set; }
 
         /// <summary>
@@ -94,22 +104,7 @@ namespace Zenvitor.VideoConverter.Controls.WControl
             {
                 graphics.FillRectangle(brush, e.Bounds);
             }
-            graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            RectangleF rect = new RectangleF(e.Bounds.X, e.Bounds.Y, e.Bounds.Width - 1, e.Bounds.Height - 1);
-            using (GraphicsPath path = GraphicsExtension.RoundRectanglePath(rect, CornerRadius.Radius * scaleX, CornerRadius.Radius * scaleY))
-            {
-                using (Brush brush = new SolidBrush(back))
-                {
-                    graphics.FillPath(brush, path);
-                }
-                if (!border.IsEmpty)
-                {
-                    using (Pen pen = new Pen(border))
-                    {
-                        graphics.DrawPath(pen, path);
-                    }
-                }
-            }
+            graphics.DrawRoundFace(e.Bounds, CornerRadius, scaleX, scaleY, back, border);
             Rectangle textRect = Rectangle.Inflate(e.Bounds, -Convert.ToInt32(4 * scaleX), 0);
             TextRenderer.DrawText(graphics, GetItemText(Items[e.Index]), Font, textRect, fore, TextFlags(TextAlign) | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
         }
