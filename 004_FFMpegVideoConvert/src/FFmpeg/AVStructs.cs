@@ -19,12 +19,10 @@ namespace FFMpegVideoConvert
     [StructLayout(LayoutKind.Explicit, Size = 944)]
     public partial struct AVCodecContext
     {
-        [FieldOffset(0)] public IntPtr av_class;
         [FieldOffset(12)] public AVMediaType codec_type;
         [FieldOffset(16)] public IntPtr codec;
         [FieldOffset(24)] public AVCodecID codec_id;
         [FieldOffset(28)] public uint codec_tag;
-        [FieldOffset(32)] public IntPtr priv_data;
         [FieldOffset(48)] public IntPtr opaque;
         [FieldOffset(56)] public long bit_rate;
         [FieldOffset(68)] public int global_quality;
@@ -37,11 +35,8 @@ namespace FFMpegVideoConvert
         [FieldOffset(112)] public int delay;
         [FieldOffset(116)] public int width;
         [FieldOffset(120)] public int height;
-        [FieldOffset(124)] public int coded_width;
-        [FieldOffset(128)] public int coded_height;
         [FieldOffset(132)] public int gop_size;
         [FieldOffset(136)] public AVPixelFormat pix_fmt;
-        [FieldOffset(152)] public IntPtr get_format;
         [FieldOffset(160)] public int max_b_frames;
         [FieldOffset(172)] public int has_b_frames;
         [FieldOffset(216)] public AVRational sample_aspect_ratio;
@@ -51,45 +46,24 @@ namespace FFMpegVideoConvert
         [FieldOffset(356)] public int channels;
         [FieldOffset(360)] public AVSampleFormat sample_fmt;
         [FieldOffset(364)] public int frame_size;
-        [FieldOffset(368)] public int frame_number;
         [FieldOffset(372)] public int block_align;
         [FieldOffset(384)] public ulong channel_layout;
-        [FieldOffset(392)] public ulong request_channel_layout;
         [FieldOffset(400)] public int audio_service_type;
-        [FieldOffset(404)] public AVSampleFormat request_sample_fmt;
-        [FieldOffset(408)] public IntPtr get_buffer2;
         [FieldOffset(424)] public int qmin;
         [FieldOffset(428)] public int qmax;
         [FieldOffset(436)] public int rc_buffer_size;
         [FieldOffset(456)] public long rc_max_rate;
         [FieldOffset(464)] public long rc_min_rate;
         [FieldOffset(508)] public int strict_std_compliance;
-        [FieldOffset(512)] public int error_concealment;
-        [FieldOffset(520)] public int err_recognition;
-        [FieldOffset(620)] public int idct_algo;
         [FieldOffset(624)] public int bits_per_coded_sample;
         [FieldOffset(628)] public int bits_per_raw_sample;
         [FieldOffset(632)] public int lowres;
         [FieldOffset(636)] public int thread_count;
-        [FieldOffset(640)] public int thread_type;
-        [FieldOffset(676)] public int profile;
-        [FieldOffset(680)] public int level;
-        [FieldOffset(684)] public AVDiscard skip_loop_filter;
-        [FieldOffset(688)] public AVDiscard skip_idct;
-        [FieldOffset(692)] public AVDiscard skip_frame;
         [FieldOffset(696)] public IntPtr subtitle_header;
         [FieldOffset(704)] public int subtitle_header_size;
         [FieldOffset(712)] public AVRational framerate;
-        [FieldOffset(720)] public AVPixelFormat sw_pix_fmt;
         [FieldOffset(724)] public AVRational pkt_timebase;
-        [FieldOffset(736)] public IntPtr codec_descriptor;
         [FieldOffset(504)] public int workaround_bugs;
-        [FieldOffset(324)] public int color_primaries;
-        [FieldOffset(328)] public int color_trc;
-        [FieldOffset(332)] public int colorspace;
-        [FieldOffset(336)] public int color_range;
-        [FieldOffset(872)] public IntPtr hw_device_ctx;
-        [FieldOffset(848)] public IntPtr hw_frames_ctx;
     }
 
     /// <summary>
@@ -98,55 +72,23 @@ namespace FFMpegVideoConvert
     [StructLayout(LayoutKind.Explicit, Size = 472)]
     public partial struct AVFormatContext
     {
-        [FieldOffset(0)] public IntPtr av_class;
         [FieldOffset(8)] public IntPtr iformat;
         [FieldOffset(16)] public IntPtr oformat;
-        [FieldOffset(24)] public IntPtr priv_data;
         [FieldOffset(32)] public IntPtr pb;
-        [FieldOffset(40)] public int ctx_flags;
         [FieldOffset(44)] public uint nb_streams;
         [FieldOffset(48)] public IntPtr streams;
         [FieldOffset(56)] public IntPtr url;
         [FieldOffset(64)] public long start_time;
         [FieldOffset(72)] public long duration;
         [FieldOffset(80)] public long bit_rate;
-        [FieldOffset(88)] public uint packet_size;
         [FieldOffset(92)] public int max_delay;
         [FieldOffset(96)] public uint flags;
-        [FieldOffset(104)] public long probesize;
-        [FieldOffset(112)] public long max_analyze_duration;
         [FieldOffset(132)] public uint nb_programs;
         [FieldOffset(136)] public IntPtr programs;
-        [FieldOffset(144)] public AVCodecID video_codec_id;
-        [FieldOffset(148)] public AVCodecID audio_codec_id;
-        [FieldOffset(152)] public AVCodecID subtitle_codec_id;
         [FieldOffset(164)] public uint nb_chapters;
         [FieldOffset(168)] public IntPtr chapters;
         [FieldOffset(176)] public IntPtr metadata;
-        [FieldOffset(184)] public long start_time_realtime;
         [FieldOffset(200)] public AVIOInterruptCB interrupt_callback;
-        [FieldOffset(216)] public int debug;
-        [FieldOffset(224)] public long max_interleave_delta;
-        [FieldOffset(232)] public int strict_std_compliance;
-        [FieldOffset(236)] public int event_flags;
-        [FieldOffset(244)] public int avoid_negative_ts;
-        [FieldOffset(252)] public int audio_preload;
-        [FieldOffset(264)] public int use_wallclock_as_timestamps;
-        [FieldOffset(268)] public int avio_flags;
-        [FieldOffset(280)] public long skip_initial_bytes;
-        [FieldOffset(288)] public uint correct_ts_overflow;
-        [FieldOffset(292)] public int seek2any;
-        [FieldOffset(296)] public int flush_packets;
-        [FieldOffset(300)] public int probe_score;
-        [FieldOffset(304)] public int format_probesize;
-        [FieldOffset(336)] public IntPtr video_codec;
-        [FieldOffset(344)] public IntPtr audio_codec;
-        [FieldOffset(352)] public IntPtr subtitle_codec;
-        [FieldOffset(360)] public IntPtr data_codec;
-        [FieldOffset(376)] public IntPtr opaque;
-        [FieldOffset(392)] public long output_ts_offset;
-        [FieldOffset(408)] public AVCodecID data_codec_id;
-        [FieldOffset(448)] public int max_streams;
     }
 
     /// <summary>
@@ -156,12 +98,8 @@ namespace FFMpegVideoConvert
     public partial struct AVStream
     {
         [FieldOffset(0)] public int index;
-        [FieldOffset(4)] public int id;
-        [FieldOffset(8)] public IntPtr priv_data;
         [FieldOffset(16)] public AVRational time_base;
         [FieldOffset(24)] public long start_time;
-        [FieldOffset(32)] public long duration;
-        [FieldOffset(40)] public long nb_frames;
         [FieldOffset(48)] public int disposition;
         [FieldOffset(52)] public AVDiscard discard;
         [FieldOffset(56)] public AVRational sample_aspect_ratio;
@@ -170,7 +108,6 @@ namespace FFMpegVideoConvert
         [FieldOffset(80)] public AVPacket attached_pic;
         [FieldOffset(184)] public IntPtr side_data;
         [FieldOffset(192)] public int nb_side_data;
-        [FieldOffset(196)] public int event_flags;
         [FieldOffset(200)] public AVRational r_frame_rate;
         [FieldOffset(208)] public IntPtr codecpar;
         [FieldOffset(216)] public int pts_wrap_bits;
@@ -182,8 +119,6 @@ namespace FFMpegVideoConvert
     [StructLayout(LayoutKind.Explicit, Size = 104)]
     public partial struct AVCodec
     {
-        [FieldOffset(0)] public IntPtr name;
-        [FieldOffset(8)] public IntPtr long_name;
         [FieldOffset(16)] public AVMediaType type;
         [FieldOffset(20)] public AVCodecID id;
         [FieldOffset(24)] public int capabilities;
@@ -194,8 +129,6 @@ namespace FFMpegVideoConvert
         [FieldOffset(56)] public IntPtr sample_fmts;
         [FieldOffset(64)] public IntPtr channel_layouts;
         [FieldOffset(72)] public IntPtr priv_class;
-        [FieldOffset(80)] public IntPtr profiles;
-        [FieldOffset(88)] public IntPtr wrapper_name;
     }
 
     /// <summary>
@@ -225,42 +158,18 @@ namespace FFMpegVideoConvert
         [FieldOffset(108)] public int height;
         [FieldOffset(112)] public int nb_samples;
         [FieldOffset(116)] public int format;
-        [FieldOffset(120)] public int key_frame;
         [FieldOffset(124)] public AVPictureType pict_type;
         [FieldOffset(128)] public AVRational sample_aspect_ratio;
         [FieldOffset(136)] public long pts;
         [FieldOffset(144)] public long pkt_dts;
-        [FieldOffset(152)] public AVRational time_base;
-        [FieldOffset(160)] public int coded_picture_number;
-        [FieldOffset(164)] public int display_picture_number;
         [FieldOffset(168)] public int quality;
-        [FieldOffset(176)] public IntPtr opaque;
-        [FieldOffset(184)] public int repeat_pict;
         [FieldOffset(188)] public int interlaced_frame;
         [FieldOffset(192)] public int top_field_first;
-        [FieldOffset(196)] public int palette_has_changed;
-        [FieldOffset(200)] public long reordered_opaque;
         [FieldOffset(208)] public int sample_rate;
         [FieldOffset(216)] public ulong channel_layout;
-        [FieldOffset(288)] public IntPtr extended_buf;
-        [FieldOffset(296)] public int nb_extended_buf;
-        [FieldOffset(304)] public IntPtr side_data;
-        [FieldOffset(312)] public int nb_side_data;
-        [FieldOffset(316)] public int flags;
-        [FieldOffset(320)] public int color_range;
-        [FieldOffset(324)] public int color_primaries;
-        [FieldOffset(328)] public int color_trc;
-        [FieldOffset(332)] public int colorspace;
-        [FieldOffset(336)] public int chroma_location;
         [FieldOffset(344)] public long best_effort_timestamp;
         [FieldOffset(352)] public long pkt_pos;
-        [FieldOffset(360)] public long pkt_duration;
-        [FieldOffset(368)] public IntPtr metadata;
-        [FieldOffset(376)] public int decode_error_flags;
         [FieldOffset(380)] public int channels;
-        [FieldOffset(384)] public int pkt_size;
-        [FieldOffset(392)] public IntPtr hw_frames_ctx;
-        [FieldOffset(400)] public IntPtr opaque_ref;
     }
 
     /// <summary>
@@ -269,20 +178,14 @@ namespace FFMpegVideoConvert
     [StructLayout(LayoutKind.Explicit, Size = 104)]
     public partial struct AVPacket
     {
-        [FieldOffset(0)] public IntPtr buf;
         [FieldOffset(8)] public long pts;
         [FieldOffset(16)] public long dts;
         [FieldOffset(24)] public IntPtr data;
         [FieldOffset(32)] public int size;
         [FieldOffset(36)] public int stream_index;
         [FieldOffset(40)] public int flags;
-        [FieldOffset(48)] public IntPtr side_data;
-        [FieldOffset(56)] public int side_data_elems;
         [FieldOffset(64)] public long duration;
         [FieldOffset(72)] public long pos;
-        [FieldOffset(80)] public IntPtr opaque;
-        [FieldOffset(88)] public IntPtr opaque_ref;
-        [FieldOffset(96)] public AVRational time_base;
     }
 
     /// <summary>
@@ -291,10 +194,6 @@ namespace FFMpegVideoConvert
     [StructLayout(LayoutKind.Explicit, Size = 104)]
     public partial struct AVFilterLink
     {
-        [FieldOffset(0)] public IntPtr src;
-        [FieldOffset(8)] public IntPtr srcpad;
-        [FieldOffset(16)] public IntPtr dst;
-        [FieldOffset(24)] public IntPtr dstpad;
         [FieldOffset(32)] public AVMediaType type;
         [FieldOffset(36)] public int w;
         [FieldOffset(40)] public int h;
@@ -313,27 +212,14 @@ namespace FFMpegVideoConvert
     [StructLayout(LayoutKind.Explicit, Size = 168)]
     public partial struct AVFilterContext
     {
-        [FieldOffset(0)] public IntPtr av_class;
         [FieldOffset(8)] public IntPtr filter;
         [FieldOffset(16)] public IntPtr name;
         [FieldOffset(24)] public IntPtr input_pads;
         [FieldOffset(32)] public IntPtr inputs;
         [FieldOffset(40)] public uint nb_inputs;
         [FieldOffset(48)] public IntPtr output_pads;
-        [FieldOffset(56)] public IntPtr outputs;
         [FieldOffset(64)] public uint nb_outputs;
-        [FieldOffset(72)] public IntPtr priv;
         [FieldOffset(80)] public IntPtr graph;
-        [FieldOffset(88)] public int thread_type;
-        [FieldOffset(104)] public IntPtr command_queue;
-        [FieldOffset(112)] public IntPtr enable_str;
-        [FieldOffset(120)] public IntPtr enable;
-        [FieldOffset(128)] public IntPtr var_values;
-        [FieldOffset(136)] public int is_disabled;
-        [FieldOffset(144)] public IntPtr hw_device_ctx;
-        [FieldOffset(152)] public int nb_threads;
-        [FieldOffset(156)] public uint ready;
-        [FieldOffset(160)] public int extra_hw_frames;
     }
 
     /// <summary>
@@ -355,15 +241,10 @@ namespace FFMpegVideoConvert
     public partial struct AVOutputFormat
     {
         [FieldOffset(0)] public IntPtr name;
-        [FieldOffset(8)] public IntPtr long_name;
-        [FieldOffset(16)] public IntPtr mime_type;
-        [FieldOffset(24)] public IntPtr extensions;
-        [FieldOffset(32)] public AVCodecID audio_codec;
         [FieldOffset(36)] public AVCodecID video_codec;
         [FieldOffset(40)] public AVCodecID subtitle_codec;
         [FieldOffset(44)] public int flags;
         [FieldOffset(48)] public IntPtr codec_tag;
-        [FieldOffset(56)] public IntPtr priv_class;
     }
 
     /// <summary>
@@ -373,12 +254,7 @@ namespace FFMpegVideoConvert
     public partial struct AVInputFormat
     {
         [FieldOffset(0)] public IntPtr name;
-        [FieldOffset(8)] public IntPtr long_name;
         [FieldOffset(16)] public int flags;
-        [FieldOffset(24)] public IntPtr extensions;
-        [FieldOffset(32)] public IntPtr codec_tag;
-        [FieldOffset(40)] public IntPtr priv_class;
-        [FieldOffset(48)] public IntPtr mime_type;
     }
 
     /// <summary>
@@ -400,18 +276,10 @@ namespace FFMpegVideoConvert
     [StructLayout(LayoutKind.Explicit, Size = 88)]
     public partial struct AVProgram
     {
-        [FieldOffset(0)] public int id;
-        [FieldOffset(4)] public int flags;
         [FieldOffset(8)] public AVDiscard discard;
         [FieldOffset(16)] public IntPtr stream_index;
         [FieldOffset(24)] public uint nb_stream_indexes;
         [FieldOffset(32)] public IntPtr metadata;
-        [FieldOffset(40)] public int program_num;
-        [FieldOffset(44)] public int pmt_pid;
-        [FieldOffset(48)] public int pcr_pid;
-        [FieldOffset(52)] public int pmt_version;
-        [FieldOffset(56)] public long start_time;
-        [FieldOffset(64)] public long end_time;
     }
 
     /// <summary>
@@ -448,9 +316,7 @@ namespace FFMpegVideoConvert
         [FieldOffset(64)] internal int linesize_2;
         [FieldOffset(68)] internal int linesize_3;
         [FieldOffset(72)] public int type;
-        [FieldOffset(80)] public IntPtr text;
         [FieldOffset(88)] public IntPtr ass;
-        [FieldOffset(96)] public int flags;
     }
 
     /// <summary>
@@ -460,12 +326,7 @@ namespace FFMpegVideoConvert
     public partial struct AVCodecDescriptor
     {
         [FieldOffset(0)] public AVCodecID id;
-        [FieldOffset(4)] public AVMediaType type;
-        [FieldOffset(8)] public IntPtr name;
-        [FieldOffset(16)] public IntPtr long_name;
         [FieldOffset(24)] public int props;
-        [FieldOffset(32)] public IntPtr mime_types;
-        [FieldOffset(40)] public IntPtr profiles;
     }
 
     /// <summary>
@@ -486,15 +347,9 @@ namespace FFMpegVideoConvert
     [StructLayout(LayoutKind.Explicit, Size = 64)]
     public partial struct AVOption
     {
-        [FieldOffset(0)] public IntPtr name;
         [FieldOffset(8)] public IntPtr help;
-        [FieldOffset(16)] public int offset;
         [FieldOffset(20)] public AVOptionType type;
-        [FieldOffset(24)] public long default_val;
-        [FieldOffset(32)] public double min;
-        [FieldOffset(40)] public double max;
         [FieldOffset(48)] public int flags;
-        [FieldOffset(56)] public IntPtr unit;
     }
 
     /// <summary>
@@ -515,12 +370,7 @@ namespace FFMpegVideoConvert
     [StructLayout(LayoutKind.Explicit, Size = 112)]
     public partial struct AVPixFmtDescriptor
     {
-        [FieldOffset(0)] public IntPtr name;
-        [FieldOffset(8)] public byte nb_components;
-        [FieldOffset(9)] public byte log2_chroma_w;
-        [FieldOffset(10)] public byte log2_chroma_h;
         [FieldOffset(16)] public ulong flags;
-        [FieldOffset(104)] public IntPtr alias;
     }
 
     /// <summary>
@@ -530,11 +380,6 @@ namespace FFMpegVideoConvert
     public partial struct AVFilter
     {
         [FieldOffset(0)] public IntPtr name;
-        [FieldOffset(8)] public IntPtr description;
-        [FieldOffset(16)] public IntPtr inputs;
-        [FieldOffset(24)] public IntPtr outputs;
-        [FieldOffset(32)] public IntPtr priv_class;
-        [FieldOffset(40)] public int flags;
     }
 
     /// <summary>
@@ -543,25 +388,10 @@ namespace FFMpegVideoConvert
     [StructLayout(LayoutKind.Explicit, Size = 216)]
     public partial struct AVIOContext
     {
-        [FieldOffset(0)] public IntPtr av_class;
-        [FieldOffset(8)] public IntPtr buffer;
-        [FieldOffset(16)] public int buffer_size;
         [FieldOffset(24)] public IntPtr buf_ptr;
         [FieldOffset(32)] public IntPtr buf_end;
-        [FieldOffset(40)] public IntPtr opaque;
-        [FieldOffset(48)] public IntPtr read_packet;
-        [FieldOffset(56)] public IntPtr write_packet;
-        [FieldOffset(64)] public IntPtr seek;
-        [FieldOffset(72)] public long pos;
         [FieldOffset(80)] public int eof_reached;
         [FieldOffset(84)] public int error;
-        [FieldOffset(88)] public int write_flag;
-        [FieldOffset(92)] public int max_packet_size;
-        [FieldOffset(96)] public int min_packet_size;
-        [FieldOffset(144)] public int seekable;
-        [FieldOffset(148)] public int direct;
-        [FieldOffset(200)] public long bytes_read;
-        [FieldOffset(208)] public long bytes_written;
     }
 
     /// <summary>
@@ -780,15 +610,7 @@ namespace FFMpegCommon
     [StructLayout(LayoutKind.Explicit, Size = 88)]
     public partial struct AVFilterGraph
     {
-        [FieldOffset(0)] public IntPtr av_class;
         [FieldOffset(8)] public IntPtr filters;
         [FieldOffset(16)] public uint nb_filters;
-        [FieldOffset(24)] public IntPtr scale_sws_opts;
-        [FieldOffset(32)] public int thread_type;
-        [FieldOffset(36)] public int nb_threads;
-        [FieldOffset(48)] public IntPtr opaque;
-        [FieldOffset(56)] public IntPtr execute;
-        [FieldOffset(64)] public IntPtr aresample_swr_opts;
-        [FieldOffset(84)] public uint disable_auto_convert;
     }
 }

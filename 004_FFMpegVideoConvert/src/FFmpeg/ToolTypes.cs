@@ -73,15 +73,10 @@ namespace FFMpegVideoConvert
     }
 
     /// <summary>
-    /// One -map_channel: input file, stream and channel, and the output file and stream.
+    /// One -map_channel; the port only keeps the (empty) array of them, so it holds no fields.
     /// </summary>
     public class AudioChannelMap
     {
-        public int file_idx;
-        public int stream_idx;
-        public int channel_idx;
-        public int ofile_idx;
-        public int ostream_idx;
     }
 
     /// <summary>
