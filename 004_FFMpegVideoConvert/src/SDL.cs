@@ -16,8 +16,6 @@ namespace FFMpegVideoConvert
 
         /// <summary>SDL_Init flag for the timer subsystem.</summary>
         public const uint SDL_INIT_TIMER = 0x00000001;
-        /// <summary>SDL_Init flag for the audio subsystem.</summary>
-        public const uint SDL_INIT_AUDIO = 0x00000010;
         /// <summary>SDL_Init flag for the video subsystem (implies events).</summary>
         public const uint SDL_INIT_VIDEO = 0x00000020;
         /// <summary>The planar Y, U, V 4:2:0 pixel format (fourcc IYUV).</summary>

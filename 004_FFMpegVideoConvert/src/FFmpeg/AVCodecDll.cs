@@ -428,7 +428,6 @@ namespace FFMpegVideoConvert
         [DllImport(DLL)] public static extern void avcodec_parameters_free(ref IntPtr par);
         [DllImport(DLL)] public static extern int avcodec_parameters_from_context(IntPtr par, IntPtr codec);
         [DllImport(DLL)] public static extern int avcodec_parameters_to_context(IntPtr codec, IntPtr par);
-        [DllImport(DLL)] public static extern int avcodec_parameters_copy(IntPtr dst, IntPtr src);
         [DllImport(DLL)] public static extern int avcodec_send_packet(IntPtr avctx, ref AVPacket avpkt);
         [DllImport(DLL)] public static extern int avcodec_send_packet(IntPtr avctx, IntPtr avpkt);
         [DllImport(DLL)] public static extern int avcodec_receive_frame(IntPtr avctx, IntPtr frame);

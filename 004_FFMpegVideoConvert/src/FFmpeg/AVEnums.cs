@@ -249,7 +249,6 @@ namespace FFMpegVideoConvert
         public const int FKF_N_FORCED = (int)ForcedKeyframesEnum.FKF_N_FORCED;
         public const int FKF_PREV_FORCED_N = (int)ForcedKeyframesEnum.FKF_PREV_FORCED_N;
         public const int FKF_PREV_FORCED_T = (int)ForcedKeyframesEnum.FKF_PREV_FORCED_T;
-        public const int FKF_T = (int)ForcedKeyframesEnum.FKF_T;
     }
 
     /// <summary>
@@ -305,10 +304,8 @@ namespace FFMpegVideoConvert
         public const int AVFMT_NOFILE = 0x0001;
         public const int AVFMT_NEEDNUMBER = 0x0002;
         public const int AVFMT_GLOBALHEADER = 0x0040;
-        public const int AVFMT_NOTIMESTAMPS = 0x0080;
         public const int AVFMT_VARIABLE_FPS = 0x0400;
         public const int AVFMT_NOSTREAMS = 0x1000;
-        public const int AVFMT_TS_NONSTRICT = 0x20000;
     }
 
     /// <summary>
@@ -327,7 +324,6 @@ namespace FFMpegVideoConvert
     {
         public const int AV_DICT_IGNORE_SUFFIX = (int)AV_DICT.AV_DICT_IGNORE_SUFFIX;
         public const int AV_DICT_DONT_OVERWRITE = (int)AV_DICT.AV_DICT_DONT_OVERWRITE;
-        public const int AV_DICT_APPEND = (int)AV_DICT.AV_DICT_APPEND;
     }
 
     /// <summary>
@@ -353,10 +349,6 @@ namespace FFMpegVideoConvert
     public static class AVOptFlags
     {
         public const int AV_OPT_FLAG_ENCODING_PARAM = 1;
-        public const int AV_OPT_FLAG_DECODING_PARAM = 2;
-        public const int AV_OPT_FLAG_AUDIO_PARAM = 8;
-        public const int AV_OPT_FLAG_VIDEO_PARAM = 16;
-        public const int AV_OPT_FLAG_SUBTITLE_PARAM = 32;
     }
 
     /// <summary>
@@ -429,9 +421,7 @@ namespace FFMpegVideoConvert
     /// </summary>
     public static class SEEK
     {
-        public const int SEEK_SET = 0;
         public const int SEEK_CUR = 1;
-        public const int SEEK_END = 2;
     }
 
     /// <summary>

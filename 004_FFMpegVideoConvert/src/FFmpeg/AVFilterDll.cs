@@ -35,12 +35,6 @@ namespace FFMpegVideoConvert
         [DllImport(DLL)] public static extern int av_buffersink_get_frame_flags(IntPtr ctx, IntPtr frame, int flags);
         [DllImport(DLL)] public static extern AVRational av_buffersink_get_frame_rate(IntPtr ctx);
         [DllImport(DLL)] public static extern AVRational av_buffersink_get_time_base(IntPtr ctx);
-        [DllImport(DLL)] public static extern int av_buffersink_get_format(IntPtr ctx);
-        [DllImport(DLL)] public static extern int av_buffersink_get_w(IntPtr ctx);
-        [DllImport(DLL)] public static extern int av_buffersink_get_h(IntPtr ctx);
-        [DllImport(DLL)] public static extern int av_buffersink_get_sample_rate(IntPtr ctx);
-        [DllImport(DLL)] public static extern int av_buffersink_get_channels(IntPtr ctx);
-        [DllImport(DLL)] public static extern ulong av_buffersink_get_channel_layout(IntPtr ctx);
         [DllImport(DLL)] public static extern void av_buffersink_set_frame_size(IntPtr ctx, uint frame_size);
         [DllImport(DLL)] public static extern int av_buffersrc_add_frame_flags(IntPtr ctx, IntPtr frame, int flags);
         [DllImport(DLL)] public static extern int av_buffersrc_add_frame(IntPtr ctx, IntPtr frame);
@@ -71,9 +65,6 @@ namespace FFMpegVideoConvert
 
         [DllImport(DLL)] public static extern void sws_freeContext(IntPtr swsContext);
         [DllImport(DLL)] public static extern IntPtr sws_get_class();
-        [DllImport(DLL)] public static extern IntPtr sws_getCachedContext(IntPtr context, int srcW, int srcH, AVPixelFormat srcFormat, int dstW, int dstH, AVPixelFormat dstFormat, int flags, IntPtr srcFilter, IntPtr dstFilter, IntPtr param);
-        [DllImport(DLL)] public static extern int sws_scale(IntPtr c, IntPtr srcSlice, int[] srcStride, int srcSliceY, int srcSliceH, IntPtr dst, int[] dstStride);
-        [DllImport(DLL)] public static extern int sws_scale(IntPtr c, IntPtr[] srcSlice, int[] srcStride, int srcSliceY, int srcSliceH, IntPtr[] dst, int[] dstStride);
         [DllImport(DLL)] public static extern uint swscale_version();
     }
 

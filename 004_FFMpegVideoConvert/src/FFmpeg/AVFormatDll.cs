@@ -315,12 +315,10 @@ namespace FFMpegVideoConvert
         [DllImport(DLL)] public static extern int av_filename_number_test(string filename);
         [DllImport(DLL)] public static extern int av_find_best_stream(IntPtr ic, AVMediaType type, int wanted_stream_nb, int related_stream, IntPtr decoder_ret, int flags);
         [DllImport(DLL)] public static extern IntPtr av_find_input_format(string short_name);
-        [DllImport(DLL)] public static extern IntPtr av_guess_format(string short_name, string filename, string mime_type);
         [DllImport(DLL)] public static extern IntPtr av_find_program_from_stream(IntPtr ic, IntPtr last, int s);
         [DllImport(DLL)] public static extern void av_format_inject_global_side_data(IntPtr s);
         [DllImport(DLL)] public static extern AVCodecID av_guess_codec(IntPtr fmt, string short_name, string filename, string mime_type, AVMediaType type);
         [DllImport(DLL)] public static extern int av_interleaved_write_frame(IntPtr s, ref AVPacket pkt);
-        [DllImport(DLL)] public static extern int av_interleaved_write_frame(IntPtr s, IntPtr pkt);
         [DllImport(DLL)] public static extern void av_pkt_dump_log2(IntPtr avcl, int level, ref AVPacket pkt, int dump_payload, IntPtr st);
         [DllImport(DLL)] public static extern int av_read_frame(IntPtr s, ref AVPacket pkt);
         [DllImport(DLL)] public static extern int av_read_pause(IntPtr s);
@@ -330,8 +328,6 @@ namespace FFMpegVideoConvert
         [DllImport(DLL)] public static extern int avio_closep(ref IntPtr s);
         [DllImport(DLL)] public static extern int avio_feof(IntPtr s);
         [DllImport(DLL)] public static extern IntPtr avio_find_protocol_name(string url);
-        [DllImport(DLL)] public static extern int avio_open2(ref IntPtr s, string url, int flags, ref AVIOInterruptCB int_cb, IntPtr options);
-        [DllImport(DLL)] public static extern int avio_open2(ref IntPtr s, string url, int flags, ref AVIOInterruptCB int_cb, ref IntPtr options);
         [DllImport(DLL)] public static extern int avio_open_dyn_buf(ref IntPtr s);
         [DllImport(DLL)] public static extern int avio_read(IntPtr s, byte[] buf, int size);
         [DllImport(DLL)] public static extern int avio_read(IntPtr s, IntPtr buf, int size);
