@@ -120,10 +120,7 @@ namespace FFMpegVideoConvert
         }
 
         /// <summary>The packet's side data of that type, or null.</summary>
-        public static IntPtr av_packet_get_side_data(ref AVPacket pkt, int type, IntPtr size)
-        {
-            return av_packet_get_side_data_native(ref pkt, type, size);
-        }
+        [DllImport(DLL)] public static extern IntPtr av_packet_get_side_data(ref AVPacket pkt, int type, IntPtr size);
 
         /// <summary>Adds side data of that type and size to the packet.</summary>
         public static IntPtr av_packet_new_side_data(ref AVPacket pkt, int type, int size)
@@ -397,17 +394,11 @@ namespace FFMpegVideoConvert
             }
         }
 
-        /// <summary>Runs the real FFT on the samples in place.</summary>
-        public static void av_rdft_calc(IntPtr s, IntPtr data)
-        {
-            av_rdft_calc_native(s, data);
-        }
-
-        [DllImport(DLL, EntryPoint = "av_packet_get_side_data")] private static extern IntPtr av_packet_get_side_data_native(ref AVPacket pkt, int type, IntPtr size);
         [DllImport(DLL, EntryPoint = "av_packet_new_side_data")] private static extern IntPtr av_packet_new_side_data_native(ref AVPacket pkt, int type, UIntPtr size);
         [DllImport(DLL, EntryPoint = "avcodec_close")] private static extern int avcodec_close_native(IntPtr avctx);
         [DllImport(DLL, EntryPoint = "avcodec_flush_buffers")] private static extern void avcodec_flush_buffers_native(IntPtr avctx);
-        [DllImport(DLL, EntryPoint = "av_rdft_calc")] private static extern void av_rdft_calc_native(IntPtr s, IntPtr data);
+        /// <summary>Runs the real FFT on the samples in place.</summary>
+        [DllImport(DLL)] public static extern void av_rdft_calc(IntPtr s, IntPtr data);
         [DllImport(DLL)] public static extern IntPtr av_rdft_init(int nbits, RDFTransformType trans);
         [DllImport(DLL)] public static extern void av_rdft_end(IntPtr s);
         [DllImport(DLL)] public static extern void av_init_packet(ref AVPacket pkt);

@@ -202,15 +202,12 @@ namespace FFMpegVideoConvert
         }
 
         /// <summary>Whether the native stream st matches spec (1, 0 or an error).</summary>
-        public static int avformat_match_stream_specifier(ref AVFormatContext s, IntPtr st, string spec)
-        {
-            return avformat_match_stream_specifier_native(ref s, st, spec);
-        }
+        [DllImport(DLL)] public static extern int avformat_match_stream_specifier(ref AVFormatContext s, IntPtr st, string spec);
 
         /// <summary>Whether the stream (a copy; its native stream is used) matches spec.</summary>
         public static int avformat_match_stream_specifier(ref AVFormatContext s, ref AVStream st, string spec)
         {
-            return avformat_match_stream_specifier_native(ref s, native_stream(ref s, ref st), spec);
+            return avformat_match_stream_specifier(ref s, native_stream(ref s, ref st), spec);
         }
 
         /// <summary>The frame rate of the stream (a copy; its native stream is used).</summary>
@@ -220,10 +217,7 @@ namespace FFMpegVideoConvert
         }
 
         /// <summary>The sample aspect ratio of the native stream (and frame).</summary>
-        public static AVRational av_guess_sample_aspect_ratio(IntPtr format, IntPtr stream, IntPtr frame)
-        {
-            return av_guess_sample_aspect_ratio_native(format, stream, frame);
-        }
+        [DllImport(DLL)] public static extern AVRational av_guess_sample_aspect_ratio(IntPtr format, IntPtr stream, IntPtr frame);
 
         /// <summary>The sample aspect ratio of the stream (a copy; its native stream is used) and frame.</summary>
         public static AVRational av_guess_sample_aspect_ratio(IntPtr format, ref AVStream stream, ref AVFrame frame)
@@ -294,9 +288,7 @@ namespace FFMpegVideoConvert
         [DllImport(DLL, EntryPoint = "avformat_free_context")] private static extern void avformat_free_context_native(IntPtr s);
         [DllImport(DLL, EntryPoint = "avformat_open_input")] private static extern int avformat_open_input_native(ref IntPtr ps, byte[] url, IntPtr fmt, IntPtr options);
         [DllImport(DLL, EntryPoint = "avformat_open_input")] private static extern int avformat_open_input_ref(ref IntPtr ps, byte[] url, IntPtr fmt, ref IntPtr options);
-        [DllImport(DLL, EntryPoint = "avformat_match_stream_specifier")] private static extern int avformat_match_stream_specifier_native(ref AVFormatContext s, IntPtr st, string spec);
         [DllImport(DLL, EntryPoint = "av_guess_frame_rate")] private static extern AVRational av_guess_frame_rate_native(IntPtr ctx, IntPtr stream, IntPtr frame);
-        [DllImport(DLL, EntryPoint = "av_guess_sample_aspect_ratio")] private static extern AVRational av_guess_sample_aspect_ratio_native(IntPtr format, IntPtr stream, IntPtr frame);
         [DllImport(DLL, EntryPoint = "av_guess_sample_aspect_ratio")] private static extern AVRational av_guess_sample_aspect_ratio_ref(IntPtr format, IntPtr stream, ref AVFrame frame);
         [DllImport(DLL, EntryPoint = "avio_open")] private static extern int avio_open_native(ref IntPtr s, byte[] url, int flags);
         [DllImport(DLL, EntryPoint = "avio_open2")] private static extern int avio_open2_bytes(ref IntPtr s, byte[] url, int flags, ref AVIOInterruptCB int_cb, ref IntPtr options);
