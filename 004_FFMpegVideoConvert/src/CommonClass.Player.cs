@@ -46,7 +46,7 @@ namespace FFMpegVideoConvert
             }
             try
             {
-                if ((ret = AVFormatDll.avformat_find_stream_info(ic, IntPtr.Zero)) < 0)
+                if ((ret = Lock_Avformat_Find_Stream_Info(ic, null)) < 0)
                     return ret;
                 AVFormatContext fc = (AVFormatContext)Marshal.PtrToStructure(ic, typeof(AVFormatContext));
                 AVInputFormat iformat = (AVInputFormat)Marshal.PtrToStructure(fc.iformat, typeof(AVInputFormat));
