@@ -202,15 +202,12 @@ namespace FFMpegVideoConvert
         }
 
         /// <summary>Whether the native stream st matches spec (1, 0 or an error).</summary>
-        public static int avformat_match_stream_specifier(ref AVFormatContext s, IntPtr st, string spec)
-        {
-            return avformat_match_stream_specifier_native(ref s, st, spec);
-        }
+        [DllImport(DLL)] public static extern int avformat_match_stream_specifier(ref AVFormatContext s, IntPtr st, string spec);
 
         /// <summary>Whether the stream (a copy; its native stream is used) matches spec.</summary>
         public static int avformat_match_stream_specifier(ref AVFormatContext s, ref AVStream st, string spec)
         {
-            return avformat_match_stream_specifier_native(ref s, native_stream(ref s, ref st), spec);
+            return avformat_match_stream_specifier(ref s, native_stream(ref s, ref st), spec);
         }
 
         /// <summary>The frame rate of the stream (a copy; its native stream is used).</summary>
@@ -220,10 +217,7 @@ namespace FFMpegVideoConvert
         }
 
         /// <summary>The sample aspect ratio of the native stream (and frame).</summary>
-        public static AVRational av_guess_sample_aspect_ratio(IntPtr format, IntPtr stream, IntPtr frame)
-        {
-            return av_guess_sample_aspect_ratio_native(format, stream, frame);
-        }
+        [DllImport(DLL)] public static extern AVRational av_guess_sample_aspect_ratio(IntPtr format, IntPtr stream, IntPtr frame);
 
         /// <summary>The sample aspect ratio of the stream (a copy; its native stream is used) and frame.</summary>
         public static AVRational av_guess_sample_aspect_ratio(IntPtr format, ref AVStream stream, ref AVFrame frame)
@@ -294,9 +288,7 @@ namespace FFMpegVideoConvert
         [DllImport(DLL, EntryPoint = "avformat_free_context")] private static extern void avformat_free_context_native(IntPtr s);
         [DllImport(DLL, EntryPoint = "avformat_open_input")] private static extern int avformat_open_input_native(ref IntPtr ps, byte[] url, IntPtr fmt, IntPtr options);
         [DllImport(DLL, EntryPoint = "avformat_open_input")] private static extern int avformat_open_input_ref(ref IntPtr ps, byte[] url, IntPtr fmt, ref IntPtr options);
-        [DllImport(DLL, EntryPoint = "avformat_match_stream_specifier")] private static extern int avformat_match_stream_specifier_native(ref AVFormatContext s, IntPtr st, string spec);
         [DllImport(DLL, EntryPoint = "av_guess_frame_rate")] private static extern AVRational av_guess_frame_rate_native(IntPtr ctx, IntPtr stream, IntPtr frame);
-        [DllImport(DLL, EntryPoint = "av_guess_sample_aspect_ratio")] private static extern AVRational av_guess_sample_aspect_ratio_native(IntPtr format, IntPtr stream, IntPtr frame);
         [DllImport(DLL, EntryPoint = "av_guess_sample_aspect_ratio")] private static extern AVRational av_guess_sample_aspect_ratio_ref(IntPtr format, IntPtr stream, ref AVFrame frame);
         [DllImport(DLL, EntryPoint = "avio_open")] private static extern int avio_open_native(ref IntPtr s, byte[] url, int flags);
         [DllImport(DLL, EntryPoint = "avio_open2")] private static extern int avio_open2_bytes(ref IntPtr s, byte[] url, int flags, ref AVIOInterruptCB int_cb, ref IntPtr options);
@@ -315,12 +307,10 @@ namespace FFMpegVideoConvert
         [DllImport(DLL)] public static extern int av_filename_number_test(string filename);
         [DllImport(DLL)] public static extern int av_find_best_stream(IntPtr ic, AVMediaType type, int wanted_stream_nb, int related_stream, IntPtr decoder_ret, int flags);
         [DllImport(DLL)] public static extern IntPtr av_find_input_format(string short_name);
-        [DllImport(DLL)] public static extern IntPtr av_guess_format(string short_name, string filename, string mime_type);
         [DllImport(DLL)] public static extern IntPtr av_find_program_from_stream(IntPtr ic, IntPtr last, int s);
         [DllImport(DLL)] public static extern void av_format_inject_global_side_data(IntPtr s);
         [DllImport(DLL)] public static extern AVCodecID av_guess_codec(IntPtr fmt, string short_name, string filename, string mime_type, AVMediaType type);
         [DllImport(DLL)] public static extern int av_interleaved_write_frame(IntPtr s, ref AVPacket pkt);
-        [DllImport(DLL)] public static extern int av_interleaved_write_frame(IntPtr s, IntPtr pkt);
         [DllImport(DLL)] public static extern void av_pkt_dump_log2(IntPtr avcl, int level, ref AVPacket pkt, int dump_payload, IntPtr st);
         [DllImport(DLL)] public static extern int av_read_frame(IntPtr s, ref AVPacket pkt);
         [DllImport(DLL)] public static extern int av_read_pause(IntPtr s);
@@ -330,8 +320,6 @@ namespace FFMpegVideoConvert
         [DllImport(DLL)] public static extern int avio_closep(ref IntPtr s);
         [DllImport(DLL)] public static extern int avio_feof(IntPtr s);
         [DllImport(DLL)] public static extern IntPtr avio_find_protocol_name(string url);
-        [DllImport(DLL)] public static extern int avio_open2(ref IntPtr s, string url, int flags, ref AVIOInterruptCB int_cb, IntPtr options);
-        [DllImport(DLL)] public static extern int avio_open2(ref IntPtr s, string url, int flags, ref AVIOInterruptCB int_cb, ref IntPtr options);
         [DllImport(DLL)] public static extern int avio_open_dyn_buf(ref IntPtr s);
         [DllImport(DLL)] public static extern int avio_read(IntPtr s, byte[] buf, int size);
         [DllImport(DLL)] public static extern int avio_read(IntPtr s, IntPtr buf, int size);
