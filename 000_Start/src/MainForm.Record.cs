@@ -148,7 +148,6 @@ namespace Zenvitor
                 FrameRate = RecorderConfig.RecVideoFrameRate,
                 AudioInput = RecordEnv.UsingAudioInput,
                 AudioQuality = RecordEnv.UsingAudioQuality,
-                AudioFormat = RecordEnv.UsingAudioFormat,
             };
             if (!RecordEnv.DoRecord(option))
             {

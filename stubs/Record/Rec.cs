@@ -40,9 +40,6 @@ namespace Zenvitor.Utils.Record
 
             /// <summary>The sound quality.</summary>
             public enumAudioQuality AudioQuality { get; set; }
-
-            /// <summary>One of <see cref="RecAudio.OutputFormats"/>.</summary>
-            public string AudioFormat { get; set; }
         }
 
         private static Process recorder;
