@@ -121,7 +121,7 @@ namespace Zenvitor.Utils.Record
             CultureInfo ci = CultureInfo.InvariantCulture;
             StringBuilder args = new StringBuilder("-hide_banner -nostats");
             args.AppendFormat(ci, " -f x11grab -framerate {0} -video_size {1}x{2} -draw_mouse 1 -i {3}+{4},{5}",
-                option.FrameRate > 0 ? option.FrameRate : 25f, option.Region.Width, option.Region.Height,
+                option.FrameRate, option.Region.Width, option.Region.Height,
                 Environment.GetEnvironmentVariable("DISPLAY") ?? ":0", option.Region.X, option.Region.Y);
             bool withAudio = option.AudioInput != enumAudioInput.None;
             if (withAudio)
@@ -130,7 +130,7 @@ namespace Zenvitor.Utils.Record
                 args.Append(" -re -f lavfi -i anullsrc=r=44100:cl=stereo");
             }
             args.Append(RecVideo.EncoderArguments(option.VideoCodec));
-            args.AppendFormat(ci, " -b:v {0}k", option.Bitrate > 0 ? option.Bitrate : 2000);
+            args.AppendFormat(ci, " -b:v {0}k", option.Bitrate);
             if (withAudio)
             {
                 args.AppendFormat(ci, " -af volume={0:0.###} -c:a libmp3lame -b:a {1}k", volume, RecAudio.QualityBitrate(option.AudioQuality));
@@ -209,7 +209,6 @@ namespace Zenvitor.Utils.Record
             if (!p.WaitForExit(15000))
             {
                 p.Kill();
-                p.WaitForExit();
             }
             p.WaitForExit();
             bool ok = p.ExitCode == 0;
