@@ -1,5 +1,5 @@
-using System;
 using System.Windows.Forms;
+using Zenvitor.WinAPI;
 
 namespace Zenvitor.ScreenRecorder.BaseForms
 {
@@ -27,7 +27,7 @@ namespace Zenvitor.ScreenRecorder.BaseForms
             if (DisableUserClose && m.Msg == WM_SYSCOMMAND && ((int)m.WParam & 0xFFF0) == SC_CLOSE)
             {
                 // Mono turns the window manager's close into SC_CLOSE and then WM_CLOSE: that one goes too.
-                refuseClose = Environment.OSVersion.Platform != PlatformID.Win32NT;
+                refuseClose = !Win32.IsWindows;
                 return;
             }
             if (m.Msg == WM_CLOSE && refuseClose)

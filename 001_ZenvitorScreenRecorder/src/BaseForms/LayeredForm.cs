@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using Zenvitor.WinAPI;
 
 namespace Zenvitor.ScreenRecorder.BaseForms
 {
@@ -41,7 +42,6 @@ namespace Zenvitor.ScreenRecorder.BaseForms
         [DllImport("gdi32.dll")]
         private static extern bool DeleteObject(IntPtr hObject);
 
-        private static readonly bool isWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
         private Bitmap shownBitmap;
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace Zenvitor.ScreenRecorder.BaseForms
             get
             {
                 CreateParams cp = base.CreateParams;
-                if (isWindows)
+                if (Win32.IsWindows)
                 {
                     cp.ExStyle |= WS_EX_LAYERED;
                 }
@@ -74,7 +74,7 @@ namespace Zenvitor.ScreenRecorder.BaseForms
         /// </summary>
         public void UpdateLayeredWindow(Bitmap bitmap)
         {
-            if (!isWindows)
+            if (!Win32.IsWindows)
             {
                 Bitmap old = shownBitmap;
                 shownBitmap = new Bitmap(bitmap);

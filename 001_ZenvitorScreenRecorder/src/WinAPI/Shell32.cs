@@ -75,7 +75,7 @@ namespace Zenvitor.WinAPI
         /// </summary>
         public static int SHFileOperation(ref SHFILEOPSTRUCT lpFileOp)
         {
-            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            if (Win32.IsWindows)
             {
                 return NativeSHFileOperation(ref lpFileOp);
             }
