@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using Zenvitor.ScreenCaptureImage;
 
 namespace Zenvitor.ScreenRecorder.Edit
 {
@@ -261,8 +262,7 @@ namespace Zenvitor.ScreenRecorder.Edit
 		{
 			get
 			{
-				return Rectangle.FromLTRB(Math.Min(Location.X, EndPoint.X), Math.Min(Location.Y, EndPoint.Y),
-					Math.Max(Location.X, EndPoint.X), Math.Max(Location.Y, EndPoint.Y));
+				return GuiRectangle.GetGuiRectangle(Location.X, Location.Y, Width, Height);
 			}
 		}
 	}

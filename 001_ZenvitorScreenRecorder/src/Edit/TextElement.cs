@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using Zenvitor.ScreenCaptureImage;
 using Zenvitor.WinAPI;
 
 namespace Zenvitor.ScreenRecorder.Edit
@@ -55,9 +56,8 @@ namespace Zenvitor.ScreenRecorder.Edit
 		{
 			get
 			{
-				Rectangle bounds = IsEditing ? new Rectangle(Location, inputForm.Size) : new Rectangle(Location, Size);
-				return Rectangle.FromLTRB(Math.Min(bounds.Left, bounds.Right), Math.Min(bounds.Top, bounds.Bottom),
-					Math.Max(bounds.Left, bounds.Right), Math.Max(bounds.Top, bounds.Bottom));
+				Size size = IsEditing ? inputForm.Size : Size;
+				return GuiRectangle.GetGuiRectangle(Location.X, Location.Y, size.Width, size.Height);
 			}
 		}
 
