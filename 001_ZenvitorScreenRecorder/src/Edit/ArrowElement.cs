@@ -1,26 +1,17 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 
 namespace Zenvitor.ScreenRecorder.Edit
 {
 	/// <summary>
 	/// A line from Location with a filled arrow head at the end point.
 	/// </summary>
-	public class ArrowElement : EditElement
+	public class ArrowElement : LineElement
 	{
 		/// <summary>
 		/// Half the opening angle of the head, in radians (25 degrees).
 		/// </summary>
 		private const double HeadAngle = 25 * Math.PI / 180;
-
-		/// <inheritdoc/>
-		protected override GraphicsPath CreatePath()
-		{
-			GraphicsPath path = new GraphicsPath();
-			path.AddLine(Location, EndPoint);
-			return path;
-		}
 
 		/// <summary>
 		/// The line, ended short of the tip so the head keeps its point, then the head.
