@@ -31,7 +31,6 @@ namespace Zenvitor.ScreenCaptureImage
     {
         private readonly int defaultFrames;
         private readonly EasingType easingType;
-        private readonly EasingMode easingMode;
         private Rectangle first;
         private Rectangle last;
         private int frames;
@@ -47,7 +46,6 @@ namespace Zenvitor.ScreenCaptureImage
             Current = first;
             this.frames = defaultFrames = Math.Max(1, frames);
             this.easingType = easingType;
-            this.easingMode = easingMode;
         }
 
         /// <summary>The rectangle of the current frame.</summary>
@@ -98,7 +96,7 @@ namespace Zenvitor.ScreenCaptureImage
         private double Ease(double t)
         {
             // EaseOut is the only mode.
-            return easingMode == EasingMode.EaseOut ? 1 - Math.Pow(1 - t, (int)easingType) : t;
+            return 1 - Math.Pow(1 - t, (int)easingType);
         }
 
         private static int Step(int from, int to, double k)
