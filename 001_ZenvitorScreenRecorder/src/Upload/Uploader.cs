@@ -7,12 +7,6 @@ namespace Zenvitor.Net.Upload
     /// </summary>
     public enum UploadStatus
     {
-        /// <summary>The file is being sent.</summary>
-        Uploading,
-
-        /// <summary>The file has been sent.</summary>
-        Completed,
-
         /// <summary>The upload was cancelled.</summary>
         Cancel,
 
