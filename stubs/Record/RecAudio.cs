@@ -95,6 +95,9 @@ namespace Zenvitor.Utils.Record
         /// <summary>The default choices.</summary>
         public static DefaultOption DefaultOptions { get; private set; }
 
+        /// <summary>
+        /// Fills the lists.
+        /// </summary>
         internal static void Load()
         {
             AudioDevices = new[]
@@ -108,6 +111,9 @@ namespace Zenvitor.Utils.Record
             DefaultOptions = new DefaultOption { Input = enumAudioInput.SystemSound, Quality = enumAudioQuality.Medium };
         }
 
+        /// <summary>
+        /// Empties the lists (back to null).
+        /// </summary>
         internal static void Unload()
         {
             AudioDevices = null;

@@ -40,6 +40,9 @@ namespace Zenvitor.Utils.Record
         /// <summary>The default choices.</summary>
         public static DefaultOption DefaultOptions { get; private set; }
 
+        /// <summary>
+        /// Fills the lists.
+        /// </summary>
         internal static void Load()
         {
             VideoPresetRegions = new[] { "320x240", "640x480", "800x600", "1024x768", "HD 1280x720", "Full HD 1920x1080" };
@@ -50,6 +53,9 @@ namespace Zenvitor.Utils.Record
             DefaultOptions = new DefaultOption { VideoCodec = "H264", Bitrate = 2000, FrameRate = 25f };
         }
 
+        /// <summary>
+        /// Empties the lists (back to null).
+        /// </summary>
         internal static void Unload()
         {
             VideoPresetRegions = VideoCodecs = OutputFormats = null;

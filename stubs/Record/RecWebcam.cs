@@ -19,6 +19,9 @@ namespace Zenvitor.Utils.Record
         /// <summary>The webcams found, one for each /dev/videoN.</summary>
         public static WebCamDevice[] WebCamDevices { get; private set; }
 
+        /// <summary>
+        /// Fills the lists.
+        /// </summary>
         internal static void Load()
         {
             string[] nodes = Directory.Exists("/dev") ? Directory.GetFiles("/dev", "video*") : new string[0];
@@ -30,6 +33,9 @@ namespace Zenvitor.Utils.Record
                 .ToArray();
         }
 
+        /// <summary>
+        /// Empties the lists (back to null).
+        /// </summary>
         internal static void Unload()
         {
             if (WebCamDevices != null)

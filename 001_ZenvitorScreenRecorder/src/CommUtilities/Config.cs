@@ -42,6 +42,9 @@ namespace Zenvitor.CommUtilities
             }
         }
 
+        /// <summary>
+        /// For derived configurations; the members are static.
+        /// </summary>
         protected Config() { }
     }
 }

@@ -12,22 +12,34 @@ namespace Zenvitor.CommUtilities
         private readonly string version;
         private readonly object writeLock = new object();
 
+        /// <summary>
+        /// A log that appends to the file, each line marked with the version.
+        /// </summary>
         public Log(string logFilePath, string version)
         {
             this.logFilePath = logFilePath;
             this.version = version;
         }
 
+        /// <summary>
+        /// Logs an information.
+        /// </summary>
         public void i(string className, string funcName, string message)
         {
             Write("INFO", className, funcName, message);
         }
 
+        /// <summary>
+        /// Logs a warning.
+        /// </summary>
         public void w(string className, string funcName, string message)
         {
             Write("WARN", className, funcName, message);
         }
 
+        /// <summary>
+        /// Logs an error.
+        /// </summary>
         public void e(string className, string funcName, string message)
         {
             Write("ERROR", className, funcName, message);

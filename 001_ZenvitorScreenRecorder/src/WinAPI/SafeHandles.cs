@@ -84,15 +84,24 @@ namespace Zenvitor.WinAPI
             return Win32.IsWindows ? DeleteDC(handle) : DeviceContext.Delete(handle);
         }
 
+        /// <summary>
+        /// Runs an action once, on the first Dispose.
+        /// </summary>
         private sealed class Restorer : IDisposable
         {
             private Action restore;
 
+            /// <summary>
+            /// Runs restore when disposed.
+            /// </summary>
             public Restorer(Action restore)
             {
                 this.restore = restore;
             }
 
+            /// <summary>
+            /// Runs the action, the first time only.
+            /// </summary>
             public void Dispose()
             {
                 if (restore != null)
@@ -116,6 +125,9 @@ namespace Zenvitor.WinAPI
         {
         }
 
+        /// <summary>
+        /// Off Windows: holds the bitmap, the handle a libgdiplus copy of it.
+        /// </summary>
         internal SafeDibSectionHandle(Bitmap bitmap)
             : base(true)
         {
@@ -161,6 +173,9 @@ namespace Zenvitor.WinAPI
         {
         }
 
+        /// <summary>
+        /// Wraps an icon handle with the hotspot of the cursor it was made from.
+        /// </summary>
         internal SafeIconHandle(IntPtr hIcon, Point hotSpot)
             : base(true)
         {

@@ -35,12 +35,15 @@ namespace Zenvitor.WinAPI
             }
         }
 
+        /// <summary>Opens a connection to the display (IntPtr.Zero: $DISPLAY).</summary>
         [DllImport("libX11.so.6")]
         public static extern IntPtr XOpenDisplay(IntPtr name);
 
+        /// <summary>Closes a connection.</summary>
         [DllImport("libX11.so.6")]
         public static extern int XCloseDisplay(IntPtr display);
 
+        /// <summary>Sends the requests waiting on the connection.</summary>
         [DllImport("libX11.so.6")]
         public static extern int XFlush(IntPtr display);
 
@@ -61,9 +64,11 @@ namespace Zenvitor.WinAPI
             }
         }
 
+        /// <summary>Frees data that Xlib returned.</summary>
         [DllImport("libX11.so.6")]
         public static extern int XFree(IntPtr data);
 
+        /// <summary>The root, the parent and the children (free them with XFree) of a window.</summary>
         [DllImport("libX11.so.6")]
         public static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
 
