@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
 using Zenvitor.CommUtilities;
@@ -54,12 +55,42 @@ namespace Tests
             Run("ffmpeg", "-loglevel error -f lavfi -i testsrc=size=160x120:rate=10 -t 2 -c:v mpeg4 \"" + Path.Combine(temp, "Sample.mp4") + "\"");
             string site = "http://127.0.0.1:" + Next(Serve("videosite/server.py", temp));
 
-            VideoInfo[] infos = new YTHelper().GetInfos(site + "/watch?v=Sample.mp4");
+            VideoInfo[] infos = AsNormalUser(() => new YTHelper().GetInfos(site + "/watch?v=Sample.mp4"));
             Assert.Equal("Sample", infos[0].Title);
             Assert.Equal(2.0, double.Parse(infos[0].Duration, CultureInfo.InvariantCulture), 1);
             Assert.Contains(infos[0].Formats, f => f.Url == site + "/Sample.mp4");
 
-            Assert.Null(new YTHelper().GetInfos(site + "/watch?v=Missing.mp4"));
+            Assert.Null(AsNormalUser(() => new YTHelper().GetInfos(site + "/watch?v=Missing.mp4")));
+        }
+
+        [DllImport("libc")]
+        private static extern int capget(int[] header, int[] data);
+
+        [DllImport("libc")]
+        private static extern int capset(int[] header, int[] data);
+
+        /// <summary>
+        /// Runs the call on a thread without CAP_SYS_NICE (capabilities are a thread's own), so that,
+        /// as for a normal user, raising a process's priority is refused.
+        /// </summary>
+        private static T AsNormalUser<T>(Func<T> call)
+        {
+            T result = default(T);
+            int dropped = -1;
+            Thread thread = new Thread(() =>
+            {
+                // Version 3 header for this thread; effective, permitted, inheritable of caps 0-31, then 32-63.
+                int[] header = { 0x20080522, 0 };
+                int[] data = new int[6];
+                capget(header, data);
+                data[0] &= ~(1 << 23);
+                dropped = capset(header, data);
+                result = call();
+            });
+            thread.Start();
+            thread.Join();
+            Assert.Equal(0, dropped);
+            return result;
         }
 
         [Fact]

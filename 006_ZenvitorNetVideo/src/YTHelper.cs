@@ -91,7 +91,14 @@ namespace Zenvitor.Net.Video
 
                 // 开启线程
                 proc.Start();
-                proc.PriorityClass = ProcessPriorityClass.High;
+                try
+                {
+                    proc.PriorityClass = ProcessPriorityClass.High;
+                }
+                catch (Win32Exception)
+                {
+                    // Raising the priority needs a privilege that a normal user lacks: the helper runs as it is.
+                }
                 proc.BeginOutputReadLine();
                 proc.BeginErrorReadLine();
 
@@ -310,7 +317,14 @@ namespace Zenvitor.Net.Video
 
                 // 开启线程
                 proc.Start();
-                proc.PriorityClass = ProcessPriorityClass.High;
+                try
+                {
+                    proc.PriorityClass = ProcessPriorityClass.High;
+                }
+                catch (Win32Exception)
+                {
+                    // Raising the priority needs a privilege that a normal user lacks: the helper runs as it is.
+                }
                 proc.BeginOutputReadLine();
                 proc.BeginErrorReadLine();
 
