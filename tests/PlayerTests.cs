@@ -162,6 +162,29 @@ namespace Tests
         }
 
         [Fact]
+        public void ASecondFileOpenedAfterACollectionPlaysToItsEnd()
+        {
+            WithPictureBox((player, box) =>
+            {
+                // As the Play tab opens one file after another in the same player.
+                Recorder first = new Recorder(player);
+                Assert.Equal(0, player.Open(box, clip, true, true));
+                first.WaitFor(() => first.Last > 0.3, 10);
+                player.Stop();
+                Recorder second = new Recorder(player);
+                Assert.Equal(0, player.Open(box, clip, true, true));
+                // Collections while it plays: what native code calls back must stay alive.
+                second.WaitFor(() =>
+                {
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
+                    return second.Has(Taskstate.FINISH);
+                }, 10);
+                Assert.True(second.Events.Max(e => e.currentTime) > 1.5);
+            });
+        }
+
+        [Fact]
         public void MissingFileGivesTheError()
         {
             WithPictureBox((player, box) =>

@@ -53,7 +53,13 @@ namespace Zenvitor
             });
             AddButton(bar, "Play", () => player.Play());
             AddButton(bar, "Pause", () => player.Pause());
-            AddButton(bar, "Stop", () => { player.Stop(); seek.Value = 0; });
+            AddButton(bar, "Stop", () =>
+            {
+                // The player's last report (FINISH) comes after Stop: it would move the bar to the end.
+                player.VideoPlayProgressEvent -= progress;
+                player.Stop();
+                seek.Value = 0;
+            });
             AddButton(bar, "-10 s", () => player.forward_backward_video(-10));
             AddButton(bar, "+10 s", () => player.forward_backward_video(10));
             AddButton(bar, "Step", () => player.step_to_next_frame());

@@ -557,9 +557,11 @@ namespace FFMpegVideoConvert
             {
                 if (value != null)
                 {
+                    // By reference: two delegates of one method on one object are Equal, yet each
+                    // has its own entry point, which lives only as long as that delegate.
                     lock (alive)
                     {
-                        if (!alive.Contains(value))
+                        if (!alive.Exists(d => ReferenceEquals(d, value)))
                             alive.Add(value);
                     }
                 }
