@@ -3,9 +3,13 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using FFMpegVideoConvert;
 using Xunit;
+using Zenvitor;
+using Zenvitor.VideoConverter.Controls.WControl;
 
 namespace Tests
 {
@@ -95,6 +99,42 @@ namespace Tests
             Assert.Equal(0, Convert(task, events, errors));
             Probe(copy, "codec_name=h264", "codec_name=aac", "width=640", "sample_rate=48000");
             Assert.Equal("50", Frames(copy));
+        }
+
+        [Fact]
+        public void EachConversionOfTheConvertTabStartsFromTheGridsSettings()
+        {
+            string both = MakeClip("tab-both.mp4", "-f lavfi -i testsrc=size=320x240:rate=25 -f lavfi -i sine -t 1 -c:v libx264 -pix_fmt yuv420p -c:a aac");
+            string tone = MakeClip("tab-tone.wav", "-f lavfi -i sine -t 1");
+            string sbs = MakeClip("tab-sbs.mkv", "-f lavfi -i testsrc=size=320x120:rate=25 -t 1 -c:v mpeg4");
+            Program.Setup();
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                TabPage page = form.Controls.OfType<TabControl>().Single().TabPages[0];
+                TextBox[] files = page.Controls.OfType<TextBox>().ToArray();
+                ConvertTask settings = (ConvertTask)page.Controls.OfType<PropertyGrid>().Single().SelectedObject;
+                WImageCheckBoxMainConvert button = page.Controls.OfType<WImageCheckBoxMainConvert>().Single();
+                // As the user does it: input and output in their boxes, Convert, then wait till it can be clicked again.
+                Func<string, string, string> convert = (input, output) =>
+                {
+                    files[0].Text = input;
+                    files[1].Text = Path.Combine(Dir, output);
+                    button.PerformClick();
+                    Stopwatch watch = Stopwatch.StartNew();
+                    while (!button.Enabled && watch.ElapsedMilliseconds < 60000)
+                    {
+                        Application.DoEvents();
+                    }
+                    return files[1].Text;
+                };
+                Probe(convert(both, "tab.avi"), "codec_type=video", "codec_type=audio");
+                Probe(convert(tone, "tab.mp3"), "codec_name=mp3");
+                settings.info_3D = new Info3D { src_type = Type3D.sbsl, dst_type = Type3D.arcc };
+                Probe(convert(sbs, "tab-3d.mkv"), "width=160", "height=120");
+                settings.info_3D = null;
+                Probe(convert(sbs, "tab-2d.mkv"), "width=320", "height=120");
+            }
         }
 
         [Fact]

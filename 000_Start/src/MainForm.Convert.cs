@@ -93,30 +93,33 @@ namespace Zenvitor
                 convertButton.Checked = false;
                 if (converter != null)
                     return;
-                convertTask.in_file = input.Text;
-                convertTask.out_file = output.Text;
+                // The conversion works on a copy of the grid's settings: the input's probe and the
+                // converter write into it, so the next conversion starts from what the user set.
+                ConvertTask task = new ConvertTask();
+                CommonClass.CopyValue(convertTask, task);
+                task.in_file = input.Text;
+                task.out_file = output.Text;
                 // The input's size, frame rate, duration and streams (3D and the stream choice read them).
-                CommonClass.CheckInputMedia(convertTask);
-                grid.Refresh();
+                CommonClass.CheckInputMedia(task);
                 VideoConvert vc = converter = new VideoConvert();
                 vc.VideoConvertProgressEvent += (ev, o) => BeginInvoke((Action)(() =>
                 {
                     progress.Value = ev.duration > 0 ? (int)Math.Min(100, ev.currentTime * 100 / ev.duration) : 0;
                     if (ev.taskstate == Taskstate.FINISH)
-                        result.Text = "Done: " + convertTask.out_file;
+                        result.Text = "Done: " + task.out_file;
                     else if (ev.taskstate == Taskstate.TASK_PROCESS)
                         result.Text = string.Format("Converting... {0:0.0} s of {1:0.0} s", ev.currentTime, ev.duration);
                 }));
                 vc.VideoConvertErrorEvent += (ev, o) => BeginInvoke((Action)(() => result.Text = "Error: " + ev.error));
                 vc.InitOptions();
-                vc.ResourceCleanupRegister(convertTask);
+                vc.ResourceCleanupRegister(task);
                 convertButton.Enabled = false;
                 cancel.Enabled = true;
                 progress.Value = 0;
                 result.Text = "Converting...";
                 new Thread(() =>
                 {
-                    vc.VideoConvertInit(convertTask);
+                    vc.VideoConvertInit(task);
                     BeginInvoke((Action)(() =>
                     {
                         converter = null;
