@@ -107,13 +107,23 @@ namespace Tests
             RecordAVFile file = null;
             try
             {
-                using (MainForm form = new MainForm())
+                WithFreshSettings(() =>
                 {
-                    form.Show();
-                    Assert.True(form.BeginRecording(new Rectangle(10, 20, 160, 120)));
-                    Thread.Sleep(1500);
-                    file = form.EndRecording();
-                }
+                    using (MainForm form = new MainForm())
+                    {
+                        form.Show();
+                        // A preset larger than the screen from an odd point: cut to the screen, at an even size.
+                        typeof(MainForm).GetProperty("RecordRegion", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, new Rectangle(15, 161, 10, 10));
+                        form.Controls.OfType<TabControl>().Single().TabPages[2].Controls[0].Controls.OfType<ComboBox>().First().SelectedItem = "Full HD 1920x1080";
+                        Assert.Equal(new Point(15, 161), form.RecordRegion.Location);
+                        Assert.True(form.RecordRegion.Width % 2 == 0 && form.RecordRegion.Height % 2 == 0);
+                        // H264 (the default) refuses an odd size: no recording starts.
+                        Assert.False(form.BeginRecording(new Rectangle(10, 20, 161, 121)));
+                        Assert.True(form.BeginRecording(new Rectangle(10, 20, 160, 120)));
+                        Thread.Sleep(1500);
+                        file = form.EndRecording();
+                    }
+                });
                 Assert.NotNull(file);
                 Assert.Contains(VidoeFileMgr.LoadFileInfo(), f => f.FullPath == file.FullPath);
                 Process probe = Process.Start(new ProcessStartInfo("ffprobe",

@@ -42,7 +42,9 @@ namespace Zenvitor
             preset.SelectedIndexChanged += (s, e) =>
             {
                 Size size = RecordEnv.GetPresetRegionSize((string)preset.SelectedItem);
-                SetRecordRegion(Rectangle.Intersect(new Rectangle(RecordRegion.Location, size), Screen.PrimaryScreen.Bounds));
+                Rectangle region = Rectangle.Intersect(new Rectangle(RecordRegion.Location, size), Screen.PrimaryScreen.Bounds);
+                // An even width and height, as a dragged region has them: H264 cannot encode odd ones.
+                SetRecordRegion(new Rectangle(region.X, region.Y, region.Width - region.Width % 2, region.Height - region.Height % 2));
             };
             AddRecordChoice(panel, "Video codec", RecordEnv.VideoCodecs, RecorderConfig.RecVideoCodec, v => RecorderConfig.RecVideoCodec = v);
             AddRecordChoice(panel, "Bitrate (kbit/s)", RecordEnv.Bitrates, RecorderConfig.RecVideoBitrate.ToString(), v => RecorderConfig.RecVideoBitrate = int.Parse(v));

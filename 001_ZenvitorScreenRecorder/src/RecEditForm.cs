@@ -691,6 +691,7 @@ namespace Zenvitor.ScreenRecorder
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
 			this.Name = "RecEditForm";
 			this.ShowInTaskbar = false;
+			this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
 			this.Text = "RecEditForm";
 			this.ResumeLayout(false);
 		}

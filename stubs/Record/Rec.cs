@@ -108,7 +108,8 @@ namespace Zenvitor.Utils.Record
         }
 
         /// <summary>
-        /// Starts recording the option's region; true once ffmpeg is grabbing the screen.
+        /// Starts recording the option's region; true once ffmpeg is writing the file, false when it
+        /// ends (or hangs) instead.
         /// </summary>
         public static bool Start(Option option)
         {
@@ -142,6 +143,7 @@ namespace Zenvitor.Utils.Record
                 recorderLog.Clear();
             }
             ManualResetEvent started = new ManualResetEvent(false);
+            bool recording = false;
             Process p = new Process();
             p.StartInfo = new ProcessStartInfo("ffmpeg", args.ToString())
             {
@@ -161,17 +163,24 @@ namespace Zenvitor.Utils.Record
                 {
                     recorderLog.AppendLine(e.Data);
                 }
-                // ffmpeg prints this once its inputs and outputs are open and grabbing begins.
-                if (e.Data.StartsWith("Press [q]", StringComparison.Ordinal))
+                // ffmpeg prints its output once the encoders are open and the file's header is written
+                // ("Press [q]" comes before that, also when an encoder then refuses the size).
+                if (e.Data.StartsWith("Output #0", StringComparison.Ordinal))
                 {
+                    recording = true;
                     started.Set();
                 }
             };
             p.Start();
             p.BeginErrorReadLine();
-            started.WaitOne(15000);
-            if (p.HasExited)
+            if (!started.WaitOne(15000))
             {
+                // Neither writing nor ended: ffmpeg hangs.
+                p.Kill();
+            }
+            if (!recording || p.HasExited)
+            {
+                p.WaitForExit();
                 lock (recorderLog)
                 {
                     Console.Error.Write(recorderLog.ToString());

@@ -47,6 +47,10 @@ namespace Zenvitor.WinAPI
         [DllImport("libX11.so.6")]
         public static extern int XFlush(IntPtr display);
 
+        /// <summary>Sends the requests waiting on the connection and waits until the server has done them.</summary>
+        [DllImport("libX11.so.6")]
+        public static extern int XSync(IntPtr display, bool discard);
+
         [DllImport("libX11.so.6")]
         private static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
 

@@ -275,7 +275,8 @@ namespace Zenvitor.ScreenRecorder.WindowsMouseHook
 			IntPtr clients = (IntPtr)XRecordAllClients;
 			recordContext = XRecordCreateContext(display, 0, ref clients, 1, ref range, 1);
 			X11.XFree(range);
-			X11.XFlush(display);
+			// The context is enabled on the other connection: the server must have made it first.
+			X11.XSync(display, false);
 			interceptProc = OnRecordedEvent;
 			if (recordContext == IntPtr.Zero || XRecordEnableContextAsync(dataDisplay, recordContext, interceptProc, IntPtr.Zero) == 0)
 			{
