@@ -109,7 +109,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ClipPlaysToTheEndWithPictureAndSound()
+        public void ClipPlaysToTheEndWithPictureAndSoundThenOpensAgainWithoutAnError()
         {
             WithPictureBox((player, box) =>
             {
@@ -127,6 +127,13 @@ namespace Tests
                 Assert.Equal(VideoPlayClass.PlayState.Stopped, player.PPlayState);
                 byte[] raw = File.ReadAllBytes(sound);
                 Assert.True(raw.Length > 44100 && raw.Count(b => b != 0) > raw.Length / 4, "no sound reached the audio driver");
+
+                // The end closed the player: nothing of that playback is handled again afterwards.
+                Recorder again = new Recorder(player);
+                Assert.Equal(0, player.Open(box, clip, true, false));
+                again.WaitFor(() => again.Last > 0.3, 10);
+                player.Stop();
+                Assert.Equal(new[] { "" }, again.Errors);
             });
         }
 
@@ -185,7 +192,7 @@ namespace Tests
         }
 
         [Fact]
-        public void MissingFileGivesTheError()
+        public void MissingFileOrRefusedArgumentsGiveTheErrorAndTheNextFilePlays()
         {
             WithPictureBox((player, box) =>
             {
@@ -197,6 +204,25 @@ namespace Tests
                 player.VideoPlay(box, new ConvertTask { in_file = missing });
                 rec.WaitFor(() => rec.Has(Taskstate.ERROR), 10);
                 Assert.Single(rec.Errors);
+
+                // A file in the working folder whose name starts with a dash is taken for an
+                // option: whatever becomes of it, the playback ends and the next file plays.
+                File.Copy(clip, Path.Combine(dir, "-clip.mp4"), true);
+                string cwd = Environment.CurrentDirectory;
+                Recorder dash = new Recorder(player);
+                try
+                {
+                    Environment.CurrentDirectory = dir;
+                    Assert.Equal(0, player.Open(box, "-clip.mp4", true, false));
+                    dash.WaitFor(() => dash.Has(Taskstate.ERROR) || dash.Has(Taskstate.FINISH), 10);
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = cwd;
+                }
+                Recorder next = new Recorder(player);
+                Assert.Equal(0, player.Open(box, clip, true, false));
+                next.WaitFor(() => next.Last > 0.3, 10);
             });
         }
     }

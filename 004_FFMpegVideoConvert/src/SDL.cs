@@ -262,6 +262,14 @@ namespace FFMpegVideoConvert
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
         public static extern void SDL_DetachThread(IntPtr thread);
 
+        /// <summary>The id of the calling thread.</summary>
+        [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
+        public static extern UIntPtr SDL_ThreadID();
+
+        /// <summary>The id of the thread (of the calling thread for IntPtr.Zero).</summary>
+        [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
+        public static extern UIntPtr SDL_GetThreadID(IntPtr thread);
+
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
         public static extern void SDL_Delay(uint ms);
 

@@ -12,7 +12,7 @@ namespace FFMpegVideoConvert
         /// <summary>
         /// Waits for the next SDL event while keeping video refresh going. It returns once an event
         /// is dequeued into event1, or once the state is null or aborted. In that second case
-        /// event1 still holds the previous event.
+        /// event1's type is cleared, so the event handled last is not handled again.
         /// </summary>
         private void refresh_loop_wait_event(VideoState is1, ref SDL.SDL_Event event1)
         {
@@ -24,6 +24,7 @@ namespace FFMpegVideoConvert
             {
                 if (is1 == null || is1.abort_request != 0)
                 {
+                    event1.type = SDL.SDL_EventType.SDL_FIRSTEVENT;
                     break;
                 }
                 // The cursor is hidden after one second without movement. av_gettime_relative is
@@ -242,10 +243,9 @@ namespace FFMpegVideoConvert
                 Console.WriteLine("12234445============================================================================================");
                 SDL.SDL_Delay(40u);
             }
-            // With a format context open, the read thread is joined so nothing it owns is freed
-            // under it. Without one, the thread is detached and the rest of the teardown does not
-            // wait for it.
-            if (is1.ic != IntPtr.Zero)
+            // The read thread is joined so nothing it owns is freed under it. When the read thread
+            // itself is closing (its failure path), it cannot wait for itself and is detached.
+            if (SDL.SDL_ThreadID() != SDL.SDL_GetThreadID(is1.read_tid))
             {
                 SDL.SDL_WaitThread(is1.read_tid, ref ret);
             }
@@ -483,6 +483,12 @@ namespace FFMpegVideoConvert
                     }
                 }
             }
+            // Inside a program, stream_index counts the program's streams: it is mapped back to
+            // the file's stream index before the stream is opened.
+            if (program != IntPtr.Zero && stream_index != -1)
+            {
+                stream_index = Marshal.ReadInt32(p.stream_index, stream_index * 4);
+            }
             stream_component_close(is1, codec_type);
             stream_component_open(is1, stream_index);
         }
@@ -611,7 +617,9 @@ namespace FFMpegVideoConvert
                             case SDL.SDL_Keycode.SDLK_p:
                             case SDL.SDL_Keycode.SDLK_SPACE:
 
-                                toggle_pause(cur_stream, event1.key.keysym.unicode);
+                                // A key pressed by the user (state SDL_PRESSED) toggles the pause;
+                                // play_pause's event carries the wanted state in unicode.
+                                toggle_pause(cur_stream, event1.key.state != 0 ? (uint)(cur_stream.paused == 0 ? 1 : 0) : event1.key.keysym.unicode);
                                 break;
                             case SDL.SDL_Keycode.SDLK_a:
                             case SDL.SDL_Keycode.SDLK_c:
@@ -628,6 +636,10 @@ namespace FFMpegVideoConvert
                                 {
                                     break;
                                 }
+                                // The step in seconds and its direction: 10 s back or forward for a key
+                                // pressed by the user (state SDL_PRESSED), the length that
+                                // forward_backward_video gave for its own event.
+                                double incr = event1.key.state != 0 ? (keycode == SDL.SDL_Keycode.SDLK_LEFT ? -10.0 : 10.0) : this.incr;
                                 AVFormatContext ic = (AVFormatContext)Marshal.PtrToStructure(cur_stream.ic, typeof(AVFormatContext));
                                 double pos;
                                 if (seek_by_bytes != 0)

@@ -444,7 +444,7 @@ namespace FFMpegVideoConvert
 
         int opt_default(OptionsContext optctx, string opt, string arg)
         {
-            return VideoConvert.opt_default(null, null, null, this);
+            return VideoConvert.opt_default(null, opt, arg, this);
         }
 
         int opt_sync(OptionsContext optctx, string opt, string arg)
@@ -677,7 +677,10 @@ namespace FFMpegVideoConvert
             audiocallback = new SDL.SDL_AudioCallback(sdl_audio_callback);
             lockcallback = new AVCodecDll.CBCallback(CommonClass.LockMgr);
             if (pic == null || task == null || string.IsNullOrEmpty(task.in_file))
+            {
+                do_exit(null, -1);
                 return -1;
+            }
             // Both branches leave the queue limit at 50 MB.
             if (task.bitrate > MAX_BIT_RATE || task.in_vbitrate > MAX_BIT_RATE)
             {
@@ -724,6 +727,7 @@ namespace FFMpegVideoConvert
                 this.aspect_ratio = playtask.aspect_ratio;
                 if (-1 == VideoConvert.parse_options(null, list.Count, list, options, opt_input_file, this))
                 {
+                    do_exit(null, -1);
                     return -1;
                 }
                 // When the arguments named no input, the task's file is used; a .avs extension,
@@ -778,6 +782,7 @@ namespace FFMpegVideoConvert
             {
                 do_exit(is1, -1);
                 Log.E(ex);
+                return -1;
             }
             return 0;
         }
