@@ -307,7 +307,7 @@ namespace FFMpegVideoConvert
             AVRational fr = AVFormatDll.av_guess_frame_rate(is1.ic, ref is1.video_st, IntPtr.Zero);
 
             //frame rate > 60
-            if (fr.num / fr.den > 60)
+            if (fr.den != 0 && fr.num / fr.den > 60)
             {
                 fr.num = AUDIO_DIFF_AVG_NB;
                 fr.den = 1;
@@ -363,7 +363,7 @@ namespace FFMpegVideoConvert
 
                         // Rounds both sizes down to even numbers, e.g. 1921x1081 becomes
                         // 1920x1080.
-                        if (INSERT_FILT("crop", "floor(in_w/2)*2:floor(in_h/2)*2", pgraph, ref filt_dst) >= 0)
+                        if ((ret = INSERT_FILT("crop", "floor(in_w/2)*2:floor(in_h/2)*2", pgraph, ref filt_dst)) >= 0)
                         {
                             if (autorotate!=0)
                             {
@@ -380,21 +380,21 @@ namespace FFMpegVideoConvert
                                         {
                                             if (String.Compare("90",entry.value)==0)
 	                                        {
-                                                if (INSERT_FILT("transpose", "clock", pgraph, ref filt_dst) < 0)
+                                                if ((ret = INSERT_FILT("transpose", "clock", pgraph, ref filt_dst)) < 0)
                                                 {
                                                     goto fail;
                                                 }
                                             }
 		                                    else if (String.Compare("180", entry.value) == 0)
                                              {
-                                                  if (INSERT_FILT("hflip", null, pgraph, ref filt_dst) < 0)
+                                                  if ((ret = INSERT_FILT("hflip", null, pgraph, ref filt_dst)) < 0)
 			                                       goto fail;          
-                                                  if (INSERT_FILT("vflip", null, pgraph, ref filt_dst)<0)
+                                                  if ((ret = INSERT_FILT("vflip", null, pgraph, ref filt_dst))<0)
                                                       goto fail;
 		                                    }
 		                                    else if (String.Compare("270", entry.value) == 0)
                                             {
-                                                if (INSERT_FILT("transpose", "cclock", pgraph, ref filt_dst) < 0)
+                                                if ((ret = INSERT_FILT("transpose", "cclock", pgraph, ref filt_dst)) < 0)
                                                 {
                                                     goto fail;
                                                 }
@@ -405,7 +405,7 @@ namespace FFMpegVideoConvert
                                                 // degrees is wrapped as an expression, e.g. "45"
                                                 // becomes "45*PI/180".
                                                 string rotate_buf = string.Format("{0}*PI/180", entry.value);
-                                                if (INSERT_FILT("rotate", rotate_buf, pgraph, ref filt_dst) < 0)
+                                                if ((ret = INSERT_FILT("rotate", rotate_buf, pgraph, ref filt_dst)) < 0)
                                                     goto fail;
                                             }
 		                                }
@@ -418,8 +418,8 @@ namespace FFMpegVideoConvert
                             // then yadif are inserted, and yadif's deint=interlaced limits it to
                             // frames flagged as interlaced.
                             if ((do_deinterlace == 0) ||
-                                ((INSERT_FILT("idet", "",  pgraph,ref filt_dst) >= 0) &&
-				                (INSERT_FILT("yadif","deint=interlaced:mode=1", pgraph, ref filt_dst) >= 0)))
+                                (((ret = INSERT_FILT("idet", "",  pgraph,ref filt_dst)) >= 0) &&
+				                ((ret = INSERT_FILT("yadif","deint=interlaced:mode=1", pgraph, ref filt_dst)) >= 0)))
                             {
                                 // Subtitles are burned in only when info is present, the temp file
                                 // exists on disk and a subtitle type is set.
@@ -848,11 +848,11 @@ namespace FFMpegVideoConvert
                     for (y = 0; y < s.height; y++)
                     {
                         double w = 1 / Math.Sqrt(nb_freq);
-                        byte a1 = (byte)Math.Sqrt(w * Math.Sqrt(data1[2 * y + 0] * data1[2 * y + 0] + data1[2 * y + 1] * data1[2 * y + 1]));
-                        byte a2 = (nb_display_channels == 2) ? (byte)Math.Sqrt(w * Math.Sqrt(data2[2 * y + 0] * data2[2 * y + 0] + data2[2 * y + 1] * data2[2 * y + 1])) : a1;
-                        a1 = CommonClass.FFMIN<byte>(a1,255);
-                        a2 = CommonClass.FFMIN<byte>(a2,255);
-                        SDL.SDL_SetRenderDrawColor(sdlRender, a1, a2, (byte)((a1 + a2) / 2), 255);
+                        int a1 = (int)Math.Sqrt(w * Math.Sqrt(data1[2 * y + 0] * data1[2 * y + 0] + data1[2 * y + 1] * data1[2 * y + 1]));
+                        int a2 = (nb_display_channels == 2) ? (int)Math.Sqrt(w * Math.Sqrt(data2[2 * y + 0] * data2[2 * y + 0] + data2[2 * y + 1] * data2[2 * y + 1])) : a1;
+                        a1 = CommonClass.FFMIN<int>(a1,255);
+                        a2 = CommonClass.FFMIN<int>(a2,255);
+                        SDL.SDL_SetRenderDrawColor(sdlRender, (byte)a1, (byte)a2, (byte)((a1 + a2) / 2), 255);
                         // Low frequencies are drawn at the bottom of the column at xpos.
                         fill_rectangle(s.xpos, s.height - y, 1, 1, 0);
                     }
