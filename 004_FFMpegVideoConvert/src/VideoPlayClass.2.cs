@@ -35,6 +35,7 @@ namespace FFMpegVideoConvert
             {
                 Log.E("read_thread is1 null");
                 do_exit(null, -1);
+                SDL.SDL_DestroyMutex(ptr_wait_mutex);
                 return -1;
             }
 
@@ -484,10 +485,12 @@ namespace FFMpegVideoConvert
                                         <= ((double)duration / 1000000)
                                     );
 
-                            // Packets read from an attached-picture stream are not queued; the
-                            // picture is queued from attached_pic instead.
+                            // Packets read from an attached-picture stream are not queued but freed;
+                            // the picture is queued from attached_pic instead.
                             if (pkt_in_play_range && (is1.video_st.disposition & AVFormatDll.AV_DISPOSITION_ATTACHED_PIC) == 0)
                                 packet_queue_put(ref is1.videoq, ref pkt);
+                            else if (pkt_in_play_range)
+                                AVCodecDll.av_free_packet(ref pkt);
                         }
                         else if (pkt.stream_index == is1.subtitle_stream)
                         {
@@ -550,7 +553,7 @@ namespace FFMpegVideoConvert
                                 {
                                     currentTime = 0,
                                     duration = ic.duration / (double)AVFormatDll.AV_TIME_BASE,
-                                    taskstate = Taskstate.TASK_INIT_FINISH
+                                    taskstate = Taskstate.ERROR
                                 }, null);
                             }
                         }
@@ -571,6 +574,7 @@ namespace FFMpegVideoConvert
                 do_exit(is1, -1);//报错
             }
 
+            SDL.SDL_DestroyMutex(ptr_wait_mutex);
             return 0;
         }
 
@@ -743,6 +747,7 @@ namespace FFMpegVideoConvert
             if (CommonClass.Lock_Avcodec_Open(st.codec, ptr_codec, ref opts) < 0)
             {
                 Log.E("error on open codec");
+                AVUtil.av_dict_free(ref opts);
                 return -1;
             }
 
@@ -752,6 +757,8 @@ namespace FFMpegVideoConvert
             // Same rule as for the format options: the codec open removes the options it used, so
             // any entry left in opts was not recognised and the open is reported as failing.
             IntPtr ptr_opts = AVUtil.av_dict_get(opts, "", IntPtr.Zero, (int)AVUtil.AV_DICT_IGNORE_SUFFIX);
+            // Only whether an entry was left is used below, so the options are freed here.
+            AVUtil.av_dict_free(ref opts);
             if (ptr_opts != default(IntPtr))
             {
                 Log.E("Option not found.");
