@@ -167,8 +167,11 @@ namespace Tests
             AVCodecDll.avcodec_free_frame(ref frame);
         }
 
-        /// <summary>Configures "testsrc -> chain -> buffersink"; 0 when libavfilter takes every option.</summary>
-        internal static int ConfigureChain(string chain)
+        /// <summary>
+        /// Configures "testsrc -> chain -> buffersink"; 0 when libavfilter takes every option. With
+        /// gray, a chain that ends in gray pixels puts the first frame's rows in gray[0].
+        /// </summary>
+        internal static int ConfigureChain(string chain, byte[][] gray = null)
         {
             IntPtr graph = AVFilterDll.avfilter_graph_alloc();
             try
@@ -177,7 +180,19 @@ namespace Tests
                 int ret = AVFilterDll.avfilter_graph_parse2(graph, Encoding.UTF8.GetBytes("testsrc=size=320x240:duration=1," + chain + ",buffersink"), out inputs, out outputs);
                 AVFilterDll.avfilter_inout_free(ref inputs);
                 AVFilterDll.avfilter_inout_free(ref outputs);
-                return ret < 0 ? ret : AVFilterDll.avfilter_graph_config(graph, IntPtr.Zero);
+                // The sink is the last parsed filter, before any converter that config adds.
+                FFMpegCommon.AVFilterGraph g = Read<FFMpegCommon.AVFilterGraph>(graph);
+                IntPtr sink = ret < 0 ? IntPtr.Zero : Marshal.ReadIntPtr(g.filters, (int)(g.nb_filters - 1) * IntPtr.Size);
+                if (ret < 0 || (ret = AVFilterDll.avfilter_graph_config(graph, IntPtr.Zero)) < 0 || gray == null)
+                    return ret;
+                IntPtr frame = AVUtil.av_frame_alloc();
+                Assert.Equal(0, AVFilterDll.av_buffersink_get_frame_flags(sink, frame, 0));
+                AVFrame f = Read<AVFrame>(frame);
+                gray[0] = new byte[f.width * f.height];
+                for (int y = 0; y < f.height; y++)
+                    Marshal.Copy(f.data[0] + y * f.linesize[0], gray[0], y * f.width, f.width);
+                AVUtil.av_frame_free(ref frame);
+                return 0;
             }
             finally
             {
@@ -196,6 +211,16 @@ namespace Tests
                 Assert.Equal(0, ConfigureChain("drawtext=" + options));
             }
             Assert.Null(new VFDrawText { Text = "Hello", StartTime = 5, EndTime = 3 }.GetDrawText());
+
+            // Typed quotes, colons, backslashes, commas, brackets and percent signs are drawn as
+            // they are: the same pixels as drawtext reading the text from a file, unexpanded.
+            string typed = @"It's 50%: C:\dir, [a];b", file = Path.Combine(Path.GetTempPath(), "typed.txt");
+            File.WriteAllText(file, typed);
+            string text = new VFDrawText { Text = typed, Font = "DejaVu Sans", FontSize = 20, X = 10, Y = 20 }.GetDrawText();
+            byte[][] drawn = new byte[1][], expected = new byte[1][];
+            Assert.Equal(0, ConfigureChain("drawtext=" + text + ",format=gray", drawn));
+            Assert.Equal(0, ConfigureChain("drawtext=" + text.Remove(text.IndexOf(":text=")) + ":expansion=none:textfile=" + file + ",format=gray", expected));
+            Assert.Equal(expected[0], drawn[0]);
         }
 
         [Fact]

@@ -226,11 +226,24 @@ namespace FFMpegVideoConvert
                     break;
             }
             // The invariant culture keeps a dot as the decimal separator inside the filter string.
-            // _text is inserted between single quotes as it is.
+            // _text is escaped by EscapeText and inserted between single quotes.
             filter += string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "font={0}:fontsize={1}:fontcolor_expr={2}:{3}:text='{4}'"
-                , _font, _fontsize, _fontColor, move, _text);
+                , _font, _fontsize, _fontColor, move, EscapeText(_text));
             return filter;
+        }
+
+        /// <summary>
+        /// Escapes text for the three levels it passes through, so drawtext draws it as typed:
+        /// backslashes and percent signs for drawtext's own expansion, then backslashes, quotes
+        /// and colons for the option value, then each quote is closed, escaped and reopened for
+        /// the single quotes of the filter graph string. For example, a'b gives a\'\''b.
+        /// </summary>
+        private static string EscapeText(string text)
+        {
+            string value = text.Replace("\\", "\\\\").Replace("%", "\\%");
+            value = value.Replace("\\", "\\\\").Replace("'", "\\'").Replace(":", "\\:");
+            return value.Replace("'", "'\\''");
         }
 
         #region 移动效果
