@@ -112,6 +112,19 @@ namespace Tests
             string srt = Write("shift.srt", TwoCues, new UTF8Encoding(false));
             string shifted = Prepared(new SubtitleInfo { subtitles_path = srt, forward_backward_time = 2000 });
             Assert.Equal("00:00:02,500 --> 00:00:03,500|Hello, world\n00:00:04,500 --> 00:00:05,500|Second cue\n", Cues(shifted));
+            // A blank line ends each cue.
+            Assert.Contains("Hello, world\n\n1\n", File.ReadAllText(shifted).Replace("\r", ""));
+        }
+
+        [Fact]
+        public void ANewFileIsNotServedWithTheTextOfThePreviousOne()
+        {
+            SubtitleInfo sub = new SubtitleInfo { subtitles_path = Write("first.srt", TwoCues, new UTF8Encoding(false)) };
+            Prepared(sub);
+            sub.subtitles_path = Write("second.srt", TwoCues.Replace("Second cue", "Other file"), new UTF8Encoding(false));
+            // The player plays a subtitle only from a copy prepared for the file it names.
+            Assert.Null(CommonClass.GetPlayCmdargv(new ConvertTask { in_file = "in.mp4", sub_info = sub }));
+            Assert.Contains("Other file", Cues(Prepared(sub)));
         }
     }
 }

@@ -42,6 +42,10 @@ namespace FFMpegVideoConvert
                     }
                     else
                     {
+                        // A new file likewise drops the temp copy and the lines parsed from the
+                        // previous one.
+                        sub_temp_path = null;
+                        _list_assline = null;
                         change = true;
                     }
                 }
@@ -171,7 +175,7 @@ namespace FFMpegVideoConvert
                 AVCodecContext cctx = (AVCodecContext)Marshal.PtrToStructure(codec_ctx, typeof(AVCodecContext));
                 codec = AVCodecDll.avcodec_find_decoder(cctx.codec_id);
                 if(codec == IntPtr.Zero){
-                    Log.E("Failed to find subtitle codec ", Marshal.PtrToStringAuto(AVCodecDll.avcodec_get_name(cctx.codec_id)));
+                    Log.E("Failed to find subtitle codec ", Marshal.PtrToStringAnsi(AVCodecDll.avcodec_get_name(cctx.codec_id)));
                     return -22;
                 }
                 av_codec_desc = AVCodecDll.avcodec_descriptor_get(cctx.codec_id);
@@ -213,6 +217,8 @@ namespace FFMpegVideoConvert
                             //ass字幕keeppts会产生重复字幕
                             if (sub.rects == IntPtr.Zero)
                             {
+                                AVCodecDll.av_free_packet(ref packet);
+                                AVCodecDll.avsubtitle_free(ref sub);
                                 continue;
                             }
                             // Only the first rect of each subtitle is read; any further rects are
@@ -220,10 +226,14 @@ namespace FFMpegVideoConvert
                             IntPtr sub_rects = Marshal.ReadIntPtr(sub.rects);
                             if (sub_rects == IntPtr.Zero)
                             {
+                                AVCodecDll.av_free_packet(ref packet);
+                                AVCodecDll.avsubtitle_free(ref sub);
                                 continue;
                             }
                             IntPtr sub_ass_ptr = ((AVSubtitleRect)Marshal.PtrToStructure(sub_rects, typeof(AVSubtitleRect))).ass;
                             if(sub_ass_ptr == IntPtr.Zero){
+                                AVCodecDll.av_free_packet(ref packet);
+                                AVCodecDll.avsubtitle_free(ref sub);
                                 continue;
                             }
                             len = CommonClass.IntptrBytesLen(sub_ass_ptr);
@@ -237,6 +247,8 @@ namespace FFMpegVideoConvert
                                 // split it further and are joined back below.
                                 String[] line_splits = Encoding.UTF8.GetString(bytes).Split(new char[]{','});
                                 if(line_splits == null ||line_splits.Length<9){
+                                    AVCodecDll.av_free_packet(ref packet);
+                                    AVCodecDll.avsubtitle_free(ref sub);
                                     continue;
                                 }
                                 strline = null;
@@ -445,6 +457,8 @@ namespace FFMpegVideoConvert
                                 CommonClass.ConvertMillisecondToTime(newStart > 0 ? newStart : 0),
                                 CommonClass.ConvertMillisecondToTime(newEnd)));
                     writer.WriteLine(curline.Text);
+                    // A blank line ends each cue, so the next number is not read as its text.
+                    writer.WriteLine();
                 }
             }
             return tempfile;
