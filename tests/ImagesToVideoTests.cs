@@ -54,13 +54,18 @@ namespace Tests
 
         /// <summary>
         /// The frames of the script's "v=" line: each " ++ " segment lasts as long as its last
-        /// Trim(a,b), or else as its last clip's FFLoopVideo count.
+        /// Trim(a,b), or else as its last clip's FFLoopVideo count. Every clip the line trims must
+        /// be defined and hold the frames it trims.
         /// </summary>
         private static int Frames(string script)
         {
             Dictionary<string, int> loops = Regex.Matches(script, @"(right\d+) =FFLoopVideo\(\1,(\d+)\)").Cast<Match>()
                 .ToDictionary(m => m.Groups[1].Value, m => int.Parse(m.Groups[2].Value));
             string v = script.Split('\n').Single(l => l.StartsWith("v="));
+            foreach (Match m in Regex.Matches(v, @"(right\d+)\.Trim\(\d+,(\d+)\)"))
+            {
+                Assert.True(loops.ContainsKey(m.Groups[1].Value) && int.Parse(m.Groups[2].Value) < loops[m.Groups[1].Value], m.Value);
+            }
             int frames = 0;
             foreach (string segment in v.Substring(2).Split(new[] { " ++ " }, StringSplitOptions.None))
             {
@@ -129,6 +134,22 @@ namespace Tests
                 + "FFTransCentral(right1.Trim(0,24),right2.Trim(0,24),nturns=-1) ++ right2\n", script);
             Assert.Equal(3 * 3 * 25, Frames(script));
             Assert.EndsWith("\na = FFLoopAudio(a,2)\nAudioDubEx(v,a)\n", script);
+        }
+
+        [Fact]
+        public void MissingPictureIsLeftOutAndOneSecondPanZoomTrimsFramesItHas()
+        {
+            pictures.Insert(1, Path.Combine(dir, "missing.png"));
+            InfoImagesToVideo info = Info(1);
+            info.ListTypes = new List<ImageEffect> { ImageEffect.TransDoor, ImageEffect.TransDoor, ImageEffect.TransDoor, ImageEffect.TransDoor };
+            info.ListTypes1 = new List<ImageEffect1> { ImageEffect1.TransSwirlClock, ImageEffect1.TransSwirlClock, ImageEffect1.TransSwirlClock, ImageEffect1.TransSwirlClock };
+
+            string script = File.ReadAllText(info.ImagesToVideoAVS(true)).Replace("\r", "");
+            Assert.DoesNotContain("right1", script);
+            Assert.Equal(3 * 25, Frames(script));
+            script = File.ReadAllText(info.ImagesToVideoAVS1(true)).Replace("\r", "");
+            Assert.DoesNotContain("right1", script);
+            Assert.Equal(3 * 25, Frames(script));
         }
 
         [Fact]

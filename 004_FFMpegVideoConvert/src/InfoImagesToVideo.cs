@@ -187,6 +187,8 @@ namespace FFMpegVideoConvert
                 string str_images = "v=";
                 string img_filename = null;
                 string pre_right = null;
+                // List index of the last picture that was written, -1 before the first.
+                int pre = -1;
                 bool KeepOriginSize = false;
                 // Script variables are named right0, right1 and so on after the list index, not
                 // after a running count. Index i therefore still lines up with ListTypes,
@@ -197,7 +199,7 @@ namespace FFMpegVideoConvert
                     if (!File.Exists(img_filename))
                     {
                         // A missing picture file is skipped silently. Its variable is never
-                        // defined, yet the next picture still refers to right{i-1} as its outgoing
+                        // defined, so the next picture takes the last written one as its outgoing
                         // clip.
                         continue;
                     }
@@ -237,11 +239,12 @@ namespace FFMpegVideoConvert
                     script = String.Format("right{0} =FFLoopVideo(right{0},{1})", i, DurationPerImage == 1 ? 25 : (DurationPerImage - 1) * 25);
                     sw.WriteLine(script);
                     //effect
-                    if (i == 0) pre_right = "left";
-                    else pre_right = String.Format("right{0}.Trim(0,24)", i - 1);
+                    if (pre < 0) pre_right = "left";
+                    else pre_right = String.Format("right{0}.Trim(0,24)", pre);
                     // Each segment is joined with " ++ " (aligned splice). The four-character
                     // trailing separator is removed after the loop.
                     str_images += GetVideobyImageEffect(pre_right, "right" + i, ListTypes[i], DurationPerImage) + " ++ ";
+                    pre = i;
                 }
                 // Only "v=" is left when no picture file existed. Writing that would produce an
                 // empty, invalid assignment.
@@ -410,6 +413,8 @@ namespace FFMpegVideoConvert
                 string str_images = "v=";
                 string img_filename = null;
                 string pre_right = null;
+                // List index of the last picture that was written, -1 before the first.
+                int pre = -1;
                 bool KeepOriginSize = false;
                 for (int i = 0; i < ListImages.Count; i++)
                 {
@@ -455,9 +460,12 @@ namespace FFMpegVideoConvert
                     }
    
                     //effect
-                    if (i == 0) pre_right = "left";
-                    else pre_right = String.Format("right{0}.Trim({1},{2})", i - 1, DurationPerImage * 25, (DurationPerImage + 1) * 25-1);
+                    // The outgoing clip is the last second of the previous looped clip: frames
+                    // D*25 to (D+1)*25-1, or the whole 25-frame clip at one second per picture.
+                    if (pre < 0) pre_right = "left";
+                    else pre_right = String.Format("right{0}.Trim({1},{2})", pre, DurationPerImage == 1 ? 0 : DurationPerImage * 25, DurationPerImage == 1 ? 24 : (DurationPerImage + 1) * 25-1);
                     str_images += GetVideobyImageEffect1(pre_right, "right" + i, ListTypes1[i], DurationPerImage) + " ++ ";
+                    pre = i;
                 }
                 if (str_images.Length < 3)
                 {
