@@ -65,6 +65,12 @@ namespace FFMpegVideoConvert
                                 // x=0 and x=10.
                                 param = string.Format("scale={0}:{1},split[a][b],[a]trim=start_frame=0:end_frame={4},crop={2}:{1}:0:0[f1],[b]trim=start_frame=1:end_frame={5},crop={2}:{1}:{3}:0[f2],[f1][f2]framepack=sbs[fp],[fp]stereo3d=sbsl:arcc", task.reso_w+(task.info_3D.depth * 2), task.reso_h, task.reso_w, (task.info_3D.depth * 2), frames - 1, frames);
                             }
+                            // arccr reads the packed pair as right-first, which swaps the eyes
+                            // as for the stereo sources.
+                            if (dst_type == Type3D.arccr)
+                            {
+                                param = param.Replace("stereo3d=sbsl:arcc", "stereo3d=sbsr:arcc");
+                            }
                             // The anaglyph output has the source size because stereo3d reduces the
                             // side-by-side pair back to one view width. Writing the size through
                             // the setters rounds an odd size down to even.
