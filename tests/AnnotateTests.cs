@@ -166,6 +166,13 @@ namespace Tests
                 box.SelectedIndex = 3;
                 Assert.Equal(16, box.SelectedNum);
             }
+            using (ToolStripNumberComboBox box = new ToolStripNumberComboBox())
+            {
+                box.Items.AddRange(new object[] { "2", "08" });
+                box.SelectedNum = 8;
+                Assert.Equal(new[] { "2", "08" }, box.Items.Cast<object>().Select(o => o.ToString()).ToArray());
+                Assert.Equal(1, box.SelectedIndex);
+            }
         }
     }
 }

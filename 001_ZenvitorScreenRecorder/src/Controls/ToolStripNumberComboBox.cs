@@ -74,8 +74,9 @@ namespace Zenvitor.ScreenRecorder.Controls
             string strNum = selectedNum.ToString();
             for (int i = 0; i < Items.Count; ++i)
             {
-                // This is a string comparison, so an item "08" does not match 8.
-                if (Items[i].ToString() == strNum)
+                // Items are matched by number, so an item "08" matches 8 and is not added again.
+                int value = 0;
+                if (int.TryParse(Items[i].ToString(), out value) && value == selectedNum)
                 {
                     // Changing SelectedIndex raises SelectedIndexChanged, and its handler also
                     // raises PropertyChanged.
