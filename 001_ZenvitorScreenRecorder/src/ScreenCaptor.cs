@@ -140,9 +140,12 @@ namespace Zenvitor.ScreenRecorder
                     Win32.GetMessage(Win32.GetLastErrorCode())));
                 return null;
             }
-            Icon ret = Icon.FromHandle(hicon.DangerousGetHandle());
+            // Icon.FromHandle does not own the handle, so the icon is cloned into one that owns
+            // its own copy, and the copied cursor handle is released at once.
+            Icon ret = (Icon)Icon.FromHandle(hicon.DangerousGetHandle()).Clone();
+            hicon.Dispose();
             // GetIconInfo creates the mask and colour bitmaps for the caller, and only the icon
-            // handle is kept, so both are deleted here. A monochrome cursor has no colour bitmap,
+            // is kept, so both are deleted here. A monochrome cursor has no colour bitmap,
             // hence the zero checks.
             if (iconInfo.hbmMask != IntPtr.Zero)
             {
