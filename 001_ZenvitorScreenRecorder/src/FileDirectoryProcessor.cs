@@ -175,9 +175,9 @@ namespace Zenvitor.ScreenRecorder
                 }
                 catch (Exception ex)
                 {
-                    defaultOutputDirectory = "";
                     // log
                     Logger.Info("FileDirectoryProcessor", "IntializeDefaultOutputDirectory", string.Format("Failed to create {0}, {1}.", defaultOutputDirectory, ex.Message));
+                    defaultOutputDirectory = "";
                 }
             }
 

@@ -173,6 +173,10 @@ namespace Zenvitor.ScreenRecorder
 			{
 				components.Dispose();
 			}
+			if (disposing)
+			{
+				txtBoxBorderPen.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 		private void InitializeComponent()

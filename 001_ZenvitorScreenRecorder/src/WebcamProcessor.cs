@@ -41,13 +41,14 @@ namespace Zenvitor.ScreenRecorder
             try
             {
                 // The device is registered only after PreviewStart returns. If the start throws,
-                // nothing is recorded and the error is only logged.
+                // nothing is recorded and the error is only logged. An entry still left for the
+                // index (after a failed stop) is replaced, so the started preview stays tracked.
                 device.PreviewStart();
 
                 //lock webcam
                 lock (webcamMutexObj)   
                 {
-                    runningWebcams.Add(device.Index, device);
+                    runningWebcams[device.Index] = device;
                 }
             }
             catch (Exception e)

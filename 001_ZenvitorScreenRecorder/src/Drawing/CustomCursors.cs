@@ -70,7 +70,11 @@ namespace Zenvitor.ScreenRecorder.Drawing
                     info.hbmMask = background.GetHbitmap();
                     info.hbmColor = cursorImage.GetHbitmap();
 
-                    return new Cursor(User32.CreateIconIndirect(ref info));
+                    // CreateIconIndirect copies the bitmaps, so both handles are deleted afterwards.
+                    IntPtr hCursor = User32.CreateIconIndirect(ref info);
+                    GDI32.DeleteObject(info.hbmMask);
+                    GDI32.DeleteObject(info.hbmColor);
+                    return new Cursor(hCursor);
                 }   
             }
             catch (Exception ex)
