@@ -142,6 +142,26 @@ namespace Tests
         }
 
         [Fact]
+        public void ButtonCheckBoxShowsACheckedChangeMadeWhileDisabled()
+        {
+            Bitmap disabled = new Bitmap(8, 8), disabledChecked = new Bitmap(8, 8);
+            WImageCheckBox box = new WImageCheckBox
+            {
+                Appearance = Appearance.Button, Bounds = new Rectangle(10, 10, 120, 24), NormalImage = new Bitmap(8, 8),
+                DisableImage = disabled, DisableImageChecked = disabledChecked,
+                NormalForeColor = Color.Black, DisableForeColor = Color.Gray, DisableCheckedForeColor = Color.Red
+            };
+            using (Show(box))
+            {
+                box.Disabled = true;
+                Assert.Same(disabled, box.Image);
+                box.Checked = true;
+                Assert.Same(disabledChecked, box.Image);
+                Assert.Equal(Color.Red, box.ForeColor);
+            }
+        }
+
+        [Fact]
         public void CheckBoxTogglesOnClickAndOnTheKeysItAccepts()
         {
             WImageCheckBox box = new WImageCheckBox { Text = "Check", Bounds = new Rectangle(10, 10, 120, 24) };

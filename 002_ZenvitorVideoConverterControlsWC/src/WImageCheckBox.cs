@@ -298,10 +298,11 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                             using (var bmp = new Bitmap(rect.Width, rect.Height))
                             {
                                 using (Graphics graphics = Graphics.FromImage(bmp))
+                                using (SolidBrush brush = new SolidBrush(this.NormalBackColor))
                                 {
                                     graphics.SmoothingMode = SmoothingMode.AntiAlias;
                                     graphics.PixelOffsetMode = PixelOffsetMode.Half;
-                                    graphics.FillRectangle(new SolidBrush(this.NormalBackColor), rect);
+                                    graphics.FillRectangle(brush, rect);
                                 }
                                 button.BackgroundNormalImage = bmp.Clone() as Image;
                                 button.BackgroundImage = button.BackgroundNormalImage;
@@ -312,10 +313,11 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                             using (var bmp = new Bitmap(rect.Width, rect.Height))
                             {
                                 using (Graphics graphics = Graphics.FromImage(bmp))
+                                using (SolidBrush brush = new SolidBrush(this.HoverBackColor))
                                 {
                                     graphics.SmoothingMode = SmoothingMode.AntiAlias;
                                     graphics.PixelOffsetMode = PixelOffsetMode.Half;
-                                    graphics.FillRectangle(new SolidBrush(this.HoverBackColor), rect);
+                                    graphics.FillRectangle(brush, rect);
                                 }
                                 button.BackgroundHoverImage = bmp.Clone() as Image;
                             }
@@ -326,10 +328,11 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                             using (var bmp = new Bitmap(rect.Width, rect.Height))
                             {
                                 using (Graphics graphics = Graphics.FromImage(bmp))
+                                using (SolidBrush brush = new SolidBrush(this.DownBackColor))
                                 {
                                     graphics.SmoothingMode = SmoothingMode.AntiAlias;
                                     graphics.PixelOffsetMode = PixelOffsetMode.Half;
-                                    graphics.FillRectangle(new SolidBrush(this.DownBackColor), rect);
+                                    graphics.FillRectangle(brush, rect);
                                 }
                                 button.BackgroundDownImage = bmp.Clone() as Image;
                                 if (button.Checked)
@@ -343,10 +346,11 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                             using (var bmp = new Bitmap(rect.Width, rect.Height))
                             {
                                 using (Graphics graphics = Graphics.FromImage(bmp))
+                                using (SolidBrush brush = new SolidBrush(this.DisableBackColor))
                                 {
                                     graphics.SmoothingMode = SmoothingMode.AntiAlias;
                                     graphics.PixelOffsetMode = PixelOffsetMode.Half;
-                                    graphics.FillRectangle(new SolidBrush(this.DisableBackColor), rect);
+                                    graphics.FillRectangle(brush, rect);
                                 }
                                 button.BackgroundDisableImage = bmp.Clone() as Image;
                                 // Only the disabled image that matches the current Checked state
@@ -363,10 +367,11 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                             using (var bmp = new Bitmap(rect.Width, rect.Height))
                             {
                                 using (Graphics graphics = Graphics.FromImage(bmp))
+                                using (SolidBrush brush = new SolidBrush(this.HoverCheckedBackColor))
                                 {
                                     graphics.SmoothingMode = SmoothingMode.AntiAlias;
                                     graphics.PixelOffsetMode = PixelOffsetMode.Half;
-                                    graphics.FillRectangle(new SolidBrush(this.HoverCheckedBackColor), rect);
+                                    graphics.FillRectangle(brush, rect);
                                 }
                                 button.BackgroundHoverCheckedImage = bmp.Clone() as Image;
                             }
@@ -376,10 +381,11 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                             using (var bmp = new Bitmap(rect.Width, rect.Height))
                             {
                                 using (Graphics graphics = Graphics.FromImage(bmp))
+                                using (SolidBrush brush = new SolidBrush(this.DisableCheckedBackColor))
                                 {
                                     graphics.SmoothingMode = SmoothingMode.AntiAlias;
                                     graphics.PixelOffsetMode = PixelOffsetMode.Half;
-                                    graphics.FillRectangle(new SolidBrush(this.DisableCheckedBackColor), rect);
+                                    graphics.FillRectangle(brush, rect);
                                 }
                                 button.BackgroundDisableCheckedImage = bmp.Clone() as Image;
                                 if (button.Disabled && Checked)
@@ -567,12 +573,13 @@ namespace Zenvitor.VideoConverter.Controls.WControl
             };
 
             // A change of Checked from code or from a click is routed through the mouse-up logic,
-            // so images, flat colours and ForeColor follow the new state. MouseButtons holds the
-            // live button state, which usually means none.
+            // so images, flat colours and ForeColor follow the new state. The base OnMouseUp is
+            // called, so the Disabled guard of the override does not drop it while disabled.
+            // MouseButtons holds the live button state, which usually means none.
             CheckedChanged += delegate(Object sender, EventArgs args)
             {
                 var mousePos = Control.MousePosition;
-                OnMouseUp(new MouseEventArgs(MouseButtons, 1, mousePos.X, mousePos.Y, 0));
+                base.OnMouseUp(new MouseEventArgs(MouseButtons, 1, mousePos.X, mousePos.Y, 0));
             };
 
             // The synthetic mouse-up restyles the control first. After that, Image is set only
@@ -604,28 +611,40 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                     {
                         if (!BorderColor.IsEmpty)
                         {
-                            graphics.DrawLine(new Pen(BorderColor), new Point(0, 0), new Point(0, rectClient.Bottom - 1));
+                            using (Pen pen = new Pen(BorderColor))
+                            {
+                                graphics.DrawLine(pen, new Point(0, 0), new Point(0, rectClient.Bottom - 1));
+                            }
                         }
                     }
                     if ((this.BorderSides & AnchorStyles.Right) == AnchorStyles.Right)
                     {
                         if (!BorderColor.IsEmpty)
                         {
-                            graphics.DrawLine(new Pen(BorderColor), new Point(rectClient.Right - 1, 0), new Point(rectClient.Right - 1, rectClient.Bottom - 1));
+                            using (Pen pen = new Pen(BorderColor))
+                            {
+                                graphics.DrawLine(pen, new Point(rectClient.Right - 1, 0), new Point(rectClient.Right - 1, rectClient.Bottom - 1));
+                            }
                         }
                     }
                     if ((this.BorderSides & AnchorStyles.Top) == AnchorStyles.Top)
                     {
                         if (!BorderColor.IsEmpty)
                         {
-                            graphics.DrawLine(new Pen(BorderColor), new Point(0, 0), new Point(rectClient.Right - 1, 0));
+                            using (Pen pen = new Pen(BorderColor))
+                            {
+                                graphics.DrawLine(pen, new Point(0, 0), new Point(rectClient.Right - 1, 0));
+                            }
                         }
                     }
                     if ((this.BorderSides & AnchorStyles.Bottom) == AnchorStyles.Bottom)
                     {
                         if (!BorderColor.IsEmpty)
                         {
-                            graphics.DrawLine(new Pen(BorderColor), new Point(0, rectClient.Bottom - 1), new Point(rectClient.Right - 1, rectClient.Bottom - 1));
+                            using (Pen pen = new Pen(BorderColor))
+                            {
+                                graphics.DrawLine(pen, new Point(0, rectClient.Bottom - 1), new Point(rectClient.Right - 1, rectClient.Bottom - 1));
+                            }
                         }
                     }
                     return;
