@@ -35,6 +35,7 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                     {
                         var backgroundNormalImage = new Bitmap(rectangle.Width, rectangle.Height);
                         using (var g = Graphics.FromImage(backgroundNormalImage))
+                        using (var brush = new SolidBrush(Color.FromArgb(28, 163, 233)))
                         {
                             g.SmoothingMode = SmoothingMode.AntiAlias;
                             g.DrawRoundRectangle(new RoundRectangleArgs
@@ -48,7 +49,7 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                                 ShadowColorOuter = Color.FromArgb((int)0, Color.FromArgb(34, 39, 46)),
                                 ShadowColorInner = Color.FromArgb(255, Color.FromArgb(34, 39, 46)),
                                 DrawBackground = true,
-                                BackgroundBrush = new SolidBrush(Color.FromArgb(28, 163, 233))
+                                BackgroundBrush = brush
                             });
                         }
                         control.BackgroundNormalImage = backgroundNormalImage;
@@ -58,6 +59,7 @@ namespace Zenvitor.VideoConverter.Controls.WControl
 
                         var backgroundHoverImage = new Bitmap(rectangle.Width, rectangle.Height);
                         using (var g = Graphics.FromImage(backgroundHoverImage))
+                        using (var brush = new SolidBrush(Color.FromArgb(0, 141, 214)))
                         {
                             g.SmoothingMode = SmoothingMode.AntiAlias;
                             g.DrawRoundRectangle(new RoundRectangleArgs
@@ -71,13 +73,14 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                                 ShadowColorOuter = Color.FromArgb((int)0, Color.FromArgb(34, 39, 46)),
                                 ShadowColorInner = Color.FromArgb(255, Color.FromArgb(34, 39, 46)),
                                 DrawBackground = true,
-                                BackgroundBrush = new SolidBrush(Color.FromArgb(0, 141, 214))
+                                BackgroundBrush = brush
                             });
                         }
                         control.BackgroundHoverImage = backgroundHoverImage;
 
                         var backgroundDownImage = new Bitmap(rectangle.Width, rectangle.Height);
                         using (var g = Graphics.FromImage(backgroundDownImage))
+                        using (var brush = new SolidBrush(Color.FromArgb(23, 134, 191)))
                         {
                             g.SmoothingMode = SmoothingMode.AntiAlias;
                             g.DrawRoundRectangle(new RoundRectangleArgs
@@ -91,13 +94,14 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                                 ShadowColorOuter = Color.FromArgb((int)0, Color.FromArgb(34, 39, 46)),
                                 ShadowColorInner = Color.FromArgb(255, Color.FromArgb(34, 39, 46)),
                                 DrawBackground = true,
-                                BackgroundBrush = new SolidBrush(Color.FromArgb(23, 134, 191))
+                                BackgroundBrush = brush
                             });
                         }
                         control.BackgroundDownImage = backgroundDownImage;
 
                         var backgroundDisableImage = new Bitmap(rectangle.Width, rectangle.Height);
                         using (var g = Graphics.FromImage(backgroundDisableImage))
+                        using (var brush = new SolidBrush(Color.FromArgb(152, 156, 161)))
                         {
                             g.SmoothingMode = SmoothingMode.AntiAlias;
                             g.DrawRoundRectangle(new RoundRectangleArgs
@@ -111,7 +115,7 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                                 ShadowColorOuter = Color.FromArgb((int)0, Color.FromArgb(34, 39, 46)),
                                 ShadowColorInner = Color.FromArgb(255, Color.FromArgb(34, 39, 46)),
                                 DrawBackground = true,
-                                BackgroundBrush = new SolidBrush(Color.FromArgb(152, 156, 161))
+                                BackgroundBrush = brush
                             });
                         }
                         control.BackgroundDisableImage = backgroundDisableImage;
@@ -139,9 +143,11 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                     // with no image the whole width counts, otherwise the image width plus 32 is
                     // set aside.
                     control.AdjustFont(24, control.Image == null ? 0 : control.Image.Width + 32);
-                    var mouse = MousePosition;
-                    // Sends a synthetic mouse-up at the current cursor position with the buttons
-                    // held now, so the button's visual state is settled again after a resize.
+                    var mouse = control.IsHandleCreated ? control.PointToClient(MousePosition) : MousePosition;
+                    // Sends a synthetic mouse-up at the current cursor position (in client
+                    // coordinates, as mouse events carry it, once there is a window to map them
+                    // to) with the buttons held now, so the button's visual state is settled again
+                    // after a resize.
                     control.OnMouseUp(new MouseEventArgs(MouseButtons, 1, mouse.X, mouse.Y, 0));
                 }
             };
