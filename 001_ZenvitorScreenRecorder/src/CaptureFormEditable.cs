@@ -439,9 +439,8 @@ namespace Zenvitor.ScreenRecorder
             {
                 captureRect = selectedCaptureWindow.WindowRectangle;
                 capWindowRect = selectedCaptureWindow.WindowRectangle;
-                // Window rectangles are in screen coordinates; shifting by the primary screen
-                // origin makes them form-relative, e.g. a window at (100,50) with the origin at
-                // (-1920,0) gives (2020,50).
+                // Window rectangles are in screen coordinates; the form covers the primary screen
+                // (SetBoundsToWholeScreen), so shifting by its origin makes them form-relative.
                 captureRect.Offset(-Screen.PrimaryScreen.Bounds.X, -Screen.PrimaryScreen.Bounds.Y);
             }
         }
