@@ -150,6 +150,21 @@ namespace Tests
         }
 
         [Fact]
+        public void LoneDashEmptyArgumentAndArgumentsAfterDoubleDashAreFileNames()
+        {
+            VideoConvert vc = new VideoConvert();
+            vc.InitOptions();
+            foreach (string[] args in new[] { new[] { "-" }, new[] { "" }, new[] { "--", "-y" } })
+            {
+                List<string> argv = new List<string> { "ffplay" };
+                argv.AddRange(args);
+                string file = null;
+                Assert.Equal(0, VideoConvert.parse_options(null, argv.Count, argv, vc.options, (o, arg) => { file = arg; return 0; }, vc));
+                Assert.Equal(args[args.Length - 1], file);
+            }
+        }
+
+        [Fact]
         public void ProgressArrivesAndCancelStopsALongConversion()
         {
             string src = MakeClip("long.mkv", "-f lavfi -i testsrc=size=160x120:rate=25 -t 300 -c:v mpeg4 -q:v 10");

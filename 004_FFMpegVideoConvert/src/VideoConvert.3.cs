@@ -585,12 +585,12 @@ namespace FFMpegVideoConvert
             {
                 string opt = argv[optindex++];
 
-                // opt[1] and opt[2] are indexed directly, so a bare "-" or "--" would throw; the
-                // '\0' tests only work on a string holding an embedded NUL.
-                if (handleoptions > 0 && opt[0] == '-' && opt[1] != '\0')
+                // The length stands for C's closing NUL: an empty argument or a bare "-" is no
+                // option but a file name.
+                if (handleoptions > 0 && opt.Length > 1 && opt[0] == '-')
                 {
                     // "--" stops option handling; every later argument goes to parse_arg_function.
-                    if (opt[1] == '-' && opt[2] == '\0')
+                    if (opt == "--")
                     {
                         handleoptions = 0;
                         continue;
@@ -839,7 +839,7 @@ namespace FFMpegVideoConvert
             IntPtr graph;
             int ret;
             if ((graph = AVFilterDll.avfilter_graph_alloc()) == IntPtr.Zero)
-                return 12;
+                return AVError.ENOMEM;
 
             fg.graph = graph;
             // bgraph is set here, so a second call on the same graph takes the complex path.
@@ -932,7 +932,9 @@ namespace FFMpegVideoConvert
                 {
                     Log.E(string.Format("Simple filtergraph '{0}' does not have " +
                                             "exactly one input and output.", filterStr));
-                    return 22;
+                    AVFilterDll.avfilter_inout_free(ref inout);
+                    AVFilterDll.avfilter_inout_free(ref curinout);
+                    return AVError.EINVAL;
                 }
             }
 
@@ -943,6 +945,8 @@ namespace FFMpegVideoConvert
             {
                 if ((init_input_filter(fg, ref nodeInOut)) == -1)
                 {
+                    AVFilterDll.avfilter_inout_free(ref inout);
+                    AVFilterDll.avfilter_inout_free(ref curinout);
                     return -1;
                 }
                 node = nodeInOut.next;
@@ -988,7 +992,11 @@ namespace FFMpegVideoConvert
                 //output配置
                 while (node != IntPtr.Zero)
                 {
-                    configure_output_filter(fg, fg.outputs[outputI], ref nodeInOut);
+                    if ((ret = configure_output_filter(fg, fg.outputs[outputI], ref nodeInOut)) < 0)
+                    {
+                        AVFilterDll.avfilter_inout_free(ref curinout);
+                        return ret;
+                    }
                     node = nodeInOut.next;
                     if (node != IntPtr.Zero)
                     {
