@@ -755,14 +755,17 @@ namespace FFMpegVideoConvert
         /// accelerator matches the stream's choice and initializes is picked. Listing stops at the
         /// first software format; p then holds that format.
         /// </summary>
-        private int get_format(ref AVCodecContext s, ref AVPixelFormat pix_fmts, out AVPixelFormat p)
+        private int get_format(ref AVCodecContext s, IntPtr pix_fmts, out AVPixelFormat p)
         {
             // opaque holds the index of the input stream in input_streams.
             int ret = ((IntPtr)s.opaque).ToInt32();
             InputStream ist = input_streams[ret];
-            p = pix_fmts;
+            // pix_fmts is the decoder's native list of offered formats, ended by AV_PIX_FMT_NONE;
+            // i is the position of p in it.
+            int i = 0;
+            p = (AVPixelFormat)Marshal.ReadInt32(pix_fmts);
 
-            for (; p != AVPixelFormat.AV_PIX_FMT_NONE; p = (AVPixelFormat)(p + 1))
+            for (; p != AVPixelFormat.AV_PIX_FMT_NONE; p = (AVPixelFormat)Marshal.ReadInt32(pix_fmts, ++i * sizeof(int)))
             {
                 IntPtr fd_ptr = AVUtil.av_pix_fmt_desc_get(p);
                 if (fd_ptr == IntPtr.Zero)
