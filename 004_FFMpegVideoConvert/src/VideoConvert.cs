@@ -120,7 +120,7 @@ namespace FFMpegVideoConvert
 
         /// <summary>
         /// Encodes one subtitle and writes it. DVB subtitles take two passes, one to show and one
-        /// with no rects to clear. The return inside the loop means only the first pass is written.
+        /// with no rects to clear, and a packet is written for each.
         /// </summary>
         private int do_subtitle_out(IntPtr s, OutputStream ost, InputStream ist, ref AVSubtitle sub)
         {
@@ -191,7 +191,8 @@ namespace FFMpegVideoConvert
                         pkt.pts += (90 * sub.end_display_time);
                 }
                 pkt.dts = pkt.pts;
-                return write_frame(s, ref pkt, ost);
+                if ((ret = write_frame(s, ref pkt, ost)) < 0)
+                    return ret;
             }
             return 0;
         }
@@ -293,10 +294,16 @@ namespace FFMpegVideoConvert
             while (bsfc != IntPtr.Zero)
             {
                 AVPacket new_pkt = pkt;
-                AVCodecDll.av_bitstream_filter_filter(bsfc, ref avctx, null,
-                                                new_pkt.data, ref new_pkt.size,
+                // The filtered data comes back in a new buffer that the packet then owns in place
+                // of its old one; on failure the packet stays as it was.
+                if (AVCodecDll.av_bitstream_filter_filter(bsfc, ref avctx, null,
+                                                ref new_pkt.data, ref new_pkt.size,
                                                 pkt.data, pkt.size,
-                                                pkt.flags & 1);
+                                                pkt.flags & 1) > 0 && AVCodecDll.av_packet_from_data(ref new_pkt, new_pkt.data, new_pkt.size) >= 0)
+                {
+                    AVUtil.av_buffer_unref(ref pkt.buf);
+                    pkt = new_pkt;
+                }
                 break;
             }
 
@@ -533,12 +540,18 @@ namespace FFMpegVideoConvert
                     {
                         avctx.field_order = AVFieldOrder.AV_FIELD_PROGRESSIVE;
                     }
+                    Marshal.StructureToPtr(avctx, st.codec, true);
                     pkt.size = Marshal.SizeOf(typeof(AVPicture));
                     pkt.data = Marshal.AllocHGlobal(pkt.size);
+                    // The muxer copies a packet that owns no buffer, so the picture copy is freed
+                    // here after the write.
+                    IntPtr picture = pkt.data;
                     CommonClass.CopyMemory(pkt.data, pin_picture, pkt.size);                    
                     pkt.pts = AVUtil.av_rescale_q(frame.pts, enc_ctx.time_base, st.time_base);
                     pkt.flags |= 0x0001;
-                    if (write_frame(s, ref pkt, ost) == -1)
+                    ret = write_frame(s, ref pkt, ost);
+                    Marshal.FreeHGlobal(picture);
+                    if (ret == -1)
                     {
                         return -1;
                     }

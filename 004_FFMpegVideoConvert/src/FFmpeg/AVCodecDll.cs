@@ -16,6 +16,8 @@ namespace FFMpegVideoConvert
         public const int AV_CODEC_CAP_VARIABLE_FRAME_SIZE = 1 << 16;
         /// <summary>CODEC_FLAG_EMU_EDGE no longer exists in 5.1: it sets nothing.</summary>
         public const int CODEC_FLAG_EMU_EDGE = 0;
+        /// <summary>The zeroed bytes every packet buffer has past its end.</summary>
+        public const int AV_INPUT_BUFFER_PADDING_SIZE = 64;
 
         /// <summary>The lock manager callback of av_lockmgr_register: int cb(void **mutex, enum AVLockOp op).</summary>
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -363,9 +365,10 @@ namespace FFMpegVideoConvert
 
         /// <summary>
         /// The old bitstream filter call over 5.1's av_bsf: bsfc is an AVBSFContext; buf is filtered
-        /// and the result written to poutbuf (poutbuf_size set) when it fits. Returns 0 or an error.
+        /// and poutbuf set to a new padded av_malloc block holding the result (poutbuf_size set),
+        /// which the caller owns. Returns 1 then, or an error.
         /// </summary>
-        public static int av_bitstream_filter_filter(IntPtr bsfc, ref AVCodecContext avctx, string args, IntPtr poutbuf, ref int poutbuf_size, IntPtr buf, int buf_size, int keyframe)
+        public static int av_bitstream_filter_filter(IntPtr bsfc, ref AVCodecContext avctx, string args, ref IntPtr poutbuf, ref int poutbuf_size, IntPtr buf, int buf_size, int keyframe)
         {
             IntPtr inp = av_packet_alloc(), outp = av_packet_alloc();
             try
@@ -380,12 +383,13 @@ namespace FFMpegVideoConvert
                 if ((ret = av_bsf_send_packet(bsfc, inp)) < 0 || (ret = av_bsf_receive_packet(bsfc, outp)) < 0)
                     return ret;
                 AVPacket o = (AVPacket)Marshal.PtrToStructure(outp, typeof(AVPacket));
-                if (poutbuf != IntPtr.Zero && o.size <= buf_size)
-                {
-                    CommonClass.CopyMemory(poutbuf, o.data, o.size);
-                    poutbuf_size = o.size;
-                }
-                return 0;
+                IntPtr outbuf = AVUtil.av_mallocz(o.size + AV_INPUT_BUFFER_PADDING_SIZE);
+                if (outbuf == IntPtr.Zero)
+                    return AVError.ENOMEM;
+                CommonClass.CopyMemory(outbuf, o.data, o.size);
+                poutbuf = outbuf;
+                poutbuf_size = o.size;
+                return 1;
             }
             finally
             {
@@ -408,6 +412,8 @@ namespace FFMpegVideoConvert
         [DllImport(DLL)] public static extern void av_packet_unref(ref AVPacket pkt);
         [DllImport(DLL)] public static extern int av_packet_ref(ref AVPacket dst, ref AVPacket src);
         [DllImport(DLL)] public static extern int av_packet_make_refcounted(ref AVPacket pkt);
+        /// <summary>Makes data (av_malloc'd, size plus AV_INPUT_BUFFER_PADDING_SIZE bytes) the packet's own buffer.</summary>
+        [DllImport(DLL)] public static extern int av_packet_from_data(ref AVPacket pkt, IntPtr data, int size);
         [DllImport(DLL)] public static extern IntPtr av_parser_init(int codec_id);
         [DllImport(DLL)] public static extern void av_parser_close(IntPtr s);
         [DllImport(DLL)] public static extern int av_bsf_send_packet(IntPtr ctx, IntPtr pkt);

@@ -178,6 +178,7 @@ namespace FFMpegVideoConvert
     [StructLayout(LayoutKind.Explicit, Size = 104)]
     public partial struct AVPacket
     {
+        [FieldOffset(0)] public IntPtr buf;
         [FieldOffset(8)] public long pts;
         [FieldOffset(16)] public long dts;
         [FieldOffset(24)] public IntPtr data;
