@@ -110,17 +110,15 @@ namespace FFMpegVideoConvert
                 AVFormatDll.avio_w8(line, i);
             }
 
-            // The closing zero byte is written into the buffer, so it is part of what GetString
-            // decodes.
+            // The closing zero byte is written into the buffer; it ends the line and is not
+            // part of the text.
             AVFormatDll.avio_w8(line, 0);
             AVFormatDll.avio_close_dyn_buf(line, ref buf);
 
             if (buf == null)
                  str = null;
-
-            // This decode runs even when buf is null, so the null assignment just above does not
-            // stand as the result.
-            str = Encoding.Unicode.GetString(buf);
+            else
+                str = Encoding.UTF8.GetString(buf).TrimEnd('\0');
             return 0;
 
         }
@@ -148,17 +146,21 @@ namespace FFMpegVideoConvert
 
             IntPtr cc = AVCodecDll.avcodec_get_class();
 
-            // When bcodec is false, the result of this lookup is discarded. The caller's codec is
-            // then not used, and every key is accepted by the !bcodec test further down.
+            // When bcodec is false, the codec is looked up by codec_id. Only when none is found
+            // is every key accepted by the !bcodec test further down.
             if (!bcodec) {
+                IntPtr pcodec;
                 if (s.oformat != IntPtr.Zero)
                 {
-                    AVCodecDll.avcodec_find_encoder(codec_id);
+                    pcodec = AVCodecDll.avcodec_find_encoder(codec_id);
                 }
                 else
                 {
-                    AVCodecDll.avcodec_find_decoder(codec_id);
+                    pcodec = AVCodecDll.avcodec_find_decoder(codec_id);
                 }
+                bcodec = pcodec != IntPtr.Zero;
+                if (bcodec)
+                    codec = (AVCodec)Marshal.PtrToStructure(pcodec, typeof(AVCodec));
             }
 
             AVCodecContext aVCodecContext = (AVCodecContext)Marshal.PtrToStructure(st.codec, typeof(AVCodecContext));
@@ -521,7 +523,7 @@ namespace FFMpegVideoConvert
                AVFormatDll.avio_write(outBuf, buffer, ret);
             }
 
-            // A closing zero byte is added so that the buffer ends with a terminator. It is also
+            // A closing zero byte is added so that the buffer ends with a terminator. It is not
             // part of the decoded text.
             AVFormatDll.avio_w8(outBuf, 0);
             AVFormatDll.avio_closep(ref pb);
@@ -533,7 +535,7 @@ namespace FFMpegVideoConvert
                 return null;
             }
 
-            string value = Encoding.Unicode.GetString(str);
+            string value = Encoding.UTF8.GetString(str).TrimEnd('\0');
 
             AVUtil.av_free(str);
             return value;
@@ -705,9 +707,10 @@ namespace FFMpegVideoConvert
                          meta_out=((AVStream)Marshal.PtrToStructure(Marshal.ReadIntPtr(oc.streams,index*IntPtr.Size),typeof(AVStream))).metadata;
 
                          // meta_out is a local copy of the stream's dictionary pointer. If
-                         // av_dict_copy allocates a new dictionary, that pointer is not stored
-                         // back into the stream.
+                         // av_dict_copy allocates a new dictionary, that pointer is stored back
+                         // into the stream.
                          AVUtil.av_dict_copy(ref meta_out, meta_in, (int)AV_DICT.AV_DICT_DONT_OVERWRITE);
+                         Marshal.WriteIntPtr(Marshal.ReadIntPtr(oc.streams, index * IntPtr.Size), (int)Marshal.OffsetOf(typeof(AVStream), "metadata"), meta_out);
                     }
                     else if (ret < 0)
                     {
@@ -719,6 +722,14 @@ namespace FFMpegVideoConvert
             else
             {
                 AVUtil.av_dict_copy(ref meta_out, meta_in, (int)AV_DICT.AV_DICT_DONT_OVERWRITE);
+                // meta_out is a copy of the pointer SET_DICT chose, so a dictionary av_dict_copy
+                // had to allocate is stored back where it came from.
+                if (type_out == 'g')
+                    oc.metadata = meta_out;
+                else if (type_out == 'c')
+                    Marshal.WriteIntPtr(Marshal.ReadIntPtr(oc.chapters, out_idx * IntPtr.Size), (int)Marshal.OffsetOf(typeof(AVChapter), "metadata"), meta_out);
+                else if (type_out == 'p')
+                    Marshal.WriteIntPtr(Marshal.ReadIntPtr(oc.programs, out_idx * IntPtr.Size), (int)Marshal.OffsetOf(typeof(AVProgram), "metadata"), meta_out);
             }
 
             return 0;
@@ -737,7 +748,8 @@ namespace FFMpegVideoConvert
 
         /// <summary>
         /// Returns -1 when both -y and -n are given, or when a local file already exists and
-        /// overwriting is neither allowed nor asked about. Non-file protocols are never checked.
+        /// overwriting is neither allowed nor, when asked about, agreed to. Non-file protocols are
+        /// never checked.
         /// </summary>
         private int assert_file_overwrite(string filename)
         {
@@ -758,6 +770,13 @@ namespace FFMpegVideoConvert
                     if (stdin_interaction != 0 && no_file_overwrite == 0)
                     {
                         term_exit();
+                        // The program has no console to read the answer from, so it is asked in
+                        // a dialog; anything but Yes keeps the file and stops.
+                        if (System.Windows.Forms.MessageBox.Show(string.Format("File {0} already exists. Overwrite?", filename), "", System.Windows.Forms.MessageBoxButtons.YesNo) != System.Windows.Forms.DialogResult.Yes)
+                        {
+                            Log.E("Not overwriting - exiting");
+                            return -1;
+                        }
                         term_init();
                     }
                     else
