@@ -150,7 +150,7 @@ namespace Tests
         }
 
         [Fact]
-        public void LoneDashEmptyArgumentAndArgumentsAfterDoubleDashAreFileNames()
+        public void DashesAndEmptyArgumentsAreFileNamesAndAnUnknownOptionIsRefused()
         {
             VideoConvert vc = new VideoConvert();
             vc.InitOptions();
@@ -162,6 +162,8 @@ namespace Tests
                 Assert.Equal(0, VideoConvert.parse_options(null, argv.Count, argv, vc.options, (o, arg) => { file = arg; return 0; }, vc));
                 Assert.Equal(args[args.Length - 1], file);
             }
+            // An unknown one-letter option is refused, not a crash.
+            Assert.Equal(-1, VideoConvert.parse_options(null, 2, new List<string> { "ffplay", "-n" }, vc.options, null, vc));
         }
 
         [Fact]

@@ -124,7 +124,7 @@ namespace FFMpegVideoConvert
             // An unknown name that starts with "no" is looked up again without the prefix, and a
             // boolean found that way is set to "0"; a known boolean gets "1" whatever argument
             // follows it.
-            if ((po == null || string.IsNullOrEmpty(po.name)) && opt[0] == 'n' && opt[1] == 'o')
+            if ((po == null || string.IsNullOrEmpty(po.name)) && opt.StartsWith("no", StringComparison.Ordinal))
             {
                 /* handle 'no' bool option */
                 po = find_option(options, opt.Substring(2));
