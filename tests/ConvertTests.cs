@@ -150,6 +150,23 @@ namespace Tests
         }
 
         [Fact]
+        public void DashesAndEmptyArgumentsAreFileNamesAndAnUnknownOptionIsRefused()
+        {
+            VideoConvert vc = new VideoConvert();
+            vc.InitOptions();
+            foreach (string[] args in new[] { new[] { "-" }, new[] { "" }, new[] { "--", "-y" } })
+            {
+                List<string> argv = new List<string> { "ffplay" };
+                argv.AddRange(args);
+                string file = null;
+                Assert.Equal(0, VideoConvert.parse_options(null, argv.Count, argv, vc.options, (o, arg) => { file = arg; return 0; }, vc));
+                Assert.Equal(args[args.Length - 1], file);
+            }
+            // An unknown one-letter option is refused, not a crash.
+            Assert.Equal(-1, VideoConvert.parse_options(null, 2, new List<string> { "ffplay", "-n" }, vc.options, null, vc));
+        }
+
+        [Fact]
         public void ProgressArrivesAndCancelStopsALongConversion()
         {
             string src = MakeClip("long.mkv", "-f lavfi -i testsrc=size=160x120:rate=25 -t 300 -c:v mpeg4 -q:v 10");
