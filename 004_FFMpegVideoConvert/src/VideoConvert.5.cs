@@ -63,6 +63,7 @@ namespace FFMpegVideoConvert
             if ((coloptr = map.IndexOf(',')) >= 0)
             {
                 string sync = map.Substring(coloptr + 1);
+                map = map.Substring(0, coloptr);
                 // ConvertToLong reports through coloptr where the number stops, and the remaining
                 // text becomes the sync stream specifier.
                 sync_file_idx =(int) CommonClass.ConvertToLong(sync, out coloptr, 0);
@@ -75,7 +76,7 @@ namespace FFMpegVideoConvert
                     Log.E(string.Format("Invalid sync file index: {0}.", sync_file_idx));
                     return -1;
                 }
-                if (sync[0] != 0)
+                if (sync.Length > 0)
                 {
                     sync = sync.Substring(1);
                 }
@@ -122,7 +123,7 @@ namespace FFMpegVideoConvert
                 sm.linklabel = AVUtil.av_get_token(ref pp2, "]");
                 if (sm.linklabel == IntPtr.Zero)
                 {
-                    Log.E(string.Format("Invalid output link label: {0].", map));
+                    Log.E(string.Format("Invalid output link label: {0}.", map));
                     return -1;
                 }
             }
@@ -163,7 +164,7 @@ namespace FFMpegVideoConvert
                             if (file_idx == sm.file_index)
                             {
                                 if (check_stream_specifier(ref pFmtCtx, stream_streams[sm.stream_index],
-                                                               p[0] == ':' ? p.Substring(1) : p) > 0)
+                                                               !string.IsNullOrEmpty(p) && p[0] == ':' ? p.Substring(1) : p) > 0)
                                 {
                                     sm.disabled = 1;
                                 }
@@ -186,7 +187,7 @@ namespace FFMpegVideoConvert
                         // file, a stream syncs to itself.
                         for (i = 0; i < input_files[file_idx].nb_streams; i++)
                         {
-                            if (check_stream_specifier(ref fmtCtx, streams2[i], p[0] == ':' ? p.Substring(1) : p) <= 0)
+                            if (check_stream_specifier(ref fmtCtx, streams2[i], !string.IsNullOrEmpty(p) && p[0] == ':' ? p.Substring(1) : p) <= 0)
                             {
                                 continue;
                             }
@@ -846,14 +847,14 @@ namespace FFMpegVideoConvert
             {
                 int ret;
                 string arg = argv[optindex++];
-                // arg[1] and arg[2] are read without a length check. A '\0' comparison is false on
-                // a .NET string, so a short argument such as "-" throws instead of matching.
-                if (arg[0] == '-' && arg[1] == '-' && arg[2] == '\0')
+                // "--" ends the options: the argument after it is a file name even if it starts
+                // with '-'. An empty argument or a bare "-" (stdin/stdout) is a file name too.
+                if (arg == "--")
                 {
                     dashdash = optindex;
                     continue;
                 }
-                if (arg[0] != '-' || arg[1] == '\0' || dashdash + 1 == optindex)
+                if (arg.Length < 2 || arg[0] != '-' || dashdash + 1 == optindex)
                 {
                     finish_group(ref octx, 0, arg);
                     continue;
@@ -879,7 +880,7 @@ namespace FFMpegVideoConvert
                         if ((po.flags & OPT_EXIT) != 0)
                         {
                             /* optional argument, e.g. -h */
-                            param = argv[optindex++];
+                            param = optindex < argc ? argv[optindex++] : null;
                         }
                         else if ((po.flags & HAS_ARG) != 0)
                         {
@@ -901,7 +902,7 @@ namespace FFMpegVideoConvert
                 // On success opt_default consumes the next argument as the value. Any error other
                 // than "option not found" is fatal, while "not found" falls through to the "no"
                 // prefix check.
-                if (argv[optindex] != null)
+                if (optindex < argc && argv[optindex] != null)
                 {
                     ret = opt_default(null, arg, argv[optindex], this);
                     if (ret >= 0)
@@ -915,7 +916,7 @@ namespace FFMpegVideoConvert
                         return ret;
                     }
                 }
-                if (arg[0] == 'n' && arg[1] == 'o')
+                if (arg.Length > 1 && arg[0] == 'n' && arg[1] == 'o')
                 {
                     OptionDef oc = find_option(options, arg.Substring(2));
                     OptionDef po = oc;
@@ -934,7 +935,7 @@ namespace FFMpegVideoConvert
 
         private int GET_ARG(out string arg, List<string> argv, ref int optindex)
         {
-            if ((arg = argv[optindex++]) == null)
+            if ((arg = optindex < argv.Count ? argv[optindex++] : null) == null)
             {
                 return -ffmpeg.EINVAL;
             }
