@@ -176,7 +176,10 @@ namespace FFMpegVideoConvert
                         mapping += string.Format(":c{0}=c{1}", i, ost.audio_channels_map[i]);
                     }
                 }
-                AUTO_INSERT_FILTER("-map_channel", "pan", mapping, fg, ref last_filter, ref pad_idx);
+                if ((ret = AUTO_INSERT_FILTER("-map_channel", "pan", mapping, fg, ref last_filter, ref pad_idx)) < 0)
+                {
+                    return ret;
+                }
             }
             AVCodecContext codec = (AVCodecContext)Marshal.PtrToStructure(ost.enc_ctx, typeof(AVCodecContext));
             // An encoder with a channel count but no layout gets the default layout for that
@@ -251,7 +254,10 @@ namespace FFMpegVideoConvert
                 if (i < avfmt.nb_streams)
                 {
                     string args = ost.apad;
-                    AUTO_INSERT_FILTER("-apad", "apad", args, fg, ref last_filter, ref pad_idx);
+                    if ((ret = AUTO_INSERT_FILTER("-apad", "apad", args, fg, ref last_filter, ref pad_idx)) < 0)
+                    {
+                        return ret;
+                    }
                 }
             }
             /* add output trim */
@@ -533,6 +539,10 @@ namespace FFMpegVideoConvert
                         offset += 4;
                     }
                     pix_fmts = pix_fmts.Substring(0, pix_fmts.Length - 1);
+                    if (mjpeg_formats != null)
+                    {
+                        AVUtil.av_free(c.pix_fmts);
+                    }
                     return pix_fmts;
                 }
                 else
@@ -625,7 +635,7 @@ namespace FFMpegVideoConvert
                     // input.
                     if (stream_type == type || (stream_type == AVMediaType.AVMEDIA_TYPE_SUBTITLE && type == AVMediaType.AVMEDIA_TYPE_VIDEO))
                     {
-                        if (check_stream_specifier(ref s, streamsList[i], Marshal.PtrToStringAnsi(in1.name)[file_idx] == ':' ? Marshal.PtrToStringAnsi(in1.name).Substring(file_idx + 1) : Marshal.PtrToStringAnsi(in1.name).Substring(file_idx)) == 1)
+                        if (check_stream_specifier(ref s, streamsList[i], Marshal.PtrToStringAnsi(in1.name).Substring(file_idx).StartsWith(":") ? Marshal.PtrToStringAnsi(in1.name).Substring(file_idx + 1) : Marshal.PtrToStringAnsi(in1.name).Substring(file_idx)) == 1)
                         {
                             st = s_st;
                             st_find = true;
@@ -761,7 +771,7 @@ namespace FFMpegVideoConvert
                 // applies otherwise.
                 if (audio_drift_threshold != 0.1)
                 {
-                    options += string.Format(":min_hard_comp={0}", audio_drift_threshold);
+                    options += string.Format(CultureInfo.InvariantCulture, ":min_hard_comp={0}", audio_drift_threshold);
                 }
                 // first_pts=0 is used only on the first build of the graph. A rebuilt graph keeps
                 // the timestamps already produced.
@@ -769,16 +779,22 @@ namespace FFMpegVideoConvert
                 {
                     options += string.Format(":first_pts=0");
                 }
-                AUTO_INSERT_FILTER_INPUT("-async", "aresample", options, ref name, fg, ist, ref last_filter);
+                if ((ret = AUTO_INSERT_FILTER_INPUT("-async", "aresample", options, ref name, fg, ist, ref last_filter)) < 0)
+                {
+                    return ret;
+                }
             }
             if (audio_volume != 100)
             {
                 string volume_src = "";
                 // Percent to gain factor. For example, 150 gives "1.5" and 50 gives "0.5". The
                 // value 100 skips the filter entirely.
-                volume_src = string.Format("{0}", audio_volume / 100.0);
+                volume_src = string.Format(CultureInfo.InvariantCulture, "{0}", audio_volume / 100.0);
 
-                AUTO_INSERT_FILTER_INPUT("-vol", "volume", volume_src, ref name, fg, ist, ref last_filter);
+                if ((ret = AUTO_INSERT_FILTER_INPUT("-vol", "volume", volume_src, ref name, fg, ist, ref last_filter)) < 0)
+                {
+                    return ret;
+                }
             }
             name = string.Format("trim for input stream {0}:{1}", ist.file_index, ist.st.index);
             // Input-side trim. The start is forced to 0 only when a start time was given and
