@@ -57,9 +57,11 @@ namespace FFMpegVideoConvert
             return value;
         }
 
-        /// <summary>Copies len bytes of native memory from src to dst.</summary>
+        /// <summary>Copies len bytes of native memory from src to dst; nothing when len is 0 (src may then be null).</summary>
         public static void CopyMemory(IntPtr dst, IntPtr src, long len)
         {
+            if (len == 0)
+                return;
             byte[] b = new byte[len];
             Marshal.Copy(src, b, 0, (int)len);
             Marshal.Copy(b, 0, dst, (int)len);

@@ -410,6 +410,7 @@ namespace FFMpegVideoConvert
                 int p = o.attachments[i].LastIndexOf('/');
                 AVStream st = (AVStream)Marshal.PtrToStructure(ost.st, typeof(AVStream));
                 AVUtil.av_dict_set(ref st.metadata, "filename", (p >= 0 && p < o.attachments[i].Length) ? o.attachments[i].Substring(p + 1) : o.attachments[i], AVDictFlags.AV_DICT_DONT_OVERWRITE);
+                Marshal.StructureToPtr(st, ost.st, true);
                 AVFormatDll.avio_close(pb);
             }
 
@@ -428,9 +429,9 @@ namespace FFMpegVideoConvert
                     {
                         t = (AVDictionaryEntry)Marshal.PtrToStructure(s, typeof(AVDictionaryEntry));
                         // A bare "flags" key applies to every stream. A key like "flags:v" puts
-                        // the stream specifier after the colon at index 5, which is why the check
-                        // reads from index 6.
-                        if (t.key[5] == 0 || check_stream_specifier(ref oc_s, ost.st, t.key.Substring(6)) != 0)
+                        // the colon at index 5 and the stream specifier after it, which is why the
+                        // check reads from index 6.
+                        if (t.key.Length == 5 || check_stream_specifier(ref oc_s, ost.st, t.key.Substring(6)) != 0)
                         {
                             if (AVUtil.av_opt_set(st.codec, "flags", t.value, 0) < 0)
                             {
@@ -508,11 +509,11 @@ namespace FFMpegVideoConvert
                 return -1;
             }
 
-            if ((long)o.mux_preload != 0)
+            if (o.mux_preload != 0)
             {
                 // The preload value is converted from seconds to AV_TIME_BASE units. For example,
                 // 0.5 s becomes 500000.
-                AVUtil.av_dict_set_int(ref of.opts, "preload", (long)o.mux_preload * AVUtil.AV_TIME_BASE, 0);
+                AVUtil.av_dict_set_int(ref of.opts, "preload", (long)(o.mux_preload * AVUtil.AV_TIME_BASE), 0);
             }
             // The maximum mux delay is converted from seconds to microseconds. For example, 0.7
             // becomes 700000.
@@ -675,9 +676,17 @@ namespace FFMpegVideoConvert
                             Log.E(string.Format("Invalid metadata specifier {0}", o.metadata[i].specifier));
                             return -1;
                     }
-                    // m is a local copy of the dictionary pointer. If av_dict_set allocates a new
-                    // dictionary, the context does not see it.
+                    // m is a copy of the dictionary pointer. av_dict_set may allocate a new
+                    // dictionary or free an emptied one, so m is written back to its owner.
                     AVUtil.av_dict_set(ref m, key, !string.IsNullOrEmpty(val) ? val : null, 0);
+                    if (type == 'g')
+                    {
+                        oc_s.metadata = m;
+                    }
+                    else
+                    {
+                        Marshal.WriteIntPtr(Marshal.ReadIntPtr(oc_s.chapters, index * IntPtr.Size), (int)Marshal.OffsetOf(typeof(AVChapter), "metadata"), m);
+                    }
                 }
             }
             // This write-back publishes every change made to oc_s, including duration, streams,
