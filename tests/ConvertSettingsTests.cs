@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using FFMpegVideoConvert;
 using Xunit;
 
@@ -128,7 +130,22 @@ namespace Tests
             string quiet = Convert(task, "quiet.mkv");
             Assert.True(Silent(quiet));
             Assert.False(Silent(Source()));
+            // Half volume under a culture that writes decimals with a comma.
+            Func<string, double> peak = path => { byte[] b = Raw("-i \"" + path + "\" -map 0:a -f s16le"); return Enumerable.Range(0, b.Length / 2).Max(i => Math.Abs((int)BitConverter.ToInt16(b, i * 2))); };
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            task.volume = 50;
+            string half;
+            try
+            {
+                half = Convert(task, "half.mkv");
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
             task.volume = 100;
+            Assert.InRange(peak(half) / peak(Convert(task, "full.mkv")), 0.45, 0.55);
             task.pts_rate = 2;
             task.out_framerate = 50;
             string fast = Convert(task, "fast.mkv");

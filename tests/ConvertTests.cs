@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using FFMpegVideoConvert;
@@ -69,6 +70,71 @@ namespace Tests
             vc.InitOptions();
             vc.ResourceCleanupRegister(task);
             return vc.VideoConvertInit(task);
+        }
+
+        /// <summary>
+        /// Runs the converter on an argument list (after the program name) as VideoConvertInit runs
+        /// a task's list: the options are parsed and the files opened, the conversion runs, and the
+        /// converter is released.
+        /// </summary>
+        internal static int ConvertArgs(params string[] args)
+        {
+            VideoConvert vc = new VideoConvert();
+            vc.InitOptions();
+            vc.ResourceCleanupRegister(new ConvertTask());
+            List<string> argv = new List<string> { "ffmpeg" };
+            argv.AddRange(args);
+            Func<string, object[], int> call = (name, a) => (int)typeof(VideoConvert).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(vc, a);
+            try
+            {
+                int ret = call("ffmpeg_parse_options", new object[] { argv.Count, argv });
+                return ret < 0 ? ret : call("transcode", new object[0]);
+            }
+            finally
+            {
+                VideoConvert.exit_program(0, vc);
+            }
+        }
+
+        /// <summary>The codec types of the file's streams, in order, joined with ','.</summary>
+        internal static string Streams(string path)
+        {
+            return string.Join(",", Run("ffprobe", "-v error -show_entries stream=codec_type -of csv=p=0 \"" + path + "\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        [Fact]
+        public void ArgumentListsWithFileMapsSyncPartsLabelsDashesAndFlagsConvert()
+        {
+            string src = MakeClip("args.mkv", "-f lavfi -i testsrc=size=160x120:rate=25 -f lavfi -i sine=sample_rate=44100 -t 0.4 -c:v mpeg4 -c:a pcm_s16le");
+            string tone = MakeClip("args-tone.wav", "-f lavfi -i sine=sample_rate=44100 -t 0.4");
+            // The options given, video and audio encoders, then the output file in Dir.
+            Func<string, string[], int> convert = (name, opts) => ConvertArgs(opts.Concat(new[] { "-c:v", "mpeg4", "-c:a", "pcm_s16le", "-y", Path.Combine(Dir, name) }).ToArray());
+            // A whole input file, and a whole file taken out again.
+            Assert.Equal(0, convert("map-file.mkv", new[] { "-i", src, "-i", tone, "-map", "0", "-map", "1", "-map", "-1" }));
+            Assert.Equal("video,audio", Streams(Path.Combine(Dir, "map-file.mkv")));
+            // Maps with a sync part after the comma.
+            Assert.Equal(0, convert("map-sync.mkv", new[] { "-i", src, "-map", "0:a,0", "-map", "0:v,0:v" }));
+            Assert.Equal("audio,video", Streams(Path.Combine(Dir, "map-sync.mkv")));
+            // A filter graph input named by its file index alone.
+            Assert.Equal(0, convert("label.mkv", new[] { "-i", src, "-filter_complex", "[0]scale=80:60" }));
+            Probe(Path.Combine(Dir, "label.mkv"), "width=80", "height=60");
+            // Stream copy with codec flags for every stream.
+            Assert.Equal(0, ConvertArgs("-i", src, "-c", "copy", "-flags", "+global_header", "-y", Path.Combine(Dir, "copy-flags.mkv")));
+            Assert.Equal("video,audio", Streams(Path.Combine(Dir, "copy-flags.mkv")));
+            // After "--" an output name that starts with '-'.
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Dir;
+            try
+            {
+                Assert.Equal(0, ConvertArgs("-i", src, "-c:v", "mpeg4", "-c:a", "pcm_s16le", "-y", "--", "-dash.mkv"));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+            Assert.Equal("video,audio", Streams(Path.Combine(Dir, "-dash.mkv")));
+            // An option whose value is missing at the end of the list is an error, not an exception.
+            Assert.True(ConvertArgs("-i", src, Path.Combine(Dir, "never.mkv"), "-map") < 0);
         }
 
         [Fact]
