@@ -25,6 +25,9 @@ namespace Tests
         private readonly string helper = Path.Combine(Directory.GetParent(Config.UserAppDataPath).FullName, "ZenvitorVideoHelper.dll");
         private readonly string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         private readonly List<Process> servers = new List<Process>();
+        // The current user's certificate store of Mono, and the files that Trust added to it.
+        private static readonly string MonoStore = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono");
+        private readonly List<string> trusted = new List<string>();
 
         public OnlineVideoTests()
         {
@@ -39,6 +42,7 @@ namespace Tests
         public void Dispose()
         {
             servers.ForEach(p => { if (!p.HasExited) p.Kill(); });
+            trusted.ForEach(File.Delete);
             File.Delete(helper);
             File.Delete(helper + ".update");
             if (File.Exists(helper + ".saved"))
@@ -96,15 +100,19 @@ namespace Tests
         [Fact]
         public void CheckUpdatesReplacesAnOlderHelperAndLeavesACurrentOneAlone()
         {
-            BlockingCollection<string> requests = Serve("helperupdate/server.py", Served);
+            string cert = Path.Combine(temp, "update.crt");
+            BlockingCollection<string> requests = Serve("helperupdate/server.py", Served, "--cert \"" + cert + "\"");
             IWebProxy proxy = WebRequest.DefaultWebProxy;
             // The program takes this from the http_proxy variable.
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + Next(requests));
+            Trust(cert);
             try
             {
                 WriteScript("echo 2021.12.17");
                 YTHelper.CheckUpdates();
-                Assert.EndsWith("?id=20211217", Next(requests));
+                string request = Next(requests);
+                Assert.StartsWith("GET https://", request);
+                Assert.EndsWith("?id=20211217", request);
                 for (int i = 0; i < 100 && !File.ReadAllBytes(helper).SequenceEqual(File.ReadAllBytes(Served)); i++)
                 {
                     Thread.Sleep(200);
@@ -130,6 +138,18 @@ namespace Tests
         }
 
         /// <summary>
+        /// Makes the current user trust the certificate, as a user does with Mono's cert-sync;
+        /// Dispose removes the files that it added to the user's store.
+        /// </summary>
+        private void Trust(string cert)
+        {
+            Func<string[]> files = () => Directory.Exists(MonoStore) ? Directory.GetFiles(MonoStore, "*", SearchOption.AllDirectories) : new string[0];
+            string[] before = files();
+            Run("cert-sync", "--user \"" + cert + "\"");
+            trusted.AddRange(files().Except(before));
+        }
+
+        /// <summary>
         /// Writes the helper as a shell script (exec bit set) that runs the given line.
         /// </summary>
         private void WriteScript(string line)
@@ -142,10 +162,10 @@ namespace Tests
         /// <summary>
         /// Starts a stand-in server from stubs/ for two minutes; its output lines (the port first) come in order.
         /// </summary>
-        private BlockingCollection<string> Serve(string script, string arg)
+        private BlockingCollection<string> Serve(string script, string arg, string options = "")
         {
             string path = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs", script));
-            Process p = new Process { StartInfo = new ProcessStartInfo("python3", "\"" + path + "\" \"" + arg + "\" --seconds 120")
+            Process p = new Process { StartInfo = new ProcessStartInfo("python3", "\"" + path + "\" \"" + arg + "\" --seconds 120 " + options)
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             } };

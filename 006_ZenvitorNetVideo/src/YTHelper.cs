@@ -169,7 +169,7 @@ namespace Zenvitor.Net.Video
                 m_currentVersion = GetVersion(YouTubeDLFile);
                 if (m_currentVersion > 0L)
                 {
-                    string url = "http://support.example/update/video-downoloader-helper/video-downloader-update.php?id=" + Conversions.ToString(m_currentVersion);
+                    string url = "https://support.example/update/video-downoloader-helper/video-downloader-update.php?id=" + Conversions.ToString(m_currentVersion);
                     WebClient client = new WebClient();
                     string result = client.DownloadString(url);
                     if (result.Contains("<zenvitor>") && result.Contains("</zenvitor>"))
