@@ -59,12 +59,14 @@ namespace Tests
             Run("ffmpeg", "-loglevel error -f lavfi -i testsrc=size=160x120:rate=10 -t 2 -c:v mpeg4 \"" + Path.Combine(temp, "Sample.mp4") + "\"");
             string site = "http://127.0.0.1:" + Next(Serve("videosite/server.py", temp));
 
-            VideoInfo[] infos = AsNormalUser(() => new YTHelper().GetInfos(site + "/watch?v=Sample.mp4"));
-            Assert.Equal("Sample", infos[0].Title);
+            YTHelper yt = new YTHelper();
+            VideoInfo[] infos = AsNormalUser(() => yt.GetInfos(site + "/watch?v=Sample.mp4"));
+            Assert.Equal("Sample", infos.Single().Title);
             Assert.Equal(2.0, double.Parse(infos[0].Duration, CultureInfo.InvariantCulture), 1);
             Assert.Contains(infos[0].Formats, f => f.Url == site + "/Sample.mp4");
 
-            Assert.Null(AsNormalUser(() => new YTHelper().GetInfos(site + "/watch?v=Missing.mp4")));
+            // The same helper again: the earlier video's output is not counted.
+            Assert.Null(AsNormalUser(() => yt.GetInfos(site + "/watch?v=Missing.mp4")));
         }
 
         [DllImport("libc")]

@@ -311,6 +311,9 @@ namespace Zenvitor.Net.Video
                 info.Arguments = arguments;
                 info.WorkingDirectory = Application.StartupPath;
 
+                // Each call gathers only its own helper's output.
+                m_jsonOutput = null;
+
                 // 事件获取输出内容
                 proc.OutputDataReceived += GetDumpJsonOutputDataHandler;
                 proc.ErrorDataReceived += GetDumpJsonOutputDataHandler;
@@ -331,11 +334,11 @@ namespace Zenvitor.Net.Video
                 //等待退出
                 proc.WaitForExit();
 
-                // 获取message
-                string[] messages = Utils.RegexGetAll(m_jsonOutput, @"\{.*\}", true);
-
                 // 替换数据
                 m_jsonOutput = m_jsonOutput.Replace("youtube_dl", "ZenvitorDownloder");
+
+                // 获取message
+                string[] messages = Utils.RegexGetAll(m_jsonOutput, @"\{.*\}", true);
 
                 // 存在数据
                 if (messages.Count() > 0)
@@ -448,7 +451,11 @@ namespace Zenvitor.Net.Video
             // Collect the Command output
             if (!string.IsNullOrEmpty(outLine.Data))
             {
-                m_jsonOutput +=  outLine.Data.ToString().Trim() + "\r\n";
+                // Output and error lines arrive on separate threads.
+                lock (sendingProcess)
+                {
+                    m_jsonOutput +=  outLine.Data.ToString().Trim() + "\r\n";
+                }
             }
         }
 
