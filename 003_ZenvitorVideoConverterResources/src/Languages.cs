@@ -462,12 +462,14 @@ namespace Zenvitor.VideoConverter.Resources
                                     // The pack's Name is its file name. For example,
                                     // lang/English.xml gets the Name "English", and its image is
                                     // read from lang/English.png. A missing or bad png leaves
-                                    // Image null without dropping the pack.
+                                    // Image null without dropping the pack. The image is a copy,
+                                    // as a bitmap needs its source stream for as long as it lives.
                                     language.Name = Path.GetFileNameWithoutExtension(path);
                                     try
                                     {
                                         using (var imgFileInfo = new FileInfo(Path.ChangeExtension(path, "png")).OpenRead())
-                                            language.Image = new Bitmap(imgFileInfo);
+                                        using (var image = new Bitmap(imgFileInfo))
+                                            language.Image = new Bitmap(image);
                                     }
                                     catch { }
                                 }
@@ -478,9 +480,17 @@ namespace Zenvitor.VideoConverter.Resources
                         return null;
                     }).Where(info => info != null).OrderBy(info => info.LangName, StringComparer.OrdinalIgnoreCase).ToArray();
                 // Only external packs get a lookup cache, keyed ignoring case. Two items whose
-                // names differ only by case make ToDictionary throw, and that exception leaves
-                // Refresh. An item with a null name does the same.
-                outerLangs.ForEach(info => info.Cache = info.Items.ToDictionary(item => item.Name, item => item.Value, StringComparer.OrdinalIgnoreCase));
+                // names differ only by case make ToDictionary throw, and so does an item with a
+                // null name: such a pack keeps no Cache and its lookups scan Items, like the
+                // built-in packs.
+                outerLangs.ForEach(info =>
+                {
+                    try
+                    {
+                        info.Cache = info.Items.ToDictionary(item => item.Name, item => item.Value, StringComparer.OrdinalIgnoreCase);
+                    }
+                    catch { }
+                });
             }
 
             // External packs replace the built-in ones entirely once at least one file parses. An
