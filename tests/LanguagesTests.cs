@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using Zenvitor;
@@ -60,13 +62,17 @@ namespace Tests
         public void APackInLangIsListedAndItsMissingKeysFallBackToEnglishThenTheKey()
         {
             string path = Path.Combine(LangFolder, "Test.xml");
-            File.WriteAllText(path, "<Product LangName=\"Testish\" LangCode=\"tt\"><item name=\"Convert\">Tconvert</item></Product>");
+            // Item names differing only in case, and an item without a name, cost only those items.
+            File.WriteAllText(path, "<Product LangName=\"Testish\" LangCode=\"tt\"><item name=\"Convert\">Tconvert</item>" +
+                "<item name=\"Cancel\">Tcancel</item><item name=\"CANCEL\">TCANCEL</item><item>Tnameless</item></Product>");
             try
             {
                 Languages.Refresh();
                 Assert.Contains(Languages.Langs, l => l.Name == "Test" && l.LangName == "Testish");
                 Languages.SetLanguage("Test");
+                Assert.Equal("Test", Languages.CurrentLanguage.Name);
                 Assert.Equal("Tconvert", Languages.Get("Convert"));
+                Assert.Equal("Cancel", Languages.Get("Cancel"));
                 Assert.Equal("Studio - Video converter", Languages.Get("Title"));
                 Assert.Equal("NoSuchKey", Languages.Get("NoSuchKey"));
                 Assert.Equal("tt", Languages.Get("LangCode", true));
@@ -96,6 +102,22 @@ namespace Tests
             Lang.Load("Klingon");
             Assert.Equal("Download", Lang.GetLang("Download"));
             Assert.Equal("", Lang.GetLang("NoSuchKey"));
+
+            // The system's culture picks the updater's language.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                foreach (string[] pair in new[] { new[] { "de-DE", "German" }, new[] { "sv-SE", "Swedish" }, new[] { "cs-CZ", "Czech" },
+                    new[] { "el-GR", "Greek" }, new[] { "nb-NO", "Norwegian" }, new[] { "zh-CN", "ChineseSimplified" }, new[] { "zh-TW", "ChineseTraditional" } })
+                {
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo(pair[0]);
+                    Assert.Equal(pair[1], Lang.GetAutoLanguage());
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

@@ -122,8 +122,9 @@ namespace Zenvitor.Net.Update
         }
 
         /// <summary>
-        /// Accepts the codes GetLangCode produces plus "ja", "zh" and "da"; every other code gives
-        /// "English". Every name returned here appears in GetCorrectLangName's list.
+        /// Accepts the codes GetLangCode produces plus the culture language codes "ja", "zh", "da",
+        /// "cs", "el", "nb" and "sv"; every other code gives "English". Every name returned here
+        /// appears in GetCorrectLangName's list.
         /// </summary>
         public static string GetLangName(string langCode)
         {
@@ -150,21 +151,21 @@ namespace Zenvitor.Net.Update
                 return "ChineseSimplified";
             else if (Operators.CompareString(lang, "tw", false) == 0)
                 return "ChineseTraditional";
-            else if (Operators.CompareString(lang, "cz", false) == 0)
+            else if (Operators.CompareString(lang, "cz", false) == 0 || (Operators.CompareString(lang, "cs", false) == 0))
                 return "Czech";
             else if (Operators.CompareString(lang, "dk", false) == 0 || (Operators.CompareString(lang, "da", false) == 0))
                 return "Danish";
             else if (Operators.CompareString(lang, "fi", false) == 0)
                 return "Finnish";
-            else if (Operators.CompareString(lang, "gr", false) == 0)
+            else if (Operators.CompareString(lang, "gr", false) == 0 || (Operators.CompareString(lang, "el", false) == 0))
                 return "Greek";
             else if (Operators.CompareString(lang, "hu", false) == 0)
                 return "Hungarian";
-            else if (Operators.CompareString(lang, "no", false) == 0)
+            else if (Operators.CompareString(lang, "no", false) == 0 || (Operators.CompareString(lang, "nb", false) == 0))
                 return "Norwegian";
             else if (Operators.CompareString(lang, "pl", false) == 0)
                 return "Polish";
-            else if (Operators.CompareString(lang, "se", false) == 0)
+            else if (Operators.CompareString(lang, "se", false) == 0 || (Operators.CompareString(lang, "sv", false) == 0))
                 return "Swedish";
             else if (Operators.CompareString(lang, "tr", false) == 0)
                 return "Turkish";
@@ -198,27 +199,29 @@ namespace Zenvitor.Net.Update
         /// </summary>
         public static void Load(string LangName)
         {
-            Stream s = Utils.GetResource(LangName + ".xml");
-            if (s != null)
+            using (Stream s = Utils.GetResource(LangName + ".xml"))
             {
-                // The table is replaced before parsing, so a parse failure leaves a new, partly
-                // filled table that GetLang reads from.
-                LangHashTable = new Hashtable();
-
-                XmlDocument doc = new XmlDocument();
-                // Stops the document from pulling in external DTDs or entities.
-                doc.XmlResolver = null;
-                doc.Load(s);
-                XmlNodeList xmlItems = doc.SelectNodes("/Lang/item");
-                foreach (XmlNode item in xmlItems)
+                if (s != null)
                 {
-                    // An item without a "name" attribute throws here. Keys and values are trimmed.
-                    string key = item.Attributes["name"].InnerText.Trim();
-                    string value = item.InnerText.Trim();
-                    // With duplicate keys, the first item wins.
-                    if (!LangHashTable.ContainsKey(key))
+                    // The table is replaced before parsing, so a parse failure leaves a new, partly
+                    // filled table that GetLang reads from.
+                    LangHashTable = new Hashtable();
+
+                    XmlDocument doc = new XmlDocument();
+                    // Stops the document from pulling in external DTDs or entities.
+                    doc.XmlResolver = null;
+                    doc.Load(s);
+                    XmlNodeList xmlItems = doc.SelectNodes("/Lang/item");
+                    foreach (XmlNode item in xmlItems)
                     {
-                        LangHashTable.Add(key, value);
+                        // An item without a "name" attribute throws here. Keys and values are trimmed.
+                        string key = item.Attributes["name"].InnerText.Trim();
+                        string value = item.InnerText.Trim();
+                        // With duplicate keys, the first item wins.
+                        if (!LangHashTable.ContainsKey(key))
+                        {
+                            LangHashTable.Add(key, value);
+                        }
                     }
                 }
             }
@@ -229,8 +232,11 @@ namespace Zenvitor.Net.Update
             string LangName;
             string ln = Thread.CurrentThread.CurrentCulture.Name;
             // Keeps only the two-letter prefix of the culture name, for example "pt-BR" gives "pt"
-            // and then "PortugueseBrazil". A culture name shorter than two characters throws.
+            // and then "PortugueseBrazil"; Traditional Chinese ("zh-TW", "zh-HK", "zh-MO",
+            // "zh-Hant...") gives "tw". A culture name shorter than two characters throws.
             LangName = ln.Substring(0, 2);
+            if (ln == "zh-TW" || ln == "zh-HK" || ln == "zh-MO" || ln.StartsWith("zh-Hant"))
+                LangName = "tw";
             return GetLangName(LangName);
         }
     }
