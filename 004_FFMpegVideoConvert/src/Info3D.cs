@@ -49,13 +49,16 @@ namespace FFMpegVideoConvert
                     {
                         case Type3D.arcc:
                         case Type3D.arccr:
+                            // arccr reads the packed pair as right-first, which swaps the eyes
+                            // as for the stereo sources.
+                            string pair = dst_type == Type3D.arccr ? "sbsr" : "sbsl";
                             if(task.info_3D.depth==0)
                             {
                                 // Pairs each frame with the next one as left and right eye, packs
                                 // them side by side, then turns that into anaglyph. For example,
                                 // with 100 frames the first copy keeps frames 0–99 and the second
                                 // keeps 1–100.
-                                param = string.Format("split[a][b],[a]trim=start_frame=0:end_frame={0}[f1],[b]trim=start_frame=1:end_frame={1}[f2],[f1][f2]framepack=sbs[fp],[fp]stereo3d=sbsl:arcc", frames - 1, frames);
+                                param = string.Format("split[a][b],[a]trim=start_frame=0:end_frame={0}[f1],[b]trim=start_frame=1:end_frame={1}[f2],[f1][f2]framepack=sbs[fp],[fp]stereo3d={2}:arcc", frames - 1, frames, pair);
                             }
                             else
                             {
@@ -63,13 +66,7 @@ namespace FFMpegVideoConvert
                                 // windows offset by 2*depth, which adds parallax. For example,
                                 // 1280x720 with depth 5 scales to 1290:720, then crops 1280:720 at
                                 // x=0 and x=10.
-                                param = string.Format("scale={0}:{1},split[a][b],[a]trim=start_frame=0:end_frame={4},crop={2}:{1}:0:0[f1],[b]trim=start_frame=1:end_frame={5},crop={2}:{1}:{3}:0[f2],[f1][f2]framepack=sbs[fp],[fp]stereo3d=sbsl:arcc", task.reso_w+(task.info_3D.depth * 2), task.reso_h, task.reso_w, (task.info_3D.depth * 2), frames - 1, frames);
-                            }
-                            // arccr reads the packed pair as right-first, which swaps the eyes
-                            // as for the stereo sources.
-                            if (dst_type == Type3D.arccr)
-                            {
-                                param = param.Replace("stereo3d=sbsl:arcc", "stereo3d=sbsr:arcc");
+                                param = string.Format("scale={0}:{1},split[a][b],[a]trim=start_frame=0:end_frame={4},crop={2}:{1}:0:0[f1],[b]trim=start_frame=1:end_frame={5},crop={2}:{1}:{3}:0[f2],[f1][f2]framepack=sbs[fp],[fp]stereo3d={6}:arcc", task.reso_w+(task.info_3D.depth * 2), task.reso_h, task.reso_w, (task.info_3D.depth * 2), frames - 1, frames, pair);
                             }
                             // The anaglyph output has the source size because stereo3d reduces the
                             // side-by-side pair back to one view width. Writing the size through
