@@ -4,8 +4,10 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 using Xunit;
 using Zenvitor.VideoConverter.Controls.WControl;
 
@@ -50,6 +52,25 @@ namespace Tests
             return form;
         }
 
+        [DllImport("libX11.so.6")]
+        private static extern int XKeysymToKeycode(IntPtr display, IntPtr keysym);
+
+        /// <summary>Sends an X key (2, with a keysym) or button (4 press, 5 release) event to a window at its point 5,5.</summary>
+        private static void SendX(IntPtr window, int type, long detail)
+        {
+            IntPtr display = RecordTests.XOpenDisplay(null);
+            long[] ev = new long[24];
+            ev[0] = type;
+            ev[2] = 1;
+            ev[3] = (long)display;
+            ev[4] = (long)window;
+            ev[8] = 5 | 5L << 32;
+            ev[10] = (type == 2 ? XKeysymToKeycode(display, (IntPtr)detail) : detail) << 32;
+            ev[11] = 1;
+            RecordTests.XSendEvent(display, window, true, IntPtr.Zero, ev);
+            RecordTests.XCloseDisplay(display);
+        }
+
         [Fact]
         public void ComboDropDownListsTheItemsAndAClickSelectsOne()
         {
@@ -57,7 +78,7 @@ namespace Tests
             combo.Items.Add("mp4");
             combo.Items.Add("avi");
             combo.Items.Add("mkv");
-            using (Show(combo))
+            using (Form form = Show(combo))
             {
                 List<string> events = new List<string>();
                 combo.SelectedItemChanged += (s, e) => events.Add(e.OldValue + ">" + e.NewValue);
@@ -81,6 +102,33 @@ namespace Tests
                 Assert.Equal(new[] { "mp4>mkv", "0>2" }, events);
                 Pump(() => face.Text == "mkv");
                 Assert.Equal("mkv", face.Text);
+
+                // Mono's message loop shows each real click and key to the popup that took the keyboard
+                // last: a second opening by click, then Home and a click, picks again.
+                WImageListBox second = null;
+                Timer timer = new Timer { Interval = 100 };
+                timer.Tick += (s, e) =>
+                {
+                    if (second == null && !combo.DroppedDown)
+                    {
+                        SendX(face.Handle, 4, 1);
+                        SendX(face.Handle, 5, 1);
+                    }
+                    else if (second == null)
+                    {
+                        second = (WImageListBox)((WPopup)face.Tag).Host.Control;
+                        SendX(second.Handle, 2, 0xff50);
+                    }
+                    else if (combo.DroppedDown)
+                        Call(second, "OnClick", EventArgs.Empty);
+                    else
+                        form.Close();
+                };
+                timer.Start();
+                Application.Run(form);
+                timer.Dispose();
+                Assert.NotSame(list, second);
+                Assert.Equal("mp4", combo.SelectedItem);
             }
         }
 

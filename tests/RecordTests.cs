@@ -207,13 +207,13 @@ namespace Tests
         }
     
         [DllImport("libX11.so.6")]
-        private static extern IntPtr XOpenDisplay(string name);
+        internal static extern IntPtr XOpenDisplay(string name);
         [DllImport("libX11.so.6")]
         private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
         [DllImport("libX11.so.6")]
-        private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] ev);
+        internal static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] ev);
         [DllImport("libX11.so.6")]
-        private static extern int XCloseDisplay(IntPtr display);
+        internal static extern int XCloseDisplay(IntPtr display);
 
         /// <summary>
         /// Sends what a window manager sends on its close button: WM_PROTOCOLS / WM_DELETE_WINDOW.

@@ -1010,13 +1010,10 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                         ((Control)o).Tag = sender;
                     };
 
-                    // Each opening builds a new popup and list, so the closed one is disposed once
-                    // the close has finished.
                     dropDown.Closed += (sender, args) =>
                     {
                         DroppedDown = false;
                         ((Control)o).Tag = null;
-                        dropDown.BeginInvoke(new Action(dropDown.Dispose));
                     };
 
                     // A click on the button itself must not close the popup here. The button's
