@@ -467,8 +467,8 @@ namespace Zenvitor.VideoConverter.Resources
                                     language.Name = Path.GetFileNameWithoutExtension(path);
                                     try
                                     {
-                                        using (var imgFileInfo = new FileInfo(Path.ChangeExtension(path, "png")).OpenRead())
-                                        using (var image = new Bitmap(imgFileInfo))
+                                        using (var imageStream = new FileInfo(Path.ChangeExtension(path, "png")).OpenRead())
+                                        using (var image = new Bitmap(imageStream))
                                             language.Image = new Bitmap(image);
                                     }
                                     catch { }
