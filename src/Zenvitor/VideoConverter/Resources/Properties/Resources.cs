@@ -3,8 +3,7 @@ using System.Resources;
 namespace Zenvitor.VideoConverter.Resources.Properties
 {
     /// <summary>
-    /// The documents built into the program (Resources.resx); their content is not known, so both
-    /// hold empty strings.
+    /// The documents built into the program (Resources.resx); both hold empty strings.
     /// </summary>
     internal static class Resources
     {
