@@ -756,9 +756,9 @@ namespace Zenvitor.VideoConverter.Controls.WControl
             btBackgroundBindingText.Format +=
                 (sender, args) =>
                 {
-                    float _left = 0, _top = 0;
+                    float scaleX, scaleY;
 
-                    btBackground.RefreshDpi(out _left, out _top);
+                    btBackground.RefreshDpi(out scaleX, out scaleY);
 
                     var text = Convert.ToString(args.Value);
                     // The tooltip gets the full text while the button shows the shortened one.
@@ -766,14 +766,14 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                     // handle, which exists because this binding is created in OnCreateControl.
                     BeginInvoke(new Action<string>(arg => { _toolTip.SetToolTip(btBackground, arg); }), text);
                     // The space left for text is the button width minus the image, the arrow and a
-                    // margin, with 4 * _left padding each. Example with _left 1, width 100, image
+                    // margin, with 4 * scaleX padding each. Example with scaleX 1, width 100, image
                     // 16 and arrow 10: 100 - 20 - 14 - 4 = 62 px.
                     args.Value = text.GetEllipsisText(
                         btBackground.Font, 
                         btBackground.ClientSize.Width 
-                        - (NormalImage == null ? 0 : NormalImage.Width + 4 * _left) 
-                        - (ArrowImage == null ? 0 : ArrowImage.Width + 4 * _left)
-                        - 4 * _left);
+                        - (NormalImage == null ? 0 : NormalImage.Width + 4 * scaleX) 
+                        - (ArrowImage == null ? 0 : ArrowImage.Width + 4 * scaleX)
+                        - 4 * scaleX);
                 };
             // Reads the text through Format again, so the ellipsis follows the new width.
             btBackground.SizeChanged += (sender, args) => { btBackgroundBindingText.ReadValue(); };
@@ -784,11 +784,11 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                 if (button != null)
                 {
                     var rect = button.ClientRectangle;
-                    float _left = 0, _top = 0;
+                    float scaleX, scaleY;
                     
                     if (ArrowImage != null)
                     {
-                        button.RefreshDpi(out _left, out _top);
+                        button.RefreshDpi(out scaleX, out scaleY);
                         if (DroppedDown)
                         {
                             
@@ -800,14 +800,14 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                                 new[]
                                     {
                                         new PointF(
-                                            rect.Right - ArrowImage.Width * _left - (rect.Height - ArrowImage.Height * _top) * .5f,
-                                            (rect.Height + ArrowImage.Height * _top) * .5f),
+                                            rect.Right - ArrowImage.Width * scaleX - (rect.Height - ArrowImage.Height * scaleY) * .5f,
+                                            (rect.Height + ArrowImage.Height * scaleY) * .5f),
                                         new PointF(
-                                            rect.Right - (rect.Height - ArrowImage.Height * _top) * .5f,
-                                            (rect.Height + ArrowImage.Height * _top) * .5f),
+                                            rect.Right - (rect.Height - ArrowImage.Height * scaleY) * .5f,
+                                            (rect.Height + ArrowImage.Height * scaleY) * .5f),
                                         new PointF(
-                                            rect.Right - ArrowImage.Width * _left - (rect.Height - ArrowImage.Height * _top) * .5f,
-                                            (rect.Height - ArrowImage.Height * _top) * .5f)
+                                            rect.Right - ArrowImage.Width * scaleX - (rect.Height - ArrowImage.Height * scaleY) * .5f,
+                                            (rect.Height - ArrowImage.Height * scaleY) * .5f)
                                     }
                                 );
                         }
@@ -817,10 +817,10 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                             // equals its vertical gap. Example with height 26, a 10x6 arrow and
                             // factors 1: top = 10, and x = Right - 10 - 10.
                             args.Graphics.DrawImage(ArrowImage, new RectangleF(
-                                rect.Right - ArrowImage.Width * _left - (rect.Height - ArrowImage.Height * _top) * .5f,
-                                (rect.Height - ArrowImage.Height * _top) * .5f,
-                                ArrowImage.Width * _left,
-                                ArrowImage.Height * _top));
+                                rect.Right - ArrowImage.Width * scaleX - (rect.Height - ArrowImage.Height * scaleY) * .5f,
+                                (rect.Height - ArrowImage.Height * scaleY) * .5f,
+                                ArrowImage.Width * scaleX,
+                                ArrowImage.Height * scaleY));
                         }
                     }
                 }
@@ -925,12 +925,12 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                 }
                 else
                 {
-                    float _left = 0, _top = 0;
-                    (o as Control).RefreshDpi(out _left, out _top);
+                    float scaleX, scaleY;
+                    (o as Control).RefreshDpi(out scaleX, out scaleY);
                     var listBox = new WImageListBoxComboBox
                     {
                         Dock = DockStyle.Fill,
-                        ItemHeight = Convert.ToInt32(ItemHeight * _top),
+                        ItemHeight = Convert.ToInt32(ItemHeight * scaleY),
                         TextAlign = TextAlignDropDown,
                         NormalForeColor = NormalForeColorDropDown,
                         DownForeColor = DownForeColorDropDown,
