@@ -237,12 +237,12 @@ namespace Zenvitor.VideoConverter.Controls.WControl
         /// Masks for the three left or right members of ContentAlignment. A bitwise AND with
         /// CheckAlign tests which side the box is on without listing every case.
         /// </summary>
-        const ContentAlignment RightAlignment = (ContentAlignment)
+        const ContentAlignment RightAlignment =
             (ContentAlignment.TopRight |
             ContentAlignment.MiddleRight |
             ContentAlignment.BottomRight);
 
-        const ContentAlignment LeftAlignment = (ContentAlignment)
+        const ContentAlignment LeftAlignment =
             (ContentAlignment.TopLeft |
             ContentAlignment.MiddleLeft |
             ContentAlignment.BottomLeft);

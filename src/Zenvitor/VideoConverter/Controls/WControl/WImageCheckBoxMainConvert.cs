@@ -46,7 +46,7 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                                 ScaleY = scaleY,
                                 DrawShadow = true,
                                 ShadowWidth = 6f,
-                                ShadowColorOuter = Color.FromArgb((int)0, Color.FromArgb(34, 39, 46)),
+                                ShadowColorOuter = Color.FromArgb(0, Color.FromArgb(34, 39, 46)),
                                 ShadowColorInner = Color.FromArgb(255, Color.FromArgb(34, 39, 46)),
                                 DrawBackground = true,
                                 BackgroundBrush = brush
@@ -70,7 +70,7 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                                 ScaleY = scaleY,
                                 DrawShadow = true,
                                 ShadowWidth = 6f,
-                                ShadowColorOuter = Color.FromArgb((int)0, Color.FromArgb(34, 39, 46)),
+                                ShadowColorOuter = Color.FromArgb(0, Color.FromArgb(34, 39, 46)),
                                 ShadowColorInner = Color.FromArgb(255, Color.FromArgb(34, 39, 46)),
                                 DrawBackground = true,
                                 BackgroundBrush = brush
@@ -91,7 +91,7 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                                 ScaleY = scaleY,
                                 DrawShadow = true,
                                 ShadowWidth = 6f,
-                                ShadowColorOuter = Color.FromArgb((int)0, Color.FromArgb(34, 39, 46)),
+                                ShadowColorOuter = Color.FromArgb(0, Color.FromArgb(34, 39, 46)),
                                 ShadowColorInner = Color.FromArgb(255, Color.FromArgb(34, 39, 46)),
                                 DrawBackground = true,
                                 BackgroundBrush = brush
@@ -112,7 +112,7 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                                 ScaleY = scaleY,
                                 DrawShadow = true,
                                 ShadowWidth = 6f,
-                                ShadowColorOuter = Color.FromArgb((int)0, Color.FromArgb(34, 39, 46)),
+                                ShadowColorOuter = Color.FromArgb(0, Color.FromArgb(34, 39, 46)),
                                 ShadowColorInner = Color.FromArgb(255, Color.FromArgb(34, 39, 46)),
                                 DrawBackground = true,
                                 BackgroundBrush = brush

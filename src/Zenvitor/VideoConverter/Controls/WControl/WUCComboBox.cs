@@ -960,9 +960,9 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                                     btBackground.Width - 2,
                                     (from object item in listBox.Items
                                      select Convert.ToString(item) into s
-                                     select (double)(Math.Ceiling(graphics.MeasureString(s, listBox.Font).Width))
+                                     select Math.Ceiling(graphics.MeasureString(s, listBox.Font).Width)
                                      ).DefaultIfEmpty(0).Max() + 8 + (listBox.Items.Count > MaxDropDownItems ? 20 : 0)),
-                                Convert.ToInt32(Math.Min(listBox.Items.Count, MaxDropDownItems) * listBox.ItemHeight));
+                                Math.Min(listBox.Items.Count, MaxDropDownItems) * listBox.ItemHeight);
 
                     var dropDown = new WPopup(listBox)
                     {
