@@ -18,9 +18,9 @@ namespace Zenvitor.VideoConverter.Controls.WControl
             // One handler builds the normal, hover, pressed and disabled backgrounds; all four
             // share the same 4.5 corner radius and 6 shadow that fades from opaque to fully
             // transparent, and differ only in fill colour.
-            EventHandler handler = (sender1, args1) =>
+            EventHandler handler = (sender, args) =>
             {
-                var control = sender1 as WImageCheckBox;
+                var control = sender as WImageCheckBox;
                 float scaleX = 0f, scaleY = 0f;
                 if (control != null)
                 {
@@ -151,9 +151,9 @@ namespace Zenvitor.VideoConverter.Controls.WControl
                     control.OnMouseUp(new MouseEventArgs(MouseButtons, 1, mouse.X, mouse.Y, 0));
                 }
             };
-            this.TextChanged += (sender1, args1) =>
+            this.TextChanged += (sender, args) =>
             {
-                var control = sender1 as WImageCheckBox;
+                var control = sender as WImageCheckBox;
                 if (control != null)
                 {
                     // Keeps the text fitted beside the icon when it changes, using the same limits
