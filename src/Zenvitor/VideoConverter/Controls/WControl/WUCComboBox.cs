@@ -14,7 +14,7 @@ using Zenvitor.Infrastructure.Extension;
 
 namespace Zenvitor.VideoConverter.Controls.WControl
 {
-    ///<summary>下拉框控件
+    /// <summary>A combo box drawn as a themed button, whose list opens in a WPopup.
     /// </summary>
     public class WUCComboBox<TItem> : UserControl, INotifyPropertyChanged
     {
