@@ -44,77 +44,76 @@ namespace Zenvitor.Net.Update
         /// </summary>
         public static string GetLangCode(string LangName)
         {
-            string s = LangName;
-            if (Operators.CompareString(s, "French", false) == 0)
+            if (Operators.CompareString(LangName, "French", false) == 0)
             {
                 return "fr";
             }
-            if (Operators.CompareString(s, "German", false) == 0 || Operators.CompareString(s, "Deutsch", false) == 0)
+            if (Operators.CompareString(LangName, "German", false) == 0 || Operators.CompareString(LangName, "Deutsch", false) == 0)
             {
                 return "de";
             }
-            if (Operators.CompareString(s, "Italian", false) == 0)
+            if (Operators.CompareString(LangName, "Italian", false) == 0)
             {
                 return "it";
             }
-            if (Operators.CompareString(s, "Spanish", false) == 0)
+            if (Operators.CompareString(LangName, "Spanish", false) == 0)
             {
                 return "es";
             }
-            if (Operators.CompareString(s, "PortugueseBrazil", false) == 0 || Operators.CompareString(s, "Portuguese", false) == 0)
+            if (Operators.CompareString(LangName, "PortugueseBrazil", false) == 0 || Operators.CompareString(LangName, "Portuguese", false) == 0)
             {
                 return "pt";
             }
-            if (Operators.CompareString(s, "Dutch", false) == 0 || Operators.CompareString(s, "Nederlands", false) == 0)
+            if (Operators.CompareString(LangName, "Dutch", false) == 0 || Operators.CompareString(LangName, "Nederlands", false) == 0)
             {
                 return "nl";
             }
-            if (Operators.CompareString(s, "Janpanese", false) == 0 || Operators.CompareString(s, "Japanese", false) == 0)
+            if (Operators.CompareString(LangName, "Janpanese", false) == 0 || Operators.CompareString(LangName, "Japanese", false) == 0)
             {
                 return "jp";
             }
             // Both names give "hk", and GetLangName maps "hk" back to "ChineseSimplified".
-            if (Operators.CompareString(s, "ChineseSimplified", false) == 0 || Operators.CompareString(s, "Chinese", false) == 0)
+            if (Operators.CompareString(LangName, "ChineseSimplified", false) == 0 || Operators.CompareString(LangName, "Chinese", false) == 0)
             {
                 return "hk";
             }
-            if (Operators.CompareString(s, "ChineseTraditional", false) == 0)
+            if (Operators.CompareString(LangName, "ChineseTraditional", false) == 0)
             {
                 return "tw";
             }
-            if (Operators.CompareString(s, "Czech", false) == 0)
+            if (Operators.CompareString(LangName, "Czech", false) == 0)
             {
                 return "cz";
             }
-            if (Operators.CompareString(s, "Danish", false) == 0)
+            if (Operators.CompareString(LangName, "Danish", false) == 0)
             {
                 return "da";
             }
-            if (Operators.CompareString(s, "Finnish", false) == 0)
+            if (Operators.CompareString(LangName, "Finnish", false) == 0)
             {
                 return "fi";
             }
-            if (Operators.CompareString(s, "Greek", false) == 0)
+            if (Operators.CompareString(LangName, "Greek", false) == 0)
             {
                 return "gr";
             }
-            if (Operators.CompareString(s, "Hungarian", false) == 0)
+            if (Operators.CompareString(LangName, "Hungarian", false) == 0)
             {
                 return "hu";
             }
-            if (Operators.CompareString(s, "Norwegian", false) == 0)
+            if (Operators.CompareString(LangName, "Norwegian", false) == 0)
             {
                 return "no";
             }
-            if (Operators.CompareString(s, "Polish", false) == 0)
+            if (Operators.CompareString(LangName, "Polish", false) == 0)
             {
                 return "pl";
             }
-            if (Operators.CompareString(s, "Swedish", false) == 0)
+            if (Operators.CompareString(LangName, "Swedish", false) == 0)
             {
                 return "se";
             }
-            if (Operators.CompareString(s, "Turkish", false) == 0)
+            if (Operators.CompareString(LangName, "Turkish", false) == 0)
             {
                 return "tr";
             }
