@@ -129,9 +129,7 @@ namespace Zenvitor.Net.Update
         {
             // Makes the lookup ignore case and surrounding spaces, so " DE " gives "German". A
             // null code throws here.
-            langCode = langCode.ToLower().Trim();
-
-            string lang = langCode;
+            string lang = langCode.ToLower().Trim();
             if (Operators.CompareString(lang, "fr", false) == 0)
                 return "French";
             else if (Operators.CompareString(lang, "de", false) == 0)
