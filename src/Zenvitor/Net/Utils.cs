@@ -6,7 +6,8 @@ using System.Text.RegularExpressions;
 namespace Zenvitor.Net
 {
     /// <summary>
-    /// Helpers of the Zenvitor.Net parts: the updater's resources and the online video part's texts.
+    /// Helpers of Zenvitor.Net: the updater's embedded resources, and the text helpers (regex matches, a
+    /// string as a stream) of the online video code.
     /// </summary>
     internal static class Utils
     {
