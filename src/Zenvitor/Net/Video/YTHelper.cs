@@ -69,7 +69,7 @@ namespace Zenvitor.Net.Video
         #endregion
 
         #region GetVersion get exe file version id
-        private static uint GetVersion(object exeFile)
+        private static uint GetVersion(string exeFile)
         {
             try
             {
@@ -77,7 +77,7 @@ namespace Zenvitor.Net.Video
 
                 Process proc = new Process();
                 ProcessStartInfo info = proc.StartInfo;
-                info.FileName = Conversions.ToString(exeFile);
+                info.FileName = exeFile;
                 info.UseShellExecute = false;
                 info.RedirectStandardOutput = true;
                 info.RedirectStandardError = true;
@@ -127,7 +127,7 @@ namespace Zenvitor.Net.Video
         {
             if (!string.IsNullOrEmpty(outLine.Data))
             {
-                m_versionOutput = outLine.Data.ToString().Trim();
+                m_versionOutput = outLine.Data.Trim();
             }
         }
         #endregion
@@ -454,7 +454,7 @@ namespace Zenvitor.Net.Video
                 // Output and error lines arrive on separate threads.
                 lock (sendingProcess)
                 {
-                    m_jsonOutput +=  outLine.Data.ToString().Trim() + "\r\n";
+                    m_jsonOutput +=  outLine.Data.Trim() + "\r\n";
                 }
             }
         }
