@@ -115,7 +115,6 @@ namespace Zenvitor.Net.Video
             catch (Exception e)
             {
                 ProjectData.SetProjectError(e);
-                Exception ex = e;
                 ProjectData.ClearProjectError();
             }
             return 0;
@@ -160,7 +159,6 @@ namespace Zenvitor.Net.Video
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception ex2 = ex;
                     ProjectData.ClearProjectError();
                 }
             }
@@ -188,7 +186,6 @@ namespace Zenvitor.Net.Video
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
-                Exception ex4 = ex3;
                 ProjectData.ClearProjectError();
             }
         }
@@ -216,7 +213,6 @@ namespace Zenvitor.Net.Video
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception ex2 = ex;
                         System.IO.File.Copy(m_updateTempFile, commDirUpdateFile);
                         m_timer = new System.Timers.Timer();
                         m_timer.Interval = 3000.0;
@@ -229,7 +225,6 @@ namespace Zenvitor.Net.Video
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
-                Exception ex4 = ex3;
                 ProjectData.ClearProjectError();
             }
         }
@@ -259,7 +254,6 @@ namespace Zenvitor.Net.Video
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -422,7 +416,6 @@ namespace Zenvitor.Net.Video
             catch (Exception e)
             {
                 ProjectData.SetProjectError(e);
-                Exception ex = e;
                 ProjectData.ClearProjectError();
             }
 
