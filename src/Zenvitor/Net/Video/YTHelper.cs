@@ -69,7 +69,7 @@ namespace Zenvitor.Net.Video
         #endregion
 
         #region GetVersion get exe file version id
-        private static uint GetVersion(object exeFile)
+        private static uint GetVersion(string exeFile)
         {
             try
             {
@@ -77,7 +77,7 @@ namespace Zenvitor.Net.Video
 
                 Process proc = new Process();
                 ProcessStartInfo info = proc.StartInfo;
-                info.FileName = Conversions.ToString(exeFile);
+                info.FileName = exeFile;
                 info.UseShellExecute = false;
                 info.RedirectStandardOutput = true;
                 info.RedirectStandardError = true;
@@ -115,7 +115,6 @@ namespace Zenvitor.Net.Video
             catch (Exception e)
             {
                 ProjectData.SetProjectError(e);
-                Exception ex = e;
                 ProjectData.ClearProjectError();
             }
             return 0;
@@ -127,7 +126,7 @@ namespace Zenvitor.Net.Video
         {
             if (!string.IsNullOrEmpty(outLine.Data))
             {
-                m_versionOutput = outLine.Data.ToString().Trim();
+                m_versionOutput = outLine.Data.Trim();
             }
         }
         #endregion
@@ -160,7 +159,6 @@ namespace Zenvitor.Net.Video
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception ex2 = ex;
                     ProjectData.ClearProjectError();
                 }
             }
@@ -188,7 +186,6 @@ namespace Zenvitor.Net.Video
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
-                Exception ex4 = ex3;
                 ProjectData.ClearProjectError();
             }
         }
@@ -216,7 +213,6 @@ namespace Zenvitor.Net.Video
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception ex2 = ex;
                         System.IO.File.Copy(m_updateTempFile, commDirUpdateFile);
                         m_timer = new System.Timers.Timer();
                         m_timer.Interval = 3000.0;
@@ -229,7 +225,6 @@ namespace Zenvitor.Net.Video
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
-                Exception ex4 = ex3;
                 ProjectData.ClearProjectError();
             }
         }
@@ -259,7 +254,6 @@ namespace Zenvitor.Net.Video
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -422,7 +416,6 @@ namespace Zenvitor.Net.Video
             catch (Exception e)
             {
                 ProjectData.SetProjectError(e);
-                Exception ex = e;
                 ProjectData.ClearProjectError();
             }
 
@@ -454,7 +447,7 @@ namespace Zenvitor.Net.Video
                 // Output and error lines arrive on separate threads.
                 lock (sendingProcess)
                 {
-                    m_jsonOutput +=  outLine.Data.ToString().Trim() + "\r\n";
+                    m_jsonOutput +=  outLine.Data.Trim() + "\r\n";
                 }
             }
         }
