@@ -13,6 +13,7 @@ using Zenvitor.ScreenRecorder;
 using Zenvitor.ScreenRecorder.BaseForms;
 using Zenvitor.ScreenRecorder.Controls;
 using Zenvitor.Utils.Record;
+using Zenvitor.WinAPI;
 
 namespace Tests
 {
@@ -174,7 +175,7 @@ namespace Tests
             protected override void WndProc(ref Message m)
             {
                 // A paint repeated without end would never let the test go on: the handle goes.
-                if (m.Msg == 0x000F && ++Paints > 50)
+                if (m.Msg == WindowMessage.WM_PAINT && ++Paints > 50)
                 {
                     DestroyHandle();
                     return;

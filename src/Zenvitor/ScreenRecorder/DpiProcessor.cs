@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Security.Permissions;
 
 using Zenvitor.WinAPI;
+using Zenvitor.WinAPI.Enums;
 
 namespace Zenvitor.ScreenRecorder
 {
@@ -177,8 +178,8 @@ namespace Zenvitor.ScreenRecorder
             {
                 try
                 {
-                    dpiX = (float)User32.GetDeviceCaps(ptr, 88); //88 LOGPIXELSX
-                    dpiY = (float)User32.GetDeviceCaps(ptr, 90); //90 LOGPIXELSY
+                    dpiX = (float)User32.GetDeviceCaps(ptr, (int)DeviceCaps.LOGPIXELSX);
+                    dpiY = (float)User32.GetDeviceCaps(ptr, (int)DeviceCaps.LOGPIXELSY);
                     // Factor is DPI divided by 96: 144 DPI gives 1.5, so 10 px becomes 15.
                     DpiScaleFactorX = dpiX / 96.0f;
                     DpiScaleFactorY = dpiY / 96.0f;

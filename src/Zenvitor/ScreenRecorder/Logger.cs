@@ -10,7 +10,7 @@ namespace Zenvitor.ScreenRecorder
         /// <summary>
         /// A single static log shared by every caller and built from Config.LogFile on first use.
         /// </summary>
-        static Zenvitor.CommUtilities.Log log = new Zenvitor.CommUtilities.Log(Config.LogFile, "20150816");
+        static Zenvitor.CommUtilities.Log log = new Zenvitor.CommUtilities.Log(Config.LogFile, Config.Version);
         public static void Info(string _class, string func, string content)
         {
             log.i(_class, func, content);
