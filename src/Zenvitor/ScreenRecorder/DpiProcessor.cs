@@ -94,10 +94,10 @@ namespace Zenvitor.ScreenRecorder
                 case ScaleXY.X:
                     // The cast truncates rather than rounds. At 120 DPI (factor 1.25), a size of 7
                     // becomes 8.75 and then 8.
-                    return (int)((float)val * DpiScaleFactorX);
+                    return (int)(val * DpiScaleFactorX);
                 case ScaleXY.Y:
                 default:
-                    return (int)((float)val * DpiScaleFactorY);
+                    return (int)(val * DpiScaleFactorY);
             }
         }
 
@@ -108,7 +108,7 @@ namespace Zenvitor.ScreenRecorder
                 return pt;
             }
 
-            return new Point((int)((float)pt.X * DpiScaleFactorX), (int)((float)pt.Y * DpiScaleFactorY));
+            return new Point((int)(pt.X * DpiScaleFactorX), (int)(pt.Y * DpiScaleFactorY));
         }
 
         public static Point GetScaledPoint(int x, int y)
@@ -118,7 +118,7 @@ namespace Zenvitor.ScreenRecorder
                 return new Point(x, y);
             }
 
-            return new Point((int)((float)x * DpiScaleFactorX), (int)((float)y * DpiScaleFactorY));
+            return new Point((int)(x * DpiScaleFactorX), (int)(y * DpiScaleFactorY));
         }
 
         public static Size GetScaledSize(Size val)
@@ -128,7 +128,7 @@ namespace Zenvitor.ScreenRecorder
                 return val;
             }
 
-            return new Size((int)((float)val.Width * DpiScaleFactorX), (int)((float)val.Height * DpiScaleFactorY));
+            return new Size((int)(val.Width * DpiScaleFactorX), (int)(val.Height * DpiScaleFactorY));
         }
 
         public static Size GetScaledSize(int width, int height)
@@ -138,7 +138,7 @@ namespace Zenvitor.ScreenRecorder
                 return new Size(width, height);
             }
 
-            return new Size((int)((float)width * DpiScaleFactorX), (int)((float)height * DpiScaleFactorY));
+            return new Size((int)(width * DpiScaleFactorX), (int)(height * DpiScaleFactorY));
         }
 
         public static Padding GetScaledPadding(Padding val)
@@ -149,10 +149,10 @@ namespace Zenvitor.ScreenRecorder
             }
 
             return new Padding(
-                (int)((float)val.Left * DpiScaleFactorX),
-                (int)((float)val.Top * DpiScaleFactorY),
-                (int)((float)val.Right * DpiScaleFactorX),
-                (int)((float)val.Bottom * DpiScaleFactorY));
+                (int)(val.Left * DpiScaleFactorX),
+                (int)(val.Top * DpiScaleFactorY),
+                (int)(val.Right * DpiScaleFactorX),
+                (int)(val.Bottom * DpiScaleFactorY));
         }
 
         public static Padding GetScaledPadding(int left, int top, int right, int bottom)
@@ -163,10 +163,10 @@ namespace Zenvitor.ScreenRecorder
             }
 
             return new Padding(
-                (int)((float)left * DpiScaleFactorX),
-                (int)((float)top * DpiScaleFactorY),
-                (int)((float)right * DpiScaleFactorX),
-                (int)((float)bottom * DpiScaleFactorY));
+                (int)(left * DpiScaleFactorX),
+                (int)(top * DpiScaleFactorY),
+                (int)(right * DpiScaleFactorX),
+                (int)(bottom * DpiScaleFactorY));
         }
 
         private static void GetSystemDpi()
@@ -178,8 +178,8 @@ namespace Zenvitor.ScreenRecorder
             {
                 try
                 {
-                    dpiX = (float)User32.GetDeviceCaps(ptr, (int)DeviceCaps.LOGPIXELSX);
-                    dpiY = (float)User32.GetDeviceCaps(ptr, (int)DeviceCaps.LOGPIXELSY);
+                    dpiX = User32.GetDeviceCaps(ptr, (int)DeviceCaps.LOGPIXELSX);
+                    dpiY = User32.GetDeviceCaps(ptr, (int)DeviceCaps.LOGPIXELSY);
                     // Factor is DPI divided by 96: 144 DPI gives 1.5, so 10 px becomes 15.
                     DpiScaleFactorX = dpiX / 96.0f;
                     DpiScaleFactorY = dpiY / 96.0f;

@@ -213,7 +213,7 @@ namespace Zenvitor.ScreenRecorder
                     Win32.SetLastError(0);
                     // No alpha or transparency is needed, so 24 bits per pixel are used
                     BitmapInfoHeader bitmapInfo = new BitmapInfoHeader(GetScreenBounds().Width, GetScreenBounds().Height,
-                        (short)24);
+                        24);
 
                     // The 0 selects RGB colour usage. PtrData receives the pixel buffer, which
                     // belongs to the DIB section.
