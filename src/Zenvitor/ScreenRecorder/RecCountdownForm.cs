@@ -100,21 +100,21 @@ namespace Zenvitor.ScreenRecorder
 			graphics.TextRenderingHint = TextRenderingHint.AntiAlias;
 			if (this.cdNumber > 0)
 			{
-				using (Font tttFont = new Font(SystemFonts.CaptionFont.FontFamily, textRect.Height,
+				using (Font textFont = new Font(SystemFonts.CaptionFont.FontFamily, textRect.Height,
 					FontStyle.Regular, GraphicsUnit.Pixel))
 				{
 					// Draw countdown text
-					graphics.DrawString(this.cdNumber.ToString(), tttFont, Brushes.White, textRect, countDownStrFormat);
+					graphics.DrawString(this.cdNumber.ToString(), textFont, Brushes.White, textRect, countDownStrFormat);
 				}
 			}
 			else
 			{
 				// The three-letter word gets a smaller font than a single digit so it fits.
-				using (Font tttFont = new Font(SystemFonts.CaptionFont.FontFamily, textRect.Height / 2.2f,
+				using (Font textFont = new Font(SystemFonts.CaptionFont.FontFamily, textRect.Height / 2.2f,
 					FontStyle.Regular, GraphicsUnit.Pixel))
 				{
 					// Draw countdown text
-					graphics.DrawString("Go!", tttFont, Brushes.White, textRect, countDownStrFormat);
+					graphics.DrawString("Go!", textFont, Brushes.White, textRect, countDownStrFormat);
 				}
 			}
 		}
@@ -146,29 +146,29 @@ namespace Zenvitor.ScreenRecorder
 			Rectangle cdTextRect = GetCdTextRect(actualImgRect, orginalCdImg.Size);
 
 			graphics.TextRenderingHint = TextRenderingHint.AntiAlias;
-			using (Font tttFont = new Font("Helvetica", cdTextRect.Height,
+			using (Font textFont = new Font("Helvetica", cdTextRect.Height,
 				FontStyle.Bold, GraphicsUnit.Pixel))
 			{
 				// Draw countdown text
-				graphics.DrawString(this.cdNumber > 0 ? this.cdNumber.ToString() : "GO!", tttFont,
+				graphics.DrawString(this.cdNumber > 0 ? this.cdNumber.ToString() : "GO!", textFont,
 					Brushes.White, cdTextRect, countDownStrFormat);
 			}
 
 			Rectangle directorTextRec = GetDirectorTextRect(actualImgRect, orginalCdImg.Size);
-			using (Font tttFont = new Font("Helvetica", directorTextRec.Height,
+			using (Font textFont = new Font("Helvetica", directorTextRec.Height,
 				FontStyle.Regular, GraphicsUnit.Pixel))
 			{
 				// Draw director text
-				graphics.DrawString(GetDirectorStr(), tttFont,
+				graphics.DrawString(GetDirectorStr(), textFont,
 					Brushes.White, directorTextRec, dateDirectorStrFormat);
 			}
 
 			Rectangle dateTextRect = GetDateTextRect(actualImgRect, orginalCdImg.Size);
-			using (Font tttFont = new Font("Helvetica", dateTextRect.Height,
+			using (Font textFont = new Font("Helvetica", dateTextRect.Height,
 				FontStyle.Regular, GraphicsUnit.Pixel))
 			{
 				// Draw date text
-				graphics.DrawString(GetDateStr(), tttFont,
+				graphics.DrawString(GetDateStr(), textFont,
 					Brushes.White, dateTextRect, dateDirectorStrFormat);
 			}
 		}
