@@ -416,7 +416,7 @@ namespace Zenvitor.ScreenRecorder
             }
             else
             {
-                // winDetails is locked while it is read; the shown code never changes the list
+                // winDetails is locked while it is read; this form never changes the list
                 // itself.
                 lock (winDetails)
                 {

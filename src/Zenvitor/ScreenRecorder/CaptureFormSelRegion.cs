@@ -59,7 +59,7 @@ namespace Zenvitor.ScreenRecorder
             InitializeComponent();
 
             this.Font = Fonts.Font12;
-            // Per the existing note, the window must stay out of the taskbar.
+            // The window must stay out of the taskbar.
             this.ShowInTaskbar = false; // this is important
             // A white mask at 20% alpha (255 * 0.2 = 51) over the surface while drawing.
             this.surf.DrawingMaskBrush = new SolidBrush(Color.FromArgb((int)(255 * 0.2), 255, 255, 255));

@@ -18,7 +18,7 @@ namespace Zenvitor.ScreenRecorder
 
         public System.Drawing.Image FormShadow
         {
-            // No larger version exists in the shown resources; both tables return the same shadow
+            // No larger version exists among the resources; both tables return the same shadow
             // image.
             get { return Resource.form_shadow; }
         }
