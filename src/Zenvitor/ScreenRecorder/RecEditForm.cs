@@ -462,8 +462,6 @@ namespace Zenvitor.ScreenRecorder
 				return;
 			}
 
-            Point mouseClickPos = PointToClient(new Point(e.X, e.Y));
-
 			if (ElementLock && CurrentLockingElement != null && CurrentLockingElement.Bounds.Contains(e.X, e.Y))
 			{
 				return;
