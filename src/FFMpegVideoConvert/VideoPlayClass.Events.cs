@@ -29,7 +29,7 @@ namespace FFMpegVideoConvert
                 }
                 // The cursor is hidden after one second without movement. av_gettime_relative is
                 // in microseconds, so the limit is 1,000,000.
-                if (cursor_hidden == 0 && AVUtil.av_gettime_relative() - cursor_last_shown > 1000000)
+                if (cursor_hidden == 0 && AVUtil.av_gettime_relative() - cursor_last_shown > CURSOR_HIDE_DELAY)
                 {
                     SDL.SDL_ShowCursor(0);
                     cursor_hidden = 1;
@@ -260,16 +260,17 @@ namespace FFMpegVideoConvert
             packet_queue_destroy(ref is1.audioq);//销费掉n个尚未播放并存储在音频队列中的包
             packet_queue_destroy(ref is1.subtitleq);//销费掉n个尚未播放并存储在字幕队列中的包
 
-            // The counts 3 and 6 are taken as the sizes of pictq and subpq. Any change to those
-            // array lengths must be matched here, or slots leak or the index runs off the end.
+            // VIDEO_PICTURE_QUEUE_SIZE and SUBPICTURE_QUEUE_SIZE are taken as the sizes of pictq
+            // and subpq. Any change to those array lengths must be matched there, or slots leak or
+            // the index runs off the end.
             ret = 0;
-            while (ret < 3)
+            while (ret < VIDEO_PICTURE_QUEUE_SIZE)
             {
                 free_picture(is1.pictq[ret]);
                 ++ret;
             }
             ret = 0;
-            while (ret < 6)
+            while (ret < SUBPICTURE_QUEUE_SIZE)
             {
                 free_subpicture(is1.subpq[ret]);
                 ++ret;
@@ -503,7 +504,7 @@ namespace FFMpegVideoConvert
             ShowMode next = is1.show_mode;
             do
             {
-                next = (ShowMode)(((int)next + 1) % 3);
+                next = (ShowMode)(((int)next + 1) % (int)ShowMode.SHOW_MODE_NB);
                 if (next == is1.show_mode)
                 {
                     break;
@@ -714,13 +715,13 @@ namespace FFMpegVideoConvert
                                 break;
                         }
                         break;
-                    case SDL.SDL_EventType.SDL_USEREVENT://画布大小改变
-                        // SDL_USEREVENT carries a picture slot that needs allocating. data1
+                    case FF_ALLOC_EVENT://画布大小改变
+                        // FF_ALLOC_EVENT carries a picture slot that needs allocating. data1
                         // belongs to the event and is freed here once it has been handled.
                         alloc_picture(cur_stream);
                         AVUtil.av_free(event1.user.data1);
                         break;
-                    case SDL.SDL_EventType.SDL_USEREVENT + 3:
+                    case FF_SEEK_BAR_EVENT:
 
                         if (cursor_hidden != 0)
                         {
@@ -756,7 +757,7 @@ namespace FFMpegVideoConvert
                         }
                         finish = false;
                         break;
-                    case SDL.SDL_EventType.SDL_USEREVENT + 4:
+                    case FFPLAY_SET_PARAMETERS:
                         // Settings are copied from temptask into playtask under lockobj, and
                         // change is flagged for whoever applies them. A non-zero adelay forces
                         // audio-master sync so the delay takes effect against the audio clock.
@@ -806,9 +807,7 @@ namespace FFMpegVideoConvert
             AVFilterDll.avfilter_graph_free(ref is1.agraph);
             if ((is1.agraph = AVFilterDll.avfilter_graph_alloc()) == IntPtr.Zero)
             {
-                // -12 is the negative ENOMEM code that FFmpeg calls return when they cannot
-                // allocate memory.
-                return -12;
+                return AVError.ENOMEM;
             }
             while ((e = AVUtil.av_dict_get(swr_opts, "", e, (int)AV_DICT.AV_DICT_IGNORE_SUFFIX)) != IntPtr.Zero)
             {

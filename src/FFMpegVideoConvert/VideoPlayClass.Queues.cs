@@ -124,7 +124,7 @@ namespace FFMpegVideoConvert
             SDL.SDL_LockMutex(is1.pictq_mutex);
             // The ring holds at most 3 pictures; the display side signals pictq_cond after it
             // frees a slot.
-            while (is1.pictq_size >= 3 && is1.videoq.abort_request==0)
+            while (is1.pictq_size >= VIDEO_PICTURE_QUEUE_SIZE && is1.videoq.abort_request==0)
             {
                 SDL.SDL_CondWait(is1.pictq_cond, is1.pictq_mutex);
             }
@@ -149,7 +149,7 @@ namespace FFMpegVideoConvert
                 vp.height = src_frame.height;
 
                 /* the allocation must be done in the main thread to avoid locking problems */
-                evt.type = SDL.SDL_EventType.SDL_USEREVENT;
+                evt.type = FF_ALLOC_EVENT;
                 evt.user.data1 = IntPtr.Zero;
                 // The user event asks the main thread to allocate the texture, and the code then
                 // waits for allocated to become non-zero.
@@ -162,7 +162,7 @@ namespace FFMpegVideoConvert
                     SDL.SDL_CondWait(is1.pictq_cond, is1.pictq_mutex);
                 }
                 /* if the queue is aborted, we have to pop the pending ALLOC event or wait for the allocation to complete */
-                if (is1.videoq.abort_request != 0 && SDL.SDL_PeepEvents(ref evt, 1, SDL.SDL_eventaction.SDL_GETEVENT, SDL.SDL_EventType.SDL_USEREVENT, SDL.SDL_EventType.SDL_USEREVENT) != 1)
+                if (is1.videoq.abort_request != 0 && SDL.SDL_PeepEvents(ref evt, 1, SDL.SDL_eventaction.SDL_GETEVENT, FF_ALLOC_EVENT, FF_ALLOC_EVENT) != 1)
                 {
                     // If the event could not be pulled back, the main thread may already be
                     // allocating, so this waits until that finishes or the whole player aborts.
@@ -199,7 +199,7 @@ namespace FFMpegVideoConvert
 
                 // The write index wraps 0, 1, 2, 0; pictq_size is raised only after the slot is
                 // filled, so the reader never sees a partly written picture.
-                if (++is1.pictq_windex == 3)
+                if (++is1.pictq_windex == VIDEO_PICTURE_QUEUE_SIZE)
                     is1.pictq_windex = 0;
                 SDL.SDL_LockMutex(is1.pictq_mutex);
                 is1.pictq_size++;
@@ -481,7 +481,7 @@ namespace FFMpegVideoConvert
             SDL.SDL_Rect rect = new SDL.SDL_Rect();
             // pictq_rindex_shown is 0 or 1, so this picks the current picture, or the one after it
             // once the current one has been shown.
-            vp = is1.pictq[(is1.pictq_rindex + is1.pictq_rindex_shown) % 3];
+            vp = is1.pictq[(is1.pictq_rindex + is1.pictq_rindex_shown) % VIDEO_PICTURE_QUEUE_SIZE];
             if (vp.bmp != IntPtr.Zero)
             {
                 SDL.SDL_LockMutex(vp.pic_mutex);                

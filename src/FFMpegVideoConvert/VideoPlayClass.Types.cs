@@ -192,8 +192,8 @@ namespace FFMpegVideoConvert
             public bool subtitle_alloc;
             public PacketQueue subtitleq;
             /// <summary>
-            /// Six slots; subtitle_thread hard-codes 6 as the capacity and wrap point, so the two
-            /// must change together.
+            /// Six slots; subtitle_thread takes SUBPICTURE_QUEUE_SIZE as the capacity and wrap point,
+            /// so the two must change together.
             /// </summary>
             public SubPicture[] subpq = new SubPicture[]{ new SubPicture(), new SubPicture(), new SubPicture(), new SubPicture(),new SubPicture(), new SubPicture() };
             public int subpq_size;
@@ -492,7 +492,7 @@ namespace FFMpegVideoConvert
                 // avfilter_inout_free accepts a null list.
                 if (p_inputs == IntPtr.Zero || p_outputs == IntPtr.Zero)
                 {
-			        ret = -12; // AVERROR(ENOMEM)
+			        ret = AVError.ENOMEM;
                     goto unlink;
                 }
 
@@ -598,9 +598,9 @@ namespace FFMpegVideoConvert
                     continue;
                 }
                 SDL.SDL_LockMutex(is1.subpq_mutex);
-                // The ring holds six entries; the writer waits for the reader to free one. This 6
-                // must match the length of subpq.
-                while (is1.subpq_size >= 6 && is1.subtitleq.abort_request == 0)
+                // The ring holds six entries; the writer waits for the reader to free one.
+                // SUBPICTURE_QUEUE_SIZE must match the length of subpq.
+                while (is1.subpq_size >= SUBPICTURE_QUEUE_SIZE && is1.subtitleq.abort_request == 0)
                 {
                     SDL.SDL_CondWait(is1.subpq_cond, is1.subpq_mutex);
                 }
@@ -662,7 +662,7 @@ namespace FFMpegVideoConvert
 
                     // The slot is filled before subpq_size is raised under the mutex, so the
                     // reader never sees a half-written entry.
-                    if (++is1.subpq_windex == 6)
+                    if (++is1.subpq_windex == SUBPICTURE_QUEUE_SIZE)
                         is1.subpq_windex = 0;
                     SDL.SDL_LockMutex(is1.subpq_mutex);
                     is1.subpq_size++;
