@@ -577,7 +577,7 @@ namespace FFMpegVideoConvert
             }
 
             i += incr;
-            i = (int)CommonClass.FFMAX(i, 0);
+            i = CommonClass.FFMAX(i, 0);
             if (i >= ic.nb_chapters)
             {
                 return;

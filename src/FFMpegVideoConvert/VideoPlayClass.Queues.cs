@@ -299,9 +299,7 @@ namespace FFMpegVideoConvert
         }
         Int32 packet_queue_put_nullpacket(ref PacketQueue q, Int32 stream_index)
         {
-            AVPacket pkt1, pkt;
-            pkt1 = new AVPacket();
-            pkt = pkt1;
+            AVPacket pkt = new AVPacket();
             AVCodecDll.av_init_packet(ref pkt);
             pkt.data = IntPtr.Zero;
             pkt.size = 0;

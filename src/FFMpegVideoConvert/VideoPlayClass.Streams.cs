@@ -65,7 +65,7 @@ namespace FFMpegVideoConvert
                 // avformat_open_input removes every option it consumed from format_opts, so any
                 // entry still found here was not recognised by the demuxer; the empty key with
                 // AV_DICT_IGNORE_SUFFIX matches the first remaining entry.
-                IntPtr ptr_format_opts = AVUtil.av_dict_get(format_opts, "", IntPtr.Zero, (int)(AVUtil.AV_DICT_IGNORE_SUFFIX));
+                IntPtr ptr_format_opts = AVUtil.av_dict_get(format_opts, "", IntPtr.Zero, AVUtil.AV_DICT_IGNORE_SUFFIX);
                 if (ptr_format_opts != default(IntPtr))
                 {
                     Log.E("Option not found.");
@@ -756,7 +756,7 @@ namespace FFMpegVideoConvert
 
             // Same rule as for the format options: the codec open removes the options it used, so
             // any entry left in opts was not recognised and the open is reported as failing.
-            IntPtr ptr_opts = AVUtil.av_dict_get(opts, "", IntPtr.Zero, (int)AVUtil.AV_DICT_IGNORE_SUFFIX);
+            IntPtr ptr_opts = AVUtil.av_dict_get(opts, "", IntPtr.Zero, AVUtil.AV_DICT_IGNORE_SUFFIX);
             // Only whether an entry was left is used below, so the options are freed here.
             AVUtil.av_dict_free(ref opts);
             if (ptr_opts != default(IntPtr))

@@ -324,7 +324,7 @@ namespace FFMpegVideoConvert
             // A sample aspect denominator of 0 (unknown) is raised to 1, so the buffer gets "0/1"
             // and never "0/0".
             string args = string.Format("video_size={0}x{1}:pix_fmt={2}:time_base={3}/{4}:pixel_aspect={5}/{6}", 
-                frame.width, frame.height, (int )frame.format, is1.video_st.time_base.num,
+                frame.width, frame.height, frame.format, is1.video_st.time_base.num,
                 is1.video_st.time_base.den, ccontext.sample_aspect_ratio.num, CommonClass.FFMAX(ccontext.sample_aspect_ratio.den,1));
 
             // frame_rate is added only when both parts are non-zero; otherwise the buffer source
@@ -651,11 +651,11 @@ namespace FFMpegVideoConvert
                         // YUVA.
                         for (j = 0; j < ravRec.nb_colors; j++)
                         {
-                            CommonClass.RGBA_IN(ref r, ref g, ref b, ref a, (IntPtr)((long)ravRec.pict.data[1] + j * 4));
+                            CommonClass.RGBA_IN(ref r, ref g, ref b, ref a, ravRec.pict.data[1] + j * 4);
                             y = CommonClass.RGB_TO_Y_CCIR(r, g, b);
                             u = CommonClass.RGB_TO_U_CCIR(r, g, b, 0);
                             v = CommonClass.RGB_TO_V_CCIR(r, g, b, 0);
-                            CommonClass.YUVA_OUT((IntPtr)((long)ravRec.pict.data[1] + j * 4), y, u, v, a);
+                            CommonClass.YUVA_OUT(ravRec.pict.data[1] + j * 4, y, u, v, a);
                         }
                     }
 

@@ -66,17 +66,17 @@ namespace FFMpegVideoConvert
         /// <summary>
         /// Custom SDL events are numbered from SDL_USEREVENT.
         /// </summary>
-        public const SDL.SDL_EventType FF_ALLOC_EVENT = (SDL.SDL_EventType)(SDL.SDL_EventType.SDL_USEREVENT);
-        public const SDL.SDL_EventType FF_QUIT_EVENT = (SDL.SDL_EventType)(SDL.SDL_EventType.SDL_USEREVENT + 2);
-        public const SDL.SDL_EventType FF_SEEK_BAR_EVENT = (SDL.SDL_EventType)(SDL.SDL_EventType.SDL_USEREVENT + 3);
-        public const SDL.SDL_EventType FFPLAY_SET_PARAMETERS = (SDL.SDL_EventType)(SDL.SDL_EventType.SDL_USEREVENT + 4);
+        public const SDL.SDL_EventType FF_ALLOC_EVENT = SDL.SDL_EventType.SDL_USEREVENT;
+        public const SDL.SDL_EventType FF_QUIT_EVENT = SDL.SDL_EventType.SDL_USEREVENT + 2;
+        public const SDL.SDL_EventType FF_SEEK_BAR_EVENT = SDL.SDL_EventType.SDL_USEREVENT + 3;
+        public const SDL.SDL_EventType FFPLAY_SET_PARAMETERS = SDL.SDL_EventType.SDL_USEREVENT + 4;
         const int BPP = 1;
         #region Members
         public event VideoConvertProgressEventHandler VideoPlayProgressEvent;
         public event EventHandler PlayerCloseEvent;
         public event VideoConvertErrorEventHandler VideoConvertErrorEvent;
 
-        private long sws_flags = (long)Defines.SWS_BICUBIC;
+        private long sws_flags = Defines.SWS_BICUBIC;
         public IntPtr file_iformat = IntPtr.Zero;
         double seek_bar_pos = 0;
         int volume_bar_pos = 0;
