@@ -309,7 +309,7 @@ namespace FFMpegVideoConvert
             //frame rate > 60
             if (fr.den != 0 && fr.num / fr.den > 60)
             {
-                fr.num = AUDIO_DIFF_AVG_NB;
+                fr.num = 20;
                 fr.den = 1;
                 is1.av_sync_type = AV_SYNC.AV_SYNC_AUDIO_MASTER;
             }
@@ -429,12 +429,12 @@ namespace FFMpegVideoConvert
                                     if (sub_info.sub_embedded_text)
                                     {
                                         // Font size follows the output width, e.g. 1920/40 = 48,
-                                        // with AUDIO_DIFF_AVG_NB as the floor.
+                                        // with 20 as the floor.
                                         int scale = playtask.out_reso_w / 40;
 
-                                        if (scale < AUDIO_DIFF_AVG_NB)//give the subtitle a minium size.
+                                        if (scale < 20)//give the subtitle a minium size.
                                         {
-                                            scale = AUDIO_DIFF_AVG_NB;
+                                            scale = 20;
                                         }
                                         sub_info.subtitle_params.pFontSize = "" + scale;
                                     }
@@ -759,7 +759,7 @@ namespace FFMpegVideoConvert
                 SDL.SDL_SetRenderDrawColor(sdlRender, 255, 255, 255, 255);
                 h = s.height / nb_display_channels;
                 /* graph height / 2 */
-                h2 = (h * 9) / AUDIO_DIFF_AVG_NB;
+                h2 = (h * 9) / 20;
                 for (ch = 0; ch < nb_display_channels; ch++)
                 {
                     i = i_start + ch;
