@@ -17,14 +17,12 @@ namespace FFMpegVideoConvert
         public class MyAVPacketList
         {
             public AVPacket pkt;
-            #region C# property translation
             /// <summary>
             /// next links packets in the queue. serial identifies which queue generation the packet
             /// belongs to.
             /// </summary>
             public MyAVPacketList next;
             public int serial;
-            #endregion
         }
         /// <summary>
         /// Singly linked queue from first_pkt to last_pkt. nb_packets and size are its count and
@@ -59,9 +57,7 @@ namespace FFMpegVideoConvert
         {
             public double pts; // presentation timestamp for this picture  */
             public AVSubtitle sub;
-            #region C# property translation
             public int serial;
-            #endregion
         }
         public class VideoPicture
         {
@@ -72,13 +68,9 @@ namespace FFMpegVideoConvert
             public int width, height; /* source height & width  */
             public int allocated;
             public int reallocate;
-            #region C# property translation
             public int serial;
-            #endregion
 
-            #region C# property translation
             public AVPicture picsrc;
-            #endregion
 
             public IntPtr pic_mutex;
             public AVPixelFormat pixfmt;
@@ -252,13 +244,11 @@ namespace FFMpegVideoConvert
         public class SerialClass
         {
             private int _serial;
-            #region C# property translation
             public int Serial
             {
                 set { _serial = value; }
                 get { return _serial; }
             }
-            #endregion
         }
         /// <summary>
         /// A struct, but its serial fields are SerialClass references, so copies of a clock still
