@@ -970,7 +970,7 @@ namespace FFMpegVideoConvert
         public string name;
         public int flags;
 
-        public UStruct1 u;
+        public OptionTarget u;
         public string help;
         public string argname;
 

@@ -27,7 +27,7 @@ namespace FFMpegVideoConvert
     /// <summary>
     /// Where an option of OptionDef goes: a handler, a variable, or the name of an OptionsContext field.
     /// </summary>
-    public struct UStruct1
+    public struct OptionTarget
     {
         /// <summary>int func_arg(void *optctx, const char *opt, const char *arg).</summary>
         public delegate int FuncArg(OptionsContext optctx, string opt, string arg);
