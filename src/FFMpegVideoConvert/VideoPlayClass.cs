@@ -137,7 +137,7 @@ namespace FFMpegVideoConvert
         VideoState g_is = null;
         PictureBox picBox = null;
         SDL.SDL_AudioCallback audiocallback = null;
-        AVCodecDll.CBCallback lockcallback = null;
+        AVCodecDll.LockManagerCallback lockcallback = null;
         ConvertTask playtask = null;
         ConvertTask temptask = null;
         string error = null;
@@ -675,7 +675,7 @@ namespace FFMpegVideoConvert
             // The delegates are kept in fields so they are not collected while native code still
             // holds pointers to them.
             audiocallback = new SDL.SDL_AudioCallback(sdl_audio_callback);
-            lockcallback = new AVCodecDll.CBCallback(CommonClass.LockMgr);
+            lockcallback = new AVCodecDll.LockManagerCallback(CommonClass.LockMgr);
             if (pic == null || task == null || string.IsNullOrEmpty(task.in_file))
             {
                 do_exit(null, -1);

@@ -21,7 +21,7 @@ namespace FFMpegVideoConvert
 
         /// <summary>The lock manager callback of av_lockmgr_register: int cb(void **mutex, enum AVLockOp op).</summary>
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        public delegate int CBCallback(ref IntPtr mutex, int op);
+        public delegate int LockManagerCallback(ref IntPtr mutex, int op);
 
         /// <summary>What the one-call adapters keep per codec context between calls.</summary>
         private class CodecState
@@ -61,7 +61,7 @@ namespace FFMpegVideoConvert
         }
 
         /// <summary>5.1 has no lock manager (libavcodec locks itself): nothing to register, success.</summary>
-        public static int av_lockmgr_register(CBCallback cb)
+        public static int av_lockmgr_register(LockManagerCallback cb)
         {
             return 0;
         }
