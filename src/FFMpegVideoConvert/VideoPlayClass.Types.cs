@@ -357,10 +357,10 @@ namespace FFMpegVideoConvert
                         {
                             if (autorotate!=0)
                             {
-                                IntPtr ttentry = AVUtil.av_dict_get(is1.video_st.metadata, "rotate", IntPtr.Zero, 0);
-                                if (ttentry != IntPtr.Zero)
+                                IntPtr rotate_tag = AVUtil.av_dict_get(is1.video_st.metadata, "rotate", IntPtr.Zero, 0);
+                                if (rotate_tag != IntPtr.Zero)
                                 {
-                                    AVDictionaryEntry entry = (AVDictionaryEntry)Marshal.PtrToStructure(ttentry, typeof(AVDictionaryEntry));
+                                    AVDictionaryEntry entry = (AVDictionaryEntry)Marshal.PtrToStructure(rotate_tag, typeof(AVDictionaryEntry));
                                     if (entry.value != null)
                                     {
                                         // A rotate tag of "0" adds nothing. 90 and 270 use
