@@ -7,7 +7,6 @@ using System.IO;
 
 
 using Zenvitor.Infrastructure.Utility;
-using Zenvitor.Infrastructure.Utility.Helper;
 
 namespace FFMpegVideoConvert
 {

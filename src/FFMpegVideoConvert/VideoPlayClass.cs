@@ -7,7 +7,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
-using WinSizeControl;
 using Zenvitor.Infrastructure.Utility;
 
 namespace FFMpegVideoConvert
