@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The FFmpeg 5.1 binding layer of part 004: struct mirrors read back what FFmpeg wrote, the
+    /// The FFmpeg 5.1 binding layer: struct mirrors read back what FFmpeg wrote, the
     /// emulated one-call encode/decode, and filter strings of the port parsed by libavfilter.
     /// </summary>
     public class FFmpegLayerTests

@@ -309,7 +309,7 @@ namespace FFMpegVideoConvert
     }
 
     /// <summary>
-    /// The AVFMT_* flags under the name VideoConvert.6 uses.
+    /// The AVFMT_* flags under the name the converter uses.
     /// </summary>
     public static class AVFMT_FLAGS
     {
@@ -327,7 +327,7 @@ namespace FFMpegVideoConvert
     }
 
     /// <summary>
-    /// The dictionary flag VideoConvert.2 reads through AVOpt.
+    /// The dictionary flag the converter reads through AVOpt.
     /// </summary>
     public static class AVOpt
     {
