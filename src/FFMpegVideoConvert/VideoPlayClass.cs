@@ -7,7 +7,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
-using WinSizeControl;
 using Zenvitor.Infrastructure.Utility;
 
 namespace FFMpegVideoConvert
@@ -66,17 +65,17 @@ namespace FFMpegVideoConvert
         /// <summary>
         /// Custom SDL events are numbered from SDL_USEREVENT.
         /// </summary>
-        public const SDL.SDL_EventType FF_ALLOC_EVENT = (SDL.SDL_EventType)(SDL.SDL_EventType.SDL_USEREVENT);
-        public const SDL.SDL_EventType FF_QUIT_EVENT = (SDL.SDL_EventType)(SDL.SDL_EventType.SDL_USEREVENT + 2);
-        public const SDL.SDL_EventType FF_SEEK_BAR_EVENT = (SDL.SDL_EventType)(SDL.SDL_EventType.SDL_USEREVENT + 3);
-        public const SDL.SDL_EventType FFPLAY_SET_PARAMETERS = (SDL.SDL_EventType)(SDL.SDL_EventType.SDL_USEREVENT + 4);
+        public const SDL.SDL_EventType FF_ALLOC_EVENT = SDL.SDL_EventType.SDL_USEREVENT;
+        public const SDL.SDL_EventType FF_QUIT_EVENT = SDL.SDL_EventType.SDL_USEREVENT + 2;
+        public const SDL.SDL_EventType FF_SEEK_BAR_EVENT = SDL.SDL_EventType.SDL_USEREVENT + 3;
+        public const SDL.SDL_EventType FFPLAY_SET_PARAMETERS = SDL.SDL_EventType.SDL_USEREVENT + 4;
         const int BPP = 1;
         #region Members
         public event VideoConvertProgressEventHandler VideoPlayProgressEvent;
         public event EventHandler PlayerCloseEvent;
         public event VideoConvertErrorEventHandler VideoConvertErrorEvent;
 
-        private long sws_flags = (long)Defines.SWS_BICUBIC;
+        private long sws_flags = Defines.SWS_BICUBIC;
         public IntPtr file_iformat = IntPtr.Zero;
         double seek_bar_pos = 0;
         int volume_bar_pos = 0;
@@ -137,7 +136,7 @@ namespace FFMpegVideoConvert
         VideoState g_is = null;
         PictureBox picBox = null;
         SDL.SDL_AudioCallback audiocallback = null;
-        AVCodecDll.CBCallback lockcallback = null;
+        AVCodecDll.LockManagerCallback lockcallback = null;
         ConvertTask playtask = null;
         ConvertTask temptask = null;
         string error = null;
@@ -675,7 +674,7 @@ namespace FFMpegVideoConvert
             // The delegates are kept in fields so they are not collected while native code still
             // holds pointers to them.
             audiocallback = new SDL.SDL_AudioCallback(sdl_audio_callback);
-            lockcallback = new AVCodecDll.CBCallback(CommonClass.LockMgr);
+            lockcallback = new AVCodecDll.LockManagerCallback(CommonClass.LockMgr);
             if (pic == null || task == null || string.IsNullOrEmpty(task.in_file))
             {
                 do_exit(null, -1);

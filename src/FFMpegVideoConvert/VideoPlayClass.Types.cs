@@ -17,14 +17,12 @@ namespace FFMpegVideoConvert
         public class MyAVPacketList
         {
             public AVPacket pkt;
-            #region C# property translation
             /// <summary>
             /// next links packets in the queue. serial identifies which queue generation the packet
             /// belongs to.
             /// </summary>
             public MyAVPacketList next;
             public int serial;
-            #endregion
         }
         /// <summary>
         /// Singly linked queue from first_pkt to last_pkt. nb_packets and size are its count and
@@ -59,9 +57,7 @@ namespace FFMpegVideoConvert
         {
             public double pts; // presentation timestamp for this picture  */
             public AVSubtitle sub;
-            #region C# property translation
             public int serial;
-            #endregion
         }
         public class VideoPicture
         {
@@ -72,13 +68,9 @@ namespace FFMpegVideoConvert
             public int width, height; /* source height & width  */
             public int allocated;
             public int reallocate;
-            #region C# property translation
             public int serial;
-            #endregion
 
-            #region C# property translation
             public AVPicture picsrc;
-            #endregion
 
             public IntPtr pic_mutex;
             public AVPixelFormat pixfmt;
@@ -192,8 +184,8 @@ namespace FFMpegVideoConvert
             public bool subtitle_alloc;
             public PacketQueue subtitleq;
             /// <summary>
-            /// Six slots; subtitle_thread hard-codes 6 as the capacity and wrap point, so the two
-            /// must change together.
+            /// Six slots; subtitle_thread takes SUBPICTURE_QUEUE_SIZE as the capacity and wrap point,
+            /// so the two must change together.
             /// </summary>
             public SubPicture[] subpq = new SubPicture[]{ new SubPicture(), new SubPicture(), new SubPicture(), new SubPicture(),new SubPicture(), new SubPicture() };
             public int subpq_size;
@@ -252,13 +244,11 @@ namespace FFMpegVideoConvert
         public class SerialClass
         {
             private int _serial;
-            #region C# property translation
             public int Serial
             {
                 set { _serial = value; }
                 get { return _serial; }
             }
-            #endregion
         }
         /// <summary>
         /// A struct, but its serial fields are SerialClass references, so copies of a clock still
@@ -309,7 +299,7 @@ namespace FFMpegVideoConvert
             //frame rate > 60
             if (fr.den != 0 && fr.num / fr.den > 60)
             {
-                fr.num = AUDIO_DIFF_AVG_NB;
+                fr.num = 20;
                 fr.den = 1;
                 is1.av_sync_type = AV_SYNC.AV_SYNC_AUDIO_MASTER;
             }
@@ -324,7 +314,7 @@ namespace FFMpegVideoConvert
             // A sample aspect denominator of 0 (unknown) is raised to 1, so the buffer gets "0/1"
             // and never "0/0".
             string args = string.Format("video_size={0}x{1}:pix_fmt={2}:time_base={3}/{4}:pixel_aspect={5}/{6}", 
-                frame.width, frame.height, (int )frame.format, is1.video_st.time_base.num,
+                frame.width, frame.height, frame.format, is1.video_st.time_base.num,
                 is1.video_st.time_base.den, ccontext.sample_aspect_ratio.num, CommonClass.FFMAX(ccontext.sample_aspect_ratio.den,1));
 
             // frame_rate is added only when both parts are non-zero; otherwise the buffer source
@@ -367,10 +357,10 @@ namespace FFMpegVideoConvert
                         {
                             if (autorotate!=0)
                             {
-                                IntPtr ttentry = AVUtil.av_dict_get(is1.video_st.metadata, "rotate", IntPtr.Zero, 0);
-                                if (ttentry != IntPtr.Zero)
+                                IntPtr rotate_tag = AVUtil.av_dict_get(is1.video_st.metadata, "rotate", IntPtr.Zero, 0);
+                                if (rotate_tag != IntPtr.Zero)
                                 {
-                                    AVDictionaryEntry entry = (AVDictionaryEntry)Marshal.PtrToStructure(ttentry, typeof(AVDictionaryEntry));
+                                    AVDictionaryEntry entry = (AVDictionaryEntry)Marshal.PtrToStructure(rotate_tag, typeof(AVDictionaryEntry));
                                     if (entry.value != null)
                                     {
                                         // A rotate tag of "0" adds nothing. 90 and 270 use
@@ -429,12 +419,12 @@ namespace FFMpegVideoConvert
                                     if (sub_info.sub_embedded_text)
                                     {
                                         // Font size follows the output width, e.g. 1920/40 = 48,
-                                        // with AUDIO_DIFF_AVG_NB as the floor.
+                                        // with 20 as the floor.
                                         int scale = playtask.out_reso_w / 40;
 
-                                        if (scale < AUDIO_DIFF_AVG_NB)//give the subtitle a minium size.
+                                        if (scale < 20)//give the subtitle a minium size.
                                         {
-                                            scale = AUDIO_DIFF_AVG_NB;
+                                            scale = 20;
                                         }
                                         sub_info.subtitle_params.pFontSize = "" + scale;
                                     }
@@ -492,7 +482,7 @@ namespace FFMpegVideoConvert
                 // avfilter_inout_free accepts a null list.
                 if (p_inputs == IntPtr.Zero || p_outputs == IntPtr.Zero)
                 {
-			        ret = -12; // AVERROR(ENOMEM)
+			        ret = AVError.ENOMEM;
                     goto unlink;
                 }
 
@@ -598,9 +588,9 @@ namespace FFMpegVideoConvert
                     continue;
                 }
                 SDL.SDL_LockMutex(is1.subpq_mutex);
-                // The ring holds six entries; the writer waits for the reader to free one. This 6
-                // must match the length of subpq.
-                while (is1.subpq_size >= 6 && is1.subtitleq.abort_request == 0)
+                // The ring holds six entries; the writer waits for the reader to free one.
+                // SUBPICTURE_QUEUE_SIZE must match the length of subpq.
+                while (is1.subpq_size >= SUBPICTURE_QUEUE_SIZE && is1.subtitleq.abort_request == 0)
                 {
                     SDL.SDL_CondWait(is1.subpq_cond, is1.subpq_mutex);
                 }
@@ -651,18 +641,18 @@ namespace FFMpegVideoConvert
                         // YUVA.
                         for (j = 0; j < ravRec.nb_colors; j++)
                         {
-                            CommonClass.RGBA_IN(ref r, ref g, ref b, ref a, (IntPtr)((long)ravRec.pict.data[1] + j * 4));
+                            CommonClass.RGBA_IN(ref r, ref g, ref b, ref a, ravRec.pict.data[1] + j * 4);
                             y = CommonClass.RGB_TO_Y_CCIR(r, g, b);
                             u = CommonClass.RGB_TO_U_CCIR(r, g, b, 0);
                             v = CommonClass.RGB_TO_V_CCIR(r, g, b, 0);
-                            CommonClass.YUVA_OUT((IntPtr)((long)ravRec.pict.data[1] + j * 4), y, u, v, a);
+                            CommonClass.YUVA_OUT(ravRec.pict.data[1] + j * 4, y, u, v, a);
                         }
                     }
 
 
                     // The slot is filled before subpq_size is raised under the mutex, so the
                     // reader never sees a half-written entry.
-                    if (++is1.subpq_windex == 6)
+                    if (++is1.subpq_windex == SUBPICTURE_QUEUE_SIZE)
                         is1.subpq_windex = 0;
                     SDL.SDL_LockMutex(is1.subpq_mutex);
                     is1.subpq_size++;
@@ -759,7 +749,7 @@ namespace FFMpegVideoConvert
                 SDL.SDL_SetRenderDrawColor(sdlRender, 255, 255, 255, 255);
                 h = s.height / nb_display_channels;
                 /* graph height / 2 */
-                h2 = (h * 9) / AUDIO_DIFF_AVG_NB;
+                h2 = (h * 9) / 20;
                 for (ch = 0; ch < nb_display_channels; ch++)
                 {
                     i = i_start + ch;
@@ -874,47 +864,47 @@ namespace FFMpegVideoConvert
             if (options != null)
                 return;
             options = new OptionDef[]{
-                 new OptionDef(){ name= "x", flags = 0x01 | 0x01, u = new UStruct1(){ func_arg = opt_width }, help = "force displayed width", argname = "width"},
-                 new OptionDef(){name= "y", flags = 0x01 | 0x01, u = new UStruct1(){ func_arg = opt_height }, help = "force displayed height", argname = "height"},
-                 new OptionDef(){name= "s", flags = 0x01 | 0x10 | 0x01,u = new UStruct1(){ func_arg = opt_frame_size }, help = "set frame size (WxH or abbreviation)", argname = "size"},
-                 new OptionDef(){name= "fs", flags =  0x02, u = new UStruct1(){dst_ptr = is_full_screen}, help = "force full screen"},
-                 new OptionDef(){name= "an", flags =   0x02, u = new UStruct1(){ off = "audio_disable" }, help= "disable audio"},
-                 new OptionDef(){name =  "vn", flags =  0x02, u = new UStruct1(){ off = "video_disable" }, help = "disable video"},
-                 new OptionDef(){name="sn" , flags = 0x02, u = new UStruct1(){ off = "subtitle_disable" }, help = "disable subtitling"},
-                 new OptionDef(){name = "ast", flags =  0x01 | 0x80 | 0x04, u = new UStruct1(){dst_ptr = wanted_stream[(int)AVMediaType.AVMEDIA_TYPE_AUDIO] }, help = "select desired audio stream", argname = "stream_number"},
-                 new OptionDef(){ name= "vst", flags = 0x01 | 0x80 | 0x04, u = new UStruct1(){ dst_ptr = wanted_stream[(int)AVMediaType.AVMEDIA_TYPE_VIDEO] }, help = "select desired video stream", argname = "stream_number"},
-                 new OptionDef(){ name = "sst", flags =  0x01 | 0x80 | 0x04, u = new UStruct1(){ dst_ptr = wanted_stream[(int)AVMediaType.AVMEDIA_TYPE_SUBTITLE] }, help = "select desired subtitle stream", argname = "stream_number"},
-                 new OptionDef(){ name = "ss", flags = 0x01, u = new UStruct1(){ func_arg = opt_seek }, help = "seek to a given position in seconds", argname = "pos"},
-                 new OptionDef(){ name= "t", flags = 0x01, u = new UStruct1(){ func_arg = opt_duration }, help = "play  \"duration\" seconds of audio/video", argname = "duration"},
-                 new OptionDef(){ name= "bytes", flags = 0x01 | 0x80, u = new UStruct1(){ dst_ptr = seek_by_bytes }, help = "seek by bytes 0=off 1=on -1=auto", argname = "val"},
-                 new OptionDef(){ name = "nodisp", flags = 0x02, u = new UStruct1(){dst_ptr = display_disable }, help = "disable graphical display"},
-                 new OptionDef(){ name= "f", flags =  0x01, u = new UStruct1(){ func_arg = opt_format }, help = "set pixel format", argname = "fmt"},
-                 new OptionDef(){ name =  "pix_fmt", flags = 0x01 | 0x10 | 0x04, u = new UStruct1(){ func_arg = opt_frame_pix_fmt }, help = "set pixel format", argname = "format"},
-                 new OptionDef(){ name = "stats", flags =  0x02 | 0x04, u = new UStruct1(){dst_ptr = show_status }, help = "show status", argname = ""},
-                 new OptionDef(){ name= "bug", flags = 0x01 | 0x80 | 0x04, u = new UStruct1(){ dst_ptr = workaround_bugs }, help = "workaround bugs", argname = ""},
-                 new OptionDef(){ name = "fast", flags = 0x02 | 0x04, u = new UStruct1(){ dst_ptr = fast }, help = "non spec compliant optimizations", argname = ""},
-                 new OptionDef(){ name = "genpts", flags = 0x02 | 0x04, u = new UStruct1(){ dst_ptr = genpts }, help = "generate pts", argname = ""},
-                 new OptionDef(){ name = "drp", flags = 0x01 | 0x80 | 0x04, u = new UStruct1(){ dst_ptr = decoder_reorder_pts }, help = "let decoder reorder pts 0=off 1=on -1=auto", argname = ""},
-                 new OptionDef(){ name = "lowres", flags =  0x01 | 0x80 | 0x04, u = new UStruct1(){ dst_ptr = lowres }, help = "", argname = ""},
-                 new OptionDef(){ name = "sync", flags = 0x01 | 0x04 | 0x01, u = new UStruct1(){ func_arg = opt_sync}, help = "set audio-video sync. type (type=audio/video/ext)", argname = "type"},
-                 new OptionDef(){ name = "autoexit", flags = 0x02 | 0x04, u = new UStruct1(){ dst_ptr = autoexit }, help = "exit at the end", argname = ""},
-                 new OptionDef(){ name = "exitonkeydown", flags =  0x02 | 0x04, u = new UStruct1(){ dst_ptr = exit_on_keydown }, help = "exit on key down", argname = ""},
-                 new OptionDef(){ name="exitonmousedown", flags = 0x02 | 0x04 , u =new UStruct1(){ dst_ptr =  exit_on_mousedown }, help = "exit on mouse down", argname = ""},
-                 new OptionDef(){ name =  "loop", flags =  0x01 | 0x80 | 0x04, u = new UStruct1(){ off = "loop" }, help = "set number of times the playback shall be looped", argname = "loop count"},
-                 new OptionDef(){ name= "framedrop", flags = 0x02 | 0x04, u = new UStruct1(){ dst_ptr = framedrop}, help = "drop frames when cpu is too slow", argname = ""},
-                 new OptionDef(){ name = "infbuf", flags = 0x02 | 0x04, u = new UStruct1(){ off = "infinite_buffer" }, help = "don't limit the input buffer size (useful with realtime streams)", argname = ""},
-                 new OptionDef(){ name="window_title", flags = 0x01 | 0x08, u = new UStruct1(){ dst_ptr =  window_title }, help = "set window title", argname = "window title"},
-                 new OptionDef(){ name = "vf", flags = 0x01 | 0x04, u = new UStruct1(){ func_arg = opt_add_vfilter }, help = "set video filters", argname = "filter_graph"},
-                 new OptionDef(){ name="af", flags =  0x01 | 0x08, u = new UStruct1(){ dst_ptr = afilters }, help = "set audio filters", argname = "filter_graph"},
-                 new OptionDef(){ name= "rdftspeed", flags = 0x01 | 0x80 | 0x20 | 0x05, u = new UStruct1(){ dst_ptr = rdftspeed }, help = "rdft speed", argname = "msecs"},
-                 new OptionDef(){ name="showmode", flags = 0x01, u = new UStruct1(){ func_arg = opt_show_mode }, help = "select show mode (0 = video, 1 = waves, 2 = RDFT)", argname = "mode"},
-                 new OptionDef(){name =  "default", flags =  0x01 | 0x10 | 0x20 | 0x04, u = new UStruct1(){ func_arg = opt_default }, help = "generic catch all option", argname = ""},
-                 new OptionDef(){name= "i", flags = 0x02, u = new UStruct1(){dst_ptr = dummy}, help = "read specified file", argname = "input_file"},
-                 new OptionDef(){ name = "codec", flags = 0x01, u = new UStruct1(){ func_arg = opt_codec }, help = "force decoder", argname = "decoder_name"},
-                 new OptionDef(){ name= "acodec", flags = 0x01 | 0x08 | 0x04, u = new UStruct1(){ dst_ptr = audio_codec_name }, help = "force audio decoder", argname = "decoder_name"},
-                 new OptionDef(){ name = "scodec", flags =  0x01 | 0x08 | 0x04, u = new UStruct1(){ dst_ptr = subtitle_codec_name }, help = "force subtitle decoder", argname = "decoder_name"},
-                 new OptionDef(){name = "vcodec", flags = 0x01 | 0x08 | 0x04, u = new UStruct1(){ dst_ptr = video_codec_name}, help = "force video decoder", argname = "decoder_name"},
-                 new OptionDef(){name = "autorotate", flags = 0x02, u = new UStruct1(){ dst_ptr = autorotate }, help = "automatically rotate video", argname = ""},
+                 new OptionDef(){ name= "x", flags = OptionDef.HAS_ARG, u = new OptionTarget(){ func_arg = opt_width }, help = "force displayed width", argname = "width"},
+                 new OptionDef(){name= "y", flags = OptionDef.HAS_ARG, u = new OptionTarget(){ func_arg = opt_height }, help = "force displayed height", argname = "height"},
+                 new OptionDef(){name= "s", flags = OptionDef.HAS_ARG | OptionDef.OPT_VIDEO,u = new OptionTarget(){ func_arg = opt_frame_size }, help = "set frame size (WxH or abbreviation)", argname = "size"},
+                 new OptionDef(){name= "fs", flags =  OptionDef.OPT_BOOL, u = new OptionTarget(){dst_ptr = is_full_screen}, help = "force full screen"},
+                 new OptionDef(){name= "an", flags =   OptionDef.OPT_BOOL, u = new OptionTarget(){ off = "audio_disable" }, help= "disable audio"},
+                 new OptionDef(){name =  "vn", flags =  OptionDef.OPT_BOOL, u = new OptionTarget(){ off = "video_disable" }, help = "disable video"},
+                 new OptionDef(){name="sn" , flags = OptionDef.OPT_BOOL, u = new OptionTarget(){ off = "subtitle_disable" }, help = "disable subtitling"},
+                 new OptionDef(){name = "ast", flags =  OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_INT, u = new OptionTarget(){dst_ptr = wanted_stream[(int)AVMediaType.AVMEDIA_TYPE_AUDIO] }, help = "select desired audio stream", argname = "stream_number"},
+                 new OptionDef(){ name= "vst", flags = OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_INT, u = new OptionTarget(){ dst_ptr = wanted_stream[(int)AVMediaType.AVMEDIA_TYPE_VIDEO] }, help = "select desired video stream", argname = "stream_number"},
+                 new OptionDef(){ name = "sst", flags =  OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_INT, u = new OptionTarget(){ dst_ptr = wanted_stream[(int)AVMediaType.AVMEDIA_TYPE_SUBTITLE] }, help = "select desired subtitle stream", argname = "stream_number"},
+                 new OptionDef(){ name = "ss", flags = OptionDef.HAS_ARG, u = new OptionTarget(){ func_arg = opt_seek }, help = "seek to a given position in seconds", argname = "pos"},
+                 new OptionDef(){ name= "t", flags = OptionDef.HAS_ARG, u = new OptionTarget(){ func_arg = opt_duration }, help = "play  \"duration\" seconds of audio/video", argname = "duration"},
+                 new OptionDef(){ name= "bytes", flags = OptionDef.HAS_ARG | OptionDef.OPT_INT, u = new OptionTarget(){ dst_ptr = seek_by_bytes }, help = "seek by bytes 0=off 1=on -1=auto", argname = "val"},
+                 new OptionDef(){ name = "nodisp", flags = OptionDef.OPT_BOOL, u = new OptionTarget(){dst_ptr = display_disable }, help = "disable graphical display"},
+                 new OptionDef(){ name= "f", flags =  OptionDef.HAS_ARG, u = new OptionTarget(){ func_arg = opt_format }, help = "set pixel format", argname = "fmt"},
+                 new OptionDef(){ name =  "pix_fmt", flags = OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_VIDEO, u = new OptionTarget(){ func_arg = opt_frame_pix_fmt }, help = "set pixel format", argname = "format"},
+                 new OptionDef(){ name = "stats", flags =  OptionDef.OPT_BOOL | OptionDef.OPT_EXPERT, u = new OptionTarget(){dst_ptr = show_status }, help = "show status", argname = ""},
+                 new OptionDef(){ name= "bug", flags = OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_INT, u = new OptionTarget(){ dst_ptr = workaround_bugs }, help = "workaround bugs", argname = ""},
+                 new OptionDef(){ name = "fast", flags = OptionDef.OPT_BOOL | OptionDef.OPT_EXPERT, u = new OptionTarget(){ dst_ptr = fast }, help = "non spec compliant optimizations", argname = ""},
+                 new OptionDef(){ name = "genpts", flags = OptionDef.OPT_BOOL | OptionDef.OPT_EXPERT, u = new OptionTarget(){ dst_ptr = genpts }, help = "generate pts", argname = ""},
+                 new OptionDef(){ name = "drp", flags = OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_INT, u = new OptionTarget(){ dst_ptr = decoder_reorder_pts }, help = "let decoder reorder pts 0=off 1=on -1=auto", argname = ""},
+                 new OptionDef(){ name = "lowres", flags =  OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_INT, u = new OptionTarget(){ dst_ptr = lowres }, help = "", argname = ""},
+                 new OptionDef(){ name = "sync", flags = OptionDef.HAS_ARG | OptionDef.OPT_EXPERT, u = new OptionTarget(){ func_arg = opt_sync}, help = "set audio-video sync. type (type=audio/video/ext)", argname = "type"},
+                 new OptionDef(){ name = "autoexit", flags = OptionDef.OPT_BOOL | OptionDef.OPT_EXPERT, u = new OptionTarget(){ dst_ptr = autoexit }, help = "exit at the end", argname = ""},
+                 new OptionDef(){ name = "exitonkeydown", flags =  OptionDef.OPT_BOOL | OptionDef.OPT_EXPERT, u = new OptionTarget(){ dst_ptr = exit_on_keydown }, help = "exit on key down", argname = ""},
+                 new OptionDef(){ name="exitonmousedown", flags = OptionDef.OPT_BOOL | OptionDef.OPT_EXPERT , u =new OptionTarget(){ dst_ptr =  exit_on_mousedown }, help = "exit on mouse down", argname = ""},
+                 new OptionDef(){ name =  "loop", flags =  OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_INT, u = new OptionTarget(){ off = "loop" }, help = "set number of times the playback shall be looped", argname = "loop count"},
+                 new OptionDef(){ name= "framedrop", flags = OptionDef.OPT_BOOL | OptionDef.OPT_EXPERT, u = new OptionTarget(){ dst_ptr = framedrop}, help = "drop frames when cpu is too slow", argname = ""},
+                 new OptionDef(){ name = "infbuf", flags = OptionDef.OPT_BOOL | OptionDef.OPT_EXPERT, u = new OptionTarget(){ off = "infinite_buffer" }, help = "don't limit the input buffer size (useful with realtime streams)", argname = ""},
+                 new OptionDef(){ name="window_title", flags = OptionDef.HAS_ARG | OptionDef.OPT_STRING, u = new OptionTarget(){ dst_ptr =  window_title }, help = "set window title", argname = "window title"},
+                 new OptionDef(){ name = "vf", flags = OptionDef.HAS_ARG | OptionDef.OPT_EXPERT, u = new OptionTarget(){ func_arg = opt_add_vfilter }, help = "set video filters", argname = "filter_graph"},
+                 new OptionDef(){ name="af", flags =  OptionDef.HAS_ARG | OptionDef.OPT_STRING, u = new OptionTarget(){ dst_ptr = afilters }, help = "set audio filters", argname = "filter_graph"},
+                 new OptionDef(){ name= "rdftspeed", flags = OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_AUDIO | OptionDef.OPT_INT, u = new OptionTarget(){ dst_ptr = rdftspeed }, help = "rdft speed", argname = "msecs"},
+                 new OptionDef(){ name="showmode", flags = OptionDef.HAS_ARG, u = new OptionTarget(){ func_arg = opt_show_mode }, help = "select show mode (0 = video, 1 = waves, 2 = RDFT)", argname = "mode"},
+                 new OptionDef(){name =  "default", flags =  OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_VIDEO | OptionDef.OPT_AUDIO, u = new OptionTarget(){ func_arg = opt_default }, help = "generic catch all option", argname = ""},
+                 new OptionDef(){name= "i", flags = OptionDef.OPT_BOOL, u = new OptionTarget(){dst_ptr = dummy}, help = "read specified file", argname = "input_file"},
+                 new OptionDef(){ name = "codec", flags = OptionDef.HAS_ARG, u = new OptionTarget(){ func_arg = opt_codec }, help = "force decoder", argname = "decoder_name"},
+                 new OptionDef(){ name= "acodec", flags = OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_STRING, u = new OptionTarget(){ dst_ptr = audio_codec_name }, help = "force audio decoder", argname = "decoder_name"},
+                 new OptionDef(){ name = "scodec", flags =  OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_STRING, u = new OptionTarget(){ dst_ptr = subtitle_codec_name }, help = "force subtitle decoder", argname = "decoder_name"},
+                 new OptionDef(){name = "vcodec", flags = OptionDef.HAS_ARG | OptionDef.OPT_EXPERT | OptionDef.OPT_STRING, u = new OptionTarget(){ dst_ptr = video_codec_name}, help = "force video decoder", argname = "decoder_name"},
+                 new OptionDef(){name = "autorotate", flags = OptionDef.OPT_BOOL, u = new OptionTarget(){ dst_ptr = autorotate }, help = "automatically rotate video", argname = ""},
                  null
             };
         }
