@@ -7,6 +7,10 @@ using System.Text;
 
 namespace FFMpegVideoConvert
 {
+    /// <summary>
+    /// Opening an output file: choosing or mapping its streams, attachments, metadata and
+    /// chapters, and binding the outputs of complex filter graphs to new streams.
+    /// </summary>
     public partial class VideoConvert : BaseClass
     {
         public int OpenOutputFile(OptionsContext o, string filename)

@@ -6,6 +6,11 @@ using Log = Zenvitor.Infrastructure.Utility.Log;
 
 namespace FFMpegVideoConvert
 {
+    /// <summary>
+    /// Setting up the streams before the transcode loop (transcode_init): the encoder settings of
+    /// copied and encoded streams, opening the encoders and decoders, writing the headers; and the
+    /// decoder callbacks for hardware formats.
+    /// </summary>
     public partial class VideoConvert : BaseClass
     {
         /// <summary>

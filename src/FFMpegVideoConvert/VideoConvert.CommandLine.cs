@@ -8,6 +8,11 @@ using Zenvitor.Infrastructure.Utility.Config;
 
 namespace FFMpegVideoConvert
 {
+    /// <summary>
+    /// Reading the argument list: splitting it into option groups per file, the -map and
+    /// -filter_complex options, the options passed on to the libraries (opt_default), and the
+    /// input streams of an opened file with their per-stream options.
+    /// </summary>
     public partial class VideoConvert : BaseClass
     {
         /// <summary>

@@ -11,7 +11,9 @@ using System.Globalization;
 namespace FFMpegVideoConvert
 {
     /// <summary>
-    /// 视频转换类
+    /// The filter chains around a filter graph: the input filters (buffer sources with
+    /// resampling, volume and trim) and the output filters (scale, pixel and audio formats,
+    /// subtitles, trim and the buffer sinks).
     /// </summary>
     public partial class VideoConvert : BaseClass
     {

@@ -8,6 +8,11 @@ using Zenvitor.Infrastructure.Utility;
 
 namespace FFMpegVideoConvert
 {
+    /// <summary>
+    /// The option helpers of FFmpeg's cmdutils: storing an option's value, parsing numbers and
+    /// times, finding options, matching stream specifiers and filtering codec options; forced key
+    /// frames; and the set-up of a filter graph with its output filters.
+    /// </summary>
     public partial class VideoConvert : BaseClass
     {
         private int abort_codec_experimental(IntPtr c, int encoder)
