@@ -4,7 +4,6 @@ using System.Text;
 using System.IO;
 using System.Runtime.InteropServices;
 using Zenvitor.Infrastructure.Utility;
-using Zenvitor.Infrastructure.Utility.Config;
 
 namespace FFMpegVideoConvert
 {

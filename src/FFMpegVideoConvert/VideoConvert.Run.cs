@@ -679,8 +679,3 @@ namespace FFMpegVideoConvert
         }
     }
 }
-
-namespace Zenvitor.Infrastructure.Utility.Config
-{
-    // The namespace VideoConvert.5.cs names in a using; none of its types is used.
-}
