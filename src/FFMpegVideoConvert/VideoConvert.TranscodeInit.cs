@@ -150,7 +150,7 @@ namespace FFMpegVideoConvert
 
                     if (ist == null || ost.filter != null)
                     {
-                        Log.E(new object[] { "parse_forced_key_frames assert failed." });
+                        Log.E("parse_forced_key_frames assert failed.");
                         return -1;
                     }
                     // The copy gets 32 extra zeroed bytes after the extradata. Example:
@@ -261,7 +261,7 @@ namespace FFMpegVideoConvert
                                 // decoded samples, which stream copy never produces.
                                 if (audio_volume != 100)
                                 {
-                                    Log.E(new object[1] { "-acodec copy and -vol are incompatible (frames are not decoded)" });
+                                    Log.E("-acodec copy and -vol are incompatible (frames are not decoded)");
                                     return -1;
                                 }
                                 codec.channel_layout = icodec.channel_layout;
@@ -360,7 +360,7 @@ namespace FFMpegVideoConvert
                                 return -1;
                             if (configure_filtergraph(fg) != 0)
                             {
-                                Log.E(new object[] { "Error opening filters!" });
+                                Log.E("Error opening filters!");
                                 return -1;
                             }
                         }
@@ -468,7 +468,7 @@ namespace FFMpegVideoConvert
                                     ret = AVUtil.av_expr_parse(ref ost.forced_keyframes_pexpr, ost.forced_keyframes.Substring("expr:".Length), forced_keyframes_const_names, null, null, null, null, 0, IntPtr.Zero);
                                     if (ret < 0)
                                     {
-                                        Log.E(new object[] { string.Format("Invalid force_key_frames expression '{0}'", ost.forced_keyframes.Substring("expr:".Length)) });
+                                        Log.E(string.Format("Invalid force_key_frames expression '{0}'", ost.forced_keyframes.Substring("expr:".Length)));
                                         return ret;
                                     }
                                     // Expression constants start at zero frames, and "previous
@@ -549,7 +549,7 @@ namespace FFMpegVideoConvert
                     {
                         if (ret == AVError.EXPERIMENTAL)
                             abort_codec_experimental(ost.enc, 1);
-                        Log.E(new object[] { string.Format("Error while opening encoder for output stream {0}:{1} - maybe incorrect parameters such as bit_rate, rate, width or height", ost.file_index, ost.index) });
+                        Log.E(string.Format("Error while opening encoder for output stream {0}:{1} - maybe incorrect parameters such as bit_rate, rate, width or height", ost.file_index, ost.index));
                         goto dump_format;
                     }
 
@@ -572,7 +572,7 @@ namespace FFMpegVideoConvert
                 {
                     if (AVUtil.av_opt_set_dict(ost.enc_ctx, ref ost.encoder_opts) < 0)
                     {
-                        Log.E(new object[] { "Error setting up codec context options." });
+                        Log.E("Error setting up codec context options.");
                         return -1;
                     }
                 }
@@ -586,7 +586,7 @@ namespace FFMpegVideoConvert
                 ret = AVCodecDll.avcodec_copy_context(ost_st.codec, ost.enc_ctx);
                 if (ret < 0)
                 {
-                    Log.E(new object[] { "Error initializing the output stream codec context." });
+                    Log.E("Error initializing the output stream codec context.");
                     return -1;
                 }
 
@@ -665,7 +665,7 @@ namespace FFMpegVideoConvert
                 Marshal.StructureToPtr(oc, output_files[i].ctx, true);
                 if ((ret = AVFormatDll.avformat_write_header(output_files[i].ctx, ref output_files[i].opts)) < 0)
                 {
-                    Log.E(new object[] { string.Format("Could not write header for output file{0} {1}", i, AVUtil.av_err2str(ret)) });
+                    Log.E(string.Format("Could not write header for output file{0} {1}", i, AVUtil.av_err2str(ret)));
                     // A failed header write is reported as EINVAL and stops the remaining files.
                     // Headers already written stay written.
                     ret = AVError.EINVAL;
@@ -719,7 +719,7 @@ namespace FFMpegVideoConvert
                 AVCodecContext dec = (AVCodecContext)Marshal.PtrToStructure(ist.dec_ctx, typeof(AVCodecContext));
                 if (ist.dec == IntPtr.Zero)
                 {
-                    Log.E(new object[] { string.Format("Decoder (codec {0}) not found for input stream. ", Marshal.PtrToStringAnsi(AVCodecDll.avcodec_get_name(dec.codec_id))) });
+                    Log.E(string.Format("Decoder (codec {0}) not found for input stream. ", Marshal.PtrToStringAnsi(AVCodecDll.avcodec_get_name(dec.codec_id))));
                     return AVError.EINVAL;
                 }
 
@@ -740,7 +740,7 @@ namespace FFMpegVideoConvert
                     if (ret == AVError.EXPERIMENTAL)
                         abort_codec_experimental(ist.dec, 0);
 
-                    Log.E(new object[] { string.Format("Error while opening decoder for input stream #{0}:{1} : {2}", ist.file_index, ist.st.index, AVUtil.av_err2str(ret)) });
+                    Log.E(string.Format("Error while opening decoder for input stream #{0}:{1} : {2}", ist.file_index, ist.st.index, AVUtil.av_err2str(ret)));
                     return ret;
                 }
 
@@ -795,7 +795,7 @@ namespace FFMpegVideoConvert
                     // mode the next format is tried.
                     if (ist.hwaccel_id == hwaccel.id)
                     {
-                        Log.E(new object[] { string.Format("{0} hwaccel requested for input stream {1}:{2}, but cannot be initialized.", hwaccel.name, ist.file_index, ist.st.index) });
+                        Log.E(string.Format("{0} hwaccel requested for input stream {1}:{2}, but cannot be initialized.", hwaccel.name, ist.file_index, ist.st.index));
                         return -1;
                     }
                     continue;
