@@ -176,15 +176,14 @@ namespace FFMpegVideoConvert
                 codec = AVCodecDll.avcodec_find_decoder(cctx.codec_id);
                 if(codec == IntPtr.Zero){
                     Log.E("Failed to find subtitle codec ", Marshal.PtrToStringAnsi(AVCodecDll.avcodec_get_name(cctx.codec_id)));
-                    return -22;
+                    return AVError.EINVAL;
                 }
                 av_codec_desc = AVCodecDll.avcodec_descriptor_get(cctx.codec_id);
                 if(av_codec_desc!= IntPtr.Zero){
                     AVCodecDescriptor codec_desc = (AVCodecDescriptor)Marshal.PtrToStructure(av_codec_desc, typeof(AVCodecDescriptor));
                     // Only decoders flagged as text subtitles expose an ass string per rect;
                     // bitmap subtitles are rejected here.
-                    const int AV_CODEC_PROP_TEXT_SUB = (1 << 17);
-                    if((codec_desc.props&AV_CODEC_PROP_TEXT_SUB) == 0){
+                    if((codec_desc.props&AVDescriptorProperties.AV_CODEC_PROP_TEXT_SUB) == 0){
                         Log.E("Only text based subtitles are currently supported");
                         return AVUtil.AVERROR_PATCHWELCOME();
                     }

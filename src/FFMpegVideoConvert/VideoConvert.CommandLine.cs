@@ -254,14 +254,14 @@ namespace FFMpegVideoConvert
        /// <summary>
        /// Builds a new dictionary with the same values but keys cut at the first ':'. For example,
        /// "b:v" becomes "b". Setting the character to '\0' in the StringBuilder and passing the
-       /// string on relies on the native side stopping at the NUL. Flag 2 on av_dict_get matches
-       /// any key by empty prefix, so every entry is visited.
+       /// string on relies on the native side stopping at the NUL. AV_DICT_IGNORE_SUFFIX on
+       /// av_dict_get matches any key by empty prefix, so every entry is visited.
        /// </summary>
        public IntPtr strip_specifiers(IntPtr dict)
         {
             IntPtr pentry = IntPtr.Zero;
             IntPtr ret = IntPtr.Zero;
-            while ((pentry = AVUtil.av_dict_get(dict, "", pentry, 2)) != IntPtr.Zero)
+            while ((pentry = AVUtil.av_dict_get(dict, "", pentry, AVUtil.AV_DICT_IGNORE_SUFFIX)) != IntPtr.Zero)
             {
                 AVDictionaryEntry entry =(AVDictionaryEntry) Marshal.PtrToStructure(pentry, typeof(AVDictionaryEntry));
                 int index = entry.key.IndexOf(':');

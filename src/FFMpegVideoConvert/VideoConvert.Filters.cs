@@ -432,7 +432,7 @@ namespace FFMpegVideoConvert
             ctx = AVFilterDll.avfilter_graph_alloc_filter(graph, trim, filter_name);
             if (ctx == IntPtr.Zero)
             {
-                return -12;
+                return AVError.ENOMEM;
             }
             if (duration != Int64.MaxValue)
             {
@@ -744,7 +744,7 @@ namespace FFMpegVideoConvert
             if (dec.codec_type != AVMediaType.AVMEDIA_TYPE_AUDIO)
             {
                 Log.E("Cannot connect audio filter to non audio input.");
-                return -22;
+                return AVError.EINVAL;
             }
             // The time base is 1/sample_rate, so one tick equals one sample. For example, 44100 Hz
             // gives time_base=1/44100:sample_rate=44100.

@@ -144,12 +144,12 @@ namespace FFMpegVideoConvert
             if (po == null || string.IsNullOrEmpty(po.name))
             {
                 Log.E(string.Format("Unrecognized option '{0}'", opt));
-                return -22;
+                return AVError.EINVAL;
             }
             if ((po.flags & Options.HAS_ARG) > 0 && string.IsNullOrEmpty(arg))
             {
                 Log.E(string.Format("Missing argument for option '{0}'", opt));
-                return -22;
+                return AVError.EINVAL;
             }
 
             int ret = write_option(optctx, po, opt, arg, obj);

@@ -486,10 +486,10 @@ namespace FFMpegVideoConvert
             AVUtil.av_dict_free(ref unused_opts);
 
             // Formats that need a number in the filename, such as an image sequence, fail with
-            // error -22 when the pattern has none.
+            // EINVAL when the pattern has none.
             if ((file_oformat.flags & AVFMT_FLAGS.AVFMT_NEEDNUMBER) != 0 && AVFormatDll.av_filename_number_test(oc_s.filename) == 0)
             {
-                Log.E(string.Format("{0} {1}", oc_s.filename, AVUtil.av_err2str(-22)));
+                Log.E(string.Format("{0} {1}", oc_s.filename, AVUtil.av_err2str(AVError.EINVAL)));
                 return -1;
             }
 
@@ -739,7 +739,7 @@ namespace FFMpegVideoConvert
 
         /// <summary>
         /// This appends the input chapters that overlap the output window, shifted by the start
-        /// time and the file offset. The error code -12 signals an allocation failure.
+        /// time and the file offset. AVError.ENOMEM signals an allocation failure.
         /// </summary>
         private int copy_chapters(InputFile ifile, OutputFile ofile, int copy_metadata)
         {
@@ -753,7 +753,7 @@ namespace FFMpegVideoConvert
             // may be skipped.
             IntPtr p = AVUtil.av_realloc_f(os.chapters, Is.nb_chapters + os.nb_chapters, (uint)IntPtr.Size);
             if (p == IntPtr.Zero)
-                return -12;
+                return AVError.ENOMEM;
             os.chapters = p;
 
             IntPtr[] chapters = new IntPtr[Is.nb_chapters];
@@ -776,7 +776,7 @@ namespace FFMpegVideoConvert
 
                 buf = AVUtil.av_mallocz((uint)Marshal.SizeOf(typeof(AVChapter)));
                 if (buf == IntPtr.Zero)
-                    return -12;
+                    return AVError.ENOMEM;
 
                 AVChapter outChapter = (AVChapter)Marshal.PtrToStructure(buf, typeof(AVChapter));
                 outChapter.id = inChapter.id;

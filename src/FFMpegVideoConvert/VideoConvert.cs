@@ -437,7 +437,7 @@ namespace FFMpegVideoConvert
                 }
                 else
                 {
-                    format_video_sync = (fmt.flags & 0x00000400) != 0 ? ((fmt.flags & 128) != 0 ? 0 : 2) : 1;
+                    format_video_sync = (fmt.flags & AVFormat.AVFMT_VARIABLE_FPS) != 0 ? ((fmt.flags & 128) != 0 ? 0 : 2) : 1;
                 }
                 if (ist != null && format_video_sync == (int)VSYNC.VSYNC_CFR)
                 {
@@ -713,7 +713,7 @@ namespace FFMpegVideoConvert
                     }
                     IntPtr[] ss = new IntPtr[ictx.nb_streams];
                     Marshal.Copy(ictx.streams, ss, 0, ss.Length);
-                    AVFormatDll.av_pkt_dump_log2(IntPtr.Zero, 48, ref pkt, do_hex_dump,
+                    AVFormatDll.av_pkt_dump_log2(IntPtr.Zero, ffmpeg.AV_LOG_DEBUG, ref pkt, do_hex_dump,
                                         ss[pkt.stream_index]);
                 }
                 if (pkt.stream_index >= ifile.nb_streams)
@@ -731,11 +731,11 @@ namespace FFMpegVideoConvert
                         {
                             long stime, stime2;
                             // On the first packet of the stream, when the file offset was set from
-                            // the container start time and input flag bit 0x0200 is set, the
+                            // the container start time and the input has AVFMT_TS_DISCONT, the
                             // offset is rebased on the earliest start time among streams that are
                             // not discarded. Streams with no start time are ignored.
                             if (ist2.next_dts == long.MinValue && ifile.ts_offset == -ictx.start_time
-                                && (((AVInputFormat)Marshal.PtrToStructure(ictx.iformat, typeof(AVInputFormat))).flags & (0x0200)) != 0)
+                                && (((AVInputFormat)Marshal.PtrToStructure(ictx.iformat, typeof(AVInputFormat))).flags & AVInputFormat.AVFMT_TS_DISCONT) != 0)
                             {
                                 long new_start_time = long.MaxValue;
                                 IntPtr[] ss = new IntPtr[ictx.nb_streams];
@@ -806,19 +806,19 @@ namespace FFMpegVideoConvert
                         if (pkt.dts != long.MinValue)
                             pkt.dts = (long)(pkt.dts * ist2.ts_scale);
                         avctx = (AVCodecContext)Marshal.PtrToStructure(ist2.dec_ctx, typeof(AVCodecContext));
-                        // Only for the first packet of a stream in an input with flag bit 0x0200
+                        // Only for the first packet of a stream in an input with AVFMT_TS_DISCONT
                         // and no copy_ts. The dts is compared with the last dts seen in the whole
                         // file. A jump beyond dts_delta_threshold seconds is absorbed into
                         // ts_offset, so later packets of every stream in the file shift too.
                         if (pkt.dts != long.MinValue && ist2.next_dts == long.MinValue && copy_ts == 0
-                                && (((AVInputFormat)Marshal.PtrToStructure(ictx.iformat, typeof(AVInputFormat))).flags & (0x0200)) != 0 && ifile.last_ts != long.MinValue)
+                                && (((AVInputFormat)Marshal.PtrToStructure(ictx.iformat, typeof(AVInputFormat))).flags & AVInputFormat.AVFMT_TS_DISCONT) != 0 && ifile.last_ts != long.MinValue)
                         {
                             long nanotime = AVUtil.av_rescale_q(pkt.dts, ist2.st.time_base, AVUtil.AV_TIME_BASE_Q()) - ifile.last_ts;
                             // The threshold is in seconds and the values are in microseconds,
-                            // hence the factor 1000000. Forward jumps in subtitle streams are
+                            // hence the factor AV_TIME_BASE. Forward jumps in subtitle streams are
                             // allowed, because subtitles can have long gaps.
-                            if (nanotime < -1 * dts_delta_threshold * 1000000
-                                || (nanotime > 1 * dts_delta_threshold * 1000000
+                            if (nanotime < -1 * dts_delta_threshold * AVUtil.AV_TIME_BASE
+                                || (nanotime > 1 * dts_delta_threshold * AVUtil.AV_TIME_BASE
                                 && avctx.codec_type != AVMediaType.AVMEDIA_TYPE_SUBTITLE))
                             {
                                 ifile.ts_offset -= nanotime;
@@ -834,10 +834,10 @@ namespace FFMpegVideoConvert
                         {
                             long nanotime = AVUtil.av_rescale_q(pkt.dts, ist2.st.time_base, AVUtil.AV_TIME_BASE_Q());
                             long delta = nanotime - ist2.next_dts;
-                            if ((((AVInputFormat)Marshal.PtrToStructure(ictx.iformat, typeof(AVInputFormat))).flags & 0x0200) != 0)
+                            if ((((AVInputFormat)Marshal.PtrToStructure(ictx.iformat, typeof(AVInputFormat))).flags & AVInputFormat.AVFMT_TS_DISCONT) != 0)
                             {
-                                if (delta < -1 * dts_delta_threshold * 1000000
-                                    || (delta > 1 * dts_delta_threshold * 1000000
+                                if (delta < -1 * dts_delta_threshold * AVUtil.AV_TIME_BASE
+                                    || (delta > 1 * dts_delta_threshold * AVUtil.AV_TIME_BASE
                                     && avctx.codec_type != AVMediaType.AVMEDIA_TYPE_SUBTITLE)
                                     || nanotime + 100000 < CommonClass.FFMAX(ist2.pts, ist2.dts))
                                 {
@@ -852,8 +852,8 @@ namespace FFMpegVideoConvert
                                 // For other inputs, timestamps are not shifted. A dts or pts
                                 // outside dts_error_threshold seconds of the prediction is cleared
                                 // instead, so the decoder rebuilds it.
-                                if (delta < -1 * dts_error_threshold * 1000000
-                                    || (delta > 1 * dts_error_threshold * 1000000
+                                if (delta < -1 * dts_error_threshold * AVUtil.AV_TIME_BASE
+                                    || (delta > 1 * dts_error_threshold * AVUtil.AV_TIME_BASE
                                     && avctx.codec_type != AVMediaType.AVMEDIA_TYPE_SUBTITLE))
                                 {
                                     pkt.dts = long.MinValue;
@@ -863,8 +863,8 @@ namespace FFMpegVideoConvert
                                     // delta is reused here for the pts. The dts check above has
                                     // already used its value.
                                     delta = AVUtil.av_rescale_q(pkt.pts, ist2.st.time_base, AVUtil.AV_TIME_BASE_Q()) - ist2.next_dts;
-                                    if (delta < -1 * dts_error_threshold * 1000000
-                                    || (delta > 1 * dts_error_threshold * 1000000
+                                    if (delta < -1 * dts_error_threshold * AVUtil.AV_TIME_BASE
+                                    || (delta > 1 * dts_error_threshold * AVUtil.AV_TIME_BASE
                                     && avctx.codec_type != AVMediaType.AVMEDIA_TYPE_SUBTITLE))
                                     {
                                         pkt.pts = long.MinValue;

@@ -139,9 +139,9 @@ namespace FFMpegVideoConvert
             IntPtr ret = IntPtr.Zero;
             IntPtr prev = IntPtr.Zero;
 
-            // Flag 1 selects encoder options when s is an output context, and 2 selects decoder
-            // options for an input context. The media-type bit is ORed in below.
-            int flags = s.oformat != IntPtr.Zero ? 1 : 2;
+            // Encoder options are selected when s is an output context, and decoder options for
+            // an input context. The media-type bit is ORed in below.
+            int flags = s.oformat != IntPtr.Zero ? AVFormatDll.AV_OPT_FLAG_ENCODING_PARAM : AVFormatDll.AV_OPT_FLAG_DECODING_PARAM;
             char prefix = '\0';
 
             IntPtr cc = AVCodecDll.avcodec_get_class();
@@ -168,21 +168,21 @@ namespace FFMpegVideoConvert
             {
                 case AVMediaType.AVMEDIA_TYPE_VIDEO:
                     prefix = 'v';
-                    flags |= 16;
+                    flags |= AVFormatDll.AV_OPT_FLAG_VIDEO_PARAM;
                     break;
                 case AVMediaType.AVMEDIA_TYPE_AUDIO:
                     prefix = 'a';
-                    flags |= 8;
+                    flags |= AVFormatDll.AV_OPT_FLAG_AUDIO_PARAM;
                     break;
                 case AVMediaType.AVMEDIA_TYPE_SUBTITLE:
                     prefix = 's';
-                    flags |= 32;
+                    flags |= AVFormatDll.AV_OPT_FLAG_SUBTITLE_PARAM;
                     break;
             }
 
-            // Flag 2 makes the empty key match every entry, so the loop visits each option in
-            // turn. prev carries the position from one call to the next.
-            while ((prev = AVUtil.av_dict_get(opts, "", prev, 2)) != IntPtr.Zero) 
+            // AV_DICT_IGNORE_SUFFIX makes the empty key match every entry, so the loop visits each
+            // option in turn. prev carries the position from one call to the next.
+            while ((prev = AVUtil.av_dict_get(opts, "", prev, AVUtil.AV_DICT_IGNORE_SUFFIX)) != IntPtr.Zero) 
             {
                 string spec = null;
                 AVDictionaryEntry t = (AVDictionaryEntry)Marshal.PtrToStructure(prev,typeof(AVDictionaryEntry));
@@ -213,14 +213,14 @@ namespace FFMpegVideoConvert
 
                 // A key is kept under its own name if the generic codec class knows it, or if no
                 // specific codec was given, or if the codec's private class knows it.
-                if (AVUtil.av_opt_find(ref cc, t.key, null, flags, 2) != IntPtr.Zero ||
+                if (AVUtil.av_opt_find(ref cc, t.key, null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero ||
                     !bcodec ||
                     (codec.priv_class != IntPtr.Zero &&
-                    AVUtil.av_opt_find(ref codec.priv_class, t.key, null, flags, 2) != IntPtr.Zero))
+                    AVUtil.av_opt_find(ref codec.priv_class, t.key, null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero))
                 {
                     AVUtil.av_dict_set(ref ret, t.key, t.value, 0);
                 }
-                else if (t.key[0] == prefix && AVUtil.av_opt_find(ref cc, t.key.Substring(1), null, flags, 2) != IntPtr.Zero)
+                else if (t.key[0] == prefix && AVUtil.av_opt_find(ref cc, t.key.Substring(1), null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero)
                 {
                     AVUtil.av_dict_set(ref ret, t.key.Substring(1), t.value, 0);
                 }
@@ -249,7 +249,7 @@ namespace FFMpegVideoConvert
             IntPtr ret = IntPtr.Zero;
             IntPtr prev = IntPtr.Zero;
 
-            int flags = s.oformat != IntPtr.Zero ? 1 : 2;
+            int flags = s.oformat != IntPtr.Zero ? AVFormatDll.AV_OPT_FLAG_ENCODING_PARAM : AVFormatDll.AV_OPT_FLAG_DECODING_PARAM;
             char prefix = '\0';
 
             IntPtr cc = AVCodecDll.avcodec_get_class();
@@ -272,19 +272,19 @@ namespace FFMpegVideoConvert
             {
                 case AVMediaType.AVMEDIA_TYPE_VIDEO:
                     prefix = 'v';
-                    flags |= 16;
+                    flags |= AVFormatDll.AV_OPT_FLAG_VIDEO_PARAM;
                     break;
                 case AVMediaType.AVMEDIA_TYPE_AUDIO:
                     prefix = 'a';
-                    flags |= 8;
+                    flags |= AVFormatDll.AV_OPT_FLAG_AUDIO_PARAM;
                     break;
                 case AVMediaType.AVMEDIA_TYPE_SUBTITLE:
                     prefix = 's';
-                    flags |= 32;
+                    flags |= AVFormatDll.AV_OPT_FLAG_SUBTITLE_PARAM;
                     break;
             }
 
-            while ((prev = AVUtil.av_dict_get(opts, "", prev, 2)) != IntPtr.Zero)
+            while ((prev = AVUtil.av_dict_get(opts, "", prev, AVUtil.AV_DICT_IGNORE_SUFFIX)) != IntPtr.Zero)
             {
                 string spec = null;
                 AVDictionaryEntry t = (AVDictionaryEntry)Marshal.PtrToStructure(prev, typeof(AVDictionaryEntry));
@@ -318,14 +318,14 @@ namespace FFMpegVideoConvert
                     aVCodec=(AVCodec)Marshal.PtrToStructure(pcodec,typeof(AVCodec));
                 }
 
-                if (AVUtil.av_opt_find(ref cc, t.key, null, flags, 2) != IntPtr.Zero ||
+                if (AVUtil.av_opt_find(ref cc, t.key, null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero ||
                     pcodec == IntPtr.Zero || 
                     (aVCodec.priv_class != IntPtr.Zero &&
-                    AVUtil.av_opt_find(ref aVCodec.priv_class, t.key, null, flags, 2) != IntPtr.Zero))
+                    AVUtil.av_opt_find(ref aVCodec.priv_class, t.key, null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero))
                 {
                     AVUtil.av_dict_set(ref ret, t.key, t.value, 0);
                 }
-                else if (t.key[0] == prefix && AVUtil.av_opt_find(ref cc, t.key.Substring(1), null, flags, 2) != IntPtr.Zero)
+                else if (t.key[0] == prefix && AVUtil.av_opt_find(ref cc, t.key.Substring(1), null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero)
                 {
                     AVUtil.av_dict_set(ref ret, t.key.Substring(1), t.value, 0);
                 }
@@ -497,7 +497,7 @@ namespace FFMpegVideoConvert
             byte[] file_name_buffer = System.Text.Encoding.UTF8.GetBytes(filename);
 
             
-            int ret=AVFormatDll.avio_open(ref pb, file_name_buffer, 1);
+            int ret=AVFormatDll.avio_open(ref pb, file_name_buffer, AVIOFlag.AVIO_FLAG_READ);
 
             
             byte[] buffer=new byte[1024];
