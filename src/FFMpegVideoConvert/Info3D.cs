@@ -102,7 +102,7 @@ namespace FFMpegVideoConvert
                         case Type3D.ab2l:
                         case Type3D.ab2r:
                             // Halving the height before stacking keeps the source height.
-                            param = param = "scale=w=iw:h=ih/2[sc],[sc]split[a][b],[a][b]framepack=tab";
+                            param = "scale=w=iw:h=ih/2[sc],[sc]split[a][b],[a][b]framepack=tab";
                             task.out_reso_w = task.reso_w;
                             task.out_reso_h = task.reso_h;
                             break;
@@ -377,7 +377,7 @@ namespace FFMpegVideoConvert
             // gives "1.77777777777778". The divisor is the out_reso_h getter, which falls back to
             // the input height when 0.
             if (param != null)
-                task.aspect_ratio = ((double)task.out_reso_w / (double)task.out_reso_h).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                task.aspect_ratio = ((double)task.out_reso_w / task.out_reso_h).ToString(System.Globalization.CultureInfo.InvariantCulture);
             return param;
         }
         /// <summary>

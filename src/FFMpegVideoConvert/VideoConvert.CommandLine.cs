@@ -922,8 +922,7 @@ namespace FFMpegVideoConvert
                 }
                 if (arg.Length > 1 && arg[0] == 'n' && arg[1] == 'o')
                 {
-                    OptionDef oc = find_option(options, arg.Substring(2));
-                    OptionDef po = oc;
+                    OptionDef po = find_option(options, arg.Substring(2));
                     if (po != null && po.name != null &&
                         (po.flags & OPT_BOOL) != 0)
                     {

@@ -642,8 +642,7 @@ namespace FFMpegVideoConvert
             {
                 spec = "";
             }
-            int ret = AVFormatDll.avformat_match_stream_specifier(ref s, st, spec);
-            return ret;
+            return AVFormatDll.avformat_match_stream_specifier(ref s, st, spec);
         }
 
         public int check_stream_specifier(ref AVFormatContext s, ref AVStream st, string spec)
@@ -652,8 +651,7 @@ namespace FFMpegVideoConvert
             {
                 spec = "";
             }
-            int ret = AVFormatDll.avformat_match_stream_specifier(ref s, ref st, spec);
-            return ret;
+            return AVFormatDll.avformat_match_stream_specifier(ref s, ref st, spec);
         }
 
         public static bool opt_find(ref System.IntPtr obj, string name, string unit,
@@ -865,7 +863,6 @@ namespace FFMpegVideoConvert
                 {
                     tmp = "";
 
-                    StringBuilder strbuild = new StringBuilder("");
                     while ((e = AVUtil.av_dict_get(ost.swr_opts, "", e, AVUtil.AV_DICT_IGNORE_SUFFIX)) != IntPtr.Zero)
                     {
                         AVDictionaryEntry av = (AVDictionaryEntry)Marshal.PtrToStructure(e, typeof(AVDictionaryEntry));

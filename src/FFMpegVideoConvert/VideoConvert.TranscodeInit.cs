@@ -390,7 +390,7 @@ namespace FFMpegVideoConvert
                             if (encodec_tmp.supported_framerates != IntPtr.Zero && ost.force_fps == 0)
                             {
                                 int idx = AVUtil.av_find_nearest_q_idx(ost.frame_rate, encodec_tmp.supported_framerates);
-                                ost.frame_rate = (AVRational)Marshal.PtrToStructure((IntPtr)((IntPtr)(encodec_tmp.supported_framerates).ToInt64() + idx * Marshal.SizeOf(typeof(AVRational))), typeof(AVRational));
+                                ost.frame_rate = (AVRational)Marshal.PtrToStructure((IntPtr)(encodec_tmp.supported_framerates.ToInt64() + idx * Marshal.SizeOf(typeof(AVRational))), typeof(AVRational));
                             }
 
                         }
@@ -763,7 +763,7 @@ namespace FFMpegVideoConvert
         private int get_format(ref AVCodecContext s, IntPtr pix_fmts, out AVPixelFormat p)
         {
             // opaque holds the index of the input stream in input_streams.
-            int ret = ((IntPtr)s.opaque).ToInt32();
+            int ret = s.opaque.ToInt32();
             InputStream ist = input_streams[ret];
             // pix_fmts is the decoder's native list of offered formats, ended by AV_PIX_FMT_NONE;
             // i is the position of p in it.
@@ -810,8 +810,7 @@ namespace FFMpegVideoConvert
 
         private int get_buffer(ref AVCodecContext s, ref AVFrame frame, int flags)
         {
-            int formattmp;
-            int ret = ((IntPtr)s.opaque).ToInt32();
+            int ret = s.opaque.ToInt32();
             InputStream ist = input_streams[ret];
             // Frames in the active hardware format use the accelerator's allocator. All other
             // frames use the default one.
@@ -819,8 +818,7 @@ namespace FFMpegVideoConvert
             {
                 return ist.hwaccel_get_buffer(ref s, ref frame, flags);
             }
-            formattmp = AVCodecDll.avcodec_default_get_buffer2(ref s, ref frame, flags);
-            return formattmp;
+            return AVCodecDll.avcodec_default_get_buffer2(ref s, ref frame, flags);
         }
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace FFMpegVideoConvert
                 }
                 while (true)
                 {
-                    ret = (Int32)AVFilterDll.av_buffersink_get_frame_flags(ost.filter.filter, ost.filtered_frame, 2);
+                    ret = AVFilterDll.av_buffersink_get_frame_flags(ost.filter.filter, ost.filtered_frame, 2);
                     if (ret < 0)
                     {
                         if (ret == (Int32)AVERROR.EAGAIN || ret == AVUtil.AVERROR_EOF())

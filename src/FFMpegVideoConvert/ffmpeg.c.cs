@@ -471,15 +471,13 @@ namespace FFMpegVideoConvert
                 str = read_file(ost.filters_script);
             else if (!string.IsNullOrEmpty(ost.filters))
             {
-                StringBuilder sb = new StringBuilder(ost.filters);
-                str = sb.ToString();
+                str = ost.filters;
             }
             else
             {
                 AVCodecContext codec = (AVCodecContext)Marshal.PtrToStructure(st.codec, typeof(AVCodecContext));
 
-                StringBuilder sb1 = new StringBuilder(codec.codec_type == AVMediaType.AVMEDIA_TYPE_VIDEO ? "null" : "anull");
-                str = sb1.ToString();
+                str = codec.codec_type == AVMediaType.AVMEDIA_TYPE_VIDEO ? "null" : "anull";
             }
 
             return 0;
