@@ -390,8 +390,8 @@ namespace FFMpegVideoConvert
         {
             // Maps depth onto a shift range chosen by output width. It reads task.info_3D rather
             // than this instance, so the two must be the same object for consistent results.
-            int parameter1 = 10;
-            int parameter2 = 20;
+            int shift_min = 10;
+            int shift_max = 20;
             if (task.info_3D.src_type == Type3D.d2)
             {
                 if (task.info_3D.dst_type == Type3D.arcc || task.info_3D.dst_type == Type3D.arccr)
@@ -400,28 +400,28 @@ namespace FFMpegVideoConvert
                     // wider shift range.
                     if (task.out_reso_w <= 480)
                     {
-                        parameter1 = 10;
-                        parameter2 = 20;
+                        shift_min = 10;
+                        shift_max = 20;
                     }
                     else if (task.out_reso_w <= 852)
                     {
-                        parameter1 = 10;
-                        parameter2 = 30;
+                        shift_min = 10;
+                        shift_max = 30;
                     }
                     else if (task.out_reso_w <= 1280)
                     {
-                        parameter1 = 20;
-                        parameter2 = 60;
+                        shift_min = 20;
+                        shift_max = 60;
                     }
                     else
                     {
-                        parameter1 = 20;
-                        parameter2 = 80;
+                        shift_min = 20;
+                        shift_max = 80;
                     }
                     // Integer division spreads the range in steps of one tenth. For example, at
                     // width 1280 the range is 20–60, so the result is 20 + 4*depth; depth 5 gives
                     // 40. Depth is not bounded here, so values above 10 go past the upper end.
-                    return parameter1 + ((parameter2 - parameter1) / 10) * task.info_3D.depth;
+                    return shift_min + ((shift_max - shift_min) / 10) * task.info_3D.depth;
                 }
             }
             // -1 means no shift applies: either the source is not 2D or the target is not an

@@ -608,21 +608,21 @@ namespace FFMpegVideoConvert
                 AVFormatContext s;
                 AVStream st = new AVStream();
                 bool st_find = false;
-                int file_idx;
-                // The leading number of the label is the input file index. file_idx receives where
+                int spec_pos;
+                // The leading number of the label is the input file index. spec_pos receives where
                 // the specifier begins, and an optional ':' after the number is skipped below.
-                int st_idx = (int)CommonClass.ConvertToLong(Marshal.PtrToStringAnsi(in1.name), out file_idx, 0);
-                if (st_idx < 0 || st_idx >= nb_input_files)
+                int file_idx = (int)CommonClass.ConvertToLong(Marshal.PtrToStringAnsi(in1.name), out spec_pos, 0);
+                if (file_idx < 0 || file_idx >= nb_input_files)
                 {
-                    Log.E(string.Format("Invalid file index {0} in filtergraph description {1}.", st_idx, fg.graph_desc));
+                    Log.E(string.Format("Invalid file index {0} in filtergraph description {1}.", file_idx, fg.graph_desc));
                     return -1;
                 }
-                if (input_files[st_idx].ctx == IntPtr.Zero)
+                if (input_files[file_idx].ctx == IntPtr.Zero)
                 {
-                    Log.E(string.Format("input_files[{0}].ctx == IntPtr.Zero", st_idx));
+                    Log.E(string.Format("input_files[{0}].ctx == IntPtr.Zero", file_idx));
                     return -1;
                 }
-                s = (AVFormatContext)Marshal.PtrToStructure(input_files[st_idx].ctx, typeof(AVFormatContext));
+                s = (AVFormatContext)Marshal.PtrToStructure(input_files[file_idx].ctx, typeof(AVFormatContext));
                 IntPtr[] streamsList = new IntPtr[s.nb_streams];
                 if (s.nb_streams > 0)
                 {
@@ -637,7 +637,7 @@ namespace FFMpegVideoConvert
                     // input.
                     if (stream_type == type || (stream_type == AVMediaType.AVMEDIA_TYPE_SUBTITLE && type == AVMediaType.AVMEDIA_TYPE_VIDEO))
                     {
-                        if (check_stream_specifier(ref s, streamsList[i], Marshal.PtrToStringAnsi(in1.name).Substring(file_idx).StartsWith(":") ? Marshal.PtrToStringAnsi(in1.name).Substring(file_idx + 1) : Marshal.PtrToStringAnsi(in1.name).Substring(file_idx)) == 1)
+                        if (check_stream_specifier(ref s, streamsList[i], Marshal.PtrToStringAnsi(in1.name).Substring(spec_pos).StartsWith(":") ? Marshal.PtrToStringAnsi(in1.name).Substring(spec_pos + 1) : Marshal.PtrToStringAnsi(in1.name).Substring(spec_pos)) == 1)
                         {
                             st = s_st;
                             st_find = true;
@@ -647,12 +647,12 @@ namespace FFMpegVideoConvert
                 }
                 if (!st_find)
                 {
-                    Log.E(string.Format("Stream specifier '{0}' in filtergraph description {1} matches no streams.", Marshal.PtrToStringAnsi(in1.name).Substring(file_idx), fg.graph_desc));
+                    Log.E(string.Format("Stream specifier '{0}' in filtergraph description {1} matches no streams.", Marshal.PtrToStringAnsi(in1.name).Substring(spec_pos), fg.graph_desc));
                     return -1;
                 }
                 // Input streams of a file are stored contiguously from ist_index, so a stream's
                 // global slot is that offset plus its index in the file.
-                ist = input_streams[input_files[st_idx].ist_index + st.index];
+                ist = input_streams[input_files[file_idx].ist_index + st.index];
             }
             else
             {

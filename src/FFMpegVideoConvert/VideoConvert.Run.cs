@@ -61,7 +61,8 @@ namespace FFMpegVideoConvert
         private int transcode_init_done = 0;
         private int frame_bits_per_raw_sample = 0;
         private string vstats_filename;
-        private int cccccc;
+        /// <summary>How many times process_input ran (a count for debugging).</summary>
+        private int process_input_count;
         private int stdin_interaction = 0;
         private int no_file_overwrite = 0;
         /// <summary>Set by -y: an existing output file is overwritten.</summary>

@@ -516,24 +516,24 @@ namespace FFMpegVideoConvert
                 if (ost.encoding_needed != 0)
                 {
                     
-                    AVCodecContext dev = new AVCodecContext();
+                    AVCodecContext dec = new AVCodecContext();
 
                     bool has_input = get_input_stream(ost, ref ist);
                     if (has_input)
                     {
-                        dev = (AVCodecContext)Marshal.PtrToStructure(ist.dec_ctx, typeof(AVCodecContext));
+                        dec = (AVCodecContext)Marshal.PtrToStructure(ist.dec_ctx, typeof(AVCodecContext));
                     }
                     // The subtitle header is copied with one extra zero byte, which ends the text.
-                    if (has_input && dev.subtitle_header != IntPtr.Zero)
+                    if (has_input && dec.subtitle_header != IntPtr.Zero)
                     {
-                        enc_ctx.subtitle_header = AVUtil.av_mallocz((uint)(dev.subtitle_header_size + 1));
+                        enc_ctx.subtitle_header = AVUtil.av_mallocz((uint)(dec.subtitle_header_size + 1));
                         if (enc_ctx.subtitle_header == IntPtr.Zero)
                         {
                             ret = AVError.ENOMEM;
                             goto dump_format;
                         }
-                        CommonClass.CopyMemory(enc_ctx.subtitle_header, dev.subtitle_header, dev.subtitle_header_size);
-                        enc_ctx.subtitle_header_size = dev.subtitle_header_size;
+                        CommonClass.CopyMemory(enc_ctx.subtitle_header, dec.subtitle_header, dec.subtitle_header_size);
+                        enc_ctx.subtitle_header_size = dec.subtitle_header_size;
                         Marshal.StructureToPtr(enc_ctx, ost.enc_ctx, true);
                     }
 

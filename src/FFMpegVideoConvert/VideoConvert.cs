@@ -655,8 +655,8 @@ namespace FFMpegVideoConvert
             InputStream ist2;
             AVPacket pkt;
             pkt = new AVPacket();
-            if (cccccc++ == 13458)
-                Console.WriteLine(cccccc++ + "  ");
+            if (process_input_count++ == 13458)
+                Console.WriteLine(process_input_count++ + "  ");
             ret = get_input_packet(ifile, ref pkt);
             // EAGAIN from the reader only marks this file as busy, and the packet is not freed
             // because none was read.
@@ -813,18 +813,18 @@ namespace FFMpegVideoConvert
                         if (pkt.dts != long.MinValue && ist2.next_dts == long.MinValue && copy_ts == 0
                                 && (((AVInputFormat)Marshal.PtrToStructure(ictx.iformat, typeof(AVInputFormat))).flags & AVInputFormat.AVFMT_TS_DISCONT) != 0 && ifile.last_ts != long.MinValue)
                         {
-                            long nanotime = AVUtil.av_rescale_q(pkt.dts, ist2.st.time_base, AVUtil.AV_TIME_BASE_Q()) - ifile.last_ts;
+                            long delta = AVUtil.av_rescale_q(pkt.dts, ist2.st.time_base, AVUtil.AV_TIME_BASE_Q()) - ifile.last_ts;
                             // The threshold is in seconds and the values are in microseconds,
                             // hence the factor AV_TIME_BASE. Forward jumps in subtitle streams are
                             // allowed, because subtitles can have long gaps.
-                            if (nanotime < -1 * dts_delta_threshold * AVUtil.AV_TIME_BASE
-                                || (nanotime > 1 * dts_delta_threshold * AVUtil.AV_TIME_BASE
+                            if (delta < -1 * dts_delta_threshold * AVUtil.AV_TIME_BASE
+                                || (delta > 1 * dts_delta_threshold * AVUtil.AV_TIME_BASE
                                 && avctx.codec_type != AVMediaType.AVMEDIA_TYPE_SUBTITLE))
                             {
-                                ifile.ts_offset -= nanotime;
-                                pkt.dts -= AVUtil.av_rescale_q(nanotime, AVUtil.AV_TIME_BASE_Q(), ist2.st.time_base);
+                                ifile.ts_offset -= delta;
+                                pkt.dts -= AVUtil.av_rescale_q(delta, AVUtil.AV_TIME_BASE_Q(), ist2.st.time_base);
                                 if (pkt.pts != long.MinValue)
-                                    pkt.pts -= AVUtil.av_rescale_q(nanotime, AVUtil.AV_TIME_BASE_Q(), ist2.st.time_base);
+                                    pkt.pts -= AVUtil.av_rescale_q(delta, AVUtil.AV_TIME_BASE_Q(), ist2.st.time_base);
                             }
                         }
                         // For later packets the dts is checked against the predicted next_dts. The
@@ -832,14 +832,14 @@ namespace FFMpegVideoConvert
                         // last pts or dts already decoded.
                         if (pkt.dts != long.MinValue && ist2.next_dts != long.MinValue && copy_ts == 0)
                         {
-                            long nanotime = AVUtil.av_rescale_q(pkt.dts, ist2.st.time_base, AVUtil.AV_TIME_BASE_Q());
-                            long delta = nanotime - ist2.next_dts;
+                            long pkt_dts = AVUtil.av_rescale_q(pkt.dts, ist2.st.time_base, AVUtil.AV_TIME_BASE_Q());
+                            long delta = pkt_dts - ist2.next_dts;
                             if ((((AVInputFormat)Marshal.PtrToStructure(ictx.iformat, typeof(AVInputFormat))).flags & AVInputFormat.AVFMT_TS_DISCONT) != 0)
                             {
                                 if (delta < -1 * dts_delta_threshold * AVUtil.AV_TIME_BASE
                                     || (delta > 1 * dts_delta_threshold * AVUtil.AV_TIME_BASE
                                     && avctx.codec_type != AVMediaType.AVMEDIA_TYPE_SUBTITLE)
-                                    || nanotime + 100000 < CommonClass.FFMAX(ist2.pts, ist2.dts))
+                                    || pkt_dts + 100000 < CommonClass.FFMAX(ist2.pts, ist2.dts))
                                 {
                                     ifile.ts_offset -= delta;
                                     pkt.dts -= AVUtil.av_rescale_q(delta, AVUtil.AV_TIME_BASE_Q(), ist2.st.time_base);
