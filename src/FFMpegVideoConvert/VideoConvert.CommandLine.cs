@@ -357,8 +357,7 @@ namespace FFMpegVideoConvert
                 if (codec_tag != null)
                 {
                     int den;
-                   uint codec_tagtemp =(uint) CommonClass.ConvertToLong(codec_tag, out den, 0);
-                    pCodecCtx.codec_tag = codec_tagtemp;
+                    pCodecCtx.codec_tag = (uint)CommonClass.ConvertToLong(codec_tag, out den, 0);
                     Marshal.StructureToPtr(pCodecCtx, st.codec, true);
                 }
                 if (choose_decoder(o, ref ic, ref ist.st, out ist.dec) == -1)

@@ -1087,13 +1087,13 @@ namespace FFMpegVideoConvert
 
             if (in1 == 0)
             {
-                OutputFilter av1 = (OutputFilter)iofilter;
-                av1.name = name;
+                OutputFilter ofilter = (OutputFilter)iofilter;
+                ofilter.name = name;
             }
             else
             {
-                InputFilter av0 = (InputFilter)iofilter;
-                av0.name = name;
+                InputFilter ifilter = (InputFilter)iofilter;
+                ifilter.name = name;
             }
         }
 

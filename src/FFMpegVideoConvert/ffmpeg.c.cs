@@ -163,8 +163,8 @@ namespace FFMpegVideoConvert
                     codec = (AVCodec)Marshal.PtrToStructure(pcodec, typeof(AVCodec));
             }
 
-            AVCodecContext aVCodecContext = (AVCodecContext)Marshal.PtrToStructure(st.codec, typeof(AVCodecContext));
-            switch (aVCodecContext.codec_type)
+            AVCodecContext codec_ctx = (AVCodecContext)Marshal.PtrToStructure(st.codec, typeof(AVCodecContext));
+            switch (codec_ctx.codec_type)
             {
                 case AVMediaType.AVMEDIA_TYPE_VIDEO:
                     prefix = 'v';
@@ -266,9 +266,9 @@ namespace FFMpegVideoConvert
                 }
             }
 
-            AVCodecContext aVCodecContext = (AVCodecContext)Marshal.PtrToStructure(st.codec, typeof(AVCodecContext));
+            AVCodecContext codec_ctx = (AVCodecContext)Marshal.PtrToStructure(st.codec, typeof(AVCodecContext));
 
-            switch (aVCodecContext.codec_type)
+            switch (codec_ctx.codec_type)
             {
                 case AVMediaType.AVMEDIA_TYPE_VIDEO:
                     prefix = 'v';
@@ -309,19 +309,19 @@ namespace FFMpegVideoConvert
 
                 t.key = key.ToString();
 
-                AVCodec aVCodec=new AVCodec();
+                AVCodec codec=new AVCodec();
 
-                // If no codec could be found, aVCodec stays default and priv_class is zero. The
+                // If no codec could be found, codec stays default and priv_class is zero. The
                 // pcodec == IntPtr.Zero test below then accepts every key.
                 if (pcodec != IntPtr.Zero)
                 {
-                    aVCodec=(AVCodec)Marshal.PtrToStructure(pcodec,typeof(AVCodec));
+                    codec=(AVCodec)Marshal.PtrToStructure(pcodec,typeof(AVCodec));
                 }
 
                 if (AVUtil.av_opt_find(ref cc, t.key, null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero ||
                     pcodec == IntPtr.Zero || 
-                    (aVCodec.priv_class != IntPtr.Zero &&
-                    AVUtil.av_opt_find(ref aVCodec.priv_class, t.key, null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero))
+                    (codec.priv_class != IntPtr.Zero &&
+                    AVUtil.av_opt_find(ref codec.priv_class, t.key, null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero))
                 {
                     AVUtil.av_dict_set(ref ret, t.key, t.value, 0);
                 }
