@@ -102,7 +102,7 @@ namespace FFMpegVideoConvert
                         case Type3D.ab2l:
                         case Type3D.ab2r:
                             // Halving the height before stacking keeps the source height.
-                            param = param = "scale=w=iw:h=ih/2[sc],[sc]split[a][b],[a][b]framepack=tab";
+                            param = "scale=w=iw:h=ih/2[sc],[sc]split[a][b],[a][b]framepack=tab";
                             task.out_reso_w = task.reso_w;
                             task.out_reso_h = task.reso_h;
                             break;
@@ -377,7 +377,7 @@ namespace FFMpegVideoConvert
             // gives "1.77777777777778". The divisor is the out_reso_h getter, which falls back to
             // the input height when 0.
             if (param != null)
-                task.aspect_ratio = ((double)task.out_reso_w / (double)task.out_reso_h).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                task.aspect_ratio = ((double)task.out_reso_w / task.out_reso_h).ToString(System.Globalization.CultureInfo.InvariantCulture);
             return param;
         }
         /// <summary>
@@ -390,8 +390,8 @@ namespace FFMpegVideoConvert
         {
             // Maps depth onto a shift range chosen by output width. It reads task.info_3D rather
             // than this instance, so the two must be the same object for consistent results.
-            int parameter1 = 10;
-            int parameter2 = 20;
+            int shift_min = 10;
+            int shift_max = 20;
             if (task.info_3D.src_type == Type3D.d2)
             {
                 if (task.info_3D.dst_type == Type3D.arcc || task.info_3D.dst_type == Type3D.arccr)
@@ -400,28 +400,28 @@ namespace FFMpegVideoConvert
                     // wider shift range.
                     if (task.out_reso_w <= 480)
                     {
-                        parameter1 = 10;
-                        parameter2 = 20;
+                        shift_min = 10;
+                        shift_max = 20;
                     }
                     else if (task.out_reso_w <= 852)
                     {
-                        parameter1 = 10;
-                        parameter2 = 30;
+                        shift_min = 10;
+                        shift_max = 30;
                     }
                     else if (task.out_reso_w <= 1280)
                     {
-                        parameter1 = 20;
-                        parameter2 = 60;
+                        shift_min = 20;
+                        shift_max = 60;
                     }
                     else
                     {
-                        parameter1 = 20;
-                        parameter2 = 80;
+                        shift_min = 20;
+                        shift_max = 80;
                     }
                     // Integer division spreads the range in steps of one tenth. For example, at
                     // width 1280 the range is 20–60, so the result is 20 + 4*depth; depth 5 gives
                     // 40. Depth is not bounded here, so values above 10 go past the upper end.
-                    return parameter1 + ((parameter2 - parameter1) / 10) * task.info_3D.depth;
+                    return shift_min + ((shift_max - shift_min) / 10) * task.info_3D.depth;
                 }
             }
             // -1 means no shift applies: either the source is not 2D or the target is not an

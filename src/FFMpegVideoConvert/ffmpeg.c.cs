@@ -139,9 +139,9 @@ namespace FFMpegVideoConvert
             IntPtr ret = IntPtr.Zero;
             IntPtr prev = IntPtr.Zero;
 
-            // Flag 1 selects encoder options when s is an output context, and 2 selects decoder
-            // options for an input context. The media-type bit is ORed in below.
-            int flags = s.oformat != IntPtr.Zero ? 1 : 2;
+            // Encoder options are selected when s is an output context, and decoder options for
+            // an input context. The media-type bit is ORed in below.
+            int flags = s.oformat != IntPtr.Zero ? AVFormatDll.AV_OPT_FLAG_ENCODING_PARAM : AVFormatDll.AV_OPT_FLAG_DECODING_PARAM;
             char prefix = '\0';
 
             IntPtr cc = AVCodecDll.avcodec_get_class();
@@ -163,26 +163,26 @@ namespace FFMpegVideoConvert
                     codec = (AVCodec)Marshal.PtrToStructure(pcodec, typeof(AVCodec));
             }
 
-            AVCodecContext aVCodecContext = (AVCodecContext)Marshal.PtrToStructure(st.codec, typeof(AVCodecContext));
-            switch (aVCodecContext.codec_type)
+            AVCodecContext codec_ctx = (AVCodecContext)Marshal.PtrToStructure(st.codec, typeof(AVCodecContext));
+            switch (codec_ctx.codec_type)
             {
                 case AVMediaType.AVMEDIA_TYPE_VIDEO:
                     prefix = 'v';
-                    flags |= 16;
+                    flags |= AVFormatDll.AV_OPT_FLAG_VIDEO_PARAM;
                     break;
                 case AVMediaType.AVMEDIA_TYPE_AUDIO:
                     prefix = 'a';
-                    flags |= 8;
+                    flags |= AVFormatDll.AV_OPT_FLAG_AUDIO_PARAM;
                     break;
                 case AVMediaType.AVMEDIA_TYPE_SUBTITLE:
                     prefix = 's';
-                    flags |= 32;
+                    flags |= AVFormatDll.AV_OPT_FLAG_SUBTITLE_PARAM;
                     break;
             }
 
-            // Flag 2 makes the empty key match every entry, so the loop visits each option in
-            // turn. prev carries the position from one call to the next.
-            while ((prev = AVUtil.av_dict_get(opts, "", prev, 2)) != IntPtr.Zero) 
+            // AV_DICT_IGNORE_SUFFIX makes the empty key match every entry, so the loop visits each
+            // option in turn. prev carries the position from one call to the next.
+            while ((prev = AVUtil.av_dict_get(opts, "", prev, AVUtil.AV_DICT_IGNORE_SUFFIX)) != IntPtr.Zero) 
             {
                 string spec = null;
                 AVDictionaryEntry t = (AVDictionaryEntry)Marshal.PtrToStructure(prev,typeof(AVDictionaryEntry));
@@ -213,14 +213,14 @@ namespace FFMpegVideoConvert
 
                 // A key is kept under its own name if the generic codec class knows it, or if no
                 // specific codec was given, or if the codec's private class knows it.
-                if (AVUtil.av_opt_find(ref cc, t.key, null, flags, 2) != IntPtr.Zero ||
+                if (AVUtil.av_opt_find(ref cc, t.key, null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero ||
                     !bcodec ||
                     (codec.priv_class != IntPtr.Zero &&
-                    AVUtil.av_opt_find(ref codec.priv_class, t.key, null, flags, 2) != IntPtr.Zero))
+                    AVUtil.av_opt_find(ref codec.priv_class, t.key, null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero))
                 {
                     AVUtil.av_dict_set(ref ret, t.key, t.value, 0);
                 }
-                else if (t.key[0] == prefix && AVUtil.av_opt_find(ref cc, t.key.Substring(1), null, flags, 2) != IntPtr.Zero)
+                else if (t.key[0] == prefix && AVUtil.av_opt_find(ref cc, t.key.Substring(1), null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero)
                 {
                     AVUtil.av_dict_set(ref ret, t.key.Substring(1), t.value, 0);
                 }
@@ -249,7 +249,7 @@ namespace FFMpegVideoConvert
             IntPtr ret = IntPtr.Zero;
             IntPtr prev = IntPtr.Zero;
 
-            int flags = s.oformat != IntPtr.Zero ? 1 : 2;
+            int flags = s.oformat != IntPtr.Zero ? AVFormatDll.AV_OPT_FLAG_ENCODING_PARAM : AVFormatDll.AV_OPT_FLAG_DECODING_PARAM;
             char prefix = '\0';
 
             IntPtr cc = AVCodecDll.avcodec_get_class();
@@ -266,25 +266,25 @@ namespace FFMpegVideoConvert
                 }
             }
 
-            AVCodecContext aVCodecContext = (AVCodecContext)Marshal.PtrToStructure(st.codec, typeof(AVCodecContext));
+            AVCodecContext codec_ctx = (AVCodecContext)Marshal.PtrToStructure(st.codec, typeof(AVCodecContext));
 
-            switch (aVCodecContext.codec_type)
+            switch (codec_ctx.codec_type)
             {
                 case AVMediaType.AVMEDIA_TYPE_VIDEO:
                     prefix = 'v';
-                    flags |= 16;
+                    flags |= AVFormatDll.AV_OPT_FLAG_VIDEO_PARAM;
                     break;
                 case AVMediaType.AVMEDIA_TYPE_AUDIO:
                     prefix = 'a';
-                    flags |= 8;
+                    flags |= AVFormatDll.AV_OPT_FLAG_AUDIO_PARAM;
                     break;
                 case AVMediaType.AVMEDIA_TYPE_SUBTITLE:
                     prefix = 's';
-                    flags |= 32;
+                    flags |= AVFormatDll.AV_OPT_FLAG_SUBTITLE_PARAM;
                     break;
             }
 
-            while ((prev = AVUtil.av_dict_get(opts, "", prev, 2)) != IntPtr.Zero)
+            while ((prev = AVUtil.av_dict_get(opts, "", prev, AVUtil.AV_DICT_IGNORE_SUFFIX)) != IntPtr.Zero)
             {
                 string spec = null;
                 AVDictionaryEntry t = (AVDictionaryEntry)Marshal.PtrToStructure(prev, typeof(AVDictionaryEntry));
@@ -309,23 +309,23 @@ namespace FFMpegVideoConvert
 
                 t.key = key.ToString();
 
-                AVCodec aVCodec=new AVCodec();
+                AVCodec codec=new AVCodec();
 
-                // If no codec could be found, aVCodec stays default and priv_class is zero. The
+                // If no codec could be found, codec stays default and priv_class is zero. The
                 // pcodec == IntPtr.Zero test below then accepts every key.
                 if (pcodec != IntPtr.Zero)
                 {
-                    aVCodec=(AVCodec)Marshal.PtrToStructure(pcodec,typeof(AVCodec));
+                    codec=(AVCodec)Marshal.PtrToStructure(pcodec,typeof(AVCodec));
                 }
 
-                if (AVUtil.av_opt_find(ref cc, t.key, null, flags, 2) != IntPtr.Zero ||
+                if (AVUtil.av_opt_find(ref cc, t.key, null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero ||
                     pcodec == IntPtr.Zero || 
-                    (aVCodec.priv_class != IntPtr.Zero &&
-                    AVUtil.av_opt_find(ref aVCodec.priv_class, t.key, null, flags, 2) != IntPtr.Zero))
+                    (codec.priv_class != IntPtr.Zero &&
+                    AVUtil.av_opt_find(ref codec.priv_class, t.key, null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero))
                 {
                     AVUtil.av_dict_set(ref ret, t.key, t.value, 0);
                 }
-                else if (t.key[0] == prefix && AVUtil.av_opt_find(ref cc, t.key.Substring(1), null, flags, 2) != IntPtr.Zero)
+                else if (t.key[0] == prefix && AVUtil.av_opt_find(ref cc, t.key.Substring(1), null, flags, AVUtil.AV_OPT_SEARCH_FAKE_OBJ) != IntPtr.Zero)
                 {
                     AVUtil.av_dict_set(ref ret, t.key.Substring(1), t.value, 0);
                 }
@@ -471,15 +471,13 @@ namespace FFMpegVideoConvert
                 str = read_file(ost.filters_script);
             else if (!string.IsNullOrEmpty(ost.filters))
             {
-                StringBuilder sb = new StringBuilder(ost.filters);
-                str = sb.ToString();
+                str = ost.filters;
             }
             else
             {
                 AVCodecContext codec = (AVCodecContext)Marshal.PtrToStructure(st.codec, typeof(AVCodecContext));
 
-                StringBuilder sb1 = new StringBuilder(codec.codec_type == AVMediaType.AVMEDIA_TYPE_VIDEO ? "null" : "anull");
-                str = sb1.ToString();
+                str = codec.codec_type == AVMediaType.AVMEDIA_TYPE_VIDEO ? "null" : "anull";
             }
 
             return 0;
@@ -497,7 +495,7 @@ namespace FFMpegVideoConvert
             byte[] file_name_buffer = System.Text.Encoding.UTF8.GetBytes(filename);
 
             
-            int ret=AVFormatDll.avio_open(ref pb, file_name_buffer, 1);
+            int ret=AVFormatDll.avio_open(ref pb, file_name_buffer, AVIOFlag.AVIO_FLAG_READ);
 
             
             byte[] buffer=new byte[1024];

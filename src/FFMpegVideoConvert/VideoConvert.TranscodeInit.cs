@@ -6,6 +6,11 @@ using Log = Zenvitor.Infrastructure.Utility.Log;
 
 namespace FFMpegVideoConvert
 {
+    /// <summary>
+    /// Setting up the streams before the transcode loop (transcode_init): the encoder settings of
+    /// copied and encoded streams, opening the encoders and decoders, writing the headers; and the
+    /// decoder callbacks for hardware formats.
+    /// </summary>
     public partial class VideoConvert : BaseClass
     {
         /// <summary>
@@ -145,7 +150,7 @@ namespace FFMpegVideoConvert
 
                     if (ist == null || ost.filter != null)
                     {
-                        Log.E(new object[] { "parse_forced_key_frames assert failed." });
+                        Log.E("parse_forced_key_frames assert failed.");
                         return -1;
                     }
                     // The copy gets 32 extra zeroed bytes after the extradata. Example:
@@ -256,7 +261,7 @@ namespace FFMpegVideoConvert
                                 // decoded samples, which stream copy never produces.
                                 if (audio_volume != 100)
                                 {
-                                    Log.E(new object[1] { "-acodec copy and -vol are incompatible (frames are not decoded)" });
+                                    Log.E("-acodec copy and -vol are incompatible (frames are not decoded)");
                                     return -1;
                                 }
                                 codec.channel_layout = icodec.channel_layout;
@@ -355,7 +360,7 @@ namespace FFMpegVideoConvert
                                 return -1;
                             if (configure_filtergraph(fg) != 0)
                             {
-                                Log.E(new object[] { "Error opening filters!" });
+                                Log.E("Error opening filters!");
                                 return -1;
                             }
                         }
@@ -385,7 +390,7 @@ namespace FFMpegVideoConvert
                             if (encodec_tmp.supported_framerates != IntPtr.Zero && ost.force_fps == 0)
                             {
                                 int idx = AVUtil.av_find_nearest_q_idx(ost.frame_rate, encodec_tmp.supported_framerates);
-                                ost.frame_rate = (AVRational)Marshal.PtrToStructure((IntPtr)((IntPtr)(encodec_tmp.supported_framerates).ToInt64() + idx * Marshal.SizeOf(typeof(AVRational))), typeof(AVRational));
+                                ost.frame_rate = (AVRational)Marshal.PtrToStructure((IntPtr)(encodec_tmp.supported_framerates.ToInt64() + idx * Marshal.SizeOf(typeof(AVRational))), typeof(AVRational));
                             }
 
                         }
@@ -463,7 +468,7 @@ namespace FFMpegVideoConvert
                                     ret = AVUtil.av_expr_parse(ref ost.forced_keyframes_pexpr, ost.forced_keyframes.Substring("expr:".Length), forced_keyframes_const_names, null, null, null, null, 0, IntPtr.Zero);
                                     if (ret < 0)
                                     {
-                                        Log.E(new object[] { string.Format("Invalid force_key_frames expression '{0}'", ost.forced_keyframes.Substring("expr:".Length)) });
+                                        Log.E(string.Format("Invalid force_key_frames expression '{0}'", ost.forced_keyframes.Substring("expr:".Length)));
                                         return ret;
                                     }
                                     // Expression constants start at zero frames, and "previous
@@ -511,24 +516,24 @@ namespace FFMpegVideoConvert
                 if (ost.encoding_needed != 0)
                 {
                     
-                    AVCodecContext dev = new AVCodecContext();
+                    AVCodecContext dec = new AVCodecContext();
 
                     bool has_input = get_input_stream(ost, ref ist);
                     if (has_input)
                     {
-                        dev = (AVCodecContext)Marshal.PtrToStructure(ist.dec_ctx, typeof(AVCodecContext));
+                        dec = (AVCodecContext)Marshal.PtrToStructure(ist.dec_ctx, typeof(AVCodecContext));
                     }
                     // The subtitle header is copied with one extra zero byte, which ends the text.
-                    if (has_input && dev.subtitle_header != IntPtr.Zero)
+                    if (has_input && dec.subtitle_header != IntPtr.Zero)
                     {
-                        enc_ctx.subtitle_header = AVUtil.av_mallocz((uint)(dev.subtitle_header_size + 1));
+                        enc_ctx.subtitle_header = AVUtil.av_mallocz((uint)(dec.subtitle_header_size + 1));
                         if (enc_ctx.subtitle_header == IntPtr.Zero)
                         {
                             ret = AVError.ENOMEM;
                             goto dump_format;
                         }
-                        CommonClass.CopyMemory(enc_ctx.subtitle_header, dev.subtitle_header, dev.subtitle_header_size);
-                        enc_ctx.subtitle_header_size = dev.subtitle_header_size;
+                        CommonClass.CopyMemory(enc_ctx.subtitle_header, dec.subtitle_header, dec.subtitle_header_size);
+                        enc_ctx.subtitle_header_size = dec.subtitle_header_size;
                         Marshal.StructureToPtr(enc_ctx, ost.enc_ctx, true);
                     }
 
@@ -544,7 +549,7 @@ namespace FFMpegVideoConvert
                     {
                         if (ret == AVError.EXPERIMENTAL)
                             abort_codec_experimental(ost.enc, 1);
-                        Log.E(new object[] { string.Format("Error while opening encoder for output stream {0}:{1} - maybe incorrect parameters such as bit_rate, rate, width or height", ost.file_index, ost.index) });
+                        Log.E(string.Format("Error while opening encoder for output stream {0}:{1} - maybe incorrect parameters such as bit_rate, rate, width or height", ost.file_index, ost.index));
                         goto dump_format;
                     }
 
@@ -567,7 +572,7 @@ namespace FFMpegVideoConvert
                 {
                     if (AVUtil.av_opt_set_dict(ost.enc_ctx, ref ost.encoder_opts) < 0)
                     {
-                        Log.E(new object[] { "Error setting up codec context options." });
+                        Log.E("Error setting up codec context options.");
                         return -1;
                     }
                 }
@@ -581,7 +586,7 @@ namespace FFMpegVideoConvert
                 ret = AVCodecDll.avcodec_copy_context(ost_st.codec, ost.enc_ctx);
                 if (ret < 0)
                 {
-                    Log.E(new object[] { "Error initializing the output stream codec context." });
+                    Log.E("Error initializing the output stream codec context.");
                     return -1;
                 }
 
@@ -660,7 +665,7 @@ namespace FFMpegVideoConvert
                 Marshal.StructureToPtr(oc, output_files[i].ctx, true);
                 if ((ret = AVFormatDll.avformat_write_header(output_files[i].ctx, ref output_files[i].opts)) < 0)
                 {
-                    Log.E(new object[] { string.Format("Could not write header for output file{0} {1}", i, AVUtil.av_err2str(ret)) });
+                    Log.E(string.Format("Could not write header for output file{0} {1}", i, AVUtil.av_err2str(ret)));
                     // A failed header write is reported as EINVAL and stops the remaining files.
                     // Headers already written stay written.
                     ret = AVError.EINVAL;
@@ -714,7 +719,7 @@ namespace FFMpegVideoConvert
                 AVCodecContext dec = (AVCodecContext)Marshal.PtrToStructure(ist.dec_ctx, typeof(AVCodecContext));
                 if (ist.dec == IntPtr.Zero)
                 {
-                    Log.E(new object[] { string.Format("Decoder (codec {0}) not found for input stream. ", Marshal.PtrToStringAnsi(AVCodecDll.avcodec_get_name(dec.codec_id))) });
+                    Log.E(string.Format("Decoder (codec {0}) not found for input stream. ", Marshal.PtrToStringAnsi(AVCodecDll.avcodec_get_name(dec.codec_id))));
                     return AVError.EINVAL;
                 }
 
@@ -735,7 +740,7 @@ namespace FFMpegVideoConvert
                     if (ret == AVError.EXPERIMENTAL)
                         abort_codec_experimental(ist.dec, 0);
 
-                    Log.E(new object[] { string.Format("Error while opening decoder for input stream #{0}:{1} : {2}", ist.file_index, ist.st.index, AVUtil.av_err2str(ret)) });
+                    Log.E(string.Format("Error while opening decoder for input stream #{0}:{1} : {2}", ist.file_index, ist.st.index, AVUtil.av_err2str(ret)));
                     return ret;
                 }
 
@@ -758,7 +763,7 @@ namespace FFMpegVideoConvert
         private int get_format(ref AVCodecContext s, IntPtr pix_fmts, out AVPixelFormat p)
         {
             // opaque holds the index of the input stream in input_streams.
-            int ret = ((IntPtr)s.opaque).ToInt32();
+            int ret = s.opaque.ToInt32();
             InputStream ist = input_streams[ret];
             // pix_fmts is the decoder's native list of offered formats, ended by AV_PIX_FMT_NONE;
             // i is the position of p in it.
@@ -790,7 +795,7 @@ namespace FFMpegVideoConvert
                     // mode the next format is tried.
                     if (ist.hwaccel_id == hwaccel.id)
                     {
-                        Log.E(new object[] { string.Format("{0} hwaccel requested for input stream {1}:{2}, but cannot be initialized.", hwaccel.name, ist.file_index, ist.st.index) });
+                        Log.E(string.Format("{0} hwaccel requested for input stream {1}:{2}, but cannot be initialized.", hwaccel.name, ist.file_index, ist.st.index));
                         return -1;
                     }
                     continue;
@@ -805,8 +810,7 @@ namespace FFMpegVideoConvert
 
         private int get_buffer(ref AVCodecContext s, ref AVFrame frame, int flags)
         {
-            int formattmp;
-            int ret = ((IntPtr)s.opaque).ToInt32();
+            int ret = s.opaque.ToInt32();
             InputStream ist = input_streams[ret];
             // Frames in the active hardware format use the accelerator's allocator. All other
             // frames use the default one.
@@ -814,8 +818,7 @@ namespace FFMpegVideoConvert
             {
                 return ist.hwaccel_get_buffer(ref s, ref frame, flags);
             }
-            formattmp = AVCodecDll.avcodec_default_get_buffer2(ref s, ref frame, flags);
-            return formattmp;
+            return AVCodecDll.avcodec_default_get_buffer2(ref s, ref frame, flags);
         }
 
         /// <summary>

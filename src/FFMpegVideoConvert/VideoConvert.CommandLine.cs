@@ -4,10 +4,14 @@ using System.Text;
 using System.IO;
 using System.Runtime.InteropServices;
 using Zenvitor.Infrastructure.Utility;
-using Zenvitor.Infrastructure.Utility.Config;
 
 namespace FFMpegVideoConvert
 {
+    /// <summary>
+    /// Reading the argument list: splitting it into option groups per file, the -map and
+    /// -filter_complex options, the options passed on to the libraries (opt_default), and the
+    /// input streams of an opened file with their per-stream options.
+    /// </summary>
     public partial class VideoConvert : BaseClass
     {
         /// <summary>
@@ -250,14 +254,14 @@ namespace FFMpegVideoConvert
        /// <summary>
        /// Builds a new dictionary with the same values but keys cut at the first ':'. For example,
        /// "b:v" becomes "b". Setting the character to '\0' in the StringBuilder and passing the
-       /// string on relies on the native side stopping at the NUL. Flag 2 on av_dict_get matches
-       /// any key by empty prefix, so every entry is visited.
+       /// string on relies on the native side stopping at the NUL. AV_DICT_IGNORE_SUFFIX on
+       /// av_dict_get matches any key by empty prefix, so every entry is visited.
        /// </summary>
        public IntPtr strip_specifiers(IntPtr dict)
         {
             IntPtr pentry = IntPtr.Zero;
             IntPtr ret = IntPtr.Zero;
-            while ((pentry = AVUtil.av_dict_get(dict, "", pentry, 2)) != IntPtr.Zero)
+            while ((pentry = AVUtil.av_dict_get(dict, "", pentry, AVUtil.AV_DICT_IGNORE_SUFFIX)) != IntPtr.Zero)
             {
                 AVDictionaryEntry entry =(AVDictionaryEntry) Marshal.PtrToStructure(pentry, typeof(AVDictionaryEntry));
                 int index = entry.key.IndexOf(':');
@@ -353,8 +357,7 @@ namespace FFMpegVideoConvert
                 if (codec_tag != null)
                 {
                     int den;
-                   uint codec_tagtemp =(uint) CommonClass.ConvertToLong(codec_tag, out den, 0);
-                    pCodecCtx.codec_tag = codec_tagtemp;
+                    pCodecCtx.codec_tag = (uint)CommonClass.ConvertToLong(codec_tag, out den, 0);
                     Marshal.StructureToPtr(pCodecCtx, st.codec, true);
                 }
                 if (choose_decoder(o, ref ic, ref ist.st, out ist.dec) == -1)
@@ -918,8 +921,7 @@ namespace FFMpegVideoConvert
                 }
                 if (arg.Length > 1 && arg[0] == 'n' && arg[1] == 'o')
                 {
-                    OptionDef oc = find_option(options, arg.Substring(2));
-                    OptionDef po = oc;
+                    OptionDef po = find_option(options, arg.Substring(2));
                     if (po != null && po.name != null &&
                         (po.flags & OPT_BOOL) != 0)
                     {

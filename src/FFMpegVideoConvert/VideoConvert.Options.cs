@@ -8,6 +8,11 @@ using Zenvitor.Infrastructure.Utility;
 
 namespace FFMpegVideoConvert
 {
+    /// <summary>
+    /// The option helpers of FFmpeg's cmdutils: storing an option's value, parsing numbers and
+    /// times, finding options, matching stream specifiers and filtering codec options; forced key
+    /// frames; and the set-up of a filter graph with its output filters.
+    /// </summary>
     public partial class VideoConvert : BaseClass
     {
         private int abort_codec_experimental(IntPtr c, int encoder)
@@ -139,12 +144,12 @@ namespace FFMpegVideoConvert
             if (po == null || string.IsNullOrEmpty(po.name))
             {
                 Log.E(string.Format("Unrecognized option '{0}'", opt));
-                return -22;
+                return AVError.EINVAL;
             }
             if ((po.flags & Options.HAS_ARG) > 0 && string.IsNullOrEmpty(arg))
             {
                 Log.E(string.Format("Missing argument for option '{0}'", opt));
-                return -22;
+                return AVError.EINVAL;
             }
 
             int ret = write_option(optctx, po, opt, arg, obj);
@@ -637,8 +642,7 @@ namespace FFMpegVideoConvert
             {
                 spec = "";
             }
-            int ret = AVFormatDll.avformat_match_stream_specifier(ref s, st, spec);
-            return ret;
+            return AVFormatDll.avformat_match_stream_specifier(ref s, st, spec);
         }
 
         public int check_stream_specifier(ref AVFormatContext s, ref AVStream st, string spec)
@@ -647,8 +651,7 @@ namespace FFMpegVideoConvert
             {
                 spec = "";
             }
-            int ret = AVFormatDll.avformat_match_stream_specifier(ref s, ref st, spec);
-            return ret;
+            return AVFormatDll.avformat_match_stream_specifier(ref s, ref st, spec);
         }
 
         public static bool opt_find(ref System.IntPtr obj, string name, string unit,
@@ -860,7 +863,6 @@ namespace FFMpegVideoConvert
                 {
                     tmp = "";
 
-                    StringBuilder strbuild = new StringBuilder("");
                     while ((e = AVUtil.av_dict_get(ost.swr_opts, "", e, AVUtil.AV_DICT_IGNORE_SUFFIX)) != IntPtr.Zero)
                     {
                         AVDictionaryEntry av = (AVDictionaryEntry)Marshal.PtrToStructure(e, typeof(AVDictionaryEntry));
@@ -1085,13 +1087,13 @@ namespace FFMpegVideoConvert
 
             if (in1 == 0)
             {
-                OutputFilter av1 = (OutputFilter)iofilter;
-                av1.name = name;
+                OutputFilter ofilter = (OutputFilter)iofilter;
+                ofilter.name = name;
             }
             else
             {
-                InputFilter av0 = (InputFilter)iofilter;
-                av0.name = name;
+                InputFilter ifilter = (InputFilter)iofilter;
+                ifilter.name = name;
             }
         }
 
