@@ -5,10 +5,8 @@ using System.Runtime.InteropServices;
 using Zenvitor.WinAPI;
 using Zenvitor.ScreenCaptureImage;
 
-using BoundsRectangle = System.Drawing.Rectangle;
 using ImageFormat = System.Drawing.Imaging.ImageFormat;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
-using BitmapHandle = System.IntPtr;
 using Zenvitor.ScreenRecorder;
 
 namespace Zenvitor.ScreenRecorder
@@ -50,9 +48,9 @@ namespace Zenvitor.ScreenRecorder
         /// capture. Otherwise the rectangle is clipped to the primary screen and cut from a fresh
         /// full-screen capture.
         /// </summary>
-        public static Bitmap CaptureRectangle(BoundsRectangle rect)
+        public static Bitmap CaptureRectangle(Rectangle rect)
         {
-            if (rect == BoundsRectangle.Empty)
+            if (rect == Rectangle.Empty)
             {
                 Logger.Error(typeof(ScreenCaptor).Name, "CaptureRectangle", "CaptureRectangle failed, empty rect.");
                 return null;
@@ -195,7 +193,7 @@ namespace Zenvitor.ScreenRecorder
         {
             Bitmap bitmap = null;
 
-            BitmapHandle PtrData = new BitmapHandle();
+            IntPtr PtrData = new IntPtr();
             using (SafeWindowDCHandle desktopDCHandle = SafeWindowDCHandle.FromDesktop())
             {
                 if (desktopDCHandle.IsInvalid)
@@ -276,14 +274,14 @@ namespace Zenvitor.ScreenRecorder
         /// <summary>
         /// Only the primary monitor is captured; other monitors lie outside these bounds.
         /// </summary>
-        private static BoundsRectangle GetScreenBounds()
+        private static Rectangle GetScreenBounds()
         {
             return System.Windows.Forms.Screen.PrimaryScreen.Bounds;
         }
         #endregion Utility properties
 
         #region Check rect
-        private static void CheckAndCorrectCaptureRectangle(ref BoundsRectangle rect)
+        private static void CheckAndCorrectCaptureRectangle(ref Rectangle rect)
         {
             rect.Intersect(GetScreenBounds());
         }
