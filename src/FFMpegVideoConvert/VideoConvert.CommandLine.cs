@@ -995,7 +995,7 @@ namespace FFMpegVideoConvert
                 }
                 ret = 1;
             }
-            IntPtr pswsoptr = SwsCale.sws_get_class();
+            IntPtr pswsoptr = SWScale.sws_get_class();
             if (ret == 0 && opt_find(ref pswsoptr, opt, null, 0,
                                      ffmpeg.AV_OPT_SEARCH_FAKE_OBJ | ffmpeg.AV_OPT_SEARCH_CHILDREN, out opt_stu))
             {

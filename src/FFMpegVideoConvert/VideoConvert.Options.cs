@@ -114,7 +114,7 @@ namespace FFMpegVideoConvert
         {
             // The scaler context pointer is cleared after freeing so a second call does not free
             // it again.
-            SwsCale.sws_freeContext(obj.sws_opts);
+            SWScale.sws_freeContext(obj.sws_opts);
             obj.sws_opts = IntPtr.Zero;
             AVUtil.av_dict_free(ref obj.swr_opts);
             AVUtil.av_dict_free(ref obj.format_opts);

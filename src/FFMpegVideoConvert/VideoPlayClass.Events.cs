@@ -285,7 +285,7 @@ namespace FFMpegVideoConvert
 
             if (is1.img_convert_ctx != IntPtr.Zero)
             {
-                SwsCale.sws_freeContext(is1.img_convert_ctx);
+                SWScale.sws_freeContext(is1.img_convert_ctx);
             }
             if (is1.silence_buf != IntPtr.Zero)
             {

@@ -59,7 +59,7 @@ namespace FFMpegVideoConvert
     /// <summary>
     /// libswscale (6, FFmpeg 5.1).
     /// </summary>
-    public static partial class SwsCale
+    public static partial class SWScale
     {
         internal const string DLL = "swscale-6";
 

@@ -21,7 +21,7 @@ namespace FFMpegVideoConvert
             Expect(bad, "libavcodec", 59, () => AVCodecDll.avcodec_version());
             Expect(bad, "libavformat", 59, () => AVFormatDll.avformat_version());
             Expect(bad, "libavfilter", 8, () => AVFilterDll.avfilter_version());
-            Expect(bad, "libswscale", 6, () => SwsCale.swscale_version());
+            Expect(bad, "libswscale", 6, () => SWScale.swscale_version());
             Expect(bad, "libswresample", 4, () => SWResample.swresample_version());
             if (bad.Length == 0)
                 return null;
